@@ -1,18 +1,5 @@
 namespace Unity.FPS.Game
 {
-    /// <summary>
-    /// A new kind can be appended without shifting the existing ones. Reordering changes the values
-    /// of anything that stores them as integers.
-    /// </summary>
-    public enum MatchFeedKind
-    {
-        PlayerJoined,
-        PlayerLeft,
-        PlayerSpawned,
-        PlayerRespawned,
-        PlayerDowned
-    }
-
     /// <summary>Join / leave / spawn / respawn / down notice for the match feed.</summary>
     public class MatchFeedEvent : GameEvent
     {

@@ -1326,7 +1326,7 @@ namespace Unity.FPS.Gameplay
         }
 
         /// <summary>Server freezes the match while a player reconnects (or resumes with <paramref name="resuming"/>).</summary>
-        public void ServerSetDisconnectPause(bool paused, string playerName, int team, float secondsLeft, bool resuming)
+        public void ServerSetDisconnectPause(bool paused, string playerName = null, int team = -1, float secondsLeft = 0f, bool resuming = false)
         {
             if (!IsAuthority())
                 return;
@@ -1522,7 +1522,7 @@ namespace Unity.FPS.Gameplay
         {
             if (Ball != null)
             {
-                Ball.SetPhysicsPaused(paused, authority: IsAuthority());
+                Ball.SetPhysicsPaused(paused, serverAuthority: IsAuthority());
             }
         }
 

@@ -53,7 +53,7 @@ namespace Unity.FPS.Gameplay
                     NetworkPlayer touched = FindPlayer(ball.LastToucherObjectId);
                     // Airborne toucher wins over speed; otherwise over 18 units/s counts as a hard
                     // hit.
-                    ReplayEventKind kind = touched != null && !touched.AnimGrounded ? ReplayEventKind.AerialHit : velocity.magnitude > 18f ? ReplayEventKind.HardBallHit : ReplayEventKind.BallHit;
+                    ReplayEventKind kind = touched != null && !touched.AnimGrounded ? ReplayEventKind.AerialHit : velocity.magnitude > 18f ? ReplayEventKind.PowerfulHit : ReplayEventKind.BallHit;
                     bool nearWall = VisualProfile != null && (Mathf.Abs(ball.transform.position.x - VisualProfile.ArenaCenter.x) > VisualProfile.ArenaHalfExtents.x - 13f || Mathf.Abs(ball.transform.position.z - VisualProfile.ArenaCenter.z) > VisualProfile.ArenaHalfExtents.z - 13f);
                     // A reversal (negative dot) within 13 units of an arena edge reclassifies the
                     // hit as a wall interaction.

@@ -9,14 +9,6 @@ namespace Unity.FPS.Gameplay
 
     public struct MatchPingProbe : IBroadcast { public uint Sequence; }
 
-    public struct ServerPerformanceSample : IBroadcast
-    {
-        public float FrameMilliseconds;
-        public int TickRate;
-        public int Connections;
-        public long ManagedMegabytes;
-    }
-
     /// <summary>
     /// Version and Build travel together in one hello message.
     /// </summary>

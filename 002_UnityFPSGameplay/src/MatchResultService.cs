@@ -26,15 +26,6 @@ namespace Unity.FPS.Gameplay
         public bool TeamOnly;
     }
 
-    public struct MatchResultPlayer
-    {
-        public ulong SteamId;
-        public int ObjectId;
-        public int Team, Goals, Assists, Kills, Deaths, Saves, PingMilliseconds;
-        public string Name;
-        public bool Bot, Connected, Ready, Abandoned;
-    }
-
     /// <summary>
     /// Players is an array of per-player result rows. It may be null when nothing is assigned.
     /// </summary>

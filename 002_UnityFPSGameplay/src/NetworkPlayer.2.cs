@@ -467,12 +467,6 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        [ServerRpc(RequireOwnership = true)]
-        private void ServerRequestDamage(NetworkPlayer victim, float damage)
-        {
-            RpcWriter___Server_ServerRequestDamage___2742470471(victim, damage);
-        }
-
         private void ApplyDamageServer(NetworkPlayer attacker, float damage)
         {
             // In practice with player damage turned off, humans take no damage but bots still do.
@@ -526,19 +520,6 @@ namespace Unity.FPS.Gameplay
                 ObserversDeathFx(RespawnDelay);
                 ObserversKillFeed(attacker.DisplayName, DisplayName);
             }
-        }
-
-        [ObserversRpc(RunLocally = true)]
-        private void ObserversKillFeed(string killerName, string victimName)
-        {
-            RpcWriter___Observers_ObserversKillFeed___1988918489(killerName, victimName);
-            RpcLogic___ObserversKillFeed___1988918489(killerName, victimName);
-        }
-
-        [ObserversRpc]
-        private void ObserversDeathFx(float respawnSeconds)
-        {
-            RpcWriter___Observers_ObserversDeathFx___431000436(respawnSeconds);
         }
 
         private void TickRespawn()
@@ -665,13 +646,6 @@ namespace Unity.FPS.Gameplay
             ApplyOwnership();
         }
 
-        [ObserversRpc(BufferLast = true, RunLocally = true)]
-        private void ObserversSetLobbyPose(Vector3 pos, Quaternion rot)
-        {
-            RpcWriter___Observers_ObserversSetLobbyPose___3848837105(pos, rot);
-            RpcLogic___ObserversSetLobbyPose___3848837105(pos, rot);
-        }
-
         public static void ServerBroadcastReplayClip(byte[] payload)
         {
             if (payload == null || payload.Length == 0 || !InstanceFinder.IsServerStarted)
@@ -729,24 +703,6 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        [TargetRpc]
-        private void TargetReplayClipBegin(NetworkConnection conn, int totalBytes, int totalChunks)
-        {
-            RpcWriter___Target_TargetReplayClipBegin___3470796954(conn, totalBytes, totalChunks);
-        }
-
-        [TargetRpc]
-        private void TargetReplayClipChunk(NetworkConnection conn, int chunkIndex, byte[] chunk)
-        {
-            RpcWriter___Target_TargetReplayClipChunk___1878726436(conn, chunkIndex, chunk);
-        }
-
-        [TargetRpc]
-        private void TargetReplayClip(NetworkConnection conn, byte[] payload)
-        {
-            RpcWriter___Target_TargetReplayClip___2479668183(conn, payload);
-        }
-
         public void TargetSyncLobbyTo(NetworkConnection conn)
         {
             if (!base.IsServerStarted || conn == null || !conn.IsActive)
@@ -770,12 +726,6 @@ namespace Unity.FPS.Gameplay
             TargetApplyLobbyState(conn, _lobbyPos.Value, _lobbyRot.Value, _partyLobby.Value);
         }
 
-        [TargetRpc]
-        private void TargetApplyLobbyState(NetworkConnection conn, Vector3 pos, Quaternion rot, bool inLobby)
-        {
-            RpcWriter___Target_TargetApplyLobbyState___1436644625(conn, pos, rot, inLobby);
-        }
-
         /// <summary>Server: tell the client to join the matchmaking lobby.</summary>
         public void ServerSendJoinMatchmakingLobby(ulong lobbyId, ulong matchPartyId = 0)
         {
@@ -786,25 +736,6 @@ namespace Unity.FPS.Gameplay
             }
 
             TargetJoinMatchmakingLobby(Owner, lobbyId, matchPartyId);
-        }
-
-        [TargetRpc]
-        private void TargetJoinMatchmakingLobby(NetworkConnection conn, ulong lobbyId, ulong matchPartyId)
-        {
-            RpcWriter___Target_TargetJoinMatchmakingLobby___2250085088(conn, lobbyId, matchPartyId);
-        }
-
-        /// <summary>Client → server: claim the match party id for this player.</summary>
-        [ServerRpc(RequireOwnership = true)]
-        public void Cmd_ClaimMatchPartyId(ulong partyId)
-        {
-            RpcWriter___Server_Cmd_ClaimMatchPartyId___1539827014(partyId);
-        }
-
-        [ObserversRpc(BufferLast = true, ExcludeOwner = true)]
-        private void ObserversReplayClip(byte[] payload)
-        {
-            RpcWriter___Observers_ObserversReplayClip___3345084894(payload);
         }
 
         private void ImportReplayClip(byte[] payload)

@@ -65,7 +65,7 @@ namespace Unity.FPS.Gameplay
                 if (id != 0 && MatchRosterState.TryGetPersistent(id, out MatchRosterState.Entry entry))
                 {
                     player.ServerAssignTeamAndSlot(entry);
-                    if (entry.Team == (int)ArenaTeam.TeamA)
+                    if (entry.Team == (int)ArenaTeam.Red)
                     {
                         teamACount++;
                     }
@@ -127,19 +127,19 @@ namespace Unity.FPS.Gameplay
                 // Keep party together when a team has room; otherwise place fewest humans first.
                 if (teamACount + group.Count <= teamSize && teamACount <= teamBCount)
                 {
-                    targetTeam = (int)ArenaTeam.TeamA;
+                    targetTeam = (int)ArenaTeam.Red;
                 }
                 else if (teamBCount + group.Count <= teamSize)
                 {
-                    targetTeam = (int)ArenaTeam.TeamB;
+                    targetTeam = (int)ArenaTeam.Blue;
                 }
                 else if (teamACount + group.Count <= teamSize)
                 {
-                    targetTeam = (int)ArenaTeam.TeamA;
+                    targetTeam = (int)ArenaTeam.Red;
                 }
                 else
                 {
-                    targetTeam = teamACount <= teamBCount ? (int)ArenaTeam.TeamA : (int)ArenaTeam.TeamB;
+                    targetTeam = teamACount <= teamBCount ? (int)ArenaTeam.Red : (int)ArenaTeam.Blue;
                 }
 
                 for (int i = 0; i < group.Count; i++)
@@ -147,7 +147,7 @@ namespace Unity.FPS.Gameplay
                     NetworkPlayer player = group[i];
                     int slot = FindFreeSpawnSlot((ArenaTeam)targetTeam, player);
                     player.ServerAssignTeamAndSlot(targetTeam, slot);
-                    if (targetTeam == (int)ArenaTeam.TeamA)
+                    if (targetTeam == (int)ArenaTeam.Red)
                     {
                         teamACount++;
                     }
@@ -191,7 +191,7 @@ namespace Unity.FPS.Gameplay
                     continue;
                 }
 
-                if (player.Team == ArenaTeam.TeamA)
+                if (player.Team == ArenaTeam.Red)
                 {
                     teamA++;
                 }
@@ -203,7 +203,7 @@ namespace Unity.FPS.Gameplay
 
             foreach (MatchRosterState.Entry reserved in MatchRosterState.Disconnected)
             {
-                if (reserved.Team == (int)ArenaTeam.TeamA)
+                if (reserved.Team == (int)ArenaTeam.Red)
                 {
                     teamA++;
                 }
@@ -213,7 +213,7 @@ namespace Unity.FPS.Gameplay
                 }
             }
 
-            _team.Value = teamA <= teamB ? (int)ArenaTeam.TeamA : (int)ArenaTeam.TeamB;
+            _team.Value = teamA <= teamB ? (int)ArenaTeam.Red : (int)ArenaTeam.Blue;
 
             int slot = FindFreeSpawnSlot((ArenaTeam)_team.Value, this);
             m_SpawnSlot = slot;
@@ -248,26 +248,6 @@ namespace Unity.FPS.Gameplay
             ForceNetworkTransformSend();
             ObserversSetPartyLobby(false);
             ObserversForceMatchPresentation();
-        }
-
-        /// <summary>
-        /// Storm client proximity audio can kill the match listener; last-buffered RPC re-enables it for late joiners.
-        /// </summary>
-        [ObserversRpc(RunLocally = true, BufferLast = true)]
-        void ObserversForceMatchPresentation()
-        {
-            ApplyOwnership();
-            MatchRoundSequence.Instance?.RefreshMatchAudioForLocalClients();
-        }
-
-        [ObserversRpc(RunLocally = true, BufferLast = true)]
-        void ObserversSetPartyLobby(bool lobby)
-        {
-            _partyLobbyApplied = lobby;
-            SetNetworkTransformLobbyMode(lobby);
-            ArenaCameraUtil.DisableLobbyAndSpectatorCameras(transform);
-            ApplyOwnership();
-            ApplyPartyLobbyHidden();
         }
 
         void SetNetworkTransformLobbyMode(bool lobby)
@@ -323,61 +303,6 @@ namespace Unity.FPS.Gameplay
             ObserversResendTransform();
         }
 
-        [ObserversRpc(RunLocally = true)]
-        void ObserversResendTransform()
-        {
-            NetworkTransform networkTransform = GetComponent<NetworkTransform>();
-            if (networkTransform == null)
-            {
-                return;
-            }
-
-            if (IsOwner || IsServerStarted)
-            {
-                networkTransform.Teleport();
-                networkTransform.ForceSend();
-            }
-        }
-
-        [ServerRpc(RequireOwnership = true)]
-        public void Cmd_ReadyUp()
-        {
-            GameFlowManager flow = FindFirstObjectByType<GameFlowManager>();
-            flow?.ServerToggleReady(this);
-        }
-
-        /// <summary>Display name from account / profile (not Steam lookup).</summary>
-        [ServerRpc(RequireOwnership = true)]
-        public void Cmd_SetDisplayName(string name)
-        {
-            if (!IsServerStarted)
-            {
-                return;
-            }
-
-            if (VerifiedServerPlayers.Required && Owner != null &&
-                VerifiedServerPlayers.TryGet(Owner.ClientId, out var verifiedPlayer))
-            {
-                name = verifiedPlayer.DisplayName;
-            }
-
-            if (VerifiedServerPlayers.Required || string.IsNullOrWhiteSpace(name) || IsUnityAnonymousDisplayName(name))
-            {
-                return;
-            }
-
-            _displayName.Value = name.Trim();
-            if (Owner != null && Owner.IsValid)
-            {
-                PartySession.RememberDisplayName(Owner.ClientId, name);
-            }
-
-            EnsureIdentityRestoredFromSession();
-            MatchmakingManager.Instance?.OnPlayerIdentityChanged();
-            GameFlowManager.Instance?.RefreshPresentation();
-            FindFirstObjectByType<GameFlowManager>()?.ClientRefreshMatch();
-        }
-
         public void ServerApplyRejoinState(MatchRosterState.Entry entry)
         {
             if (!IsServerStarted || IsBot)
@@ -392,12 +317,6 @@ namespace Unity.FPS.Gameplay
 
             ServerAssignTeamAndSlot(entry);
             ForceMatchPresentationFromParty();
-        }
-
-        [ServerRpc(RequireOwnership = true)]
-        public void Cmd_SetSteamIdentity(string name, ulong steamId)
-        {
-            ServerRestoreIdentity(name, steamId);
         }
 
         public void ServerRestoreIdentity(string name, ulong steamId)
@@ -487,21 +406,6 @@ namespace Unity.FPS.Gameplay
             }
 
             MatchSocialSession.Instance?.Announce(DisplayName + " connected");
-        }
-
-        [ServerRpc(RequireOwnership = true)]
-        public void Cmd_SetCharacterSetup(string json)
-        {
-            ServerSetCharacterSetup(json);
-        }
-
-        [ObserversRpc(BufferLast = true, RunLocally = true)]
-        void ObserversSetCharacterSetup(string json)
-        {
-            m_CharacterSetupJson = json ?? string.Empty;
-            m_CharacterAppearanceApplied = false;
-            CharacterRig.NotifyRigChanged();
-            MatchRoundSequence.Instance?.OnCharacterCustomizationChanged(this);
         }
 
         public void ServerSetCharacterSetup(string json)
@@ -863,138 +767,6 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        [ObserversRpc(RunLocally = true, BufferLast = true)]
-        void ObserversRespawnAt(Vector3 position, Quaternion rotation, float health)
-        {
-            WeaponController livePreserved = null;
-            WeaponController preservedInst = null;
-            float preMaxPwr = -1f;
-            float preClientPwr = -1f;
-            if (m_Weapons != null)
-            {
-                m_Weapons.SyncClientPoseBeforeRespawn();
-                livePreserved = m_Weapons.PreserveLiveWeaponAcrossRespawn();
-                if (livePreserved != null && livePreserved.ChargePowerMaxState)
-                {
-                    preservedInst = livePreserved;
-                    preMaxPwr = livePreserved.ChargePower;
-                    preClientPwr = m_Weapons.DebugClientChargePower;
-                }
-            }
-
-            ApplyTeleportLocal(position, rotation);
-            _isDead.Value = false;
-            if (m_Health != null)
-            {
-                if (IsLocallySimulated)
-                {
-                    m_Health.Reset();
-                    float authored = m_Health.MaxHealth;
-                    float restore = health > 0f ? Mathf.Min(health, authored) : authored;
-                    m_Health.Heal(restore - m_Health.CurrentHealth);
-                }
-                else
-                {
-                    m_Health.Heal(health - m_Health.CurrentHealth);
-                }
-            }
-
-            if (IsServerStarted && !m_IdentityRestored)
-            {
-                EnsureIdentityRestoredFromSession();
-            }
-
-            ApplyTeamVisuals();
-            MatchTeamCloudsBootstrap.RequestCloudDelayReset();
-            ApplyOwnership();
-
-            if (m_Weapons != null)
-            {
-                m_Weapons.ResetOnRespawn();
-                livePreserved = m_Weapons.GetLiveWeaponState();
-                if (livePreserved != null &&
-                    (preservedInst == null || !ReferenceEquals(livePreserved, preservedInst)
-                                           || (preMaxPwr >= 0f && livePreserved.ChargePower
-                                               < preMaxPwr - 0.02f)))
-                {
-                    livePreserved.NetworkTransmit = false;
-                    livePreserved.RefreshNetworkTransmitPolicy();
-                    livePreserved.ReplayClientChargePoseFrames(preserveLiveWeapon: false);
-                    float replayPower = m_Weapons.DebugClientChargePower;
-                    if (preMaxPwr >= 0f && replayPower < preMaxPwr - 0.02f)
-                    {
-                        livePreserved.ApplyNetworkedChargePower(preMaxPwr, emitSync: false);
-                        m_Weapons.BindActiveWeaponCharged(
-                            livePreserved.CurrentCharge,
-                            livePreserved.ChargePower,
-                            livePreserved.ForceReleaseFromFullCharge,
-                            true);
-                        m_Weapons.SyncClientPoseFromLiveState(livePreserved);
-                        Debug.Log($"[Respawn] chargePreserve {name} storePre={preMaxPwr:F2} clientPost={replayPower:F2} preserved={livePreserved.name}");
-                    }
-                }
-                else if (preservedInst != null && preMaxPwr >= 0f)
-                {
-                    if (preMaxPwr < 0.02f)
-                    {
-                        preservedInst.ConsumeMaxChargeShotResetState();
-                    }
-                    else if (preservedInst.State != WeaponController.WeaponState.Firing
-                             && (preservedInst.State == WeaponController.WeaponState.Charging
-                                 || preservedInst.State == WeaponController.WeaponState.ChargedReady))
-                    {
-                        preservedInst.ApplyNetworkedChargePower(preMaxPwr, emitSync: false);
-                        m_Weapons.BindActiveWeaponCharged(
-                            preservedInst.CurrentCharge,
-                            preservedInst.ChargePower,
-                            preservedInst.ForceReleaseFromFullCharge);
-                        m_Weapons.SyncClientPoseFromLiveState(preservedInst);
-                        Debug.Log($"[Respawn] chargeKeep {name} power={preMaxPwr:F2} instance={preservedInst.name}");
-                    }
-                    else if (preMaxPwr >= 0.02f)
-                    {
-                        Debug.Log($"[Respawn] chargeSkipFiring {name} store={preMaxPwr:F2} state={preservedInst.State}");
-                    }
-                }
-
-                WeaponController live = m_Weapons.GetActiveWeapon();
-                if (live != null)
-                {
-                    m_Weapons.ApplyWorldWeaponLayers(live);
-                    live.ShowWeapon(true);
-                    live.RebindClientCueFromReplicatedState();
-                }
-            }
-
-            if (IsOwner)
-            {
-                ArenaCameraDeathFade.OnOwnerRespawned();
-                MatchTacticalHud.Instance?.ResetAfterRespawn();
-                FindFirstObjectByType<AudioUtility>()?.RefreshLocalMatchFootstep();
-                if (m_Weapons != null)
-                {
-                    m_Weapons.RestoreFpsPresentation();
-                    m_Weapons.SetWeaponBobEnabled(m_Weapons.WeaponBobFactor > 0f);
-                }
-
-                NetworkTransform networkTransform = GetComponent<NetworkTransform>();
-                if (networkTransform != null)
-                {
-                    networkTransform.Teleport();
-                    networkTransform.ForceSend();
-                }
-            }
-            else
-            {
-                ArenaCameraDeathFade.ClearIfLocalPath(gameObject);
-                MatchTacticalHud.Instance?.ResetAfterRespawn();
-                if (IsLocallySimulated)
-                {
-                    FindFirstObjectByType<AudioUtility>()?.RefreshLocalMatchFootstep();
-                }
-            }
-        }
-
         void TeleportToTeamSpawn(bool notifyClients)
         {
             GetTeamSpawn(out Vector3 position, out Quaternion rotation);
@@ -1012,7 +784,7 @@ namespace Unity.FPS.Gameplay
             GetTeamSpawnPoint(Team, SpawnSlot, out position, out rotation);
         }
 
-        public static int FindFreeSpawnSlot(ArenaTeam team, NetworkPlayer except)
+        public static int FindFreeSpawnSlot(ArenaTeam team, NetworkPlayer except = null)
         {
             int poolSize = ArenaBotManager.Instance != null
                 ? ArenaBotManager.Instance.PlayersPerTeam
@@ -1061,8 +833,8 @@ namespace Unity.FPS.Gameplay
             }
             else
             {
-                position = new Vector3(team == ArenaTeam.TeamA ? -20f : 20f, 1f, -54.2f);
-                rotation = team == ArenaTeam.TeamA ? Quaternion.Euler(0f, 90f, 0f) : Quaternion.Euler(0f, -90f, 0f);
+                position = new Vector3(team == ArenaTeam.Red ? -20f : 20f, 1f, -54.2f);
+                rotation = team == ArenaTeam.Red ? Quaternion.Euler(0f, 90f, 0f) : Quaternion.Euler(0f, -90f, 0f);
             }
 
             float centerY = position.y;
@@ -1077,7 +849,7 @@ namespace Unity.FPS.Gameplay
 
         static Transform FindTeamSpawnTransform(ArenaTeam team, int slot)
         {
-            string[] names = team == ArenaTeam.TeamA
+            string[] names = team == ArenaTeam.Red
                 ? new[] { "RedSpawn", "RedSpawn2", "RedSpawn3" }
                 : new[] { "BlueSpawn", "BlueSpawn2", "BlueSpawn3" };
             int index = Mathf.Clamp(slot, 0, names.Length - 1);
@@ -1132,12 +904,6 @@ namespace Unity.FPS.Gameplay
             ServerVoteReplaySkip(sequence);
         }
 
-        [ServerRpc(RequireOwnership = true)]
-        void ServerVoteReplaySkip(int sequence)
-        {
-            GameFlowManager.Instance?.ServerVoteReplaySkip(this, sequence);
-        }
-
         public void RequestBallShot(Vector3 velocity, float damage)
         {
             if (IsServerStarted)
@@ -1177,23 +943,6 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        [ServerRpc(RequireOwnership = true)]
-        void ServerBallShot(Vector3 velocity, float damage)
-        {
-            ApplyBallShot(velocity, damage);
-        }
-
-        [ServerRpc(RequireOwnership = true)]
-        void ServerRequestPlayerKnockback(NetworkPlayer victim, Vector3 velocity)
-        {
-            if (victim == null)
-            {
-                return;
-            }
-
-            victim.ServerApplyKnockback(velocity);
-        }
-
         public void ServerApplyGoalExplosion(Vector3 origin, float radius, float speed, float lift, float momentumSeconds)
         {
             if (!IsServerStarted || radius <= 0f)
@@ -1223,37 +972,6 @@ namespace Unity.FPS.Gameplay
 
             m_MovementExemptUntil = Time.unscaledTime + Mathf.Max(2f, momentumSeconds + 2f);
             ObserversApplyKnockback(velocity, momentumSeconds);
-        }
-
-        [ObserversRpc(RunLocally = true)]
-        void ObserversApplyKnockback(Vector3 velocity, float momentumSeconds)
-        {
-            if (!IsLocallySimulated)
-            {
-                return;
-            }
-
-            CharacterController characterController = GetComponent<CharacterController>();
-            if (characterController == null || !characterController.enabled)
-            {
-                return;
-            }
-
-            m_KnockbackActive = true;
-            m_KnockbackVelocity = velocity;
-            m_KnockbackMomentumSeconds = momentumSeconds;
-            m_KnockbackMomentumRemaining = momentumSeconds;
-
-            Vector3 motion = velocity * Time.deltaTime;
-            characterController.Move(motion);
-            m_LastMovementVelocity = motion / Mathf.Max(Time.deltaTime, 0.0001f);
-
-            if (m_Character != null)
-            {
-                m_Character.CharacterVelocity = velocity;
-            }
-
-            RequestTransformSend(NetworkTransformSnapReason.KnockbackImpulse);
         }
     }
 }

@@ -71,12 +71,6 @@ namespace Unity.FPS.Gameplay
 
 
         // -------------------------------------------------- body ball hit
-        [ServerRpc(RequireOwnership = true)]
-        void ServerBallBodyHit(Vector3 playerVelocity, Vector3 moveDirection, float bodyHitForce)
-        {
-            RpcWriter___Server_ServerBallBodyHit___2690242654(playerVelocity, moveDirection, bodyHitForce);
-        }
-
         void ApplyBallShot(Vector3 velocity, float damage)
         {
             // Falls back to a scene search when no game manager exists.
@@ -109,12 +103,6 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        [ServerRpc]
-        void ServerBeginCharge(int index)
-        {
-            RpcWriter___Server_ServerBeginCharge___3316948804(index);
-        }
-
         public void NotifyMovementJump(int kind, Vector3 normal)
         {
             if (IsSpawned && IsLocallySimulated)
@@ -132,11 +120,6 @@ namespace Unity.FPS.Gameplay
             return false;
         }
 
-        [ServerRpc]
-        void ServerMovementJump(int kind, Vector3 normal)
-        {
-            RpcWriter___Server_ServerMovementJump___215135683(kind, normal);
-        }
         public void ServerHealPickup(float amount)
         {
             // Non-finite, zero or negative amounts are ignored. The synced value is copied from
@@ -170,11 +153,6 @@ namespace Unity.FPS.Gameplay
             return true;
         }
 
-        [TargetRpc]
-        void TargetGrantJetpack(NetworkConnection target, float duration)
-        {
-            RpcWriter___Target_TargetGrantJetpack___530160725(target, duration);
-        }
         public static bool Finite(Vector3 v) => float.IsFinite(v.x) && float.IsFinite(v.y) && float.IsFinite(v.z);
 
         bool RpcAllowed(RpcKind kind)
@@ -369,12 +347,6 @@ namespace Unity.FPS.Gameplay
             // facing, since normalizing a near-zero vector is unstable.
             Vector3 playerVelocity = Vector3.ClampMagnitude(m_ObservedVelocity, 60f);
             ApplyBallBodyHit(playerVelocity, playerVelocity.sqrMagnitude > 0.25f ? playerVelocity.normalized : transform.forward, m_Character ? m_Character.BodyHitForce : 18f);
-        }
-
-        [TargetRpc]
-        void TargetCorrectMovement(NetworkConnection target, Vector3 position)
-        {
-            RpcWriter___Target_TargetCorrectMovement___4285073289(target, position);
         }
 
         void SampleMovement()

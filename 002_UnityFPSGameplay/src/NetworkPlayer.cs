@@ -64,22 +64,6 @@ namespace Unity.FPS.Gameplay
         int m_ValidatedAirJumps;
         int m_InvalidMovementActions;
 
-        [ServerRpc(RequireOwnership = true)]
-        public void Cmd_SetWeaponSkins(string loadout) { ObserversSetWeaponSkins(loadout); }
-
-        [ObserversRpc(BufferLast = true, RunLocally = true)]
-        void ObserversSetWeaponSkins(string loadout)
-        {
-            WeaponSkinState.ApplySerialized(loadout);
-            var pool = WeaponSound.GetPool();
-            if (pool != null)
-            {
-                pool.ClearClones();
-                pool.ApplyCloneSkins();
-            }
-            OnWeaponSkinsChanged?.Invoke(this);
-        }
-
         /// <summary>Fires locally after the server broadcasts skins; weapon scripts re-tint on this.</summary>
         public static event Action<NetworkPlayer> OnWeaponSkinsChanged;
         public static event Action<NetworkPlayer> OnNetworkPlayerStarted;
@@ -344,12 +328,6 @@ namespace Unity.FPS.Gameplay
             ServerSetBotsFill(enabled);
         }
 
-        [ServerRpc(RequireOwnership = true)]
-        void ServerSetBotsFill(bool enabled)
-        {
-            ArenaBotManager.EnsureExists().SetFillEnabled(enabled);
-        }
-
         void Update()
         {
             TickRespawn();
@@ -399,9 +377,6 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        [ServerRpc(RequireOwnership = true)]
-        void ServerSetCrouched(bool value) => _crouched.Value = value;
-
         void PushAnimState(float speed, bool grounded)
         {
             if (IsServerStarted)
@@ -431,16 +406,6 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        [ServerRpc(RequireOwnership = true)]
-        void ServerSetLookPitch(float pitch, Vector3 eyeOffset, float fov)
-        {
-            StoreReplayEye(eyeOffset, fov);
-            pitch = Mathf.Clamp(pitch, -89f, 89f);
-            _lookPitch.Value = pitch;
-            m_RemoteLookPitch = pitch;
-            ObserversSetLookPitch(pitch);
-        }
-
         void StoreReplayEye(Vector3 offset, float fov)
         {
             if (!float.IsFinite(offset.x) || !float.IsFinite(offset.y) || !float.IsFinite(offset.z) || !float.IsFinite(fov))
@@ -453,9 +418,6 @@ namespace Unity.FPS.Gameplay
                 Mathf.Clamp(offset.z, -0.5f, 0.5f));
             m_ReplayEyeFov = Mathf.Clamp(fov, 30f, 110f);
         }
-
-        [ObserversRpc(BufferLast = true, ExcludeOwner = true)]
-        void ObserversSetLookPitch(float pitch) { m_RemoteLookPitch = pitch; }
 
         void OnLookPitchChanged(float prev, float next, bool asServer)
         {
@@ -470,13 +432,6 @@ namespace Unity.FPS.Gameplay
             // clients running this instance remotely need to equip the matching prefab.
             if (IsOwner || IsLocallySimulated) return;
             ApplyRemoteWeapon(next);
-        }
-
-        [ServerRpc(RequireOwnership = true)]
-        void ServerSetAnimState(float speed, bool grounded)
-        {
-            _animSpeed.Value = speed;
-            _animGrounded.Value = grounded;
         }
 
         public void NotifyWeaponIndex(int index)
@@ -497,16 +452,6 @@ namespace Unity.FPS.Gameplay
                 ObserversSetWeaponIndex(index);
             }
         }
-
-        [ServerRpc(RequireOwnership = true)]
-        void ServerSetWeaponIndex(int index)
-        {
-            if (index < 0) return;
-            _weaponIndex.Value = index;
-        }
-
-        [ObserversRpc(BufferLast = true, ExcludeOwner = true)]
-        void ObserversSetWeaponIndex(int index) => ApplyRemoteWeapon(index);
 
         void ApplyRemoteWeapon(int index)
         {
@@ -546,27 +491,6 @@ namespace Unity.FPS.Gameplay
                 if (weapon != null) ServerShotAccepted?.Invoke(this, index, weapon.LastShotOrigin, weapon.LastShotDirection);
                 ObserversShootFx(index);
             }
-        }
-
-        [ServerRpc(RequireOwnership = true)]
-        void ServerShootFx(int weaponIndex, Vector3 origin, Vector3 direction, float charge, Vector3 cameraPosition, Vector3 cameraForward, uint sequence)
-        {
-            if (weaponIndex < 0) return;
-            ObserversShootFx(weaponIndex);
-        }
-
-        [ObserversRpc(ExcludeOwner = true)]
-        void ObserversShootFx(int weaponIndex)
-        {
-            if (IsOwner || IsLocallySimulated) return;
-            if (m_Weapons == null) m_Weapons = GetComponent<PlayerWeaponsManager>();
-            if (m_Weapons == null) return;
-            WeaponController remote = m_Weapons.GetWeapon(weaponIndex);
-            if (remote == null) return;
-
-            // Force the remote gun into the firing path: we cannot use local auto-fire timing here.
-            remote.QueueRemoteVisualAmmoUpdate();
-            remote.HandleShootInputs(false, false, true);
         }
 
         void EnsureHitbox()

@@ -142,7 +142,7 @@ namespace Unity.FPS.Gameplay
             if (!m_ReplayRig || m_Rig==null) return;
             if (weapon!=m_Weapon) OnWeaponEquipped(weapon);
             Vector3 position=ArmsLocalPosition,euler=ArmsLocalEuler,scale=ArmsLocalScale;
-            if (m_Pose!=null) m_Pose.ResolveFpArmsPose(position,euler,scale,ref position,ref euler,ref scale);
+            if (m_Pose!=null) m_Pose.ResolveFpArmsPose(position,euler,scale,out position,out euler,out scale);
             ArmsAnchor.localPosition=position; ArmsAnchor.localRotation=Quaternion.Euler(euler);
             ArmsAnchor.localScale=scale*HandSize;
             m_Rig.SetActive(weapon!=null); if (weapon!=null) SolveHands();
@@ -259,7 +259,7 @@ namespace Unity.FPS.Gameplay
                 m_Weapon.transform.localScale=m_Pose.FpsLocalScale;
             }
             Vector3 position=ArmsLocalPosition,euler=ArmsLocalEuler,scale=ArmsLocalScale;
-            if(m_Pose!=null) m_Pose.ResolveFpArmsPose(position,euler,scale,ref position,ref euler,ref scale);
+            if(m_Pose!=null) m_Pose.ResolveFpArmsPose(position,euler,scale,out position,out euler,out scale);
             ArmsAnchor.localPosition=position+authored;
             ArmsAnchor.localRotation=Quaternion.Euler(euler);
             // The master hand size is clamped to its inspector range here, even if it was set from

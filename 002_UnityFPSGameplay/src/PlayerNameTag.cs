@@ -67,7 +67,7 @@ namespace Unity.FPS.Gameplay
             }
 
             // Any team other than Red is shown in the blue colour.
-            Color tint = m_Player.Team == BattleTeam.Red ? RedColor : BlueColor;
+            Color tint = m_Player.Team == ArenaTeam.Red ? RedColor : BlueColor;
             if (Label.color != tint)
             {
                 Label.color = tint;

@@ -96,7 +96,7 @@ namespace Unity.FPS.Gameplay
 
             ArenaBotManager bots = ArenaBotManager.EnsureExists();
             bots.SetFillEnabled(false);
-            player.ServerAssignTeamAndSlot(ArenaTeam.Red, 0);
+            player.ServerAssignTeamAndSlot((int)ArenaTeam.Red, 0);
             player.ForceMatchPresentationFromParty();
             PlayerWeaponsManager wp = player.GetComponent<PlayerWeaponsManager>();
             wp.EnsureInventorySpawned();
@@ -411,7 +411,7 @@ namespace Unity.FPS.Gameplay
             // on the new side.
             int bots = BotCount;
             ArenaBotManager.Instance.SetFillEnabled(false);
-            player.ServerAssignTeamAndSlot(player.Team == ArenaTeam.Red ? ArenaTeam.Blue : ArenaTeam.Red, 0);
+            player.ServerAssignTeamAndSlot((int)(player.Team == ArenaTeam.Red ? ArenaTeam.Blue : ArenaTeam.Red), 0);
             for (int i = 0; i < bots; i++) AddBot();
             ResetArena();
         }

@@ -13,5 +13,4 @@ namespace Unity.FPS.Gameplay
     /// members changes the meaning of moments already stored.
     /// </summary>
     [System.Serializable] public struct ReplayMoment { public float Time; public ReplayEventKind Kind; public int PlayerId, WeaponIndex; public Vector3 Position; }
-    public struct ReplayVoteBroadcast : IBroadcast { public int Sequence, Agreed, Total; }
 }

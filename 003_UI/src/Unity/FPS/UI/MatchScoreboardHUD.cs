@@ -74,7 +74,7 @@ namespace Unity.FPS.UI
 
             // Seamless replay: must not paint the scoring/kickoff banners while
             // a goal replay is on screen, even if the server phase flips to
-            // Scoring/Kickoff meanwhile (that keeps the teams frozen).
+            // GoalFanfare/Kickoff meanwhile (that keeps the teams frozen).
             if (MatchUiState.ResultsOpen)
             {
                 ClearFlow();
@@ -107,7 +107,7 @@ namespace Unity.FPS.UI
                 return;
             }
 
-            if (match.Phase == MatchPhase.Scoring)
+            if (match.Phase == MatchPhase.GoalFanfare)
             {
                 // Anything that is not Red is shown as BLUE.
                 string team = match.ScoringTeam == ArenaTeam.Red ? "RED" : "BLUE";

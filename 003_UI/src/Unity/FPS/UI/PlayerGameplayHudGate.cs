@@ -153,7 +153,7 @@ namespace Unity.FPS.UI
 
             // Replay keeps the team visible (see TopDownCameraManager) but hides
             // the gameplay HUD so players can't interact mid-replay.
-            return match.Phase == MatchPhase.Scoring
+            return match.Phase == MatchPhase.GoalFanfare
                 || match.Phase == MatchPhase.Replay
                 || match.MatchEnded
                 || GoalReplayDirector.IsReplayPlaying;

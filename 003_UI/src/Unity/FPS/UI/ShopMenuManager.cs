@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using Unity.FPS.Gameplay;
 using Unity.FPS.Game;
 using TMPro;
-using Unity.FPS.AI;
 
 namespace Unity.FPS.UI
 {

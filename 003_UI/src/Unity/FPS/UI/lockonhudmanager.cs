@@ -19,10 +19,10 @@ namespace Unity.FPS.UI
         {
 
             m_WeaponsManager = FindObjectOfType<PlayerWeaponsManager>();
-            DebugUtility.HandleErrorIfNullFindObject<PlayerWeaponsManager, CrosshairManager>(m_WeaponsManager, this);
+            DebugUtility.HandleErrorIfNullFindObject<PlayerWeaponsManager, LockOnHUDManager>(m_WeaponsManager, this);
 
             playerCharacterController = FindObjectOfType<PlayerCharacterController>();
-            DebugUtility.HandleErrorIfNullFindObject<PlayerCharacterController, PlayerHealthBar>(playerCharacterController, this);
+            DebugUtility.HandleErrorIfNullFindObject<PlayerCharacterController, LockOnHUDManager>(playerCharacterController, this);
 
         }
         void Update()
