@@ -1,0 +1,54 @@
+using System;
+using UnityEngine;
+
+namespace Unity.FPS.Game
+{
+    /// <summary>
+    /// A fired projectile. Shoot records where, by whom and how it was fired, then raises OnShoot
+    /// for the component that flies it.
+    /// </summary>
+    public class ProjectileBase : MonoBehaviour
+    {
+        /// <summary>The shooter (the player object holding the weapon).</summary>
+        public GameObject Owner { get; private set; }
+        public WeaponController Weapon { get; private set; }
+        public Vector3 InitialPosition { get; private set; }
+        public Vector3 InitialDirection { get; private set; }
+        /// <summary>Velocity of the weapon's muzzle when fired, for the projectile to carry.</summary>
+        public Vector3 InheritedMuzzleVelocity { get; private set; }
+        /// <summary>Charge of the shot, 0 to 1 (0 for weapons that do not charge).</summary>
+        public float InitialCharge { get; private set; }
+        /// <summary>
+        /// True when the shooter's own machine fired it through its weapon; false when the server
+        /// re-simulates a shot sent by a remote client.
+        /// </summary>
+        public bool IsLocalShot { get; private set; }
+        /// <summary>Shooter's camera when firing, to steer the shot toward the crosshair.</summary>
+        public Vector3 CameraPosition { get; private set; }
+        public Vector3 CameraForward { get; private set; }
+        /// <summary>Seconds of ball-contact history to accept for the shooter's latency.</summary>
+        public float BallRewind { get; private set; }
+
+        /// <summary>Raised at the end of Shoot, once the fields above are set.</summary>
+        public event Action OnShoot;
+
+        /// <summary>
+        /// Called right after the projectile is placed at the muzzle, facing the shot direction.
+        /// </summary>
+        public void Shoot(WeaponController controller, bool localShot, float charge, Vector3 cameraPosition, Vector3 cameraForward, float ballRewind)
+        {
+            Weapon = controller;
+            Owner = controller != null ? controller.Owner : null;
+            InitialPosition = transform.position;
+            InitialDirection = transform.forward;
+            InheritedMuzzleVelocity = controller != null ? controller.MuzzleWorldVelocity : Vector3.zero;
+            InitialCharge = Mathf.Clamp01(charge);
+            IsLocalShot = localShot;
+            CameraPosition = cameraPosition;
+            CameraForward = cameraForward;
+            BallRewind = Mathf.Max(0f, ballRewind);
+
+            OnShoot?.Invoke();
+        }
+    }
+}

@@ -1,0 +1,42 @@
+// Replacement for FishNet's FishNet.InstanceFinder (see README): static access to the first live
+// NetworkManager and its parts.
+using FishNet.Managing;
+using FishNet.Managing.Client;
+using FishNet.Managing.Server;
+using FishNet.Managing.Timing;
+using FishNet.Managing.Transporting;
+
+namespace FishNet
+{
+    public static class InstanceFinder
+    {
+        public static NetworkManager NetworkManager
+        {
+            get
+            {
+                var instances = NetworkManager.Instances;
+                return instances.Count > 0 ? instances[0] : null;
+            }
+        }
+
+        public static ServerManager ServerManager => NetworkManager?.ServerManager;
+
+        public static ClientManager ClientManager => NetworkManager?.ClientManager;
+
+        public static TimeManager TimeManager => NetworkManager?.TimeManager;
+
+        public static TransportManager TransportManager => NetworkManager?.TransportManager;
+
+        public static bool IsServerStarted => NetworkManager != null && NetworkManager.IsServerStarted;
+
+        public static bool IsClientStarted => NetworkManager != null && NetworkManager.IsClientStarted;
+
+        public static bool IsHostStarted => NetworkManager != null && NetworkManager.IsHostStarted;
+
+        public static bool IsServerOnlyStarted => NetworkManager != null && NetworkManager.IsServerOnlyStarted;
+
+        public static bool IsClientOnlyStarted => NetworkManager != null && NetworkManager.IsClientOnlyStarted;
+
+        public static bool IsOffline => NetworkManager == null || NetworkManager.IsOffline;
+    }
+}

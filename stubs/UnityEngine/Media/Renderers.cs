@@ -1,0 +1,801 @@
+// Stand-in for Unity's Renderer family (Renderer, MeshRenderer, SkinnedMeshRenderer, TrailRenderer, LineRenderer), MeshFilter, LODGroup and Light (see README): values held, nothing drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode
+    {
+        Off = 0,
+        On = 1,
+        TwoSided = 2,
+        ShadowsOnly = 3
+    }
+
+    public enum LightProbeUsage
+    {
+        Off = 0,
+        BlendProbes = 1,
+        UseProxyVolume = 2,
+        CustomProvided = 4
+    }
+
+    public enum ReflectionProbeUsage
+    {
+        Off = 0,
+        BlendProbes = 1,
+        BlendProbesAndSkybox = 2,
+        Simple = 3
+    }
+
+    public enum BlendMode
+    {
+        Zero = 0,
+        One = 1,
+        DstColor = 2,
+        SrcColor = 3,
+        OneMinusDstColor = 4,
+        SrcAlpha = 5,
+        OneMinusSrcColor = 6,
+        DstAlpha = 7,
+        OneMinusDstAlpha = 8,
+        SrcAlphaSaturate = 9,
+        OneMinusSrcAlpha = 10
+    }
+
+    public enum CompareFunction
+    {
+        Disabled = 0,
+        Never = 1,
+        Less = 2,
+        Equal = 3,
+        LessEqual = 4,
+        Greater = 5,
+        NotEqual = 6,
+        GreaterEqual = 7,
+        Always = 8
+    }
+
+    public enum CullMode
+    {
+        Off = 0,
+        Front = 1,
+        Back = 2
+    }
+
+    public enum GraphicsDeviceType
+    {
+        Direct3D11 = 2,
+        Null = 4,
+        OpenGLES3 = 11,
+        Metal = 16,
+        OpenGLCore = 17,
+        Direct3D12 = 18,
+        Vulkan = 21
+    }
+
+    public enum RenderQueue
+    {
+        Background = 1000,
+        Geometry = 2000,
+        AlphaTest = 2450,
+        GeometryLast = 2500,
+        Transparent = 3000,
+        Overlay = 4000
+    }
+}
+
+namespace UnityEngine
+{
+    public enum MotionVectorGenerationMode
+    {
+        Camera = 0,
+        Object = 1,
+        ForceNoMotion = 2
+    }
+
+    public enum SkinQuality
+    {
+        Auto = 0,
+        Bone1 = 1,
+        Bone2 = 2,
+        Bone4 = 4
+    }
+
+    public enum LineAlignment
+    {
+        View = 0,
+        TransformZ = 1
+    }
+
+    public enum LineTextureMode
+    {
+        Stretch = 0,
+        Tile = 1,
+        DistributePerSegment = 2,
+        RepeatPerSegment = 3,
+        Static = 4
+    }
+
+    public enum LightType
+    {
+        Spot = 0,
+        Directional = 1,
+        Point = 2,
+        Area = 3,
+        Rectangle = 3,
+        Disc = 4
+    }
+
+    public enum LightShadows
+    {
+        None = 0,
+        Hard = 1,
+        Soft = 2
+    }
+
+    public enum LightRenderMode
+    {
+        Auto = 0,
+        ForcePixel = 1,
+        ForceVertex = 2
+    }
+
+    public enum LODFadeMode
+    {
+        None = 0,
+        CrossFade = 1,
+        SpeedTree = 2
+    }
+
+    /// <summary>
+    /// Material slots live in an array that is replaced, never edited in place, so a shallow copy
+    /// made by Instantiate cannot change its source's materials. `material`/`materials` hand out a
+    /// per-renderer instance the first time they are read, like Unity.
+    /// </summary>
+    public class Renderer : Component
+    {
+        [SerializeField] private bool m_Enabled = true;
+        [SerializeField] private Material[] m_Materials = new Material[0];
+        // Property blocks are per-instance runtime state: Instantiate does not copy them.
+        [NonSerialized] private MediaPropertySheet m_Block;
+        [NonSerialized] private Dictionary<int, MediaPropertySheet> m_SlotBlocks;
+        [SerializeField] private bool m_HasBoundsOverride;
+        [SerializeField] private Bounds m_BoundsOverride;
+        [SerializeField] private bool m_HasLocalBoundsOverride;
+        [SerializeField] private Bounds m_LocalBoundsOverride;
+
+        public bool forceRenderingOff;
+        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
+        public bool receiveShadows = true;
+        public bool staticShadowCaster;
+        public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
+        public MotionVectorGenerationMode motionVectorGenerationMode = MotionVectorGenerationMode.Object;
+        public bool allowOcclusionWhenDynamic = true;
+        public uint renderingLayerMask = 1;
+        public int rendererPriority;
+        public int sortingOrder;
+        public int sortingLayerID;
+        public string sortingLayerName = "Default";
+        public int lightmapIndex = -1;
+        public Transform probeAnchor;
+
+        public bool enabled
+        {
+            get { return m_Enabled; }
+            set { m_Enabled = value; }
+        }
+
+        public bool isVisible => m_Enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
+
+        public Material[] sharedMaterials
+        {
+            get { return (Material[])m_Materials.Clone(); }
+            set { m_Materials = value != null ? (Material[])value.Clone() : new Material[0]; }
+        }
+
+        public Material sharedMaterial
+        {
+            get { return m_Materials.Length > 0 ? m_Materials[0] : null; }
+            set { SetSlot(0, value); }
+        }
+
+        public Material material
+        {
+            get
+            {
+                if (m_Materials.Length == 0 || m_Materials[0] == null)
+                {
+                    return null;
+                }
+                return InstanceAt(0);
+            }
+            set { SetSlot(0, value); }
+        }
+
+        public Material[] materials
+        {
+            get
+            {
+                for (int i = 0; i < m_Materials.Length; i++)
+                {
+                    if (m_Materials[i] != null)
+                    {
+                        InstanceAt(i);
+                    }
+                }
+                return (Material[])m_Materials.Clone();
+            }
+            set { sharedMaterials = value; }
+        }
+
+        private Material InstanceAt(int index)
+        {
+            Material current = m_Materials[index];
+            if (current.InstanceOwner == this)
+            {
+                return current;
+            }
+            var instance = new Material(current) { name = current.name + " (Instance)" };
+            instance.InstanceOwner = this;
+            SetSlot(index, instance);
+            return instance;
+        }
+
+        private void SetSlot(int index, Material value)
+        {
+            int length = Math.Max(m_Materials.Length, index + 1);
+            var copy = new Material[length];
+            Array.Copy(m_Materials, copy, m_Materials.Length);
+            copy[index] = value;
+            m_Materials = copy;
+        }
+
+        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
+        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
+        public void SetMaterials(List<Material> materials) { sharedMaterials = materials != null ? materials.ToArray() : null; }
+        public void SetSharedMaterials(List<Material> materials) { sharedMaterials = materials != null ? materials.ToArray() : null; }
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            if (properties == null || properties.isEmpty)
+            {
+                m_Block = null;
+                return;
+            }
+            var sheet = new MediaPropertySheet();
+            sheet.CopyFrom(properties.Values);
+            m_Block = sheet;
+        }
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            var blocks = m_SlotBlocks != null ? new Dictionary<int, MediaPropertySheet>(m_SlotBlocks) : new Dictionary<int, MediaPropertySheet>();
+            if (properties == null || properties.isEmpty)
+            {
+                blocks.Remove(materialIndex);
+            }
+            else
+            {
+                var sheet = new MediaPropertySheet();
+                sheet.CopyFrom(properties.Values);
+                blocks[materialIndex] = sheet;
+            }
+            m_SlotBlocks = blocks;
+        }
+
+        /// <summary>Fills the block with this renderer's values (empty when none were set).</summary>
+        public void GetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            if (properties == null)
+            {
+                throw new ArgumentNullException(nameof(properties));
+            }
+            properties.Values.CopyFrom(m_Block);
+        }
+
+        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            if (properties == null)
+            {
+                throw new ArgumentNullException(nameof(properties));
+            }
+            MediaPropertySheet sheet = null;
+            if (m_SlotBlocks != null) m_SlotBlocks.TryGetValue(materialIndex, out sheet);
+            properties.Values.CopyFrom(sheet);
+        }
+
+        public bool HasPropertyBlock()
+        {
+            return m_Block != null || (m_SlotBlocks != null && m_SlotBlocks.Count > 0);
+        }
+
+        /// <summary>World-space box: the local box carried through the transform, unless set.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                if (m_HasBoundsOverride)
+                {
+                    return m_BoundsOverride;
+                }
+                return ComputeWorldBounds();
+            }
+            set
+            {
+                m_BoundsOverride = value;
+                m_HasBoundsOverride = true;
+            }
+        }
+
+        public Bounds localBounds
+        {
+            get { return m_HasLocalBoundsOverride ? m_LocalBoundsOverride : DefaultLocalBounds(); }
+            set
+            {
+                m_LocalBoundsOverride = value;
+                m_HasLocalBoundsOverride = true;
+            }
+        }
+
+        public void ResetBounds() { m_HasBoundsOverride = false; }
+        public void ResetLocalBounds() { m_HasLocalBoundsOverride = false; }
+
+        internal virtual Bounds DefaultLocalBounds()
+        {
+            return new Bounds(Vector3.zero, Vector3.zero);
+        }
+
+        internal virtual Transform BoundsSpace => transform;
+
+        internal virtual Bounds ComputeWorldBounds()
+        {
+            Transform space = BoundsSpace;
+            if (space == null)
+            {
+                return new Bounds(Vector3.zero, Vector3.zero);
+            }
+            return MediaMath.TransformBounds(space, localBounds);
+        }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+        public Mesh additionalVertexStreams;
+        public int subMeshStartIndex => 0;
+
+        internal override Bounds DefaultLocalBounds()
+        {
+            MeshFilter filter = GetComponent<MeshFilter>();
+            Mesh mesh = filter != null ? filter.sharedMesh : null;
+            return mesh != null ? mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
+        }
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        [SerializeField] private Mesh m_Mesh;
+        private bool m_Owned;
+
+        public Mesh sharedMesh
+        {
+            get { return m_Mesh; }
+            set
+            {
+                m_Mesh = value;
+                m_Owned = false;
+            }
+        }
+
+        /// <summary>Like Unity: the first read copies the shared mesh so edits stay on this filter.</summary>
+        public Mesh mesh
+        {
+            get
+            {
+                if (m_Mesh == null)
+                {
+                    m_Mesh = new Mesh();
+                    m_Owned = true;
+                }
+                else if (!m_Owned)
+                {
+                    m_Mesh = m_Mesh.Duplicate(m_Mesh.name + " Instance");
+                    m_Owned = true;
+                }
+                return m_Mesh;
+            }
+            set { sharedMesh = value; }
+        }
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        [SerializeField] private Mesh m_Mesh;
+        [SerializeField] private Transform[] m_Bones = new Transform[0];
+        [SerializeField] private float[] m_BlendWeights = new float[0];
+
+        public Transform rootBone;
+        public bool updateWhenOffscreen;
+        public bool skinnedMotionVectors = true;
+        public SkinQuality quality = SkinQuality.Auto;
+
+        public Mesh sharedMesh
+        {
+            get { return m_Mesh; }
+            set { m_Mesh = value; }
+        }
+
+        public Transform[] bones
+        {
+            get { return (Transform[])m_Bones.Clone(); }
+            set { m_Bones = value != null ? (Transform[])value.Clone() : new Transform[0]; }
+        }
+
+        public float GetBlendShapeWeight(int index)
+        {
+            return index >= 0 && index < m_BlendWeights.Length ? m_BlendWeights[index] : 0f;
+        }
+
+        public void SetBlendShapeWeight(int index, float value)
+        {
+            if (index < 0)
+            {
+                return;
+            }
+            var weights = new float[Math.Max(m_BlendWeights.Length, index + 1)];
+            Array.Copy(m_BlendWeights, weights, m_BlendWeights.Length);
+            weights[index] = value;
+            m_BlendWeights = weights;
+        }
+
+        public void BakeMesh(Mesh mesh)
+        {
+            BakeMesh(mesh, false);
+        }
+
+        public void BakeMesh(Mesh mesh, bool useScale)
+        {
+            if (mesh == null || m_Mesh == null)
+            {
+                return;
+            }
+            mesh.CopyFrom(m_Mesh);
+        }
+
+        internal override Bounds DefaultLocalBounds()
+        {
+            return m_Mesh != null ? m_Mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
+        }
+
+        internal override Transform BoundsSpace => rootBone != null ? rootBone : transform;
+    }
+
+    /// <summary>Width and colour settings shared by TrailRenderer and LineRenderer (replaced, never edited, once in use).</summary>
+    [Serializable]
+    internal sealed class MediaLineStyle
+    {
+        public AnimationCurve WidthCurve = AnimationCurve.Constant(0f, 1f, 1f);
+        public float WidthMultiplier = 1f;
+        public Gradient ColorGradient = new Gradient();
+
+        public float StartWidth
+        {
+            get { return WidthCurve.Evaluate(0f) * WidthMultiplier; }
+            set { SetWidthKey(true, value); }
+        }
+
+        public float EndWidth
+        {
+            get { return WidthCurve.Evaluate(1f) * WidthMultiplier; }
+            set { SetWidthKey(false, value); }
+        }
+
+        private void SetWidthKey(bool start, float width)
+        {
+            float key = WidthMultiplier != 0f ? width / WidthMultiplier : width;
+            if (WidthMultiplier == 0f)
+            {
+                WidthMultiplier = 1f;
+            }
+            Keyframe[] keys = WidthCurve.keys;
+            if (keys.Length < 2)
+            {
+                float other = keys.Length == 1 ? keys[0].value : key;
+                keys = new[] { new Keyframe(0f, start ? key : other), new Keyframe(1f, start ? other : key) };
+            }
+            else
+            {
+                int i = start ? 0 : keys.Length - 1;
+                keys[i].value = key;
+            }
+            var curve = new AnimationCurve(keys);
+            WidthCurve = curve;
+        }
+
+        public Color StartColor
+        {
+            get { return ColorGradient.Evaluate(0f); }
+            set { SetColorKey(true, value); }
+        }
+
+        public Color EndColor
+        {
+            get { return ColorGradient.Evaluate(1f); }
+            set { SetColorKey(false, value); }
+        }
+
+        private void SetColorKey(bool start, Color c)
+        {
+            GradientColorKey[] colors = ColorGradient.colorKeys;
+            GradientAlphaKey[] alphas = ColorGradient.alphaKeys;
+            Color other = start ? ColorGradient.Evaluate(1f) : ColorGradient.Evaluate(0f);
+            if (colors.Length < 2 || alphas.Length < 2)
+            {
+                Color a = start ? c : other;
+                Color b = start ? other : c;
+                colors = new[] { new GradientColorKey(a, 0f), new GradientColorKey(b, 1f) };
+                alphas = new[] { new GradientAlphaKey(a.a, 0f), new GradientAlphaKey(b.a, 1f) };
+            }
+            else
+            {
+                int ci = start ? 0 : colors.Length - 1;
+                int ai = start ? 0 : alphas.Length - 1;
+                colors[ci].color = c;
+                alphas[ai].alpha = c.a;
+            }
+            var g = new Gradient { mode = ColorGradient.mode };
+            g.SetKeys(colors, alphas);
+            ColorGradient = g;
+        }
+
+        public static AnimationCurve CopyCurve(AnimationCurve c)
+        {
+            var copy = new AnimationCurve();
+            copy.CopyFrom(c);
+            return copy;
+        }
+
+        public static Gradient CopyGradient(Gradient g)
+        {
+            var copy = new Gradient { mode = g.mode };
+            copy.SetKeys(g.colorKeys, g.alphaKeys);
+            return copy;
+        }
+    }
+
+    public sealed class TrailRenderer : Renderer
+    {
+        [SerializeField] private MediaLineStyle m_Style = new MediaLineStyle();
+        private Vector3[] m_Positions = new Vector3[0];
+
+        public float time = 5f;
+        public float minVertexDistance = 0.1f;
+        public bool autodestruct;
+        public bool emitting = true;
+        public int numCapVertices;
+        public int numCornerVertices;
+        public LineAlignment alignment = LineAlignment.View;
+        public LineTextureMode textureMode = LineTextureMode.Stretch;
+        public bool generateLightingData;
+        public float shadowBias;
+
+        // Style values are copied on set and on get, as Unity does for its curve/gradient properties.
+        public float widthMultiplier { get { return m_Style.WidthMultiplier; } set { Restyle().WidthMultiplier = value; } }
+        public float startWidth { get { return m_Style.StartWidth; } set { Restyle().StartWidth = value; } }
+        public float endWidth { get { return m_Style.EndWidth; } set { Restyle().EndWidth = value; } }
+        public AnimationCurve widthCurve { get { return MediaLineStyle.CopyCurve(m_Style.WidthCurve); } set { Restyle().WidthCurve = MediaLineStyle.CopyCurve(value); } }
+        public Gradient colorGradient { get { return MediaLineStyle.CopyGradient(m_Style.ColorGradient); } set { Restyle().ColorGradient = MediaLineStyle.CopyGradient(value); } }
+        public Color startColor { get { return m_Style.StartColor; } set { Restyle().StartColor = value; } }
+        public Color endColor { get { return m_Style.EndColor; } set { Restyle().EndColor = value; } }
+
+        private MediaLineStyle Restyle()
+        {
+            var style = new MediaLineStyle
+            {
+                WidthCurve = m_Style.WidthCurve,
+                WidthMultiplier = m_Style.WidthMultiplier,
+                ColorGradient = m_Style.ColorGradient
+            };
+            m_Style = style;
+            return style;
+        }
+
+        public int positionCount => m_Positions.Length;
+
+        public void Clear() { m_Positions = new Vector3[0]; }
+
+        public Vector3 GetPosition(int index) { return m_Positions[index]; }
+
+        public int GetPositions(Vector3[] positions)
+        {
+            int n = Math.Min(positions.Length, m_Positions.Length);
+            Array.Copy(m_Positions, positions, n);
+            return n;
+        }
+
+        public void SetPosition(int index, Vector3 position)
+        {
+            var copy = (Vector3[])m_Positions.Clone();
+            copy[index] = position;
+            m_Positions = copy;
+        }
+
+        public void AddPosition(Vector3 position)
+        {
+            var copy = new Vector3[m_Positions.Length + 1];
+            Array.Copy(m_Positions, copy, m_Positions.Length);
+            copy[m_Positions.Length] = position;
+            m_Positions = copy;
+        }
+
+        public void AddPositions(Vector3[] positions)
+        {
+            if (positions == null) return;
+            foreach (Vector3 p in positions) AddPosition(p);
+        }
+
+        public void SetPositions(Vector3[] positions)
+        {
+            m_Positions = positions != null ? (Vector3[])positions.Clone() : new Vector3[0];
+        }
+
+        internal override Bounds ComputeWorldBounds()
+        {
+            return m_Positions.Length > 0 ? MediaMath.PointBounds(m_Positions, m_Positions.Length) : new Bounds(transform.position, Vector3.zero);
+        }
+    }
+
+    public sealed class LineRenderer : Renderer
+    {
+        [SerializeField] private MediaLineStyle m_Style = new MediaLineStyle();
+        [SerializeField] private Vector3[] m_Positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
+
+        public bool useWorldSpace = true;
+        public bool loop;
+        public int numCapVertices;
+        public int numCornerVertices;
+        public LineAlignment alignment = LineAlignment.View;
+        public LineTextureMode textureMode = LineTextureMode.Stretch;
+        public bool generateLightingData;
+        public float shadowBias;
+
+        public float widthMultiplier { get { return m_Style.WidthMultiplier; } set { Restyle().WidthMultiplier = value; } }
+        public float startWidth { get { return m_Style.StartWidth; } set { Restyle().StartWidth = value; } }
+        public float endWidth { get { return m_Style.EndWidth; } set { Restyle().EndWidth = value; } }
+        public AnimationCurve widthCurve { get { return MediaLineStyle.CopyCurve(m_Style.WidthCurve); } set { Restyle().WidthCurve = MediaLineStyle.CopyCurve(value); } }
+        public Gradient colorGradient { get { return MediaLineStyle.CopyGradient(m_Style.ColorGradient); } set { Restyle().ColorGradient = MediaLineStyle.CopyGradient(value); } }
+        public Color startColor { get { return m_Style.StartColor; } set { Restyle().StartColor = value; } }
+        public Color endColor { get { return m_Style.EndColor; } set { Restyle().EndColor = value; } }
+
+        private MediaLineStyle Restyle()
+        {
+            var style = new MediaLineStyle
+            {
+                WidthCurve = m_Style.WidthCurve,
+                WidthMultiplier = m_Style.WidthMultiplier,
+                ColorGradient = m_Style.ColorGradient
+            };
+            m_Style = style;
+            return style;
+        }
+
+        /// <summary>Resizing keeps the existing points; new ones start at the origin.</summary>
+        public int positionCount
+        {
+            get { return m_Positions.Length; }
+            set
+            {
+                var copy = new Vector3[Math.Max(0, value)];
+                Array.Copy(m_Positions, copy, Math.Min(copy.Length, m_Positions.Length));
+                m_Positions = copy;
+            }
+        }
+
+        public void SetPosition(int index, Vector3 position)
+        {
+            if (index < 0 || index >= m_Positions.Length)
+            {
+                throw new IndexOutOfRangeException("LineRenderer.SetPosition index " + index + " out of bounds (" + m_Positions.Length + ")");
+            }
+            var copy = (Vector3[])m_Positions.Clone();
+            copy[index] = position;
+            m_Positions = copy;
+        }
+
+        public Vector3 GetPosition(int index) { return m_Positions[index]; }
+
+        public void SetPositions(Vector3[] positions)
+        {
+            if (positions == null) return;
+            var copy = (Vector3[])m_Positions.Clone();
+            Array.Copy(positions, copy, Math.Min(positions.Length, copy.Length));
+            m_Positions = copy;
+        }
+
+        public int GetPositions(Vector3[] positions)
+        {
+            int n = Math.Min(positions.Length, m_Positions.Length);
+            Array.Copy(m_Positions, positions, n);
+            return n;
+        }
+
+        internal override Bounds ComputeWorldBounds()
+        {
+            if (m_Positions.Length == 0)
+            {
+                return new Bounds(transform.position, Vector3.zero);
+            }
+            if (useWorldSpace)
+            {
+                return MediaMath.PointBounds(m_Positions, m_Positions.Length);
+            }
+            var world = new Vector3[m_Positions.Length];
+            for (int i = 0; i < world.Length; i++) world[i] = transform.TransformPoint(m_Positions[i]);
+            return MediaMath.PointBounds(world, world.Length);
+        }
+    }
+
+    public struct LOD
+    {
+        public float screenRelativeTransitionHeight;
+        public float fadeTransitionWidth;
+        public Renderer[] renderers;
+
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
+        {
+            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
+            this.renderers = renderers;
+            fadeTransitionWidth = 0f;
+        }
+    }
+
+    public sealed class LODGroup : Component
+    {
+        [SerializeField] private LOD[] m_Lods = new LOD[0];
+        [SerializeField] private bool m_Enabled = true;
+
+        public Vector3 localReferencePoint;
+        public float size = 1f;
+        public LODFadeMode fadeMode = LODFadeMode.None;
+        public bool animateCrossFading;
+        public int ForcedLevel { get; private set; } = -1;
+
+        public bool enabled
+        {
+            get { return m_Enabled; }
+            set { m_Enabled = value; }
+        }
+
+        public int lodCount => m_Lods.Length;
+
+        public LOD[] GetLODs() { return (LOD[])m_Lods.Clone(); }
+
+        public void SetLODs(LOD[] lods) { m_Lods = lods != null ? (LOD[])lods.Clone() : new LOD[0]; }
+
+        public void ForceLOD(int index) { ForcedLevel = index; }
+
+        public void RecalculateBounds() { }
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type = LightType.Point;
+        public Color color = Color.white;
+        public float intensity = 1f;
+        public float bounceIntensity = 1f;
+        public float range = 10f;
+        public float spotAngle = 30f;
+        public float innerSpotAngle = 21.8f;
+        public float colorTemperature = 6570f;
+        public bool useColorTemperature;
+        public LightShadows shadows = LightShadows.None;
+        public float shadowStrength = 1f;
+        public float shadowBias = 0.05f;
+        public float shadowNormalBias = 0.4f;
+        public int cullingMask = -1;
+        public uint renderingLayerMask = 1;
+        public LightRenderMode renderMode = LightRenderMode.Auto;
+    }
+}

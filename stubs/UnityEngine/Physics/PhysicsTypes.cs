@@ -1,0 +1,221 @@
+// Stand-in for Unity's physics value types and enums (see README): RaycastHit, ContactPoint, Collision,
+// ControllerColliderHit, PhysicsMaterial, ForceMode, RigidbodyConstraints and the other physics enums.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum ForceMode
+    {
+        Force = 0,
+        Acceleration = 5,
+        Impulse = 1,
+        VelocityChange = 2
+    }
+
+    [Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0,
+        FreezePositionX = 2,
+        FreezePositionY = 4,
+        FreezePositionZ = 8,
+        FreezeRotationX = 16,
+        FreezeRotationY = 32,
+        FreezeRotationZ = 64,
+        FreezePosition = 14,
+        FreezeRotation = 112,
+        FreezeAll = 126
+    }
+
+    public enum RigidbodyInterpolation
+    {
+        None = 0,
+        Interpolate = 1,
+        Extrapolate = 2
+    }
+
+    public enum CollisionDetectionMode
+    {
+        Discrete = 0,
+        Continuous = 1,
+        ContinuousDynamic = 2,
+        ContinuousSpeculative = 3
+    }
+
+    public enum QueryTriggerInteraction
+    {
+        UseGlobal = 0,
+        Ignore = 1,
+        Collide = 2
+    }
+
+    [Flags]
+    public enum CollisionFlags
+    {
+        None = 0,
+        Sides = 1,
+        CollidedSides = 1,
+        Above = 2,
+        CollidedAbove = 2,
+        Below = 4,
+        CollidedBelow = 4
+    }
+
+    public enum PhysicsMaterialCombine
+    {
+        Average = 0,
+        Minimum = 2,
+        Multiply = 1,
+        Maximum = 3
+    }
+
+    public enum SimulationMode
+    {
+        FixedUpdate = 0,
+        Update = 1,
+        Script = 2
+    }
+
+    public class PhysicsMaterial : Object
+    {
+        public float dynamicFriction = 0.6f;
+        public float staticFriction = 0.6f;
+        public float bounciness;
+        public PhysicsMaterialCombine frictionCombine = PhysicsMaterialCombine.Average;
+        public PhysicsMaterialCombine bounceCombine = PhysicsMaterialCombine.Average;
+
+        public PhysicsMaterial()
+        {
+        }
+
+        public PhysicsMaterial(string name)
+        {
+            this.name = name;
+        }
+
+        internal static float Combine(float a, float b, PhysicsMaterialCombine ma, PhysicsMaterialCombine mb)
+        {
+            // Like Unity, the combine mode with the higher priority wins: Average < Minimum < Multiply < Maximum.
+            PhysicsMaterialCombine mode = Priority(ma) >= Priority(mb) ? ma : mb;
+            switch (mode)
+            {
+                case PhysicsMaterialCombine.Minimum: return Mathf.Min(a, b);
+                case PhysicsMaterialCombine.Multiply: return a * b;
+                case PhysicsMaterialCombine.Maximum: return Mathf.Max(a, b);
+                default: return (a + b) * 0.5f;
+            }
+        }
+
+        static int Priority(PhysicsMaterialCombine m)
+        {
+            switch (m)
+            {
+                case PhysicsMaterialCombine.Minimum: return 1;
+                case PhysicsMaterialCombine.Multiply: return 2;
+                case PhysicsMaterialCombine.Maximum: return 3;
+                default: return 0;
+            }
+        }
+    }
+
+    public struct RaycastHit
+    {
+        internal Vector3 m_Point;
+        internal Vector3 m_Normal;
+        internal float m_Distance;
+        internal Collider m_Collider;
+
+        public Vector3 point { get { return m_Point; } set { m_Point = value; } }
+        public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
+        public float distance { get { return m_Distance; } set { m_Distance = value; } }
+        public Collider collider => m_Collider;
+        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
+        public Transform transform
+        {
+            get
+            {
+                Rigidbody body = rigidbody;
+                if (body != null) return body.transform;
+                return m_Collider != null ? m_Collider.transform : null;
+            }
+        }
+        public int triangleIndex => -1;
+        public Vector3 barycentricCoordinate => Vector3.zero;
+        public Vector2 textureCoord => Vector2.zero;
+        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
+    }
+
+    public struct ContactPoint
+    {
+        internal Vector3 m_Point;
+        internal Vector3 m_Normal;
+        internal Vector3 m_Impulse;
+        internal float m_Separation;
+        internal Collider m_This;
+        internal Collider m_Other;
+
+        public Vector3 point => m_Point;
+        public Vector3 normal => m_Normal;
+        public Vector3 impulse => m_Impulse;
+        public float separation => m_Separation;
+        public Collider thisCollider => m_This;
+        public Collider otherCollider => m_Other;
+    }
+
+    /// <summary>What one side of a contact pair receives in OnCollisionEnter/Stay/Exit.</summary>
+    public class Collision
+    {
+        internal Collider m_Collider;
+        internal Rigidbody m_Rigidbody;
+        internal ContactPoint[] m_Contacts = new ContactPoint[0];
+        internal Vector3 m_RelativeVelocity;
+        internal Vector3 m_Impulse;
+
+        public Collider collider => m_Collider;
+        public Rigidbody rigidbody => m_Rigidbody;
+        public Component body => m_Rigidbody;
+        public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
+        public Transform transform => m_Rigidbody != null ? m_Rigidbody.transform : (m_Collider != null ? m_Collider.transform : null);
+        /// <summary>This body's velocity minus the other's, before the contact was solved.</summary>
+        public Vector3 relativeVelocity => m_RelativeVelocity;
+        public Vector3 impulse => m_Impulse;
+        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
+        public int contactCount => m_Contacts.Length;
+        public ContactPoint GetContact(int index) => m_Contacts[index];
+
+        public int GetContacts(ContactPoint[] contacts)
+        {
+            int n = Math.Min(contacts.Length, m_Contacts.Length);
+            Array.Copy(m_Contacts, contacts, n);
+            return n;
+        }
+
+        public int GetContacts(List<ContactPoint> contacts)
+        {
+            contacts.Clear();
+            contacts.AddRange(m_Contacts);
+            return m_Contacts.Length;
+        }
+    }
+
+    public class ControllerColliderHit
+    {
+        internal CharacterController m_Controller;
+        internal Collider m_Collider;
+        internal Vector3 m_Point;
+        internal Vector3 m_Normal;
+        internal Vector3 m_MoveDirection;
+        internal float m_MoveLength;
+
+        public CharacterController controller => m_Controller;
+        public Collider collider => m_Collider;
+        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
+        public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
+        public Transform transform => m_Collider != null ? m_Collider.transform : null;
+        public Vector3 point => m_Point;
+        public Vector3 normal => m_Normal;
+        public Vector3 moveDirection => m_MoveDirection;
+        public float moveLength => m_MoveLength;
+    }
+}
