@@ -247,6 +247,9 @@ namespace Unity.FPS.Game
                 m_CurrentAmmo = Mathf.Min(MaxAmmo, m_CurrentAmmo + Mathf.Max(0f, now - from) * AmmoReloadRate);
             }
 
+            // A capacity lowered after the weapon was set up also caps what it holds.
+            if (m_CurrentAmmo > MaxAmmo)
+                m_CurrentAmmo = MaxAmmo;
             m_AmmoUpdatedAt = now;
         }
 

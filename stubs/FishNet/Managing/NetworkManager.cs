@@ -158,17 +158,5 @@ namespace FishNet.Managing
                 instance.PrefabId = prefabId;
             return instance;
         }
-
-        public NetworkObject GetPooledInstantiated(NetworkObject prefab, bool asServer)
-        {
-            return prefab == null ? null
-                : GetPooledInstantiated(prefab, prefab.transform.position, prefab.transform.rotation, asServer);
-        }
-
-        public NetworkObject GetPooledInstantiated(GameObject prefab, Vector3 position, Quaternion rotation, bool asServer)
-        {
-            return prefab == null ? null
-                : GetPooledInstantiated(prefab.GetComponent<NetworkObject>(), position, rotation, asServer);
-        }
     }
 }

@@ -128,23 +128,6 @@ namespace FishNet.Object
                 Nob.Despawn(despawnType);
         }
 
-        public void Despawn(NetworkObject nob, DespawnType? despawnType = null)
-        {
-            if (nob != null)
-                nob.Despawn(despawnType);
-        }
-
-        public void Spawn(NetworkObject nob, NetworkConnection ownerConnection = null)
-        {
-            ServerManager server = ServerManager;
-            if (server == null)
-            {
-                Debug.LogWarning($"{GetType().Name} cannot spawn: it is not spawned itself.");
-                return;
-            }
-            server.Spawn(nob, ownerConnection);
-        }
-
         public void GiveOwnership(NetworkConnection newOwner)
         {
             if (Nob != null)

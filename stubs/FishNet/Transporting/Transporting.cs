@@ -68,14 +68,6 @@ namespace FishNet.Transporting
     public abstract class Transport
     {
         public abstract string GetConnectionAddress(int connectionId);
-
-        public abstract string GetClientAddress();
-
-        public abstract void SetClientAddress(string address);
-
-        public abstract ushort GetPort();
-
-        public abstract void SetPort(ushort port);
     }
 
     /// <summary>
@@ -85,32 +77,10 @@ namespace FishNet.Transporting
     public sealed class LocalTransport : Transport
     {
         private readonly Dictionary<int, string> _addresses = new Dictionary<int, string>();
-        private string _clientAddress = "localhost";
-        private ushort _port = 7770;
 
         public override string GetConnectionAddress(int connectionId)
         {
             return _addresses.TryGetValue(connectionId, out string address) ? address : string.Empty;
-        }
-
-        public override string GetClientAddress()
-        {
-            return _clientAddress;
-        }
-
-        public override void SetClientAddress(string address)
-        {
-            _clientAddress = address;
-        }
-
-        public override ushort GetPort()
-        {
-            return _port;
-        }
-
-        public override void SetPort(ushort port)
-        {
-            _port = port;
         }
 
         internal void SetConnectionAddress(int connectionId, string address)

@@ -176,11 +176,6 @@ namespace UnityEngine
     {
     }
 
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Struct | AttributeTargets.Field | AttributeTargets.Property, Inherited = false)]
-    public sealed class PreserveAttribute : Attribute
-    {
-    }
-
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]
     public sealed class HelpURLAttribute : Attribute
     {

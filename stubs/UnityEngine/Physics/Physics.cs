@@ -170,7 +170,10 @@ namespace UnityEngine
             PhysShape s = c.GetShape();
             Vector3 mid = (a + b) * 0.5f;
             float pad = (b - a).magnitude * 0.5f + r;
-            if (!RayTouchesBounds(s.WorldBounds(), pad + 1e-3f, mid, d, maxDistance)) return false;
+            Vector3 oc = s.Center - mid;
+            float along = Mathf.Clamp(Vector3.Dot(oc, d), 0f, maxDistance);
+            float reach = s.BoundRadius + pad + 1e-3f;
+            if ((oc - d * along).sqrMagnitude > reach * reach) return false;
             if (!PhysGeo.Sweep(s, a, b, r, d, maxDistance, out float dist, out Vector3 point, out Vector3 normal, out bool inside))
                 return false;
             if (inside)

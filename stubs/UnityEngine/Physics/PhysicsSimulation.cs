@@ -107,6 +107,8 @@ namespace UnityEngine
                 }
             }
 
+            bool[] obstacle = new bool[n];
+            for (int i = 0; i < n; i++) obstacle[i] = solid[i] && !IsDynamic(owners[i], byBody);
             Dictionary<Pair, Contact> contacts = new Dictionary<Pair, Contact>();
 
             // Integrate and sweep each dynamic body against everything that is not itself dynamic.
@@ -140,8 +142,8 @@ namespace UnityEngine
                         Vector3 c = st.Pos + sp.Offset;
                         for (int i = 0; i < n; i++)
                         {
-                            if (!solid[i] || IsDynamic(owners[i], byBody) || !CanCollide(sp.Collider, live[i])) continue;
-                            if (!RayTouchesBounds(bounds[i], sp.Radius + 1e-3f, c, dir, len)) continue;
+                            if (!obstacle[i] || !RayTouchesBounds(bounds[i], sp.Radius + 1e-3f, c, dir, len)) continue;
+                            if (!CanCollide(sp.Collider, live[i])) continue;
                             if (!PhysGeo.Sweep(shapes[i], c, c, sp.Radius, dir, len, out float dist, out Vector3 point, out Vector3 normal, out bool inside))
                                 continue;
                             if (inside)
@@ -185,9 +187,10 @@ namespace UnityEngine
                 {
                     for (int i = 0; i < n; i++)
                     {
-                        if (!solid[i] || IsDynamic(owners[i], byBody) || !CanCollide(sp.Collider, live[i])) continue;
+                        if (!obstacle[i]) continue;
                         Vector3 c = st.Pos + sp.Offset;
                         if (!BoundsOverlap(bounds[i], new Bounds(c, Vector3.one * (2f * (sp.Radius + Margin))))) continue;
+                        if (!CanCollide(sp.Collider, live[i])) continue;
                         if (!PhysGeo.Penetration(shapes[i], c, c, sp.Radius + Margin, out Vector3 normal, out float depth, out Vector3 point)) continue;
                         float push = depth - Margin;
                         if (push > 0f) st.Pos += normal * push;

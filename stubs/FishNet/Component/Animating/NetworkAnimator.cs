@@ -10,23 +10,12 @@ namespace FishNet.Component.Animating
     {
         [SerializeField]
         private Animator _animator;
-        [SerializeField]
-        private bool _clientAuthoritative = true;
-        [SerializeField]
-        private bool _sendToOwner;
 
         public Animator Animator => _animator;
-
-        public bool ClientAuthoritative => _clientAuthoritative;
 
         public void SetAnimator(Animator animator)
         {
             _animator = animator;
-        }
-
-        public void SetClientAuthoritative(bool value)
-        {
-            _clientAuthoritative = value;
         }
 
         private void Awake()

@@ -29,10 +29,6 @@ namespace FishNet.Component.Transforming
         private bool _synchronizeScale = true;
         [SerializeField]
         private ushort _interpolation = 2;
-        [SerializeField]
-        private ushort _extrapolation = 2;
-        [SerializeField]
-        private bool _sendToOwner = true;
 
         /// <summary>Raised on a client that receives transform data from the server (a remote client only).</summary>
         public event DataReceivedChanged OnDataReceived;
@@ -44,10 +40,6 @@ namespace FishNet.Component.Transforming
         public bool SynchronizeScale => _synchronizeScale;
 
         public ushort Interpolation => _interpolation;
-
-        public ushort Extrapolation => _extrapolation;
-
-        public bool SendToOwner => _sendToOwner;
 
         /// <summary>Stub-only: Teleport was called since the last send (observers would snap, not blend).</summary>
         public bool TeleportPending { get; private set; }
@@ -73,16 +65,6 @@ namespace FishNet.Component.Transforming
         public void SetInterpolation(ushort value)
         {
             _interpolation = value < 1 ? (ushort)1 : value;
-        }
-
-        public void SetExtrapolation(ushort value)
-        {
-            _extrapolation = value;
-        }
-
-        public void SetSendToOwner(bool value)
-        {
-            _sendToOwner = value;
         }
 
         /// <summary>The next state is a teleport: receivers snap to it.</summary>

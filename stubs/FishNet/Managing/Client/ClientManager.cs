@@ -44,18 +44,6 @@ namespace FishNet.Managing.Client
         /// <summary>Objects started on this client's side.</summary>
         public ClientObjects Objects { get; }
 
-        /// <summary>The connections this client knows of: its own.</summary>
-        public Dictionary<int, NetworkConnection> Clients
-        {
-            get
-            {
-                Dictionary<int, NetworkConnection> clients = new Dictionary<int, NetworkConnection>();
-                if (Started)
-                    clients[Connection.ClientId] = Connection;
-                return clients;
-            }
-        }
-
         public event Action<ClientConnectionStateArgs> OnClientConnectionState;
 
         public event Action OnAuthenticated;
@@ -67,18 +55,6 @@ namespace FishNet.Managing.Client
                 return false;
             SetState(LocalConnectionState.Starting);
             return true;
-        }
-
-        public bool StartConnection(string address)
-        {
-            NetworkManager.TransportManager.Transport.SetClientAddress(address);
-            return StartConnection();
-        }
-
-        public bool StartConnection(string address, ushort port)
-        {
-            NetworkManager.TransportManager.Transport.SetPort(port);
-            return StartConnection(address);
         }
 
         public bool StopConnection()

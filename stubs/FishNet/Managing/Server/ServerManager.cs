@@ -257,15 +257,6 @@ namespace FishNet.Managing.Server
             SendTo(Clients.Values.ToList(), message, requireAuthenticated, channel);
         }
 
-        /// <summary>Sends to every client but one.</summary>
-        public void BroadcastExcept<T>(NetworkConnection except, T message, bool requireAuthenticated = true,
-            Channel channel = Channel.Reliable) where T : struct, IBroadcast
-        {
-            if (!CanSend())
-                return;
-            SendTo(Clients.Values.Where(c => !c.Equals(except)).ToList(), message, requireAuthenticated, channel);
-        }
-
         private bool CanSend()
         {
             if (Started)

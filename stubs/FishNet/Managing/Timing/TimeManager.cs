@@ -105,17 +105,7 @@ namespace FishNet.Managing.Timing
             return delta <= 0d ? 0d : Math.Min(1d, _elapsedTickTime / delta);
         }
 
-        public byte GetTickPercentAsByte()
-        {
-            return (byte)(GetTickPercentAsDouble() * 100d);
-        }
-
         public double TicksToTime(uint ticks)
-        {
-            return ticks * TickDelta;
-        }
-
-        public double TicksToTime(long ticks)
         {
             return ticks * TickDelta;
         }
@@ -132,15 +122,6 @@ namespace FishNet.Managing.Timing
                 default:
                     return (uint)Math.Round(ticks);
             }
-        }
-
-        /// <summary>Seconds passed since a tick.</summary>
-        public double TimePassed(uint previousTick, bool allowNegative = false)
-        {
-            long difference = (long)Tick - previousTick;
-            if (difference < 0 && !allowNegative)
-                difference = 0;
-            return difference * TickDelta;
         }
 
         /// <summary>Going online: the partial tick of an earlier session is dropped.</summary>

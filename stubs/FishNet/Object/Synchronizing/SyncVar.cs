@@ -38,16 +38,6 @@ namespace FishNet.Object.Synchronizing
         {
         }
 
-        public SyncTypeSettings(Channel channel)
-            : this(WritePermission.ServerOnly, ReadPermission.Observers, 0.1f, channel)
-        {
-        }
-
-        public SyncTypeSettings(WritePermission writePermission, ReadPermission readPermission)
-            : this(writePermission, readPermission, 0.1f, Channel.Reliable)
-        {
-        }
-
         public SyncTypeSettings(WritePermission writePermission, ReadPermission readPermission, float sendRate,
             Channel channel)
         {
@@ -73,18 +63,6 @@ namespace FishNet.Object.Synchronizing
         public bool IsInitialized => NetworkBehaviour != null;
 
         internal NetworkBehaviour Owner => NetworkBehaviour;
-
-        public void UpdateSettings(SyncTypeSettings settings)
-        {
-            Settings = settings;
-        }
-
-        public void UpdateSendRate(float sendRate)
-        {
-            SyncTypeSettings settings = Settings;
-            settings.SendRate = sendRate;
-            Settings = settings;
-        }
 
         internal void Bind(NetworkBehaviour behaviour)
         {
@@ -136,17 +114,6 @@ namespace FishNet.Object.Synchronizing
         {
             get => _value;
             set => SetValue(value);
-        }
-
-        public void SetInitialValues(T value)
-        {
-            _value = value;
-            _clientValue = value;
-        }
-
-        /// <summary>Marks the value for sending; with the client sharing this instance there is nothing to do.</summary>
-        public void DirtyAll()
-        {
         }
 
         private void SetValue(T next)
