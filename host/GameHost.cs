@@ -1,0 +1,324 @@
+// The start (does Unity's part): runs the [RuntimeInitializeOnLoadMethod] methods of the game assembly in
+// Unity's order around the first scene load, drives the frame loop and describes what the screen shows.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using FishNet.Managing;
+using FishNet.Transporting;
+using TMPro;
+using Unity.FPS.Gameplay;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static class GameHost
+{
+    /// <summary>Unity's order of the load types around the first scene load.</summary>
+    public static readonly RuntimeInitializeLoadType[] BeforeFirstScene =
+    {
+        RuntimeInitializeLoadType.SubsystemRegistration,
+        RuntimeInitializeLoadType.AfterAssembliesLoaded,
+        RuntimeInitializeLoadType.BeforeSplashScreen,
+        RuntimeInitializeLoadType.BeforeSceneLoad,
+    };
+
+    /// <summary>The game's script assembly (Assembly-CSharp).</summary>
+    public static Assembly GameAssembly => typeof(FootballGameManager).Assembly;
+
+    /// <summary>Where the host's own lines go (the console in the program; tests may swap it).</summary>
+    public static Action<string> Output = Console.WriteLine;
+
+    /// <summary>When set, Run also writes where the ball and players are after each screen report.</summary>
+    public static bool ReportWorld;
+
+    static FootballBall s_SeenBall;
+    static readonly HashSet<int> s_SeenPlayers = new HashSet<int>();
+    static NetworkManager s_WatchedManager;
+
+    /// <summary>
+    /// Starts the game as Unity does: engine state reset, scene builders registered, the scene
+    /// loaded. The engine stand-in's scene load runs the game's [RuntimeInitializeOnLoadMethod]
+    /// methods (once per process, like Unity once per play session) in Unity's order:
+    /// SubsystemRegistration, AfterAssembliesLoaded, BeforeSplashScreen, BeforeSceneLoad, then the
+    /// scene (Awake/OnEnable, sceneLoaded), then AfterSceneLoad; Start comes with the first frame.
+    /// </summary>
+    public static void Boot(string scene = Scenes.MainScene)
+    {
+        EngineLoop.Reset();
+        s_SeenBall = null;
+        s_SeenPlayers.Clear();
+        s_WatchedManager = null;
+        Elapsed = 0f;
+        Scenes.Register();
+        if (!SceneManager.SceneBuilders.ContainsKey(scene))
+        {
+            throw new ArgumentException("No scene named " + scene + " is known to the host.", nameof(scene));
+        }
+
+        SceneManager.LoadScene(scene);
+        EngineLoop.LoadPendingScenes();
+        WatchNetwork();
+    }
+
+    /// <summary>The game's static [RuntimeInitializeOnLoadMethod] methods (public or not) in Unity's load-type order.</summary>
+    public static List<MethodInfo> FindInitializers()
+    {
+        var found = new List<MethodInfo>();
+        foreach (RuntimeInitializeLoadType loadType in BeforeFirstScene.Append(RuntimeInitializeLoadType.AfterSceneLoad))
+        {
+            found.AddRange(FindInitializers(loadType));
+        }
+        return found;
+    }
+
+    /// <summary>The game's static [RuntimeInitializeOnLoadMethod] methods of one load type.</summary>
+    public static List<MethodInfo> FindInitializers(RuntimeInitializeLoadType loadType)
+    {
+        var found = new List<MethodInfo>();
+        Type[] types;
+        try
+        {
+            types = GameAssembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException e)
+        {
+            types = e.Types.Where(t => t != null).ToArray();
+        }
+        foreach (Type type in types.OrderBy(t => t.FullName, StringComparer.Ordinal))
+        {
+            foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                var attribute = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+                if (attribute != null && attribute.loadType == loadType && method.GetParameters().Length == 0)
+                {
+                    found.Add(method);
+                }
+            }
+        }
+        return found;
+    }
+
+    /// <summary>Simulated seconds run by the host since Boot (frames x EngineLoop.FrameDelta; time scale aside).</summary>
+    public static float Elapsed { get; private set; }
+
+    /// <summary>
+    /// Runs frames for that many simulated seconds (frames of EngineLoop.FrameDelta, so a paused
+    /// time scale does not stall it), with no screen output.
+    /// </summary>
+    public static void RunSeconds(float seconds)
+    {
+        float frame = Mathf.Max(1e-4f, EngineLoop.FrameDelta);
+        int frames = Mathf.RoundToInt(seconds / frame);
+        for (int i = 0; i < frames; i++)
+        {
+            EngineLoop.Step();
+            Elapsed += frame;
+            WatchSpawns();
+        }
+    }
+
+    /// <summary>
+    /// Runs frames for that many simulated seconds; every reportEvery seconds and at the end, writes
+    /// what the screen shows, each line prefixed "[screen t=…s]" (t = Elapsed).
+    /// </summary>
+    public static void Run(float seconds, float reportEvery)
+    {
+        float done = 0f;
+        while (done < seconds - 1e-4f)
+        {
+            float chunk = Mathf.Min(reportEvery, seconds - done);
+            RunSeconds(chunk);
+            done += chunk;
+            string prefix = "[screen t=" + Elapsed.ToString("0.##", CultureInfo.InvariantCulture) + "s]";
+            foreach (string line in DescribeScreenLines())
+            {
+                Output(prefix + " " + line);
+            }
+            if (ReportWorld)
+            {
+                foreach (string line in DescribeWorldLines())
+                {
+                    Output("[world t=" + Elapsed.ToString("0.##", CultureInfo.InvariantCulture) + "s] " + line);
+                }
+            }
+        }
+    }
+
+    /// <summary>What the screen shows now, one line per item (see DescribeScreenLines).</summary>
+    public static string DescribeScreen()
+    {
+        return string.Join("\n", DescribeScreenLines());
+    }
+
+    /// <summary>
+    /// The OnGUI controls recorded in the last frame ("Label: …", "Button: …") and the text of every
+    /// active and enabled UI Text / TMPro text that is not under a disabled Canvas or a transparent
+    /// CanvasGroup ("GameHUD/Scoreboard/TimerText: 4:55"). Line breaks in texts show as " | ".
+    /// </summary>
+    public static List<string> DescribeScreenLines()
+    {
+        var lines = new List<string>();
+        foreach (GUIRecord record in GUI.Recorded)
+        {
+            if (!string.IsNullOrEmpty(record.Text))
+            {
+                lines.Add(record.Kind + ": " + OneLine(record.Text));
+            }
+        }
+
+        var texts = new List<KeyValuePair<string, string>>();
+        foreach (TMP_Text text in UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None))
+        {
+            if (IsShown(text) && !string.IsNullOrEmpty(text.text))
+            {
+                texts.Add(new KeyValuePair<string, string>(PathOf(text.transform), text.text));
+            }
+        }
+        foreach (UnityEngine.UI.Text text in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None))
+        {
+            if (IsShown(text) && !string.IsNullOrEmpty(text.text))
+            {
+                texts.Add(new KeyValuePair<string, string>(PathOf(text.transform), text.text));
+            }
+        }
+        foreach (KeyValuePair<string, string> pair in texts.OrderBy(p => p.Key, StringComparer.Ordinal))
+        {
+            lines.Add(pair.Key + ": " + OneLine(pair.Value));
+        }
+        if (lines.Count == 0)
+        {
+            lines.Add("(nothing on screen)");
+        }
+        return lines;
+    }
+
+    static bool IsShown(Behaviour text)
+    {
+        if (text == null || !text.isActiveAndEnabled)
+        {
+            return false;
+        }
+        for (Transform t = text.transform; t != null; t = t.parent)
+        {
+            Canvas canvas = t.GetComponent<Canvas>();
+            if (canvas != null && !canvas.enabled)
+            {
+                return false;
+            }
+            CanvasGroup group = t.GetComponent<CanvasGroup>();
+            if (group != null && group.alpha <= 0f)
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    static string PathOf(Transform t)
+    {
+        var sb = new StringBuilder(t.name);
+        for (Transform p = t.parent; p != null; p = p.parent)
+        {
+            sb.Insert(0, p.name + "/");
+        }
+        return sb.ToString();
+    }
+
+    static string OneLine(string text)
+    {
+        return text.Replace("\r", "").Replace("\n", " | ");
+    }
+
+    // ---- What the host reports of its own (network state, spawns) ----
+
+    static void WatchNetwork()
+    {
+        NetworkManager manager = UnityEngine.Object.FindFirstObjectByType<NetworkManager>();
+        if (manager == null || manager == s_WatchedManager)
+        {
+            return;
+        }
+        s_WatchedManager = manager;
+        if (manager.ServerManager != null)
+        {
+            manager.ServerManager.OnServerConnectionState += args =>
+                Output("[host] server " + args.ConnectionState + " (t=" + Elapsed.ToString("0.00", CultureInfo.InvariantCulture) + "s)");
+        }
+        if (manager.ClientManager != null)
+        {
+            manager.ClientManager.OnClientConnectionState += args =>
+                Output("[host] local client " + args.ConnectionState + " (t=" + Elapsed.ToString("0.00", CultureInfo.InvariantCulture) + "s)");
+        }
+    }
+
+    static void WatchSpawns()
+    {
+        WatchNetwork();
+        IReadOnlyList<NetworkPlayer> players = NetworkPlayer.ActivePlayers;
+        for (int i = 0; i < players.Count; i++)
+        {
+            NetworkPlayer player = players[i];
+            if (player == null || !player.IsSpawned || s_SeenPlayers.Contains(player.ObjectId))
+            {
+                continue;
+            }
+            s_SeenPlayers.Add(player.ObjectId);
+            string who = player.IsBot ? "bot" : player.IsOwner ? "local player" : "remote player";
+            Output("[host] " + who + " spawned: " + player.DisplayName + " (" + player.Team + ", object " + player.ObjectId
+                + ") at " + Format(player.transform.position) + " (t=" + Elapsed.ToString("0.00", CultureInfo.InvariantCulture) + "s)");
+        }
+
+        FootballGameManager match = FootballGameManager.Instance;
+        FootballBall ball = match != null ? match.Ball : null;
+        if (ball != null && ball != s_SeenBall)
+        {
+            s_SeenBall = ball;
+            Output("[host] ball spawned at " + Format(ball.transform.position) + " (t=" + Elapsed.ToString("0.00", CultureInfo.InvariantCulture) + "s)");
+        }
+    }
+
+    /// <summary>Where the ball and the players are (for runs with --world; not part of the screen).</summary>
+    public static List<string> DescribeWorldLines()
+    {
+        var lines = new List<string>();
+        FootballGameManager match = FootballGameManager.Instance;
+        if (match != null)
+        {
+            string ball = match.Ball != null
+                ? Format(match.Ball.transform.position) + " speed " + (match.Ball.Body != null ? match.Ball.Body.linearVelocity.magnitude : 0f).ToString("0.0", CultureInfo.InvariantCulture)
+                : "none";
+            lines.Add("match " + match.Phase + " " + match.RedScore + "-" + match.BlueScore
+                + " clock " + match.MatchTimeRemaining.ToString("0.0", CultureInfo.InvariantCulture) + "s, ball " + ball);
+        }
+        foreach (NetworkPlayer player in NetworkPlayer.ActivePlayers)
+        {
+            if (player == null || !player.IsSpawned)
+            {
+                continue;
+            }
+            var health = player.GetComponent<Unity.FPS.Game.Health>();
+            lines.Add((player.IsBot ? "bot " : "player ") + player.DisplayName + " (" + player.Team + ") at " + Format(player.transform.position)
+                + (player.IsDead ? " dead" : "") + " health " + (health != null ? health.CurrentHealth : 0f).ToString("0", CultureInfo.InvariantCulture)
+                + " goals " + player.Goals + " kills " + player.Kills + WeaponState(player));
+        }
+        return lines;
+    }
+
+    static string WeaponState(NetworkPlayer player)
+    {
+        var weapons = player.GetComponent<PlayerWeaponsManager>();
+        Unity.FPS.Game.WeaponController active = weapons != null ? weapons.GetActiveWeapon() : null;
+        if (active == null)
+        {
+            return ", no weapon";
+        }
+        return ", " + active.WeaponName + " ammo " + active.GetCurrentAmmo() + " shots " + active.LastShotSequence;
+    }
+
+    static string Format(Vector3 v)
+    {
+        return string.Format(CultureInfo.InvariantCulture, "({0:0.0}, {1:0.0}, {2:0.0})", v.x, v.y, v.z);
+    }
+}
