@@ -42,10 +42,8 @@ public static class Scenes
         {
             SceneManager.SceneBuilders[name] = BuildPregameScene;
         }
-        foreach (string name in LegacyScenes)
-        {
-            SceneManager.SceneBuilders[name] = BuildLegacyScene;
-        }
+        SceneManager.SceneBuilders[global::LegacyScenes.VoidSpace] = global::LegacyScenes.BuildVoidSpace;
+        SceneManager.SceneBuilders[global::LegacyScenes.LoseScene] = global::LegacyScenes.BuildLoseScene;
     }
 
     // =====================================================================================
@@ -678,6 +676,34 @@ public static class Scenes
             }
             GameObject mesh = SceneKit.Child(go.transform, "BodyMesh");
             mesh.AddComponent<SkinnedMeshRenderer>().sharedMesh = SceneKit.BlankMesh("Body");
+
+            // The model's humanoid avatar (import settings: Humanoid): the limb bones by their
+            // rig names; Hips, Spine, Chest, Neck and Head carry the humanoid names already.
+            var human = new List<HumanBone>();
+            foreach (string s in new[] { "L", "R" })
+            {
+                string side = s == "L" ? "Left" : "Right";
+                human.Add(new HumanBone { humanName = side + "UpperArm", boneName = "Shoulder." + s });
+                human.Add(new HumanBone { humanName = side + "LowerArm", boneName = "Forearm." + s });
+                human.Add(new HumanBone { humanName = side + "Hand", boneName = "Hand." + s });
+                human.Add(new HumanBone { humanName = side + "UpperLeg", boneName = "Thigh." + s });
+                human.Add(new HumanBone { humanName = side + "LowerLeg", boneName = "Shin." + s });
+                human.Add(new HumanBone { humanName = side + "Foot", boneName = "Foot." + s });
+            }
+            foreach (string name in new[] { "Hips", "Spine", "Chest", "Neck", "Head" })
+            {
+                human.Add(new HumanBone { humanName = name, boneName = name });
+            }
+            var animator = go.GetComponent<Animator>();
+            animator.avatar = AvatarBuilder.BuildHumanAvatar(go, new HumanDescription { human = human.ToArray() });
+
+            // Its locomotion controller, with the parameters PlayerAnimDriver drives.
+            var locomotion = new RuntimeAnimatorController { name = "Locomotion" };
+            locomotion.AddParameter("Speed", AnimatorControllerParameterType.Float);
+            locomotion.AddParameter("Grounded", AnimatorControllerParameterType.Bool);
+            locomotion.AddParameter("Jump", AnimatorControllerParameterType.Trigger);
+            locomotion.AddParameter("Crouched", AnimatorControllerParameterType.Bool);
+            animator.runtimeAnimatorController = locomotion;
             return go;
         }
     }
@@ -738,6 +764,11 @@ public static class Scenes
             GameObject hands = SceneKit.Child(go.transform, "FpHands");
             SceneKit.Visual(hands, "Hands", "Hands");
             go.AddComponent<WeaponFpHands>();
+            // How the gun is held: first-person grips the arms reach for (weapon-local),
+            // third-person grip offsets keep their defaults.
+            var hold = go.AddComponent<WeaponHoldPose>();
+            hold.RightHandGrip = SceneKit.Child(go.transform, "RightHandGrip", new Vector3(0f, -0.05f, -0.05f)).transform;
+            hold.LeftHandGrip = SceneKit.Child(go.transform, "LeftHandGrip", new Vector3(0f, -0.03f, 0.25f)).transform;
             var weapon = go.AddComponent<WeaponController>();
             weapon.WeaponName = name;
             weapon.ShootType = type;

@@ -28,6 +28,11 @@ public class MoneyAndScoreManager : MonoBehaviour
         if(sceneObject != null) sceneHolder.score = score;
     }
 
+    private void OnDestroy()
+    {
+        EventManager.RemoveListener<EnemyKillEvent>(OnEnemyKilled);
+    }
+
     public void OnEnemyKilled(EnemyKillEvent evt)
     {
         money += evt.money;
