@@ -504,7 +504,7 @@ public static class Scenes
 
     /// <summary>
     /// The networked ball: NetworkObject, NetworkTransform, Rigidbody, SphereCollider (radius 0.5 m,
-    /// bouncy PhysicsMaterial), FootballBall, NetworkedFootball, BallSpeedEffects, a blank sphere.
+    /// bouncy PhysicsMaterial), FootballBall, NetworkedFootball, BallSpeedEffects, a blank sphere child "Mesh".
     /// </summary>
     public static NetworkObject BuildBallPrefab()
     {
@@ -523,7 +523,8 @@ public static class Scenes
             bounce.staticFriction = 0.3f;
             bounce.bounceCombine = PhysicsMaterialCombine.Maximum;
             sphere.material = bounce;
-            SceneKit.Visual(go, "Sphere", "Football");
+            // The mesh is a child: BallHitPrediction moves the ball's visual children, never the root.
+            SceneKit.Visual(SceneKit.Child(go.transform, "Mesh"), "Sphere", "Football");
             go.AddComponent<NetworkTransform>();
             go.AddComponent<FootballBall>();
             go.AddComponent<NetworkedFootball>();

@@ -59,6 +59,7 @@ namespace UnityEngine
                 RunMessage(t => t.Update);
                 Coroutines.RunPhase(Coroutine.Wait.Frame);
                 Invokes.Run();
+                Animator.EvaluateAll();
                 RunMessage(t => t.LateUpdate);
                 RunMessage(t => t.OnGUI);
                 Coroutines.RunPhase(Coroutine.Wait.EndOfFrame);
@@ -99,6 +100,8 @@ namespace UnityEngine
             s_Deferring = false;
             Time.Reset();
             SceneManager.ResetScenes();
+            // The frame count starts over, so the last world's OnGUI recording must not pass for this one's.
+            GUI.ResetState();
         }
 
         public static void LoadPendingScenes()

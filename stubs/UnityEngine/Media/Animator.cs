@@ -1,4 +1,4 @@
-// Stand-in for Unity's Animator, RuntimeAnimatorController, Avatar and HumanBodyBones (see README): parameters and state held, no clips played.
+// Stand-in for Unity's Animator, RuntimeAnimatorController, Avatar and HumanBodyBones (see README): parameters and state held, no clips played; a controller holds the human bones at their bind pose each frame (the animation pass).
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -557,6 +557,69 @@ namespace UnityEngine
             AdvanceClock();
             Advance(deltaTime);
             m_Initialized = true;
+            WritePose();
+        }
+
+        // ---- The animation pass: a controller's clips write the skeleton every frame ----
+
+        private static readonly List<Animator> s_Live = new List<Animator>();
+        private List<(Transform bone, Vector3 position, Quaternion rotation)> m_Pose;
+
+        internal override void OnAttached()
+        {
+            base.OnAttached();
+            s_Live.Add(this);
+        }
+
+        internal override void OnDetached()
+        {
+            s_Live.Remove(this);
+            base.OnDetached();
+        }
+
+        /// <summary>
+        /// Stub-only, run by the frame loop after Update and before LateUpdate (Unity's animation
+        /// update): every enabled humanoid Animator with a controller writes its pose to the human
+        /// bones. No clips exist here, so the pose is the one the bones had when first animated
+        /// (the bind pose); what scripts add in LateUpdate lasts one frame, as in Unity.
+        /// </summary>
+        internal static void EvaluateAll()
+        {
+            foreach (Animator animator in s_Live.ToArray())
+            {
+                if (animator != null && animator.isActiveAndEnabled)
+                {
+                    animator.WritePose();
+                }
+            }
+        }
+
+        private void WritePose()
+        {
+            if (m_Controller == null || !isHuman || !isActiveAndEnabled)
+            {
+                return;
+            }
+            if (m_Pose == null)
+            {
+                m_Pose = new List<(Transform, Vector3, Quaternion)>();
+                for (HumanBodyBones id = HumanBodyBones.Hips; id < HumanBodyBones.LastBone; id++)
+                {
+                    Transform bone = GetBoneTransform(id);
+                    if (bone != null && bone != transform && !m_Pose.Exists(p => p.bone == bone))
+                    {
+                        m_Pose.Add((bone, bone.localPosition, bone.localRotation));
+                    }
+                }
+            }
+            foreach ((Transform bone, Vector3 position, Quaternion rotation) in m_Pose)
+            {
+                if (bone != null)
+                {
+                    bone.localPosition = position;
+                    bone.localRotation = rotation;
+                }
+            }
         }
 
         public void WriteDefaultValues() { }
