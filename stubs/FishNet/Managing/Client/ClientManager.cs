@@ -78,6 +78,29 @@ namespace FishNet.Managing.Client
             return true;
         }
 
+        /// <summary>
+        /// Stub-only: this process runs as a client of a server in another process (no server here). The
+        /// connection is up at once; that server's broadcasts arrive through ReceiveFromServer.
+        /// </summary>
+        public bool StartRemoteServerConnection()
+        {
+            if (_state != LocalConnectionState.Stopped || NetworkManager.ServerManager.Started)
+                return false;
+            SetState(LocalConnectionState.Starting);
+            Connection = new NetworkConnection(NetworkManager, 0, true);
+            Started = true;
+            SetState(LocalConnectionState.Started);
+            if (Started)
+                OnAuthenticated?.Invoke();
+            return true;
+        }
+
+        /// <summary>Stub-only: a broadcast from the remote server (see StartRemoteServerConnection) arrives.</summary>
+        public void ReceiveFromServer<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast
+        {
+            ReceiveBroadcast(SerializedMessage.Create(message), typeof(T), channel);
+        }
+
         /// <summary>Finishes a pending connection (called from NetworkManager.Update).</summary>
         internal void CompletePendingConnection()
         {
