@@ -115,8 +115,8 @@ namespace FishNet.Managing
             s_Instances.Remove(this);
             UnitySceneManager.sceneLoaded -= OnUnitySceneLoaded;
             // Torn down without callbacks: the objects around are being destroyed too.
-            _clientManager?.Abandon();
             _serverManager?.Abandon();
+            _clientManager?.Abandon();
         }
 
         private void OnUnitySceneLoaded(Scene scene, LoadSceneMode mode)

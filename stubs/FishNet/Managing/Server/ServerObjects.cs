@@ -92,6 +92,9 @@ namespace FishNet.Managing.Server
 
         internal void Abandon()
         {
+            // The manager is torn down with the world: its objects still get their stop callbacks.
+            foreach (NetworkObject nob in Spawned.Values.OrderByDescending(n => n.ObjectId).ToList())
+                Despawn(nob, false);
             Spawned.Clear();
         }
     }
