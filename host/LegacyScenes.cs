@@ -266,24 +266,24 @@ public static class LegacyScenes
 
         GameObject scoreGo = SceneKit.UiChild(root.transform, "Score");
         var score = scoreGo.AddComponent<ScoreDisplay>();
-        score.moneyDispaly = Label(scoreGo.transform, "MoneyText", "Money: $0");
-        score.scoreDisplay = Label(scoreGo.transform, "ScoreText", "Score: 0");
+        score.moneyDispaly = Scenes.Label(scoreGo.transform, "MoneyText", "Money: $0");
+        score.scoreDisplay = Scenes.Label(scoreGo.transform, "ScoreText", "Score: 0");
 
         GameObject itemsGo = SceneKit.UiChild(root.transform, "Items");
         var items = itemsGo.AddComponent<PlayerItem>();
-        items.grenadeText = Graphic<Text>(itemsGo.transform, "GrenadeCount");
-        items.healItemText = Graphic<Text>(itemsGo.transform, "HealItemCount");
+        items.grenadeText = Scenes.Graphic<Text>(itemsGo.transform, "GrenadeCount");
+        items.healItemText = Scenes.Graphic<Text>(itemsGo.transform, "HealItemCount");
 
         GameObject songGo = SceneKit.UiChild(root.transform, "SongDisplay");
-        songGo.AddComponent<SongDisplayManager>().musicDisplay = Label(songGo.transform, "SongText", "");
+        songGo.AddComponent<SongDisplayManager>().musicDisplay = Scenes.Label(songGo.transform, "SongText", "");
 
         GameObject lockGo = SceneKit.UiChild(root.transform, "LockOn");
         var lockOn = lockGo.AddComponent<LockOnHUDManager>();
-        lockOn.targetIcon = Graphic<Image>(lockGo.transform, "TargetIcon");
+        lockOn.targetIcon = Scenes.Graphic<Image>(lockGo.transform, "TargetIcon");
         lockOn.targetIcon.color = new Color(1f, 0.2f, 0.2f, 0f);
 
         GameObject pause = SceneKit.UiChild(root.transform, "PauseMenu");
-        Label(pause.transform, "Title", "PAUSED");
+        Scenes.Label(pause.transform, "Title", "PAUSED");
         pause.SetActive(false);
 
         GameObject shopGo = SceneKit.UiChild(root.transform, "ShopMenuManager");
@@ -292,7 +292,7 @@ public static class LegacyScenes
         GameObject menu = SceneKit.UiChild(shopGo.transform, "ShopMenu");
         menu.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.8f);
         shop.rootMenu = menu;
-        Label(menu.transform, "Title", "SHOP");
+        Scenes.Label(menu.transform, "Title", "SHOP");
         ShopRow(menu.transform, "Health", out shop.healthLevelDisplay, out shop.healthCostDisplay, out shop.healthUpgradeButton);
         ShopRow(menu.transform, "Missiles", out shop.missilesLevelDisplay, out shop.missilesCostDisplay, out shop.missilesUpgradeButton);
         ShopRow(menu.transform, "BasicBeam", out shop.beamCannonLevelDisplay, out shop.beamCannonCostDisplay, out shop.beamUpgradeButton);
@@ -310,8 +310,8 @@ public static class LegacyScenes
     static void ShopRow(Transform menu, string name, out TextMeshProUGUI level, out TextMeshProUGUI cost, out Button buy)
     {
         GameObject row = SceneKit.UiChild(menu, name + "Row");
-        level = Label(row.transform, "Level", "");
-        cost = Label(row.transform, "Cost", "");
+        level = Scenes.Label(row.transform, "Level", "");
+        cost = Scenes.Label(row.transform, "Cost", "");
         buy = MakeButton(row.transform, "BuyButton", "Buy");
     }
 
@@ -321,20 +321,8 @@ public static class LegacyScenes
         var image = go.AddComponent<Image>();
         var button = go.AddComponent<Button>();
         button.targetGraphic = image;
-        Label(go.transform, "Label", text);
+        Scenes.Label(go.transform, "Label", text);
         return button;
-    }
-
-    static TextMeshProUGUI Label(Transform parent, string name, string text)
-    {
-        var label = Graphic<TextMeshProUGUI>(parent, name);
-        label.text = text;
-        return label;
-    }
-
-    static T Graphic<T>(Transform parent, string name) where T : Component
-    {
-        return SceneKit.UiChild(parent, name).AddComponent<T>();
     }
 
     // ---- Prefab assets ----
@@ -457,10 +445,10 @@ public static class LegacyScenes
             canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             canvas.AddComponent<CanvasScaler>();
             canvas.AddComponent<GraphicRaycaster>();
-            Label(canvas.transform, "Title", "YOU LOSE");
+            Scenes.Label(canvas.transform, "Title", "YOU LOSE");
             var display = canvas.AddComponent<LoseScreenScoreDisplay>();
-            display.scoreDisplay = Label(canvas.transform, "FinalScore", "");
-            display.highScoreDisplay = Label(canvas.transform, "HighScore", "");
+            display.scoreDisplay = Scenes.Label(canvas.transform, "FinalScore", "");
+            display.highScoreDisplay = Scenes.Label(canvas.transform, "HighScore", "");
 
             Button play = MakeButton(canvas.transform, "PlayAgainButton", "Play Again");
             play.gameObject.AddComponent<ReplaySceneButton>();

@@ -477,14 +477,14 @@ public static class Scenes
         }
     }
 
-    static TextMeshProUGUI Label(Transform parent, string name, string text)
+    internal static TextMeshProUGUI Label(Transform parent, string name, string text)
     {
         var label = Graphic<TextMeshProUGUI>(parent, name);
         label.text = text;
         return label;
     }
 
-    static T Graphic<T>(Transform parent, string name) where T : Component
+    internal static T Graphic<T>(Transform parent, string name) where T : Component
     {
         return SceneKit.UiChild(parent, name).AddComponent<T>();
     }
