@@ -18,7 +18,6 @@ public static class Scenes
     public const string MainScene = "MainScene";
     public const string PracticeArena = "PracticeArena";
     public static readonly string[] PregameScenes = { "MainMenu", "FindGame", "Lobby" };
-    public static readonly string[] LegacyScenes = { "LoseScene", "VoidSpace" };
 
     // ---- Pitch layout (x: goal to goal, z: touchline to touchline) ----
     /// <summary>Centre spot: the code's fallback spawns and replay arena centre sit at z = -54.2.</summary>
@@ -42,8 +41,8 @@ public static class Scenes
         {
             SceneManager.SceneBuilders[name] = BuildPregameScene;
         }
-        SceneManager.SceneBuilders[global::LegacyScenes.VoidSpace] = global::LegacyScenes.BuildVoidSpace;
-        SceneManager.SceneBuilders[global::LegacyScenes.LoseScene] = global::LegacyScenes.BuildLoseScene;
+        SceneManager.SceneBuilders[LegacyScenes.VoidSpace] = LegacyScenes.BuildVoidSpace;
+        SceneManager.SceneBuilders[LegacyScenes.LoseScene] = LegacyScenes.BuildLoseScene;
     }
 
     // =====================================================================================
@@ -81,30 +80,6 @@ public static class Scenes
             GameObject boot = new GameObject("PregameSceneBootstrap");
             boot.AddComponent<PregameSceneBootstrap>();
             templates = new[] { BuildMainCamera(new Vector3(0f, 2f, -10f), Quaternion.identity), boot };
-        }
-        foreach (GameObject t in templates)
-        {
-            SceneKit.Place(t);
-        }
-    }
-
-    /// <summary>
-    /// LoseScene / VoidSpace of the legacy level: a camera, and in VoidSpace the "Scene Holder" that
-    /// remembers the level to return to (its level art is not in the project).
-    /// </summary>
-    public static void BuildLegacyScene()
-    {
-        string scene = SceneManager.GetActiveScene().name;
-        var templates = new List<GameObject>();
-        using (new PrefabScope())
-        {
-            templates.Add(BuildMainCamera(new Vector3(0f, 2f, -10f), Quaternion.identity));
-            if (scene == "VoidSpace")
-            {
-                var holder = new GameObject("Scene Holder");
-                holder.AddComponent<SceneNameHolder>().sceneName = scene;
-                templates.Add(holder);
-            }
         }
         foreach (GameObject t in templates)
         {
