@@ -30,13 +30,5 @@ namespace FishNet
         public static bool IsServerStarted => NetworkManager != null && NetworkManager.IsServerStarted;
 
         public static bool IsClientStarted => NetworkManager != null && NetworkManager.IsClientStarted;
-
-        public static bool IsHostStarted => NetworkManager != null && NetworkManager.IsHostStarted;
-
-        public static bool IsServerOnlyStarted => NetworkManager != null && NetworkManager.IsServerOnlyStarted;
-
-        public static bool IsClientOnlyStarted => NetworkManager != null && NetworkManager.IsClientOnlyStarted;
-
-        public static bool IsOffline => NetworkManager == null || NetworkManager.IsOffline;
     }
 }

@@ -43,15 +43,11 @@ namespace FishNet.Connection
         /// <summary>Connected and not being disconnected.</summary>
         public bool IsActive => ClientId >= 0 && !_disconnecting && !_stopped;
 
-        public bool Disconnecting => _disconnecting;
-
         public bool IsAuthenticated { get; internal set; }
 
         /// <summary>True when this is the connection of the client running in this process.</summary>
         public bool IsLocalClient => IsLocal && IsActive && NetworkManager != null &&
                                      NetworkManager.ClientManager.Connection == this;
-
-        public bool IsHost => IsLocalClient && NetworkManager.IsServerStarted;
 
         /// <summary>Objects this connection owns.</summary>
         public HashSet<NetworkObject> Objects { get; } = new HashSet<NetworkObject>();

@@ -49,7 +49,7 @@ namespace FishNet.Managing
 
         public ClientManager ClientManager => _clientManager ??= new ClientManager(this);
 
-        public TransportManager TransportManager => _transportManager ??= new TransportManager(this);
+        public TransportManager TransportManager => _transportManager ??= new TransportManager();
 
         public FishNetSceneManager SceneManager => _sceneManager ??= new FishNetSceneManager(this);
 
@@ -71,16 +71,7 @@ namespace FishNet.Managing
 
         public bool IsClientStarted => ClientManager.Started;
 
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
-
-        public bool IsServerOnlyStarted => IsServerStarted && !IsClientStarted;
-
-        public bool IsClientOnlyStarted => IsClientStarted && !IsServerStarted;
-
         public bool IsOffline => !IsServerStarted && !IsClientStarted;
-
-        /// <summary>Registered prefabs, indexed by PrefabId.</summary>
-        public IReadOnlyList<NetworkObject> SpawnablePrefabs => _prefabs;
 
         private void Awake()
         {

@@ -37,9 +37,6 @@ namespace FishNet.Object
             }
         }
 
-        /// <summary>Index of this behaviour on its NetworkObject.</summary>
-        public byte ComponentIndex { get; private set; }
-
         public bool OnStartServerCalled { get; private set; }
 
         public bool OnStartClientCalled { get; private set; }
@@ -58,35 +55,13 @@ namespace FishNet.Object
 
         public bool IsDeinitializing => Nob != null && Nob.IsDeinitializing;
 
-        public bool IsServerInitialized => Nob != null && Nob.IsServerInitialized;
-
-        public bool IsClientInitialized => Nob != null && Nob.IsClientInitialized;
-
-        public bool IsHostInitialized => Nob != null && Nob.IsHostInitialized;
-
         public bool IsServerStarted => Nob != null && Nob.IsServerStarted;
 
         public bool IsClientStarted => Nob != null && Nob.IsClientStarted;
 
-        public bool IsHostStarted => Nob != null && Nob.IsHostStarted;
-
-        public bool IsServerOnlyStarted => Nob != null && Nob.IsServerOnlyStarted;
-
-        public bool IsClientOnlyStarted => Nob != null && Nob.IsClientOnlyStarted;
-
-        public bool IsOffline => Nob == null || Nob.IsOffline;
-
         public NetworkConnection Owner => Nob != null ? Nob.Owner : NetworkManager.EmptyConnection;
 
-        public int OwnerId => Owner.ClientId;
-
         public bool IsOwner => Nob != null && Nob.IsOwner;
-
-        public bool IsController => Nob != null && Nob.IsController;
-
-        public bool HasAuthority => Nob != null && Nob.HasAuthority;
-
-        public NetworkConnection LocalConnection => Nob != null ? Nob.LocalConnection : NetworkManager.EmptyConnection;
 
         private NetworkObject Nob => NetworkObject;
 
@@ -128,18 +103,6 @@ namespace FishNet.Object
                 Nob.Despawn(despawnType);
         }
 
-        public void GiveOwnership(NetworkConnection newOwner)
-        {
-            if (Nob != null)
-                Nob.GiveOwnership(newOwner);
-        }
-
-        public void RemoveOwnership()
-        {
-            if (Nob != null)
-                Nob.RemoveOwnership();
-        }
-
         internal NetworkObject FindNetworkObject()
         {
             for (Transform t = transform; t != null; t = t.parent)
@@ -166,10 +129,9 @@ namespace FishNet.Object
         }
 
         /// <summary>Before the spawn callbacks: binds the SyncVar fields and clears the start flags.</summary>
-        internal void PrepareForSpawn(NetworkObject nob, byte componentIndex)
+        internal void PrepareForSpawn(NetworkObject nob)
         {
             _networkObjectCache = nob;
-            ComponentIndex = componentIndex;
             _onStartNetworkCalled = false;
             OnStartServerCalled = false;
             OnStartClientCalled = false;

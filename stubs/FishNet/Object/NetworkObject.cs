@@ -98,8 +98,6 @@ namespace FishNet.Object
             }
         }
 
-        public bool IsServerInitialized => _serverInitialized && IsRegistered;
-
         public bool IsClientInitialized
         {
             get
@@ -111,34 +109,14 @@ namespace FishNet.Object
             }
         }
 
-        public bool IsHostInitialized => IsServerInitialized && IsClientInitialized;
-
         public bool IsServerStarted => _networkManager != null && _networkManager.IsServerStarted;
 
         public bool IsClientStarted => _networkManager != null && _networkManager.IsClientStarted;
 
-        public bool IsHostStarted => _networkManager != null && _networkManager.IsHostStarted;
-
-        public bool IsServerOnlyStarted => _networkManager != null && _networkManager.IsServerOnlyStarted;
-
-        public bool IsClientOnlyStarted => _networkManager != null && _networkManager.IsClientOnlyStarted;
-
-        public bool IsOffline => _networkManager == null || _networkManager.IsOffline;
-
         public NetworkConnection Owner => _owner ?? NetworkManager.EmptyConnection;
-
-        public int OwnerId => Owner.ClientId;
 
         /// <summary>As FishNet: true only once the client side has started and the owner is this process's client.</summary>
         public bool IsOwner => IsClientInitialized && Owner.IsLocalClient;
-
-        /// <summary>The owner, or the server when no client owns the object.</summary>
-        public bool IsController => IsOwner || (IsServerInitialized && !Owner.IsValid);
-
-        public bool HasAuthority => IsController;
-
-        public NetworkConnection LocalConnection =>
-            _networkManager != null ? _networkManager.ClientManager.Connection : NetworkManager.EmptyConnection;
 
         public void Despawn(DespawnType? despawnType = null)
         {
@@ -148,41 +126,6 @@ namespace FishNet.Object
                 return;
             }
             _networkManager.ServerManager.Despawn(this);
-        }
-
-        /// <summary>Server: gives the object to a client (null or the empty connection: to nobody).</summary>
-        public void GiveOwnership(NetworkConnection newOwner)
-        {
-            if (!IsServerInitialized)
-            {
-                Debug.LogWarning($"Ownership of {name} cannot be given because it is not spawned on the server.");
-                return;
-            }
-            if (newOwner != null && !newOwner.IsValid)
-                newOwner = null;
-            if (newOwner != null && !newOwner.IsActive)
-            {
-                Debug.LogWarning($"Ownership of {name} cannot be given to an inactive connection.");
-                return;
-            }
-            NetworkConnection previous = Owner;
-            if (ReferenceEquals(previous, newOwner ?? NetworkManager.EmptyConnection))
-                return;
-            previous.RemoveObject(this);
-            _owner = newOwner;
-            newOwner?.AddObject(this);
-            for (int i = 0; i < _networkBehaviours.Count; i++)
-                Guard(_networkBehaviours[i], nb => nb.OnOwnershipServer(previous));
-            if (IsClientInitialized)
-            {
-                for (int i = 0; i < _networkBehaviours.Count; i++)
-                    Guard(_networkBehaviours[i], nb => nb.OnOwnershipClient(previous));
-            }
-        }
-
-        public void RemoveOwnership()
-        {
-            GiveOwnership(null);
         }
 
         internal void InitializeServer(NetworkManager networkManager, int objectId, NetworkConnection owner, bool sceneObject)
@@ -200,7 +143,7 @@ namespace FishNet.Object
             {
                 if (nb.FindNetworkObject() != this)
                     continue;
-                nb.PrepareForSpawn(this, (byte)_networkBehaviours.Count);
+                nb.PrepareForSpawn(this);
                 _networkBehaviours.Add(nb);
             }
             if (_isGlobal && transform.parent == null)

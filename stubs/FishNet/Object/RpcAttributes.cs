@@ -9,8 +9,6 @@ namespace FishNet.Object
     public class RpcAttribute : Attribute
     {
         public bool RunLocally { get; set; }
-
-        public int DataLength { get; set; } = -1;
     }
 
     /// <summary>Called by a client, runs on the server.</summary>
@@ -32,8 +30,5 @@ namespace FishNet.Object
     /// <summary>Called by the server, runs on the client given as first argument.</summary>
     public class TargetRpcAttribute : RpcAttribute
     {
-        public bool ExcludeServer { get; set; }
-
-        public bool ValidateTarget { get; set; } = true;
     }
 }

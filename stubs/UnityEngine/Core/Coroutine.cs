@@ -54,33 +54,16 @@ namespace UnityEngine
         public override void Reset() { m_WaitUntil = -1; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
-        internal enum Wait { Frame, Seconds, Fixed, EndOfFrame, Other, Async }
+        internal enum Wait { Frame, Seconds, Fixed, EndOfFrame, Other }
 
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Root;
-        internal string m_MethodName;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal Wait m_Wait;
         internal int m_ResumeFrame;
         internal double m_ResumeTime;
         internal Coroutine m_WaitingOn;
-        internal AsyncOperation m_WaitingOp;
         internal List<Coroutine> m_Waiters;
         internal bool m_Done;
         internal bool m_Running;
@@ -95,7 +78,7 @@ namespace UnityEngine
     {
         internal static readonly List<Coroutine> s_All = new List<Coroutine>();
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
             GameObject go = owner.gameObject;
             if (owner.m_Destroyed || go == null || go.m_Destroyed || go.m_IsPrefabAsset || !go.activeInHierarchy)
@@ -105,8 +88,6 @@ namespace UnityEngine
             }
             Coroutine c = new Coroutine();
             c.m_Owner = owner;
-            c.m_Root = routine;
-            c.m_MethodName = methodName;
             c.m_Stack.Push(routine);
             s_All.Add(c);
             Resume(c);
@@ -174,13 +155,6 @@ namespace UnityEngine
                         c.m_WaitingOn = other;
                         if (other.m_Waiters == null) other.m_Waiters = new List<Coroutine>();
                         other.m_Waiters.Add(c);
-                        return;
-                    }
-                    if (y is AsyncOperation op)
-                    {
-                        if (op.isDone) continue;
-                        c.m_Wait = Coroutine.Wait.Async;
-                        c.m_WaitingOp = op;
                         return;
                     }
                     if (y is IEnumerator nested)
@@ -257,19 +231,8 @@ namespace UnityEngine
                     case Coroutine.Wait.EndOfFrame:
                         ready = phase == Coroutine.Wait.EndOfFrame;
                         break;
-                    case Coroutine.Wait.Async:
-                        ready = phase == Coroutine.Wait.Frame && c.m_WaitingOp.isDone;
-                        break;
                 }
                 if (ready) Resume(c);
-            }
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in s_All.ToArray())
-            {
-                if (c.m_Owner == (object)owner && c.m_Root == routine) Finish(c, false);
             }
         }
 
@@ -281,14 +244,6 @@ namespace UnityEngine
                 return;
             }
             if (!routine.m_Done) Finish(routine, false);
-        }
-
-        internal static void Stop(MonoBehaviour owner, string methodName)
-        {
-            foreach (Coroutine c in s_All.ToArray())
-            {
-                if (c.m_Owner == (object)owner && c.m_MethodName == methodName) Finish(c, false);
-            }
         }
 
         internal static void StopAll(MonoBehaviour owner)
@@ -332,15 +287,6 @@ namespace UnityEngine
                 if (e.Target == (object)target && (method == null || e.Method == method)) e.Cancelled = true;
             }
             s_Entries.RemoveAll(e => e.Cancelled);
-        }
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-        {
-            foreach (Entry e in s_Entries)
-            {
-                if (!e.Cancelled && e.Target == (object)target && (method == null || e.Method == method)) return true;
-            }
-            return false;
         }
 
         internal static void Run()
@@ -446,45 +392,6 @@ namespace UnityEngine
                 Debug.LogException(e, target);
             }
             return null;
-        }
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        internal bool m_IsDone;
-        internal float m_Progress;
-        Action<AsyncOperation> m_Completed;
-
-        public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : m_Progress;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (m_IsDone) value?.Invoke(this);
-                else m_Completed += value;
-            }
-            remove { m_Completed -= value; }
-        }
-
-        internal void Complete()
-        {
-            m_IsDone = true;
-            m_Progress = 1f;
-            Action<AsyncOperation> handlers = m_Completed;
-            m_Completed = null;
-            if (handlers == null) return;
-            try
-            {
-                handlers(this);
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
         }
     }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
         static readonly List<GameObject> s_GameObjects = new List<GameObject>();
         static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         static readonly List<(Object obj, double time)> s_DestroyQueue = new List<(Object, double)>();
-        static long s_Sequence;
         static bool s_InitializersRun;
         static bool s_AfterSceneInitializersRun;
         internal static bool s_Deferring;
@@ -127,7 +126,7 @@ namespace UnityEngine
                     object result = Messages.Invoke(b, start);
                     if (result is System.Collections.IEnumerator routine && !b.m_Destroyed && go.activeInHierarchy)
                     {
-                        Coroutines.Start(b, routine, "Start");
+                        Coroutines.Start(b, routine);
                     }
                 }
                 if (!any) break;
@@ -358,7 +357,6 @@ namespace UnityEngine
         {
             if (b.m_Registered) return;
             b.m_Registered = true;
-            b.m_Sequence = ++s_Sequence;
             int order = b.m_Messages.Order;
             // Insert after every behaviour with the same or a lower order (stable by creation).
             int lo = 0, hi = s_Behaviours.Count;
@@ -561,14 +559,12 @@ namespace UnityEngine
         static double s_UnscaledTime;
         static double s_Realtime;
         static double s_FixedTime;
-        static double s_FixedUnscaledTime;
         static float s_DeltaTime;
         static float s_UnscaledDeltaTime;
         static float s_TimeScale = 1f;
         static float s_FixedDeltaTime = 0.02f;
         static int s_FrameCount;
         static bool s_InFixed;
-        static double s_LevelLoadTime;
 
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
@@ -576,23 +572,11 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_UnscaledTime;
         public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float unscaledDeltaTime => s_InFixed ? fixedUnscaledDeltaTime : s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
-        public static float fixedTime => (float)s_FixedTime;
         public static double fixedTimeAsDouble => s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaledTime;
-        public static double fixedUnscaledTimeAsDouble => s_FixedUnscaledTime;
         public static float fixedUnscaledDeltaTime => s_TimeScale > 0f ? s_FixedDeltaTime / s_TimeScale : s_FixedDeltaTime;
         public static int frameCount => s_FrameCount;
-        public static int renderedFrameCount => s_FrameCount;
         public static float realtimeSinceStartup => (float)s_Realtime;
         public static double realtimeSinceStartupAsDouble => s_Realtime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
-        public static double timeSinceLevelLoadAsDouble => s_Time - s_LevelLoadTime;
-        public static bool inFixedTimeStep => s_InFixed;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
-        public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get; set; }
 
         public static float timeScale
         {
@@ -627,13 +611,10 @@ namespace UnityEngine
         internal static void BeginFixedStep()
         {
             s_FixedTime += s_FixedDeltaTime;
-            s_FixedUnscaledTime += fixedUnscaledDeltaTime;
             s_InFixed = true;
         }
 
         internal static void EndFixedStep() { s_InFixed = false; }
-
-        internal static void MarkLevelLoaded() { s_LevelLoadTime = s_Time; }
 
         internal static void Reset()
         {
@@ -641,14 +622,12 @@ namespace UnityEngine
             s_UnscaledTime = 0;
             s_Realtime = 0;
             s_FixedTime = 0;
-            s_FixedUnscaledTime = 0;
             s_DeltaTime = 0f;
             s_UnscaledDeltaTime = 0f;
             s_TimeScale = 1f;
             s_FixedDeltaTime = 0.02f;
             s_FrameCount = 0;
             s_InFixed = false;
-            s_LevelLoadTime = 0;
         }
     }
 }

@@ -13,16 +13,6 @@ namespace UnityEngine
         DontRequireReceiver = 1
     }
 
-    public enum PrimitiveType
-    {
-        Sphere = 0,
-        Capsule = 1,
-        Cylinder = 2,
-        Cube = 3,
-        Plane = 4,
-        Quad = 5
-    }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> m_Components = new List<Component>();
@@ -32,10 +22,6 @@ namespace UnityEngine
         internal string m_Tag = "Untagged";
         internal int m_SceneHandle;
         internal bool m_IsPrefabAsset;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
@@ -76,7 +62,6 @@ namespace UnityEngine
         /// <summary>Stub-only: true for objects built inside a PrefabScope (assets, not in any scene).</summary>
         public bool IsPrefabAsset => m_IsPrefabAsset;
 
-        public GameObject gameObject => this;
         public Transform transform => m_Transform;
 
         public int layer
@@ -110,8 +95,6 @@ namespace UnityEngine
             }
         }
 
-        public ulong sceneCullingMask => ulong.MaxValue;
-
         public bool activeSelf => m_ActiveSelf;
 
         public bool activeInHierarchy
@@ -127,9 +110,6 @@ namespace UnityEngine
                 return true;
             }
         }
-
-        [Obsolete("use activeSelf / activeInHierarchy")]
-        public bool active { get { return activeInHierarchy; } set { SetActive(value); } }
 
         public bool isStatic { get; set; }
 
@@ -191,7 +171,6 @@ namespace UnityEngine
             {
                 AddRequired(req.m_Type0);
                 AddRequired(req.m_Type1);
-                AddRequired(req.m_Type2);
             }
             Component c;
             try
@@ -273,27 +252,6 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type)) return c;
-            }
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             List<T> list = new List<T>();
@@ -308,16 +266,6 @@ namespace UnityEngine
             {
                 if (c is T found && !c.m_Destroyed) results.Add(found);
             }
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            List<Component> list = new List<Component>();
-            foreach (Component c in m_Components)
-            {
-                if (type.IsInstanceOfType(c) && !c.m_Destroyed) list.Add(c);
-            }
-            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
@@ -341,31 +289,12 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            List<GameObject> all = new List<GameObject>();
-            CollectSubtree(m_Transform, all);
-            foreach (GameObject go in all)
-            {
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                Component c = go.GetComponent(type);
-                if (c != null) return c;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             List<T> list = new List<T>();
             GetComponentsInChildren(includeInactive, list);
             return list.ToArray();
         }
-
-        public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
@@ -382,24 +311,6 @@ namespace UnityEngine
             }
         }
 
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            List<Component> list = new List<Component>();
-            List<GameObject> all = new List<GameObject>();
-            CollectSubtree(m_Transform, all);
-            foreach (GameObject go in all)
-            {
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                foreach (Component c in go.m_Components)
-                {
-                    if (type.IsInstanceOfType(c) && !c.m_Destroyed) list.Add(c);
-                }
-            }
-            return list.ToArray();
-        }
-
-        public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
-
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = m_Transform; t != null; t = t.m_Parent)
@@ -412,47 +323,8 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponentInParent(Type type) { return GetComponentInParent(type, false); }
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                GameObject go = t.m_GameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                Component c = go.GetComponent(type);
-                if (c != null) return c;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            List<T> list = new List<T>();
-            GetComponentsInParent(includeInactive, list);
-            return list.ToArray();
-        }
-
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                GameObject go = t.m_GameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                foreach (Component c in go.m_Components)
-                {
-                    if (c is T found && !c.m_Destroyed) results.Add(found);
-                }
-            }
-        }
-
         // ---- Messages ----
 
-        public void SendMessage(string methodName) { SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-        public void SendMessage(string methodName, object value) { SendMessage(methodName, value, SendMessageOptions.RequireReceiver); }
         public void SendMessage(string methodName, SendMessageOptions options) { SendMessage(methodName, null, options); }
 
         public void SendMessage(string methodName, object value, SendMessageOptions options)
@@ -463,29 +335,6 @@ namespace UnityEngine
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
             }
         }
-
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool received = false;
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                received |= EngineLoop.SendMessageTo(t.m_GameObject, methodName, value);
-            }
-            if (!received && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void SendMessageUpwards(string methodName, SendMessageOptions options) { SendMessageUpwards(methodName, null, options); }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            List<GameObject> all = new List<GameObject>();
-            CollectSubtree(m_Transform, all);
-            bool received = false;
-            foreach (GameObject go in all) received |= EngineLoop.SendMessageTo(go, methodName, parameter);
-            if (!received && options == SendMessageOptions.RequireReceiver) Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
-        }
-
-        public void BroadcastMessage(string methodName, SendMessageOptions options) { BroadcastMessage(methodName, null, options); }
 
         // ---- Static finds (live scene objects only) ----
 
@@ -518,17 +367,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in EngineLoop.LiveGameObjects())
-            {
-                if (go.m_Tag == tag && go.activeInHierarchy) return go;
-            }
-            return null;
-        }
-
         public static GameObject[] FindGameObjectsWithTag(string tag)
         {
             List<GameObject> list = new List<GameObject>();
@@ -537,29 +375,6 @@ namespace UnityEngine
                 if (go.m_Tag == tag && go.activeInHierarchy) list.Add(go);
             }
             return list.ToArray();
-        }
-
-        /// <summary>A named object with the components Unity's primitive has (types looked up by name).</summary>
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            GameObject go = new GameObject(type.ToString());
-            AddByName(go, "UnityEngine.MeshFilter");
-            AddByName(go, "UnityEngine.MeshRenderer");
-            switch (type)
-            {
-                case PrimitiveType.Sphere: AddByName(go, "UnityEngine.SphereCollider"); break;
-                case PrimitiveType.Capsule: AddByName(go, "UnityEngine.CapsuleCollider"); break;
-                case PrimitiveType.Cylinder: AddByName(go, "UnityEngine.CapsuleCollider"); break;
-                case PrimitiveType.Cube: AddByName(go, "UnityEngine.BoxCollider"); break;
-                default: AddByName(go, "UnityEngine.MeshCollider"); break;
-            }
-            return go;
-        }
-
-        static void AddByName(GameObject go, string typeName)
-        {
-            Type t = typeof(GameObject).Assembly.GetType(typeName);
-            if (t != null && !t.IsAbstract) go.AddComponent(t);
         }
     }
 }

@@ -123,15 +123,6 @@ namespace UnityEngine
             return result;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;
-            using (JsonDocument doc = Parse(json))
-            {
-                ReadInto(doc.RootElement, objectToOverwrite, objectToOverwrite.GetType(), 0);
-            }
-        }
-
         static JsonDocument Parse(string json)
         {
             try
@@ -149,15 +140,7 @@ namespace UnityEngine
             if (e.ValueKind != JsonValueKind.Object || depth > 10) return target;
             foreach (FieldInfo f in SerialFields.FieldsOf(t))
             {
-                if (!e.TryGetProperty(f.Name, out JsonElement v))
-                {
-                    bool found = false;
-                    foreach (var old in f.GetCustomAttributes<UnityEngine.Serialization.FormerlySerializedAsAttribute>())
-                    {
-                        if (e.TryGetProperty(old.oldName, out v)) { found = true; break; }
-                    }
-                    if (!found) continue;
-                }
+                if (!e.TryGetProperty(f.Name, out JsonElement v)) continue;
                 if (typeof(Object).IsAssignableFrom(f.FieldType)) continue;
                 object current = f.GetValue(target);
                 object value = ReadValue(v, f.FieldType, current, depth + 1, out bool ok);

@@ -2,7 +2,6 @@
 // Destroy, DontDestroyOnLoad and the Find*ByType searches.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Threading;
 
 namespace UnityEngine
@@ -128,31 +127,6 @@ namespace UnityEngine
 
         // ---- Instantiate ----
 
-        public static Object Instantiate(Object original)
-        {
-            return InstantiateCore(original, null, false, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            return InstantiateCore(original, parent, false, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return InstantiateCore(original, parent, instantiateInWorldSpace, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return InstantiateCore(original, null, false, true, position, rotation);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return InstantiateCore(original, parent, false, true, position, rotation);
-        }
-
         public static T Instantiate<T>(T original) where T : Object
         {
             return (T)InstantiateCore(original, null, false, false, Vector3.zero, Quaternion.identity);
@@ -163,19 +137,9 @@ namespace UnityEngine
             return (T)InstantiateCore(original, parent, false, false, Vector3.zero, Quaternion.identity);
         }
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)InstantiateCore(original, parent, worldPositionStays, false, Vector3.zero, Quaternion.identity);
-        }
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return (T)InstantiateCore(original, null, false, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)InstantiateCore(original, parent, false, true, position, rotation);
         }
 
         static Object InstantiateCore(Object original, Transform parent, bool worldStays, bool setPose, Vector3 position, Quaternion rotation)
@@ -211,26 +175,10 @@ namespace UnityEngine
             return (T)FindFirstObjectByType(typeof(T), findObjectsInactive);
         }
 
-        public static Object FindFirstObjectByType(Type type) { return FindFirstObjectByType(type, FindObjectsInactive.Exclude); }
-
         public static Object FindFirstObjectByType(Type type, FindObjectsInactive findObjectsInactive)
         {
             List<Object> all = EngineLoop.FindObjects(type, findObjectsInactive == FindObjectsInactive.Include, true);
             return all.Count > 0 ? all[0] : null;
-        }
-
-        public static T FindAnyObjectByType<T>() where T : Object { return FindFirstObjectByType<T>(); }
-
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-        {
-            return FindFirstObjectByType<T>(findObjectsInactive);
-        }
-
-        public static Object FindAnyObjectByType(Type type) { return FindFirstObjectByType(type); }
-
-        public static Object FindAnyObjectByType(Type type, FindObjectsInactive findObjectsInactive)
-        {
-            return FindFirstObjectByType(type, findObjectsInactive);
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -247,51 +195,7 @@ namespace UnityEngine
             return result;
         }
 
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-        {
-            return FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
-        }
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-        {
-            List<Object> all = EngineLoop.FindObjects(type, findObjectsInactive == FindObjectsInactive.Include, false);
-            if (sortMode == FindObjectsSortMode.InstanceID) all.Sort((a, b) => a.m_InstanceID.CompareTo(b.m_InstanceID));
-            return all.ToArray();
-        }
-
         public static T FindObjectOfType<T>() where T : Object { return FindFirstObjectByType<T>(); }
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            return FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
-        }
-
-        public static Object FindObjectOfType(Type type) { return FindFirstObjectByType(type); }
-
-        public static Object FindObjectOfType(Type type, bool includeInactive)
-        {
-            return FindFirstObjectByType(type, includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            return FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-        }
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        {
-            return FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return FindObjectsByType(type, FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-        }
-
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
-        {
-            return FindObjectsByType(type, includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-        }
     }
 
     /// <summary>Stand-in for Unity's ScriptableObject: a data asset; Awake/OnEnable run on CreateInstance.</summary>
@@ -313,31 +217,6 @@ namespace UnityEngine
             so.m_Name = "";
             so.SendAwakeAndEnable();
             return so;
-        }
-
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type t = asm.GetType(className);
-                if (t == null)
-                {
-                    foreach (Type candidate in SafeTypes(asm))
-                    {
-                        if (candidate.Name == className) { t = candidate; break; }
-                    }
-                }
-                if (t != null && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
-            }
-            Debug.LogError("Instance of " + className + " couldn't be created because there is no script with that name.");
-            return null;
-        }
-
-        static Type[] SafeTypes(Assembly asm)
-        {
-            try { return asm.GetTypes(); }
-            catch (ReflectionTypeLoadException e) { return Array.FindAll(e.Types, t => t != null); }
-            catch (Exception) { return Type.EmptyTypes; }
         }
 
         internal void SendAwakeAndEnable()

@@ -12,26 +12,6 @@ namespace UnityEngine.SceneManagement
         Additive = 1
     }
 
-    public enum LocalPhysicsMode
-    {
-        None = 0,
-        Physics2D = 1,
-        Physics3D = 2
-    }
-
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LocalPhysicsMode localPhysicsMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; localPhysicsMode = LocalPhysicsMode.None; }
-    }
-
-    public enum UnloadSceneOptions
-    {
-        None = 0,
-        UnloadAllEmbeddedSceneObjects = 1
-    }
-
     public struct Scene : IEquatable<Scene>
     {
         readonly int m_Handle;
@@ -40,33 +20,8 @@ namespace UnityEngine.SceneManagement
 
         internal SceneManager.SceneData Data => SceneManager.GetData(m_Handle);
 
-        public int handle => m_Handle;
         public string name => Data?.Name;
-        public string path => Data != null ? (Data.BuildIndex >= 0 ? "Assets/Scenes/" + Data.Name + ".unity" : "") : null;
-        public int buildIndex => Data != null ? Data.BuildIndex : -1;
-        public bool isLoaded => Data != null && Data.Loaded;
-        public bool isDirty => false;
-        public bool isSubScene => false;
         public bool IsValid() { return Data != null; }
-
-        public int rootCount => GetRootGameObjects().Length;
-
-        public GameObject[] GetRootGameObjects()
-        {
-            List<GameObject> list = new List<GameObject>();
-            GetRootGameObjects(list);
-            return list.ToArray();
-        }
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            if (!isLoaded) return;
-            foreach (GameObject go in EngineLoop.LiveGameObjects())
-            {
-                if (go.m_Transform.m_Parent == null && go.m_SceneHandle == m_Handle) rootGameObjects.Add(go);
-            }
-        }
 
         public static bool operator ==(Scene a, Scene b) { return a.m_Handle == b.m_Handle; }
         public static bool operator !=(Scene a, Scene b) { return a.m_Handle != b.m_Handle; }
@@ -82,7 +37,6 @@ namespace UnityEngine.SceneManagement
         {
             public int Handle;
             public string Name;
-            public int BuildIndex;
             public bool Loaded;
         }
 
@@ -90,12 +44,11 @@ namespace UnityEngine.SceneManagement
         {
             public string Name;
             public LoadSceneMode Mode;
-            public AsyncOperation Op;
         }
 
         internal const int DontDestroyOnLoadHandle = 1;
 
-        /// <summary>Stub-only: code that builds each scene, by scene name; the order is the build index.</summary>
+        /// <summary>Stub-only: code that builds each scene, by scene name.</summary>
         public static readonly Dictionary<string, Action> SceneBuilders = new Dictionary<string, Action>();
 
         static readonly Dictionary<int, SceneData> s_Data = new Dictionary<int, SceneData>();
@@ -106,19 +59,17 @@ namespace UnityEngine.SceneManagement
         static int s_Building;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         static SceneManager()
         {
-            s_Data[DontDestroyOnLoadHandle] = new SceneData { Handle = DontDestroyOnLoadHandle, Name = "DontDestroyOnLoad", BuildIndex = -1, Loaded = true };
+            s_Data[DontDestroyOnLoadHandle] = new SceneData { Handle = DontDestroyOnLoadHandle, Name = "DontDestroyOnLoad", Loaded = true };
             s_NextHandle = DontDestroyOnLoadHandle;
             CreateUntitled();
         }
 
         static void CreateUntitled()
         {
-            SceneData untitled = new SceneData { Handle = ++s_NextHandle, Name = "Untitled", BuildIndex = -1, Loaded = true };
+            SceneData untitled = new SceneData { Handle = ++s_NextHandle, Name = "Untitled", Loaded = true };
             s_Data[untitled.Handle] = untitled;
             s_Loaded.Add(untitled);
             s_Active = untitled.Handle;
@@ -132,127 +83,11 @@ namespace UnityEngine.SceneManagement
 
         internal static int SceneForNewObjects => s_Building != 0 ? s_Building : s_Active;
 
-        public static int sceneCount => s_Loaded.Count;
-        public static int loadedSceneCount => s_Loaded.Count;
-        public static int sceneCountInBuildSettings => SceneBuilders.Count;
-
         public static Scene GetActiveScene() { return new Scene(s_Active); }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded || scene.handle == DontDestroyOnLoadHandle) return false;
-            Scene old = GetActiveScene();
-            s_Active = scene.handle;
-            if (old != scene) RaiseActiveChanged(old, scene);
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index)
-        {
-            if (index < 0 || index >= s_Loaded.Count) throw new ArgumentException("The scene index is out of range.");
-            return new Scene(s_Loaded[index].Handle);
-        }
-
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (SceneData d in s_Loaded)
-            {
-                if (d.Name == name) return new Scene(d.Handle);
-            }
-            return default(Scene);
-        }
-
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (SceneData d in s_Loaded)
-            {
-                if (d.BuildIndex == buildIndex) return new Scene(d.Handle);
-            }
-            return default(Scene);
-        }
 
         public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
 
-        public static void LoadScene(string sceneName, LoadSceneMode mode) { Queue(sceneName, mode, null); }
-
-        public static void LoadScene(string sceneName, LoadSceneParameters parameters) { Queue(sceneName, parameters.loadSceneMode, null); }
-
-        public static void LoadScene(int sceneBuildIndex) { LoadScene(sceneBuildIndex, LoadSceneMode.Single); }
-
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) { Queue(NameOfIndex(sceneBuildIndex), mode, null); }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(sceneName, LoadSceneMode.Single); }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-        {
-            AsyncOperation op = new AsyncOperation();
-            return Queue(sceneName, mode, op) ? op : null;
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters)
-        {
-            return LoadSceneAsync(sceneName, parameters.loadSceneMode);
-        }
-
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) { return LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single); }
-
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode)
-        {
-            AsyncOperation op = new AsyncOperation();
-            return Queue(NameOfIndex(sceneBuildIndex), mode, op) ? op : null;
-        }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName) { return UnloadSceneAsync(GetSceneByName(sceneName)); }
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) { return UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex)); }
-
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            SceneData d = scene.Data;
-            if (d == null || !d.Loaded || d.Handle == DontDestroyOnLoadHandle || s_Loaded.Count <= 1)
-            {
-                Debug.LogError("Unloading the last loaded scene " + scene.name + " is not supported, or the scene is not loaded.");
-                return null;
-            }
-            AsyncOperation op = new AsyncOperation();
-            Unload(d);
-            if (s_Active == d.Handle)
-            {
-                Scene old = scene;
-                s_Active = s_Loaded[0].Handle;
-                RaiseActiveChanged(old, GetActiveScene());
-            }
-            op.Complete();
-            return op;
-        }
-
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) { return UnloadSceneAsync(scene); }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go == null || go.transform.parent != null || !scene.isLoaded) return;
-            go.m_SceneHandle = scene.handle;
-        }
-
-        static string NameOfIndex(int index)
-        {
-            int i = 0;
-            foreach (string key in SceneBuilders.Keys)
-            {
-                if (i++ == index) return key;
-            }
-            return "#" + index;
-        }
-
-        static int IndexOfName(string name)
-        {
-            int i = 0;
-            foreach (string key in SceneBuilders.Keys)
-            {
-                if (key == name) return i;
-                i++;
-            }
-            return -1;
-        }
+        public static void LoadScene(string sceneName, LoadSceneMode mode) { Queue(sceneName, mode); }
 
         static string Normalize(string sceneName)
         {
@@ -264,7 +99,7 @@ namespace UnityEngine.SceneManagement
             return n;
         }
 
-        static bool Queue(string sceneName, LoadSceneMode mode, AsyncOperation op)
+        static bool Queue(string sceneName, LoadSceneMode mode)
         {
             string n = Normalize(sceneName);
             if (n == null || !SceneBuilders.ContainsKey(n))
@@ -272,7 +107,7 @@ namespace UnityEngine.SceneManagement
                 Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
                 return false;
             }
-            s_Pending.Enqueue(new Pending { Name = n, Mode = mode, Op = op });
+            s_Pending.Enqueue(new Pending { Name = n, Mode = mode });
             return true;
         }
 
@@ -282,25 +117,17 @@ namespace UnityEngine.SceneManagement
             int guard = 0;
             while (s_Pending.Count > 0 && guard++ < 64)
             {
-                Pending p = s_Pending.Peek();
-                if (p.Op != null && !p.Op.allowSceneActivation)
-                {
-                    p.Op.m_Progress = 0.9f;
-                    return;
-                }
-                s_Pending.Dequeue();
-                Load(p);
+                Load(s_Pending.Dequeue());
             }
         }
 
         static void Load(Pending p)
         {
-            Scene oldActive = GetActiveScene();
             if (p.Mode == LoadSceneMode.Single)
             {
                 foreach (SceneData d in s_Loaded.ToArray()) Unload(d);
             }
-            SceneData data = new SceneData { Handle = ++s_NextHandle, Name = p.Name, BuildIndex = IndexOfName(p.Name), Loaded = true };
+            SceneData data = new SceneData { Handle = ++s_NextHandle, Name = p.Name, Loaded = true };
             s_Data[data.Handle] = data;
             s_Loaded.Add(data);
             if (p.Mode == LoadSceneMode.Single || GetData(s_Active) == null || !GetData(s_Active).Loaded) s_Active = data.Handle;
@@ -320,11 +147,8 @@ namespace UnityEngine.SceneManagement
                 EngineLoop.s_Deferring = false;
                 s_Building = 0;
             }
-            Time.MarkLevelLoaded();
             EngineLoop.ActivateAllPending();
             Scene scene = new Scene(data.Handle);
-            if (GetActiveScene() != oldActive) RaiseActiveChanged(oldActive, GetActiveScene());
-            if (p.Op != null) p.Op.Complete();
             if (sceneLoaded != null)
             {
                 foreach (Delegate d in sceneLoaded.GetInvocationList())
@@ -350,34 +174,6 @@ namespace UnityEngine.SceneManagement
             }
             d.Loaded = false;
             s_Loaded.Remove(d);
-            if (sceneUnloaded == null) return;
-            foreach (Delegate h in sceneUnloaded.GetInvocationList())
-            {
-                try
-                {
-                    ((UnityAction<Scene>)h)(new Scene(d.Handle));
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
-            }
-        }
-
-        static void RaiseActiveChanged(Scene oldScene, Scene newScene)
-        {
-            if (activeSceneChanged == null) return;
-            foreach (Delegate h in activeSceneChanged.GetInvocationList())
-            {
-                try
-                {
-                    ((UnityAction<Scene, Scene>)h)(oldScene, newScene);
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
-            }
         }
 
         /// <summary>EngineLoop.Reset: forgets loaded scenes and pending loads; a fresh "Untitled" scene is active.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Animator, RuntimeAnimatorController, Avatar and HumanBodyBones (see README): parameters and state held, no clips played; a controller holds the human bones at their bind pose each frame (the animation pass).
+// Stand-in for Unity's Animator, RuntimeAnimatorController, Avatar and HumanBodyBones (see README): parameters held, no clips played; a controller holds the human bones at their bind pose each frame (the animation pass).
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -88,36 +88,20 @@ namespace UnityEngine
         Trigger = 9
     }
 
-    public enum AvatarIKGoal
-    {
-        LeftFoot = 0,
-        RightFoot = 1,
-        LeftHand = 2,
-        RightHand = 3
-    }
-
     public class AnimatorControllerParameter
     {
         public string name = "";
         public AnimatorControllerParameterType type = AnimatorControllerParameterType.Float;
         public float defaultFloat;
-        public int defaultInt;
         public bool defaultBool;
-
-        public int nameHash => Animator.StringToHash(name);
     }
 
-    /// <summary>Stand-in controller asset: the parameters and layers it declares (no states or clips).</summary>
+    /// <summary>Stand-in controller asset: the parameters it declares (no layers, states or clips).</summary>
     public class RuntimeAnimatorController : Object
     {
         private readonly List<AnimatorControllerParameter> m_Parameters = new List<AnimatorControllerParameter>();
-        private readonly List<string> m_Layers = new List<string> { "Base Layer" };
-
-        public AnimationClip[] animationClips => new AnimationClip[0];
 
         public AnimatorControllerParameter[] parameters => m_Parameters.ToArray();
-
-        public string[] layerNames => m_Layers.ToArray();
 
         /// <summary>Stub-only (Unity's editor AnimatorController.AddParameter): declares a parameter.</summary>
         public void AddParameter(string name, AnimatorControllerParameterType type)
@@ -130,34 +114,6 @@ namespace UnityEngine
             m_Parameters.RemoveAll(p => p.name == parameter.name);
             m_Parameters.Add(parameter);
         }
-
-        /// <summary>Stub-only (Unity's editor AnimatorController.AddLayer): declares another layer.</summary>
-        public void AddLayer(string name)
-        {
-            m_Layers.Add(name);
-        }
-    }
-
-    public sealed class AnimatorOverrideController : RuntimeAnimatorController
-    {
-        public RuntimeAnimatorController runtimeAnimatorController;
-
-        public AnimatorOverrideController()
-        {
-        }
-
-        public AnimatorOverrideController(RuntimeAnimatorController controller)
-        {
-            runtimeAnimatorController = controller;
-        }
-    }
-
-    public sealed class AnimationClip : Object
-    {
-        public float length;
-        public float frameRate = 60f;
-        public bool legacy;
-        public WrapMode wrapMode;
     }
 
     public struct HumanBone
@@ -166,26 +122,9 @@ namespace UnityEngine
         public string humanName;
     }
 
-    public struct SkeletonBone
-    {
-        public string name;
-        public Vector3 position;
-        public Quaternion rotation;
-        public Vector3 scale;
-    }
-
     public struct HumanDescription
     {
         public HumanBone[] human;
-        public SkeletonBone[] skeleton;
-        public float upperArmTwist;
-        public float lowerArmTwist;
-        public float upperLegTwist;
-        public float lowerLegTwist;
-        public float armStretch;
-        public float legStretch;
-        public float feetSpacing;
-        public bool hasTranslationDoF;
     }
 
     /// <summary>A humanoid avatar maps each HumanBodyBones to a transform name (by default the enum name).</summary>
@@ -194,8 +133,6 @@ namespace UnityEngine
         internal readonly Dictionary<HumanBodyBones, string> BoneNames = new Dictionary<HumanBodyBones, string>();
 
         public bool isHuman { get; internal set; }
-        public bool isValid { get; internal set; } = true;
-        public HumanDescription humanDescription { get; internal set; }
 
         internal Avatar()
         {
@@ -210,7 +147,7 @@ namespace UnityEngine
         /// </summary>
         public static Avatar BuildHumanAvatar(GameObject go, HumanDescription humanDescription)
         {
-            var avatar = new Avatar { isHuman = true, humanDescription = humanDescription, name = go != null ? go.name + "Avatar" : "Avatar" };
+            var avatar = new Avatar { isHuman = true, name = go != null ? go.name + "Avatar" : "Avatar" };
             if (humanDescription.human != null)
             {
                 foreach (HumanBone bone in humanDescription.human)
@@ -224,89 +161,23 @@ namespace UnityEngine
             }
             return avatar;
         }
-
-        public static Avatar BuildGenericAvatar(GameObject go, string rootMotionTransformName)
-        {
-            return new Avatar { isHuman = false, name = go != null ? go.name + "Avatar" : "Avatar" };
-        }
-    }
-
-    public struct AnimatorStateInfo
-    {
-        internal int m_FullPath;
-        internal int m_Name;
-        internal float m_NormalizedTime;
-        internal float m_Length;
-        internal float m_Speed;
-        internal bool m_Loop;
-
-        public int fullPathHash => m_FullPath;
-        public int shortNameHash => m_Name;
-        public int nameHash => m_FullPath;
-        public float normalizedTime => m_NormalizedTime;
-        public float length => m_Length;
-        public float speed => m_Speed;
-        public float speedMultiplier => 1f;
-        public bool loop => m_Loop;
-        public int tagHash => 0;
-
-        public bool IsName(string name)
-        {
-            int h = Animator.StringToHash(name);
-            return h == m_Name || h == m_FullPath;
-        }
-
-        public bool IsTag(string tag) { return false; }
-    }
-
-    public struct AnimatorTransitionInfo
-    {
-        public int fullPathHash => 0;
-        public int nameHash => 0;
-        public float normalizedTime => 0f;
-        public bool anyState => false;
     }
 
     /// <summary>
     /// Parameter values are kept per name hash. Values of parameters the controller does not declare
-    /// are kept too, so what is set reads back. Play/CrossFade set the current state; its time
-    /// advances through Update(dt) and the simulated clock while enabled (states last 1 s).
+    /// are kept too, so what is set reads back.
     /// GetBoneTransform finds the descendant named after the bone (or the avatar's mapping).
     /// </summary>
     public sealed class Animator : Behaviour
     {
-        private const float StateLength = 1f;
-
         [SerializeField] private RuntimeAnimatorController m_Controller;
         private readonly Dictionary<int, float> m_Floats = new Dictionary<int, float>();
-        private readonly Dictionary<int, int> m_Ints = new Dictionary<int, int>();
         private readonly Dictionary<int, bool> m_Bools = new Dictionary<int, bool>();
-        private readonly Dictionary<int, float> m_LayerWeights = new Dictionary<int, float>();
-        private readonly Dictionary<int, int> m_LayerState = new Dictionary<int, int>();
-        private readonly Dictionary<int, float> m_LayerTime = new Dictionary<int, float>();
-        private readonly Dictionary<AvatarIKGoal, Vector3> m_IkPositions = new Dictionary<AvatarIKGoal, Vector3>();
-        private readonly Dictionary<AvatarIKGoal, Quaternion> m_IkRotations = new Dictionary<AvatarIKGoal, Quaternion>();
-        private readonly Dictionary<AvatarIKGoal, float> m_IkPositionWeights = new Dictionary<AvatarIKGoal, float>();
-        private readonly Dictionary<AvatarIKGoal, float> m_IkRotationWeights = new Dictionary<AvatarIKGoal, float>();
-        private float m_ClockMark = float.NaN;
-        private bool m_Initialized;
 
         public Avatar avatar;
         public bool applyRootMotion;
         public AnimatorCullingMode cullingMode = AnimatorCullingMode.AlwaysAnimate;
         public AnimatorUpdateMode updateMode = AnimatorUpdateMode.Normal;
-        public float speed = 1f;
-        public bool keepAnimatorStateOnDisable;
-        public bool writeDefaultValuesOnDisable;
-        public bool fireEvents = true;
-        public bool logWarnings = true;
-        public bool stabilizeFeet;
-        public float feetPivotActive;
-        public bool layersAffectMassCenter;
-        public Vector3 bodyPosition;
-        public Quaternion bodyRotation = Quaternion.identity;
-        public Vector3 lookAtPosition { get; private set; }
-        public float lookAtWeight { get; private set; }
 
         public RuntimeAnimatorController runtimeAnimatorController
         {
@@ -322,63 +193,9 @@ namespace UnityEngine
             }
         }
 
-        public bool isHuman => avatar != null && avatar.isHuman && avatar.isValid;
-
-        public bool hasRootMotion => false;
-
-        public bool isOptimizable => false;
-
-        public bool hasBoundPlayables => m_Controller != null;
-
-        public bool isInitialized => m_Initialized || m_Controller != null;
-
-        public float humanScale => isHuman ? 1f : 1f;
-
-        public bool hasTransformHierarchy => true;
-
-        public Vector3 deltaPosition => Vector3.zero;
-
-        public Quaternion deltaRotation => Quaternion.identity;
-
-        public Vector3 velocity => Vector3.zero;
-
-        public Vector3 angularVelocity => Vector3.zero;
-
-        public Vector3 rootPosition
-        {
-            get { return transform.position; }
-            set { transform.position = value; }
-        }
-
-        public Quaternion rootRotation
-        {
-            get { return transform.rotation; }
-            set { transform.rotation = value; }
-        }
-
-        public float playbackTime => 0f;
+        public bool isHuman => avatar != null && avatar.isHuman;
 
         public AnimatorControllerParameter[] parameters => m_Controller != null ? m_Controller.parameters : new AnimatorControllerParameter[0];
-
-        public int parameterCount => parameters.Length;
-
-        public AnimatorControllerParameter GetParameter(int index) { return parameters[index]; }
-
-        public int layerCount => m_Controller != null ? m_Controller.layerNames.Length : 0;
-
-        public string GetLayerName(int layerIndex) { return m_Controller != null ? m_Controller.layerNames[layerIndex] : null; }
-
-        public int GetLayerIndex(string layerName) { return m_Controller != null ? Array.IndexOf(m_Controller.layerNames, layerName) : -1; }
-
-        public float GetLayerWeight(int layerIndex)
-        {
-            return m_LayerWeights.TryGetValue(layerIndex, out float w) ? w : (layerIndex == 0 ? 1f : 0f);
-        }
-
-        public void SetLayerWeight(int layerIndex, float weight)
-        {
-            m_LayerWeights[layerIndex] = Mathf.Clamp01(weight);
-        }
 
         /// <summary>CRC-32 of the UTF-8 name, as Unity's Animator.StringToHash.</summary>
         public static int StringToHash(string name)
@@ -414,21 +231,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) { SetFloat(StringToHash(name), value); }
         public void SetFloat(int id, float value) { m_Floats[id] = value; }
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) { SetFloat(StringToHash(name), value, dampTime, deltaTime); }
-
-        /// <summary>Moves toward the value with a critically damped step, as Unity's damped SetFloat.</summary>
-        public void SetFloat(int id, float value, float dampTime, float deltaTime)
-        {
-            float current = GetFloat(id);
-            if (dampTime <= 0f || deltaTime <= 0f)
-            {
-                m_Floats[id] = value;
-                return;
-            }
-            float t = 1f - (float)Math.Exp(-deltaTime / dampTime);
-            m_Floats[id] = current + (value - current) * t;
-        }
-
         public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
 
         public float GetFloat(int id)
@@ -436,17 +238,6 @@ namespace UnityEngine
             if (m_Floats.TryGetValue(id, out float v)) return v;
             AnimatorControllerParameter p = Declared(id);
             return p != null ? p.defaultFloat : 0f;
-        }
-
-        public void SetInteger(string name, int value) { SetInteger(StringToHash(name), value); }
-        public void SetInteger(int id, int value) { m_Ints[id] = value; }
-        public int GetInteger(string name) { return GetInteger(StringToHash(name)); }
-
-        public int GetInteger(int id)
-        {
-            if (m_Ints.TryGetValue(id, out int v)) return v;
-            AnimatorControllerParameter p = Declared(id);
-            return p != null ? p.defaultInt : 0;
         }
 
         public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
@@ -460,103 +251,25 @@ namespace UnityEngine
             return p != null && p.defaultBool;
         }
 
-        /// <summary>A trigger stays set until ResetTrigger or Rebind (no state machine consumes it here).</summary>
+        /// <summary>A trigger stays set until Rebind (no state machine consumes it here).</summary>
         public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
         public void SetTrigger(int id) { m_Bools[id] = true; }
-        public void ResetTrigger(string name) { ResetTrigger(StringToHash(name)); }
-        public void ResetTrigger(int id) { m_Bools[id] = false; }
 
-        public bool IsParameterControlledByCurve(string name) { return false; }
-        public bool IsParameterControlledByCurve(int id) { return false; }
-
-        public void Play(string stateName) { Play(StringToHash(stateName), -1, float.NegativeInfinity); }
-        public void Play(string stateName, int layer) { Play(StringToHash(stateName), layer, float.NegativeInfinity); }
-        public void Play(string stateName, int layer, float normalizedTime) { Play(StringToHash(stateName), layer, normalizedTime); }
-        public void Play(int stateNameHash) { Play(stateNameHash, -1, float.NegativeInfinity); }
-        public void Play(int stateNameHash, int layer) { Play(stateNameHash, layer, float.NegativeInfinity); }
-
-        public void Play(int stateNameHash, int layer, float normalizedTime)
-        {
-            AdvanceClock();
-            int l = layer < 0 ? 0 : layer;
-            m_LayerState[l] = stateNameHash;
-            m_LayerTime[l] = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * StateLength;
-        }
-
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity)
-        {
-            Play(StringToHash(stateName), layer, float.IsNegativeInfinity(fixedTime) ? fixedTime : fixedTime / StateLength);
-        }
-
-        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = float.NegativeInfinity)
-        {
-            Play(stateNameHash, layer, float.IsNegativeInfinity(fixedTime) ? fixedTime : fixedTime / StateLength);
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration) { CrossFade(StringToHash(stateName), normalizedTransitionDuration, -1, 0f); }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) { CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, 0f); }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset) { CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset); }
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration) { CrossFade(stateHashName, normalizedTransitionDuration, -1, 0f); }
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer) { CrossFade(stateHashName, normalizedTransitionDuration, layer, 0f); }
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset)
-        {
-            Play(stateHashName, layer, normalizedTimeOffset);
-        }
-
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) { CrossFade(StringToHash(stateName), fixedTransitionDuration, -1, 0f); }
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) { CrossFade(StringToHash(stateName), fixedTransitionDuration, layer, 0f); }
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration) { CrossFade(stateHashName, fixedTransitionDuration, -1, 0f); }
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer) { CrossFade(stateHashName, fixedTransitionDuration, layer, 0f); }
-
-        public bool HasState(int layerIndex, int stateID) { return m_LayerState.TryGetValue(layerIndex, out int s) && s == stateID; }
-
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-        {
-            AdvanceClock();
-            m_LayerState.TryGetValue(layerIndex, out int state);
-            m_LayerTime.TryGetValue(layerIndex, out float t);
-            return new AnimatorStateInfo
-            {
-                m_FullPath = state,
-                m_Name = state,
-                m_NormalizedTime = t / StateLength,
-                m_Length = StateLength,
-                m_Speed = speed,
-                m_Loop = false
-            };
-        }
-
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo(); }
-
-        public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex) { return new AnimatorTransitionInfo(); }
-
-        public bool IsInTransition(int layerIndex) { return false; }
-
-        /// <summary>Back to the controller's defaults: parameters, layer weights and state times.</summary>
+        /// <summary>Back to the controller's parameter defaults.</summary>
         public void Rebind()
         {
             ResetState();
-            m_Initialized = true;
         }
 
         private void ResetState()
         {
             m_Floats.Clear();
-            m_Ints.Clear();
             m_Bools.Clear();
-            m_LayerWeights.Clear();
-            m_LayerState.Clear();
-            m_LayerTime.Clear();
-            m_ClockMark = float.NaN;
         }
 
-        /// <summary>Evaluates the animator by deltaTime (state time advances by deltaTime × speed).</summary>
+        /// <summary>Evaluates the animator now (writes the pose; no clip time to advance).</summary>
         public void Update(float deltaTime)
         {
-            AdvanceClock();
-            Advance(deltaTime);
-            m_Initialized = true;
             WritePose();
         }
 
@@ -622,31 +335,6 @@ namespace UnityEngine
             }
         }
 
-        public void WriteDefaultValues() { }
-        public void StopPlayback() { }
-        public void StartPlayback() { }
-        public void ApplyBuiltinRootMotion() { }
-
-        private void Advance(float dt)
-        {
-            var layers = new List<int>(m_LayerTime.Keys);
-            foreach (int l in layers)
-            {
-                m_LayerTime[l] += dt * speed;
-            }
-        }
-
-        // Simulated time passes for an enabled animator's states even without explicit Update calls.
-        private void AdvanceClock()
-        {
-            float now = Time.time;
-            if (!float.IsNaN(m_ClockMark) && now > m_ClockMark && isActiveAndEnabled)
-            {
-                Advance(now - m_ClockMark);
-            }
-            m_ClockMark = now;
-        }
-
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {
             if (humanBoneId < HumanBodyBones.Hips || humanBoneId >= HumanBodyBones.LastBone)
@@ -693,30 +381,6 @@ namespace UnityEngine
                 boneName = boneName.Substring(colon + 1);
             }
             return boneName.Replace(" ", "").Replace("_", "").ToLowerInvariant();
-        }
-
-        public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) { m_IkPositions[goal] = goalPosition; }
-        public Vector3 GetIKPosition(AvatarIKGoal goal) { return m_IkPositions.TryGetValue(goal, out Vector3 v) ? v : Vector3.zero; }
-        public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) { m_IkRotations[goal] = goalRotation; }
-        public Quaternion GetIKRotation(AvatarIKGoal goal) { return m_IkRotations.TryGetValue(goal, out Quaternion q) ? q : Quaternion.identity; }
-        public void SetIKPositionWeight(AvatarIKGoal goal, float value) { m_IkPositionWeights[goal] = Mathf.Clamp01(value); }
-        public float GetIKPositionWeight(AvatarIKGoal goal) { return m_IkPositionWeights.TryGetValue(goal, out float w) ? w : 0f; }
-        public void SetIKRotationWeight(AvatarIKGoal goal, float value) { m_IkRotationWeights[goal] = Mathf.Clamp01(value); }
-        public float GetIKRotationWeight(AvatarIKGoal goal) { return m_IkRotationWeights.TryGetValue(goal, out float w) ? w : 0f; }
-        public void SetLookAtPosition(Vector3 lookAtPosition) { this.lookAtPosition = lookAtPosition; }
-        public void SetLookAtWeight(float weight) { lookAtWeight = Mathf.Clamp01(weight); }
-        public void SetLookAtWeight(float weight, float bodyWeight) { lookAtWeight = Mathf.Clamp01(weight); }
-        public void SetLookAtWeight(float weight, float bodyWeight, float headWeight) { lookAtWeight = Mathf.Clamp01(weight); }
-        public void SetLookAtWeight(float weight, float bodyWeight, float headWeight, float eyesWeight) { lookAtWeight = Mathf.Clamp01(weight); }
-        public void SetLookAtWeight(float weight, float bodyWeight, float headWeight, float eyesWeight, float clampWeight) { lookAtWeight = Mathf.Clamp01(weight); }
-
-        public void SetBoneLocalRotation(HumanBodyBones humanBoneId, Quaternion rotation)
-        {
-            Transform bone = GetBoneTransform(humanBoneId);
-            if (bone != null)
-            {
-                bone.localRotation = rotation;
-            }
         }
     }
 }

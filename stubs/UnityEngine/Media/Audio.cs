@@ -1,82 +1,12 @@
-// Stand-in for Unity's AudioSource, AudioClip, AudioListener and UnityEngine.Audio mixers (see README): playback is tracked on the simulated clock, no sound is made.
+// Stand-in for Unity's AudioSource, AudioClip, AudioListener and UnityEngine.Audio's AudioMixerGroup (see README): playback is tracked on the simulated clock, no sound is made.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
 
 namespace UnityEngine.Audio
 {
-    /// <summary>Unity's mixer asset; stub-only public constructor so code can build one.</summary>
-    public class AudioMixer : Object
-    {
-        private readonly Dictionary<string, float> m_Exposed = new Dictionary<string, float>();
-        private readonly List<AudioMixerGroup> m_Groups = new List<AudioMixerGroup>();
-
-        public AudioMixerGroup outputAudioMixerGroup;
-        public AudioMixerUpdateMode updateMode = AudioMixerUpdateMode.Normal;
-
-        public AudioMixer()
-        {
-            name = "AudioMixer";
-            var master = new AudioMixerGroup { name = "Master" };
-            master.audioMixer = this;
-            m_Groups.Add(master);
-        }
-
-        public bool SetFloat(string name, float value)
-        {
-            m_Exposed[name] = value;
-            return true;
-        }
-
-        public bool GetFloat(string name, out float value)
-        {
-            return m_Exposed.TryGetValue(name, out value);
-        }
-
-        public bool ClearFloat(string name)
-        {
-            return m_Exposed.Remove(name);
-        }
-
-        /// <summary>Stub-only: adds a group under this mixer.</summary>
-        public AudioMixerGroup AddGroup(string groupName)
-        {
-            var group = new AudioMixerGroup { name = groupName };
-            group.audioMixer = this;
-            m_Groups.Add(group);
-            return group;
-        }
-
-        /// <summary>Path match like Unity's: "" or "Master" gives every group whose name contains the sub-path's last part.</summary>
-        public AudioMixerGroup[] FindMatchingGroups(string subPath)
-        {
-            string last = subPath ?? "";
-            int slash = last.LastIndexOf('/');
-            if (slash >= 0)
-            {
-                last = last.Substring(slash + 1);
-            }
-            var result = new List<AudioMixerGroup>();
-            foreach (AudioMixerGroup g in m_Groups)
-            {
-                if (last.Length == 0 || g.name.IndexOf(last, StringComparison.OrdinalIgnoreCase) >= 0)
-                {
-                    result.Add(g);
-                }
-            }
-            return result.ToArray();
-        }
-    }
-
-    public enum AudioMixerUpdateMode
-    {
-        Normal = 0,
-        UnscaledTime = 1
-    }
-
     public class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; internal set; }
     }
 }
 
@@ -89,69 +19,19 @@ namespace UnityEngine
         Custom = 2
     }
 
-    public enum AudioVelocityUpdateMode
-    {
-        Auto = 0,
-        Fixed = 1,
-        Dynamic = 2
-    }
-
-    public enum AudioDataLoadState
-    {
-        Unloaded = 0,
-        Loading = 1,
-        Loaded = 2,
-        Failed = 3
-    }
-
-    public enum AudioClipLoadType
-    {
-        DecompressOnLoad = 0,
-        CompressedInMemory = 1,
-        Streaming = 2
-    }
-
-    public enum AudioSourceCurveType
-    {
-        CustomRolloff = 0,
-        SpatialBlend = 1,
-        ReverbZoneMix = 2,
-        Spread = 3
-    }
-
     /// <summary>Sample data held in memory (interleaved floats), as made by AudioClip.Create.</summary>
     public sealed class AudioClip : Object
     {
-        public delegate void PCMReaderCallback(float[] data);
-
-        public delegate void PCMSetPositionCallback(int position);
-
         private float[] m_Data = new float[0];
-        private PCMReaderCallback m_Reader;
 
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public bool ambisonic => false;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
 
         /// <summary>Seconds: samples / frequency.</summary>
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-        {
-            return Create(name, lengthSamples, channels, frequency, stream, null, null);
-        }
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback)
-        {
-            return Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
-        }
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
         {
             if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
             if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
@@ -162,13 +42,8 @@ namespace UnityEngine
                 samples = lengthSamples,
                 channels = channels,
                 frequency = frequency,
-                m_Data = new float[(long)lengthSamples * channels],
-                m_Reader = pcmreadercallback
+                m_Data = new float[(long)lengthSamples * channels]
             };
-            if (pcmreadercallback != null && !stream)
-            {
-                pcmreadercallback(clip.m_Data);
-            }
             return clip;
         }
 
@@ -203,9 +78,6 @@ namespace UnityEngine
             }
             return true;
         }
-
-        public bool LoadAudioData() { return true; }
-        public bool UnloadAudioData() { return true; }
     }
 
     /// <summary>
@@ -246,8 +118,6 @@ namespace UnityEngine
         private static float s_Volume = 1f;
         private static bool s_Pause;
 
-        public AudioVelocityUpdateMode velocityUpdateMode = AudioVelocityUpdateMode.Auto;
-
         /// <summary>Master volume, clamped to 0..1.</summary>
         public static float volume
         {
@@ -265,26 +135,6 @@ namespace UnityEngine
                 AudioClock.SetPaused(value);
             }
         }
-
-        public static void GetOutputData(float[] samples, int channel)
-        {
-            Array.Clear(samples, 0, samples.Length);
-        }
-
-        public static void GetSpectrumData(float[] samples, int channel, FFTWindow window)
-        {
-            Array.Clear(samples, 0, samples.Length);
-        }
-    }
-
-    public enum FFTWindow
-    {
-        Rectangular = 0,
-        Triangle = 1,
-        Hamming = 2,
-        Hanning = 3,
-        Blackman = 4,
-        BlackmanHarris = 5
     }
 
     /// <summary>
@@ -307,25 +157,14 @@ namespace UnityEngine
         public bool mute;
         public bool playOnAwake = true;
         public float spatialBlend;
-        public bool spatialize;
-        public bool spatializePostEffects;
         public int priority = 128;
         public float minDistance = 1f;
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
         public float dopplerLevel = 1f;
         public float spread;
-        public float panStereo;
-        public float reverbZoneMix = 1f;
-        public bool bypassEffects;
-        public bool bypassListenerEffects;
-        public bool bypassReverbZones;
         public bool ignoreListenerPause;
-        public bool ignoreListenerVolume;
         public AudioMixerGroup outputAudioMixerGroup;
-        public AudioVelocityUpdateMode velocityUpdateMode = AudioVelocityUpdateMode.Auto;
-
-        private readonly Dictionary<AudioSourceCurveType, AnimationCurve> m_Curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
 
         public AudioClip clip
         {
@@ -393,8 +232,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isVirtual => false;
-
         /// <summary>Seconds into the clip (wrapped for a looping clip).</summary>
         public float time
         {
@@ -430,16 +267,6 @@ namespace UnityEngine
         public void Play(ulong delay)
         {
             PlayAt(delay / 44100.0);
-        }
-
-        public void PlayDelayed(float delay)
-        {
-            PlayAt(Math.Max(0f, delay));
-        }
-
-        public void PlayScheduled(double time)
-        {
-            PlayAt(Math.Max(0.0, time - AudioSettings.dspTime));
         }
 
         private void PlayAt(double delay)
@@ -481,16 +308,6 @@ namespace UnityEngine
             }
         }
 
-        public void UnPause()
-        {
-            Settle();
-            if (m_Paused)
-            {
-                m_Paused = false;
-                m_Mark = Now;
-            }
-        }
-
         public void PlayOneShot(AudioClip clip)
         {
             PlayOneShot(clip, 1f);
@@ -509,34 +326,6 @@ namespace UnityEngine
                 return;
             }
             m_OneShotEnds.Add(Now + clip.length / rate);
-        }
-
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { m_Curves[type] = curve; }
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) { return m_Curves.TryGetValue(type, out AnimationCurve c) ? c : null; }
-
-        public void GetOutputData(float[] samples, int channel) { Array.Clear(samples, 0, samples.Length); }
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) { Array.Clear(samples, 0, samples.Length); }
-
-        /// <summary>Like Unity: a temporary "One shot audio" object that plays the clip and is destroyed after it.</summary>
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position)
-        {
-            PlayClipAtPoint(clip, position, 1f);
-        }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            if (clip == null)
-            {
-                return;
-            }
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            AudioSource source = go.AddComponent<AudioSource>();
-            source.clip = clip;
-            source.spatialBlend = 1f;
-            source.volume = volume;
-            source.Play();
-            Object.Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
         }
 
         // A source with playOnAwake starts when it becomes live, like Unity's play-on-enable.
@@ -562,13 +351,5 @@ namespace UnityEngine
                 Play();
             }
         }
-    }
-
-    public static class AudioSettings
-    {
-        public static int outputSampleRate = 48000;
-
-        /// <summary>The audio clock in seconds.</summary>
-        public static double dspTime => AudioClock.Now;
     }
 }

@@ -132,24 +132,6 @@ namespace UnityEngine
             return m_Keys.IndexOf(key);
         }
 
-        public int MoveKey(int index, Keyframe key)
-        {
-            m_Keys.RemoveAt(index);
-            m_Keys.Add(key);
-            Sort();
-            return m_Keys.IndexOf(key);
-        }
-
-        public void RemoveKey(int index)
-        {
-            m_Keys.RemoveAt(index);
-        }
-
-        public void ClearKeys()
-        {
-            m_Keys.Clear();
-        }
-
         public void CopyFrom(AnimationCurve other)
         {
             m_Keys.Clear();

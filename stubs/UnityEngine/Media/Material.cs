@@ -4,21 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FilterMode
-    {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
-    }
-
-    public enum TextureWrapMode
-    {
-        Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
-    }
-
     public enum TextureFormat
     {
         Alpha8 = 1,
@@ -66,11 +51,6 @@ namespace UnityEngine
         public readonly Dictionary<int, Texture> Textures = new Dictionary<int, Texture>();
 
         public bool IsEmpty => Floats.Count == 0 && Ints.Count == 0 && Colors.Count == 0 && Vectors.Count == 0 && Textures.Count == 0;
-
-        public bool Has(int id)
-        {
-            return Floats.ContainsKey(id) || Ints.ContainsKey(id) || Colors.ContainsKey(id) || Vectors.ContainsKey(id) || Textures.ContainsKey(id);
-        }
 
         public void Clear()
         {
@@ -140,8 +120,6 @@ namespace UnityEngine
         private static readonly object s_Lock = new object();
 
         public int renderQueue = 2000;
-        public int maximumLOD = -1;
-        public static int globalMaximumLOD = -1;
 
         public Shader()
         {
@@ -156,8 +134,6 @@ namespace UnityEngine
                 renderQueue = 3000;
             }
         }
-
-        public bool isSupported => true;
 
         public static Shader Find(string name)
         {
@@ -217,28 +193,6 @@ namespace UnityEngine
                 return n.StartsWith("Universal Render Pipeline", StringComparison.Ordinal) || n.StartsWith("HDRP", StringComparison.Ordinal);
             }
         }
-
-        public static void SetGlobalFloat(string name, float value) { SetGlobalFloat(PropertyToID(name), value); }
-        public static void SetGlobalFloat(int nameID, float value) { lock (s_Lock) s_Globals.Floats[nameID] = value; }
-        public static float GetGlobalFloat(string name) { return GetGlobalFloat(PropertyToID(name)); }
-        public static float GetGlobalFloat(int nameID) { lock (s_Lock) return s_Globals.GetFloat(nameID); }
-        public static void SetGlobalInt(string name, int value) { SetGlobalFloat(name, value); }
-        public static int GetGlobalInt(string name) { return (int)GetGlobalFloat(name); }
-        public static void SetGlobalColor(string name, Color value) { SetGlobalColor(PropertyToID(name), value); }
-        public static void SetGlobalColor(int nameID, Color value) { lock (s_Lock) s_Globals.SetColor(nameID, value); }
-        public static Color GetGlobalColor(string name) { return GetGlobalColor(PropertyToID(name)); }
-        public static Color GetGlobalColor(int nameID) { lock (s_Lock) return s_Globals.GetColor(nameID, new Color(0f, 0f, 0f, 0f)); }
-        public static void SetGlobalVector(string name, Vector4 value) { SetGlobalVector(PropertyToID(name), value); }
-        public static void SetGlobalVector(int nameID, Vector4 value) { lock (s_Lock) s_Globals.SetVector(nameID, value); }
-        public static Vector4 GetGlobalVector(string name) { return GetGlobalVector(PropertyToID(name)); }
-        public static Vector4 GetGlobalVector(int nameID) { lock (s_Lock) return s_Globals.GetVector(nameID); }
-        public static void SetGlobalTexture(string name, Texture value) { SetGlobalTexture(PropertyToID(name), value); }
-        public static void SetGlobalTexture(int nameID, Texture value) { lock (s_Lock) s_Globals.Textures[nameID] = value; }
-        public static Texture GetGlobalTexture(string name) { return GetGlobalTexture(PropertyToID(name)); }
-        public static Texture GetGlobalTexture(int nameID) { lock (s_Lock) return s_Globals.Textures.TryGetValue(nameID, out Texture t) ? t : null; }
-        public static void EnableKeyword(string keyword) { lock (s_Lock) s_GlobalKeywords.Add(keyword); }
-        public static void DisableKeyword(string keyword) { lock (s_Lock) s_GlobalKeywords.Remove(keyword); }
-        public static bool IsKeywordEnabled(string keyword) { lock (s_Lock) return s_GlobalKeywords.Contains(keyword); }
     }
 
     public class Material : Object
@@ -339,15 +293,6 @@ namespace UnityEngine
             }
         }
 
-        public bool HasProperty(string name) { return HasProperty(Shader.PropertyToID(name)); }
-        public bool HasProperty(int nameID) { return m_Values.Has(nameID) || nameID == MainColorId; }
-        public bool HasFloat(string name) { return m_Values.Floats.ContainsKey(Shader.PropertyToID(name)); }
-        public bool HasInt(string name) { return HasFloat(name); }
-        public bool HasInteger(string name) { return m_Values.Ints.ContainsKey(Shader.PropertyToID(name)); }
-        public bool HasColor(string name) { return m_Values.Colors.ContainsKey(Shader.PropertyToID(name)); }
-        public bool HasVector(string name) { return m_Values.Vectors.ContainsKey(Shader.PropertyToID(name)); }
-        public bool HasTexture(string name) { return m_Values.Textures.ContainsKey(Shader.PropertyToID(name)); }
-
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
         public void SetFloat(int nameID, float value) { m_Values.Floats[nameID] = value; }
         public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
@@ -358,11 +303,6 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) { SetFloat(nameID, value); }
         public int GetInt(string name) { return (int)GetFloat(name); }
         public int GetInt(int nameID) { return (int)GetFloat(nameID); }
-
-        public void SetInteger(string name, int value) { SetInteger(Shader.PropertyToID(name), value); }
-        public void SetInteger(int nameID, int value) { m_Values.Ints[nameID] = value; }
-        public int GetInteger(string name) { return GetInteger(Shader.PropertyToID(name)); }
-        public int GetInteger(int nameID) { return m_Values.Ints.TryGetValue(nameID, out int v) ? v : 0; }
 
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { m_Values.SetColor(nameID, value); }
@@ -407,37 +347,6 @@ namespace UnityEngine
             m_Values.Vectors[Shader.PropertyToID((Shader.IdToName(nameID) ?? "") + "_ST")] = st;
         }
 
-        public void EnableKeyword(string keyword) { m_Keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
-
-        public void SetOverrideTag(string tag, string val)
-        {
-            if (string.IsNullOrEmpty(val)) m_Tags.Remove(tag);
-            else m_Tags[tag] = val;
-        }
-
-        public string GetTag(string tag, bool searchFallbacks)
-        {
-            return GetTag(tag, searchFallbacks, "");
-        }
-
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue)
-        {
-            return m_Tags.TryGetValue(tag, out string v) ? v : defaultValue;
-        }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat == null)
-            {
-                return;
-            }
-            m_Values.CopyFrom(mat.m_Values);
-            m_Keywords.Clear();
-            foreach (string k in mat.m_Keywords) m_Keywords.Add(k);
-        }
-
         public void Lerp(Material start, Material end, float t)
         {
             foreach (var p in start.m_Values.Floats)
@@ -467,10 +376,6 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) { SetFloat(nameID, value); }
         public int GetInt(string name) { return (int)GetFloat(name); }
         public int GetInt(int nameID) { return (int)GetFloat(nameID); }
-        public void SetInteger(string name, int value) { Values.Ints[Shader.PropertyToID(name)] = value; }
-        public void SetInteger(int nameID, int value) { Values.Ints[nameID] = value; }
-        public int GetInteger(string name) { return Values.Ints.TryGetValue(Shader.PropertyToID(name), out int v) ? v : 0; }
-        public int GetInteger(int nameID) { return Values.Ints.TryGetValue(nameID, out int v) ? v : 0; }
         public void SetColor(string name, Color value) { Values.SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { Values.SetColor(nameID, value); }
         public Color GetColor(string name) { return Values.GetColor(Shader.PropertyToID(name), new Color(0f, 0f, 0f, 0f)); }
@@ -483,23 +388,12 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) { Values.Textures[nameID] = value; }
         public Texture GetTexture(string name) { return Values.Textures.TryGetValue(Shader.PropertyToID(name), out Texture t) ? t : null; }
         public Texture GetTexture(int nameID) { return Values.Textures.TryGetValue(nameID, out Texture t) ? t : null; }
-        public bool HasProperty(string name) { return Values.Has(Shader.PropertyToID(name)); }
-        public bool HasProperty(int nameID) { return Values.Has(nameID); }
-        public bool HasFloat(string name) { return Values.Floats.ContainsKey(Shader.PropertyToID(name)); }
-        public bool HasColor(string name) { return Values.Colors.ContainsKey(Shader.PropertyToID(name)); }
-        public bool HasVector(string name) { return Values.Vectors.ContainsKey(Shader.PropertyToID(name)); }
-        public bool HasTexture(string name) { return Values.Textures.ContainsKey(Shader.PropertyToID(name)); }
     }
 
     public class Texture : Object
     {
         protected int m_Width;
         protected int m_Height;
-
-        public FilterMode filterMode = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
-        public int anisoLevel = 1;
-        public float mipMapBias;
 
         public virtual int width
         {
@@ -518,10 +412,6 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        private Color[] m_Pixels;
-        private static Texture2D s_White;
-        private static Texture2D s_Black;
-
         public TextureFormat format { get; private set; }
         public int mipmapCount { get; private set; }
 
@@ -541,72 +431,9 @@ namespace UnityEngine
             mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
         }
 
-        public static Texture2D whiteTexture => s_White != null ? s_White : (s_White = Solid(Color.white, "UnityWhite"));
-
-        public static Texture2D blackTexture => s_Black != null ? s_Black : (s_Black = Solid(new Color(0f, 0f, 0f, 1f), "UnityBlack"));
-
-        private static Texture2D Solid(Color c, string textureName)
-        {
-            var t = new Texture2D(4, 4) { name = textureName };
-            for (int i = 0; i < 16; i++) t.Pixels[i] = c;
-            return t;
-        }
-
-        private Color[] Pixels => m_Pixels ?? (m_Pixels = new Color[m_Width * m_Height]);
-
-        public Color GetPixel(int x, int y)
-        {
-            if (m_Width == 0 || m_Height == 0) return new Color(0f, 0f, 0f, 0f);
-            x = Math.Clamp(x, 0, m_Width - 1);
-            y = Math.Clamp(y, 0, m_Height - 1);
-            return Pixels[y * m_Width + x];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            Pixels[y * m_Width + x] = color;
-        }
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            return GetPixel((int)(u * m_Width), (int)(v * m_Height));
-        }
-
-        public Color[] GetPixels() { return (Color[])Pixels.Clone(); }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null) return;
-            Array.Copy(colors, Pixels, Math.Min(colors.Length, Pixels.Length));
-        }
-
-        public Color32[] GetPixels32()
-        {
-            Color[] p = Pixels;
-            var result = new Color32[p.Length];
-            for (int i = 0; i < p.Length; i++) result[i] = p[i];
-            return result;
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null) return;
-            Color[] p = Pixels;
-            for (int i = 0; i < Math.Min(colors.Length, p.Length); i++) p[i] = colors[i];
-        }
-
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-
-        public bool Reinitialize(int width, int height)
-        {
-            m_Width = Math.Max(0, width);
-            m_Height = Math.Max(0, height);
-            m_Pixels = null;
-            return true;
-        }
     }
 
     public class RenderTexture : Texture
@@ -616,7 +443,6 @@ namespace UnityEngine
         public int depth;
         public RenderTextureFormat format;
         public int antiAliasing = 1;
-        public bool useMipMap;
         private bool m_Created;
 
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default)
@@ -633,19 +459,12 @@ namespace UnityEngine
 
         public bool Create() { m_Created = true; return true; }
         public void Release() { m_Created = false; }
-        public bool IsCreated() { return m_Created; }
-        public void DiscardContents() { }
-
-        public static RenderTexture GetTemporary(int width, int height) { return new RenderTexture(width, height, 0); }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) { return new RenderTexture(width, height, depthBuffer); }
-        public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.Release(); }
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
 

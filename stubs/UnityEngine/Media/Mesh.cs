@@ -158,37 +158,10 @@ namespace UnityEngine
 
         public int blendShapeCount => m_BlendShapes.Length;
 
-        public string GetBlendShapeName(int shapeIndex) { return m_BlendShapes[shapeIndex]; }
-
-        public int GetBlendShapeIndex(string blendShapeName) { return Array.IndexOf(m_BlendShapes, blendShapeName); }
-
-        /// <summary>Only the shape's name is kept (frames are not needed by anything that reads them back).</summary>
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            if (GetBlendShapeIndex(shapeName) >= 0)
-            {
-                return;
-            }
-            var shapes = new string[m_BlendShapes.Length + 1];
-            Array.Copy(m_BlendShapes, shapes, m_BlendShapes.Length);
-            shapes[m_BlendShapes.Length] = shapeName;
-            m_BlendShapes = shapes;
-        }
-
-        public void ClearBlendShapes() { m_BlendShapes = new string[0]; }
-
         public int[] GetTriangles(int submesh)
         {
             CheckSubMesh(submesh);
             return (int[])m_SubMeshes[submesh].Clone();
-        }
-
-        public int[] GetIndices(int submesh) { return GetTriangles(submesh); }
-
-        public MeshTopology GetTopology(int submesh)
-        {
-            CheckSubMesh(submesh);
-            return m_Topologies[submesh];
         }
 
         public void SetTriangles(int[] triangles, int submesh) { SetTriangles(triangles, submesh, true); }
@@ -237,30 +210,7 @@ namespace UnityEngine
             }
         }
 
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
-        public void SetVertices(List<Vector3> inVertices) { vertices = inVertices != null ? inVertices.ToArray() : null; }
-        public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
-        public void SetNormals(List<Vector3> inNormals) { normals = inNormals != null ? inNormals.ToArray() : null; }
-        public void SetNormals(Vector3[] inNormals) { normals = inNormals; }
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-        public void SetUVs(int channel, List<Vector2> uvs) { SetUVs(channel, uvs != null ? uvs.ToArray() : null); }
-
-        public void SetUVs(int channel, Vector2[] uvs)
-        {
-            if (channel == 0) uv = uvs;
-            else if (channel == 1) uv2 = uvs;
-        }
-
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            if (channel == 0) uvs.AddRange(m_Uv);
-            else if (channel == 1) uvs.AddRange(m_Uv2);
-        }
-
-        public void SetColors(List<Color> inColors) { colors = inColors != null ? inColors.ToArray() : null; }
-        public void SetColors(Color[] inColors) { colors = inColors; }
 
         public void Clear() { Clear(true); }
 
@@ -281,53 +231,6 @@ namespace UnityEngine
         public void RecalculateBounds()
         {
             m_Bounds = MediaMath.PointBounds(m_Vertices, m_Vertices.Length);
-        }
-
-        /// <summary>Area-weighted face normals summed per vertex, then normalised.</summary>
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_Vertices.Length];
-            for (int s = 0; s < m_SubMeshes.Length; s++)
-            {
-                if (m_Topologies[s] != MeshTopology.Triangles)
-                {
-                    continue;
-                }
-                int[] t = m_SubMeshes[s];
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    Vector3 a = m_Vertices[t[i]];
-                    Vector3 face = Vector3.Cross(m_Vertices[t[i + 1]] - a, m_Vertices[t[i + 2]] - a);
-                    n[t[i]] += face;
-                    n[t[i + 1]] += face;
-                    n[t[i + 2]] += face;
-                }
-            }
-            for (int i = 0; i < n.Length; i++)
-            {
-                n[i] = n[i].normalized;
-            }
-            m_Normals = n;
-        }
-
-        public void RecalculateTangents()
-        {
-            var t = new Vector4[m_Vertices.Length];
-            for (int i = 0; i < t.Length; i++)
-            {
-                t[i] = new Vector4(1f, 0f, 0f, 1f);
-            }
-            m_Tangents = t;
-        }
-
-        public void MarkDynamic() { }
-
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable)
-            {
-                m_Readable = false;
-            }
         }
 
         internal Mesh Duplicate(string newName)

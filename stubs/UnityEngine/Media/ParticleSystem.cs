@@ -8,8 +8,6 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
     public enum ParticleSystemCullingMode { Automatic = 0, PauseAndCatchup = 1, Pause = 2, AlwaysSimulate = 3 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemEmitterVelocityMode { Transform = 0, Rigidbody = 1, Custom = 2 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
@@ -54,24 +52,17 @@ namespace UnityEngine
 
             public float Duration = 5f;
             public bool Loop = true;
-            public bool Prewarm;
-            public MinMaxCurve StartDelay = 0f;
             public MinMaxCurve StartLifetime = 5f;
             public MinMaxCurve StartSpeed = 5f;
             public MinMaxCurve StartSize = 1f;
-            public MinMaxCurve StartRotation = 0f;
             public MinMaxGradient StartColor = Color.white;
-            public MinMaxCurve GravityModifier = 0f;
             public float SimulationSpeed = 1f;
             public bool UseUnscaledTime;
             public ParticleSystemSimulationSpace SimulationSpace = ParticleSystemSimulationSpace.Local;
-            public Transform CustomSimulationSpace;
-            public ParticleSystemScalingMode ScalingMode = ParticleSystemScalingMode.Local;
             public bool PlayOnAwake = true;
             public int MaxParticles = 1000;
             public ParticleSystemStopAction StopAction = ParticleSystemStopAction.None;
             public ParticleSystemCullingMode CullingMode = ParticleSystemCullingMode.Automatic;
-            public ParticleSystemEmitterVelocityMode EmitterVelocityMode = ParticleSystemEmitterVelocityMode.Transform;
 
             public bool EmissionEnabled = true;
             public MinMaxCurve RateOverTime = 10f;
@@ -81,7 +72,6 @@ namespace UnityEngine
             public bool ShapeEnabled = true;
             public ParticleSystemShapeType ShapeType = ParticleSystemShapeType.Cone;
             public float Radius = 1f;
-            public float RadiusThickness = 1f;
             public float Angle = 25f;
             public float Arc = 360f;
             public Vector3 ShapePosition;
@@ -93,11 +83,6 @@ namespace UnityEngine
             public MinMaxCurve Size = 1f;
             public bool ColorEnabled;
             public MinMaxGradient ColorOverLifetime = new Gradient();
-            public bool VelocityEnabled;
-            public MinMaxCurve VelocityX = 0f;
-            public MinMaxCurve VelocityY = 0f;
-            public MinMaxCurve VelocityZ = 0f;
-            public ParticleSystemSimulationSpace VelocitySpace = ParticleSystemSimulationSpace.Local;
             public bool NoiseEnabled;
             public MinMaxCurve NoiseStrength = 1f;
             public float NoiseFrequency = 0.5f;
@@ -118,9 +103,6 @@ namespace UnityEngine
         private float m_PlayStart;
         private float m_PausedElapsed;
         private readonly List<float> m_ParticleDeaths = new List<float>();
-
-        public bool useAutoRandomSeed = true;
-        public uint randomSeed;
 
         private float Now => S.UseUnscaledTime ? Time.unscaledTime : Time.time;
 
@@ -146,10 +128,6 @@ namespace UnityEngine
         }
 
         public bool isPlaying { get { Settle(); return m_Playing && !m_Paused; } }
-        public bool isEmitting { get { Settle(); return m_Emitting && !m_Paused; } }
-        public bool isPaused => m_Paused;
-        public bool isStopped { get { Settle(); return !m_Playing && !m_Paused && m_ParticleDeaths.Count == 0; } }
-        public int particleCount { get { Settle(); return m_ParticleDeaths.Count; } }
 
         public float time
         {
@@ -169,8 +147,6 @@ namespace UnityEngine
                 m_PausedElapsed = value;
             }
         }
-
-        public float totalTime => m_Playing || m_Paused ? Math.Max(0f, Elapsed) : 0f;
 
         private List<ParticleSystem> Targets(bool withChildren)
         {
@@ -251,17 +227,6 @@ namespace UnityEngine
             foreach (ParticleSystem ps in Targets(withChildren)) ps.m_ParticleDeaths.Clear();
         }
 
-        public bool IsAlive() { return IsAlive(true); }
-
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Targets(withChildren))
-            {
-                if (ps.isPlaying || ps.particleCount > 0) return true;
-            }
-            return false;
-        }
-
         public void Emit(int count)
         {
             Settle();
@@ -311,7 +276,6 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
         public NoiseModule noise => new NoiseModule(this);
         public LightsModule lights => new LightsModule(this);
         public TrailModule trails => new TrailModule(this);
@@ -324,29 +288,15 @@ namespace UnityEngine
 
             public float duration { get { return m_System.S.Duration; } set { m_System.S.Duration = Math.Max(0.05f, value); } }
             public bool loop { get { return m_System.S.Loop; } set { m_System.S.Loop = value; } }
-            public bool prewarm { get { return m_System.S.Prewarm; } set { m_System.S.Prewarm = value; } }
-            public MinMaxCurve startDelay { get { return m_System.S.StartDelay; } set { m_System.S.StartDelay = value; } }
-            public float startDelayMultiplier { get { return m_System.S.StartDelay.constant; } set { m_System.S.StartDelay = value; } }
             public MinMaxCurve startLifetime { get { return m_System.S.StartLifetime; } set { m_System.S.StartLifetime = value; } }
-            public float startLifetimeMultiplier { get { return m_System.S.StartLifetime.constant; } set { m_System.S.StartLifetime = value; } }
             public MinMaxCurve startSpeed { get { return m_System.S.StartSpeed; } set { m_System.S.StartSpeed = value; } }
-            public float startSpeedMultiplier { get { return m_System.S.StartSpeed.constant; } set { m_System.S.StartSpeed = value; } }
             public MinMaxCurve startSize { get { return m_System.S.StartSize; } set { m_System.S.StartSize = value; } }
-            public float startSizeMultiplier { get { return m_System.S.StartSize.constant; } set { m_System.S.StartSize = value; } }
-            public MinMaxCurve startRotation { get { return m_System.S.StartRotation; } set { m_System.S.StartRotation = value; } }
             public MinMaxGradient startColor { get { return m_System.S.StartColor; } set { m_System.S.StartColor = value; } }
-            public MinMaxCurve gravityModifier { get { return m_System.S.GravityModifier; } set { m_System.S.GravityModifier = value; } }
-            public float gravityModifierMultiplier { get { return m_System.S.GravityModifier.constant; } set { m_System.S.GravityModifier = value; } }
-            public float simulationSpeed { get { return m_System.S.SimulationSpeed; } set { m_System.S.SimulationSpeed = value; } }
-            public bool useUnscaledTime { get { return m_System.S.UseUnscaledTime; } set { m_System.S.UseUnscaledTime = value; } }
             public ParticleSystemSimulationSpace simulationSpace { get { return m_System.S.SimulationSpace; } set { m_System.S.SimulationSpace = value; } }
-            public Transform customSimulationSpace { get { return m_System.S.CustomSimulationSpace; } set { m_System.S.CustomSimulationSpace = value; } }
-            public ParticleSystemScalingMode scalingMode { get { return m_System.S.ScalingMode; } set { m_System.S.ScalingMode = value; } }
             public bool playOnAwake { get { return m_System.S.PlayOnAwake; } set { m_System.S.PlayOnAwake = value; } }
             public int maxParticles { get { return m_System.S.MaxParticles; } set { m_System.S.MaxParticles = Math.Max(0, value); } }
             public ParticleSystemStopAction stopAction { get { return m_System.S.StopAction; } set { m_System.S.StopAction = value; } }
             public ParticleSystemCullingMode cullingMode { get { return m_System.S.CullingMode; } set { m_System.S.CullingMode = value; } }
-            public ParticleSystemEmitterVelocityMode emitterVelocityMode { get { return m_System.S.EmitterVelocityMode; } set { m_System.S.EmitterVelocityMode = value; } }
         }
 
         public struct Burst
@@ -385,9 +335,7 @@ namespace UnityEngine
 
             public bool enabled { get { return m_System.S.EmissionEnabled; } set { m_System.S.EmissionEnabled = value; } }
             public MinMaxCurve rateOverTime { get { return m_System.S.RateOverTime; } set { m_System.S.RateOverTime = value; } }
-            public float rateOverTimeMultiplier { get { return m_System.S.RateOverTime.constant; } set { m_System.S.RateOverTime = value; } }
             public MinMaxCurve rateOverDistance { get { return m_System.S.RateOverDistance; } set { m_System.S.RateOverDistance = value; } }
-            public float rateOverDistanceMultiplier { get { return m_System.S.RateOverDistance.constant; } set { m_System.S.RateOverDistance = value; } }
             public int burstCount
             {
                 get { return m_System.S.Bursts.Length; }
@@ -398,11 +346,6 @@ namespace UnityEngine
                     m_System.S.Bursts = bursts;
                 }
             }
-            public void SetBursts(Burst[] bursts) { m_System.S.Bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0]; }
-            public void SetBursts(Burst[] bursts, int size) { SetBursts(bursts); burstCount = size; }
-            public int GetBursts(Burst[] bursts) { int n = Math.Min(bursts.Length, m_System.S.Bursts.Length); Array.Copy(m_System.S.Bursts, bursts, n); return n; }
-            public Burst GetBurst(int index) { return m_System.S.Bursts[index]; }
-            public void SetBurst(int index, Burst burst) { var b = (Burst[])m_System.S.Bursts.Clone(); b[index] = burst; m_System.S.Bursts = b; }
         }
 
         public struct ShapeModule
@@ -413,7 +356,6 @@ namespace UnityEngine
             public bool enabled { get { return m_System.S.ShapeEnabled; } set { m_System.S.ShapeEnabled = value; } }
             public ParticleSystemShapeType shapeType { get { return m_System.S.ShapeType; } set { m_System.S.ShapeType = value; } }
             public float radius { get { return m_System.S.Radius; } set { m_System.S.Radius = value; } }
-            public float radiusThickness { get { return m_System.S.RadiusThickness; } set { m_System.S.RadiusThickness = value; } }
             public float angle { get { return m_System.S.Angle; } set { m_System.S.Angle = value; } }
             public float arc { get { return m_System.S.Arc; } set { m_System.S.Arc = value; } }
             public Vector3 position { get { return m_System.S.ShapePosition; } set { m_System.S.ShapePosition = value; } }
@@ -429,7 +371,6 @@ namespace UnityEngine
 
             public bool enabled { get { return m_System.S.SizeEnabled; } set { m_System.S.SizeEnabled = value; } }
             public MinMaxCurve size { get { return m_System.S.Size; } set { m_System.S.Size = value; } }
-            public float sizeMultiplier { get { return m_System.S.Size.curveMultiplier; } set { MinMaxCurve c = m_System.S.Size; c.curveMultiplier = value; m_System.S.Size = c; } }
         }
 
         public struct ColorOverLifetimeModule
@@ -439,18 +380,6 @@ namespace UnityEngine
 
             public bool enabled { get { return m_System.S.ColorEnabled; } set { m_System.S.ColorEnabled = value; } }
             public MinMaxGradient color { get { return m_System.S.ColorOverLifetime; } set { m_System.S.ColorOverLifetime = value; } }
-        }
-
-        public struct VelocityOverLifetimeModule
-        {
-            private readonly ParticleSystem m_System;
-            internal VelocityOverLifetimeModule(ParticleSystem system) { m_System = system; }
-
-            public bool enabled { get { return m_System.S.VelocityEnabled; } set { m_System.S.VelocityEnabled = value; } }
-            public MinMaxCurve x { get { return m_System.S.VelocityX; } set { m_System.S.VelocityX = value; } }
-            public MinMaxCurve y { get { return m_System.S.VelocityY; } set { m_System.S.VelocityY = value; } }
-            public MinMaxCurve z { get { return m_System.S.VelocityZ; } set { m_System.S.VelocityZ = value; } }
-            public ParticleSystemSimulationSpace space { get { return m_System.S.VelocitySpace; } set { m_System.S.VelocitySpace = value; } }
         }
 
         public struct NoiseModule
@@ -695,17 +624,7 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode = ParticleSystemRenderMode.Billboard;
         public ParticleSystemSortMode sortMode = ParticleSystemSortMode.None;
         public ParticleSystemRenderSpace alignment = ParticleSystemRenderSpace.View;
-        public float sortingFudge;
-        public float minParticleSize;
-        public float maxParticleSize = 0.5f;
-        public float lengthScale = 2f;
-        public float velocityScale;
-        public float cameraVelocityScale;
-        public float normalDirection = 1f;
         public Vector3 pivot;
         public Mesh mesh;
-        public Material trailMaterial;
-        public bool enableGPUInstancing = true;
-        public bool allowRoll = true;
     }
 }

@@ -21,14 +21,6 @@ namespace UnityEngine.Rendering
         CustomProvided = 4
     }
 
-    public enum ReflectionProbeUsage
-    {
-        Off = 0,
-        BlendProbes = 1,
-        BlendProbesAndSkybox = 2,
-        Simple = 3
-    }
-
     public enum BlendMode
     {
         Zero = 0,
@@ -44,26 +36,6 @@ namespace UnityEngine.Rendering
         OneMinusSrcAlpha = 10
     }
 
-    public enum CompareFunction
-    {
-        Disabled = 0,
-        Never = 1,
-        Less = 2,
-        Equal = 3,
-        LessEqual = 4,
-        Greater = 5,
-        NotEqual = 6,
-        GreaterEqual = 7,
-        Always = 8
-    }
-
-    public enum CullMode
-    {
-        Off = 0,
-        Front = 1,
-        Back = 2
-    }
-
     public enum GraphicsDeviceType
     {
         Direct3D11 = 2,
@@ -74,27 +46,10 @@ namespace UnityEngine.Rendering
         Direct3D12 = 18,
         Vulkan = 21
     }
-
-    public enum RenderQueue
-    {
-        Background = 1000,
-        Geometry = 2000,
-        AlphaTest = 2450,
-        GeometryLast = 2500,
-        Transparent = 3000,
-        Overlay = 4000
-    }
 }
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode
-    {
-        Camera = 0,
-        Object = 1,
-        ForceNoMotion = 2
-    }
-
     public enum SkinQuality
     {
         Auto = 0,
@@ -107,15 +62,6 @@ namespace UnityEngine
     {
         View = 0,
         TransformZ = 1
-    }
-
-    public enum LineTextureMode
-    {
-        Stretch = 0,
-        Tile = 1,
-        DistributePerSegment = 2,
-        RepeatPerSegment = 3,
-        Static = 4
     }
 
     public enum LightType
@@ -142,13 +88,6 @@ namespace UnityEngine
         ForceVertex = 2
     }
 
-    public enum LODFadeMode
-    {
-        None = 0,
-        CrossFade = 1,
-        SpeedTree = 2
-    }
-
     /// <summary>
     /// Material slots live in an array that is replaced, never edited in place, so a shallow copy
     /// made by Instantiate cannot change its source's materials. `material`/`materials` hand out a
@@ -169,26 +108,14 @@ namespace UnityEngine
         public bool forceRenderingOff;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public bool staticShadowCaster;
         public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode = MotionVectorGenerationMode.Object;
-        public bool allowOcclusionWhenDynamic = true;
         public uint renderingLayerMask = 1;
-        public int rendererPriority;
-        public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
-        public int lightmapIndex = -1;
-        public Transform probeAnchor;
 
         public bool enabled
         {
             get { return m_Enabled; }
             set { m_Enabled = value; }
         }
-
-        public bool isVisible => m_Enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
 
         public Material[] sharedMaterials
         {
@@ -253,11 +180,6 @@ namespace UnityEngine
             m_Materials = copy;
         }
 
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
-        public void SetMaterials(List<Material> materials) { sharedMaterials = materials != null ? materials.ToArray() : null; }
-        public void SetSharedMaterials(List<Material> materials) { sharedMaterials = materials != null ? materials.ToArray() : null; }
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null || properties.isEmpty)
@@ -307,11 +229,6 @@ namespace UnityEngine
             properties.Values.CopyFrom(sheet);
         }
 
-        public bool HasPropertyBlock()
-        {
-            return m_Block != null || (m_SlotBlocks != null && m_SlotBlocks.Count > 0);
-        }
-
         /// <summary>World-space box: the local box carried through the transform, unless set.</summary>
         public Bounds bounds
         {
@@ -340,9 +257,6 @@ namespace UnityEngine
             }
         }
 
-        public void ResetBounds() { m_HasBoundsOverride = false; }
-        public void ResetLocalBounds() { m_HasLocalBoundsOverride = false; }
-
         internal virtual Bounds DefaultLocalBounds()
         {
             return new Bounds(Vector3.zero, Vector3.zero);
@@ -363,9 +277,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams;
-        public int subMeshStartIndex => 0;
-
         internal override Bounds DefaultLocalBounds()
         {
             MeshFilter filter = GetComponent<MeshFilter>();
@@ -418,7 +329,6 @@ namespace UnityEngine
 
         public Transform rootBone;
         public bool updateWhenOffscreen;
-        public bool skinnedMotionVectors = true;
         public SkinQuality quality = SkinQuality.Auto;
 
         public Mesh sharedMesh
@@ -448,20 +358,6 @@ namespace UnityEngine
             Array.Copy(m_BlendWeights, weights, m_BlendWeights.Length);
             weights[index] = value;
             m_BlendWeights = weights;
-        }
-
-        public void BakeMesh(Mesh mesh)
-        {
-            BakeMesh(mesh, false);
-        }
-
-        public void BakeMesh(Mesh mesh, bool useScale)
-        {
-            if (mesh == null || m_Mesh == null)
-            {
-                return;
-            }
-            mesh.CopyFrom(m_Mesh);
         }
 
         internal override Bounds DefaultLocalBounds()
@@ -574,21 +470,13 @@ namespace UnityEngine
         public float minVertexDistance = 0.1f;
         public bool autodestruct;
         public bool emitting = true;
-        public int numCapVertices;
-        public int numCornerVertices;
         public LineAlignment alignment = LineAlignment.View;
-        public LineTextureMode textureMode = LineTextureMode.Stretch;
-        public bool generateLightingData;
-        public float shadowBias;
 
         // Style values are copied on set and on get, as Unity does for its curve/gradient properties.
         public float widthMultiplier { get { return m_Style.WidthMultiplier; } set { Restyle().WidthMultiplier = value; } }
-        public float startWidth { get { return m_Style.StartWidth; } set { Restyle().StartWidth = value; } }
-        public float endWidth { get { return m_Style.EndWidth; } set { Restyle().EndWidth = value; } }
         public AnimationCurve widthCurve { get { return MediaLineStyle.CopyCurve(m_Style.WidthCurve); } set { Restyle().WidthCurve = MediaLineStyle.CopyCurve(value); } }
         public Gradient colorGradient { get { return MediaLineStyle.CopyGradient(m_Style.ColorGradient); } set { Restyle().ColorGradient = MediaLineStyle.CopyGradient(value); } }
         public Color startColor { get { return m_Style.StartColor; } set { Restyle().StartColor = value; } }
-        public Color endColor { get { return m_Style.EndColor; } set { Restyle().EndColor = value; } }
 
         private MediaLineStyle Restyle()
         {
@@ -606,39 +494,11 @@ namespace UnityEngine
 
         public void Clear() { m_Positions = new Vector3[0]; }
 
-        public Vector3 GetPosition(int index) { return m_Positions[index]; }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Length);
-            Array.Copy(m_Positions, positions, n);
-            return n;
-        }
-
         public void SetPosition(int index, Vector3 position)
         {
             var copy = (Vector3[])m_Positions.Clone();
             copy[index] = position;
             m_Positions = copy;
-        }
-
-        public void AddPosition(Vector3 position)
-        {
-            var copy = new Vector3[m_Positions.Length + 1];
-            Array.Copy(m_Positions, copy, m_Positions.Length);
-            copy[m_Positions.Length] = position;
-            m_Positions = copy;
-        }
-
-        public void AddPositions(Vector3[] positions)
-        {
-            if (positions == null) return;
-            foreach (Vector3 p in positions) AddPosition(p);
-        }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            m_Positions = positions != null ? (Vector3[])positions.Clone() : new Vector3[0];
         }
 
         internal override Bounds ComputeWorldBounds()
@@ -654,20 +514,12 @@ namespace UnityEngine
 
         public bool useWorldSpace = true;
         public bool loop;
-        public int numCapVertices;
-        public int numCornerVertices;
         public LineAlignment alignment = LineAlignment.View;
-        public LineTextureMode textureMode = LineTextureMode.Stretch;
-        public bool generateLightingData;
-        public float shadowBias;
 
         public float widthMultiplier { get { return m_Style.WidthMultiplier; } set { Restyle().WidthMultiplier = value; } }
-        public float startWidth { get { return m_Style.StartWidth; } set { Restyle().StartWidth = value; } }
-        public float endWidth { get { return m_Style.EndWidth; } set { Restyle().EndWidth = value; } }
         public AnimationCurve widthCurve { get { return MediaLineStyle.CopyCurve(m_Style.WidthCurve); } set { Restyle().WidthCurve = MediaLineStyle.CopyCurve(value); } }
         public Gradient colorGradient { get { return MediaLineStyle.CopyGradient(m_Style.ColorGradient); } set { Restyle().ColorGradient = MediaLineStyle.CopyGradient(value); } }
         public Color startColor { get { return m_Style.StartColor; } set { Restyle().StartColor = value; } }
-        public Color endColor { get { return m_Style.EndColor; } set { Restyle().EndColor = value; } }
 
         private MediaLineStyle Restyle()
         {
@@ -704,23 +556,6 @@ namespace UnityEngine
             m_Positions = copy;
         }
 
-        public Vector3 GetPosition(int index) { return m_Positions[index]; }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            if (positions == null) return;
-            var copy = (Vector3[])m_Positions.Clone();
-            Array.Copy(positions, copy, Math.Min(positions.Length, copy.Length));
-            m_Positions = copy;
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Length);
-            Array.Copy(m_Positions, positions, n);
-            return n;
-        }
-
         internal override Bounds ComputeWorldBounds()
         {
             if (m_Positions.Length == 0)
@@ -753,28 +588,15 @@ namespace UnityEngine
 
     public sealed class LODGroup : Component
     {
-        [SerializeField] private LOD[] m_Lods = new LOD[0];
         [SerializeField] private bool m_Enabled = true;
 
-        public Vector3 localReferencePoint;
         public float size = 1f;
-        public LODFadeMode fadeMode = LODFadeMode.None;
-        public bool animateCrossFading;
-        public int ForcedLevel { get; private set; } = -1;
 
         public bool enabled
         {
             get { return m_Enabled; }
             set { m_Enabled = value; }
         }
-
-        public int lodCount => m_Lods.Length;
-
-        public LOD[] GetLODs() { return (LOD[])m_Lods.Clone(); }
-
-        public void SetLODs(LOD[] lods) { m_Lods = lods != null ? (LOD[])lods.Clone() : new LOD[0]; }
-
-        public void ForceLOD(int index) { ForcedLevel = index; }
 
         public void RecalculateBounds() { }
     }
@@ -783,17 +605,8 @@ namespace UnityEngine
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float intensity = 1f;
-        public float bounceIntensity = 1f;
         public float range = 10f;
-        public float spotAngle = 30f;
-        public float innerSpotAngle = 21.8f;
-        public float colorTemperature = 6570f;
-        public bool useColorTemperature;
         public LightShadows shadows = LightShadows.None;
-        public float shadowStrength = 1f;
-        public float shadowBias = 0.05f;
-        public float shadowNormalBias = 0.4f;
         public int cullingMask = -1;
         public uint renderingLayerMask = 1;
         public LightRenderMode renderMode = LightRenderMode.Auto;

@@ -8,7 +8,6 @@ namespace UnityEngine
     public class CharacterController : Collider
     {
         const float Gap = 0.002f;
-        float m_FallSpeed;
 
         public Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
@@ -185,18 +184,12 @@ namespace UnityEngine
             collisionFlags = flags;
             isGrounded = (flags & CollisionFlags.Below) != 0;
             velocity = dt > 0f ? (pos - start) / dt : Vector3.zero;
-            if (isGrounded) m_FallSpeed = 0f;
 
             foreach (Hit h in hits)
             {
                 if (this == null || h.Collider == null) break;
                 ControllerColliderHit info = new ControllerColliderHit();
-                info.m_Controller = this;
-                info.m_Collider = h.Collider;
-                info.m_Point = h.Point;
                 info.m_Normal = h.Normal;
-                info.m_MoveDirection = motion.normalized;
-                info.m_MoveLength = motion.magnitude;
                 try
                 {
                     gameObject.SendMessage("OnControllerColliderHit", info, SendMessageOptions.DontRequireReceiver);
@@ -230,15 +223,6 @@ namespace UnityEngine
             pos = p;
             remaining = new Vector3(0f, remaining.y < 0f ? 0f : remaining.y, 0f) + dir * (acrossLen - go);
             return true;
-        }
-
-        /// <summary>Moves at speed (per second) across the ground; gravity is added while airborne.</summary>
-        public bool SimpleMove(Vector3 speed)
-        {
-            float dt = Time.deltaTime;
-            m_FallSpeed += Physics.gravity.y * dt;
-            Move(new Vector3(speed.x, 0f, speed.z) * dt + Vector3.up * (m_FallSpeed * dt));
-            return isGrounded;
         }
     }
 }

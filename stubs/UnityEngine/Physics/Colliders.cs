@@ -14,10 +14,6 @@ namespace UnityEngine
         }
 
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public bool providesContacts { get; set; }
-        public LayerMask excludeLayers { get; set; }
-        public LayerMask includeLayers { get; set; }
 
         public PhysicsMaterial sharedMaterial
         {
@@ -58,20 +54,6 @@ namespace UnityEngine
         public Vector3 ClosestPoint(Vector3 position)
         {
             return PhysGeo.ClosestPoint(GetShape(), position);
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            Bounds b = bounds;
-            Vector3 min = b.min, max = b.max;
-            return new Vector3(Mathf.Clamp(position.x, min.x, max.x), Mathf.Clamp(position.y, min.y, max.y), Mathf.Clamp(position.z, min.z, max.z));
-        }
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default(RaycastHit);
-            if (!IsLive) return false;
-            return Physics.CastOne(this, ray.origin, ray.origin, 0f, ray.direction, maxDistance, true, out hitInfo);
         }
 
         /// <summary>Enabled, on an active scene object (not a prefab asset), not destroyed.</summary>
@@ -160,7 +142,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         internal override PhysShape GetShape()
         {

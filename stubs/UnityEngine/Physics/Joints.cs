@@ -1,12 +1,10 @@
-// Stand-in for Unity's Joint, CharacterJoint, FixedJoint and the joint limit structs (see README): the
+// Stand-in for Unity's Joint, CharacterJoint and the joint limit structs (see README): the
 // settings are held; Physics.Simulate only keeps a joined body at its distance from the connected body.
 namespace UnityEngine
 {
     public struct SoftJointLimit
     {
         public float limit;
-        public float bounciness;
-        public float contactDistance;
     }
 
     public struct SoftJointLimitSpring
@@ -31,18 +29,8 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 anchor { get; set; }
-        public Vector3 connectedAnchor { get; set; }
-        public Vector3 axis { get; set; } = Vector3.right;
         public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
         public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
-        public Vector3 currentForce => Vector3.zero;
-        public Vector3 currentTorque => Vector3.zero;
 
         internal override void OnAttached()
         {
@@ -59,7 +47,6 @@ namespace UnityEngine
 
     public class CharacterJoint : Joint
     {
-        public Vector3 swingAxis { get; set; } = Vector3.up;
         public SoftJointLimitSpring twistLimitSpring { get; set; }
         public SoftJointLimitSpring swingLimitSpring { get; set; }
         public SoftJointLimit lowTwistLimit { get; set; } = new SoftJointLimit { limit = -20f };
@@ -67,11 +54,5 @@ namespace UnityEngine
         public SoftJointLimit swing1Limit { get; set; } = new SoftJointLimit { limit = 40f };
         public SoftJointLimit swing2Limit { get; set; } = new SoftJointLimit { limit = 40f };
         public bool enableProjection { get; set; }
-        public float projectionDistance { get; set; } = 0.1f;
-        public float projectionAngle { get; set; } = 180f;
-    }
-
-    public class FixedJoint : Joint
-    {
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.Physics (see README): settings, ignore lists and the scene queries
-// (ray, sphere and capsule casts, overlaps, checks) against the live colliders, read from their transforms
+// (ray and sphere casts, sphere overlaps) against the live colliders, read from their transforms
 // at each call. The fixed-step simulation is in PhysicsSimulation.cs.
 using System;
 using System.Collections.Generic;
@@ -15,18 +15,8 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
         /// <summary>Closing speeds below this do not bounce.</summary>
         public static float bounceThreshold { get; set; } = 2f;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static int defaultSolverVelocityIterations { get; set; } = 1;
-        public static float defaultMaxAngularSpeed { get; set; } = 7f;
-        public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
-        public static bool autoSyncTransforms { get; set; }
-        public static bool reuseCollisionCallbacks { get; set; } = true;
-        public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
 
         static readonly List<Collider> s_Colliders = new List<Collider>();
         static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
@@ -66,28 +56,11 @@ namespace UnityEngine
         internal static void Register(Joint j) { if (!s_Joints.Contains(j)) s_Joints.Add(j); }
         internal static void Unregister(Joint j) { s_Joints.Remove(j); }
 
-        public static void SyncTransforms()
-        {
-            // Transforms are read at every query and step, so there is nothing to sync.
-        }
-
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
             if (ReferenceEquals(collider1, null) || ReferenceEquals(collider2, null)) return;
             if (ignore) s_Ignored.Add(new Pair(collider1, collider2));
             else s_Ignored.Remove(new Pair(collider1, collider2));
-        }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
-        {
-            return s_Ignored.Contains(new Pair(collider1, collider2));
-        }
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) return;
-            s_LayerIgnored[layer1 * 32 + layer2] = ignore;
-            s_LayerIgnored[layer2 * 32 + layer1] = ignore;
         }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2)
@@ -226,28 +199,10 @@ namespace UnityEngine
 
         // ---- Raycast ----
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CastFirst(origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, out _);
-        }
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return CastFirst(origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        }
-
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CastFirst(ray.origin, ray.origin, 0f, ray.direction, maxDistance, layerMask, queryTriggerInteraction, out _);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CastFirst(ray.origin, ray.origin, 0f, ray.direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
         }
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
@@ -256,28 +211,10 @@ namespace UnityEngine
             return CastAll(origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
         }
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return CopyHits(CastAll(origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
-        }
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         }
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
@@ -296,28 +233,10 @@ namespace UnityEngine
             return CastFirst(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
         }
 
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CastFirst(ray.origin, ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction, out _);
-        }
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CastFirst(ray.origin, ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        }
-
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return CastAll(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-        }
-
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
@@ -325,41 +244,6 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return CopyHits(CastAll(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
-        }
-
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        // ---- Capsule casts ----
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CastFirst(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, out _);
-        }
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CastFirst(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        }
-
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CastAll(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-        }
-
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CopyHits(CastAll(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
         }
 
         // ---- Overlaps ----
@@ -387,84 +271,10 @@ namespace UnityEngine
             return n;
         }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return OverlapShape(PhysShape.Capsule(position, position, radius), layerMask, queryTriggerInteraction).ToArray();
-        }
-
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return CopyColliders(OverlapShape(PhysShape.Capsule(position, position, radius), layerMask, queryTriggerInteraction), results);
-        }
-
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return OverlapShape(PhysShape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CopyColliders(OverlapShape(PhysShape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction), results);
-        }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return OverlapShape(PhysShape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents)
-        {
-            return OverlapBox(center, halfExtents, Quaternion.identity);
-        }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation,
-            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CopyColliders(OverlapShape(PhysShape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction), results);
-        }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results)
-        {
-            return OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
-        }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return OverlapShape(PhysShape.Capsule(position, position, radius), layerMask, queryTriggerInteraction).Count > 0;
-        }
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return OverlapShape(PhysShape.Capsule(start, end, radius), layerMask, queryTriggerInteraction).Count > 0;
-        }
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return OverlapShape(PhysShape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction).Count > 0;
-        }
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents)
-        {
-            return CheckBox(center, halfExtents, Quaternion.identity);
-        }
-
-        /// <summary>Closest point on the collider if it were placed at position/rotation.</summary>
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-        {
-            Transform t = collider.transform;
-            PhysShape s = collider.GetShape();
-            // Re-express the point relative to the collider's pose, then map the answer to the asked pose.
-            Vector3 onShape = PhysGeo.ClosestPoint(s, t.position + t.rotation * (Quaternion.Inverse(rotation) * (point - position)));
-            Vector3 back = Quaternion.Inverse(t.rotation) * (onShape - t.position);
-            return position + rotation * back;
         }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in helper for Unity's physics (see README): world shapes (capsule/sphere and oriented box) and the
 // distance, overlap, ray and sweep math the queries, the simulation and CharacterController.Move share.
-using System;
 
 namespace UnityEngine
 {
@@ -94,11 +93,6 @@ namespace UnityEngine
             float m = d.magnitude;
             if (m <= s.Radius) return p;
             return c + d * (s.Radius / m);
-        }
-
-        public static float PointDistance(PhysShape s, Vector3 p)
-        {
-            return (ClosestPoint(s, p) - p).magnitude;
         }
 
         /// <summary>For a point inside (or touching) the shape: the way out and how deep it is.</summary>

@@ -33,7 +33,6 @@ namespace UnityEngine
         {
             public Collider A;
             public Collider B;
-            public Vector3 Point;
             public Vector3 Normal;
             public Vector3 RelativeVelocity;
             public Vector3 Impulse;
@@ -136,7 +135,7 @@ namespace UnityEngine
                     float best = float.MaxValue;
                     int bestIndex = -1;
                     BodySphere bestSphere = null;
-                    Vector3 bestNormal = Vector3.zero, bestPoint = Vector3.zero;
+                    Vector3 bestNormal = Vector3.zero;
                     foreach (BodySphere sp in st.Spheres)
                     {
                         Vector3 c = st.Pos + sp.Offset;
@@ -144,11 +143,11 @@ namespace UnityEngine
                         {
                             if (!obstacle[i] || !RayTouchesBounds(bounds[i], sp.Radius + 1e-3f, c, dir, len)) continue;
                             if (!CanCollide(sp.Collider, live[i])) continue;
-                            if (!PhysGeo.Sweep(shapes[i], c, c, sp.Radius, dir, len, out float dist, out Vector3 point, out Vector3 normal, out bool inside))
+                            if (!PhysGeo.Sweep(shapes[i], c, c, sp.Radius, dir, len, out float dist, out _, out Vector3 normal, out bool inside))
                                 continue;
                             if (inside)
                             {
-                                PhysGeo.Penetration(shapes[i], c, c, sp.Radius, out normal, out _, out point);
+                                PhysGeo.Penetration(shapes[i], c, c, sp.Radius, out normal, out _, out _);
                                 if (Vector3.Dot(st.V - OtherVelocity(live[i], owners[i]), normal) >= 0f) continue;
                                 dist = 0f;
                             }
@@ -158,7 +157,6 @@ namespace UnityEngine
                                 bestIndex = i;
                                 bestSphere = sp;
                                 bestNormal = normal;
-                                bestPoint = point;
                             }
                         }
                     }
@@ -170,7 +168,7 @@ namespace UnityEngine
                     float move = Mathf.Max(0f, best - 1e-4f);
                     st.Pos += dir * move;
                     timeLeft -= timeLeft * (move / len);
-                    Resolve(st, bestSphere, live[bestIndex], owners[bestIndex], bestNormal, bestPoint, contacts);
+                    Resolve(st, bestSphere, live[bestIndex], owners[bestIndex], bestNormal, contacts);
                 }
 
                 if (st.W.sqrMagnitude > 1e-12f)
@@ -191,10 +189,10 @@ namespace UnityEngine
                         Vector3 c = st.Pos + sp.Offset;
                         if (!BoundsOverlap(bounds[i], new Bounds(c, Vector3.one * (2f * (sp.Radius + Margin))))) continue;
                         if (!CanCollide(sp.Collider, live[i])) continue;
-                        if (!PhysGeo.Penetration(shapes[i], c, c, sp.Radius + Margin, out Vector3 normal, out float depth, out Vector3 point)) continue;
+                        if (!PhysGeo.Penetration(shapes[i], c, c, sp.Radius + Margin, out Vector3 normal, out float depth, out _)) continue;
                         float push = depth - Margin;
                         if (push > 0f) st.Pos += normal * push;
-                        Resolve(st, sp, live[i], owners[i], normal, point, contacts);
+                        Resolve(st, sp, live[i], owners[i], normal, contacts);
                     }
                 }
             }
@@ -233,7 +231,7 @@ namespace UnityEngine
                                 sb.V -= nrm * (j * sb.InvMass);
                                 impulse = nrm * j;
                             }
-                            AddContact(contacts, pa.Collider, pb.Collider, cb + nrm * pb.Radius, nrm, rel, impulse);
+                            AddContact(contacts, pa.Collider, pb.Collider, nrm, rel, impulse);
                         }
                     }
                 }
@@ -316,7 +314,7 @@ namespace UnityEngine
         /// Contact of a dynamic body's sphere with a non-dynamic collider (normal points toward the body):
         /// bounce along the normal (none under bounceThreshold), Coulomb friction that turns sliding into rolling.
         /// </summary>
-        static void Resolve(BodyState st, BodySphere sp, Collider other, Rigidbody otherBody, Vector3 normal, Vector3 point,
+        static void Resolve(BodyState st, BodySphere sp, Collider other, Rigidbody otherBody, Vector3 normal,
             Dictionary<Pair, Contact> contacts)
         {
             Vector3 rel = st.V - OtherVelocity(other, otherBody);
@@ -336,10 +334,10 @@ namespace UnityEngine
                 ApplyConstraints(st);
                 impulse = (dvn + dvt) * st.Body.mass;
             }
-            AddContact(contacts, sp.Collider, other, point, normal, rel, impulse);
+            AddContact(contacts, sp.Collider, other, normal, rel, impulse);
         }
 
-        static void AddContact(Dictionary<Pair, Contact> contacts, Collider a, Collider b, Vector3 point, Vector3 normal,
+        static void AddContact(Dictionary<Pair, Contact> contacts, Collider a, Collider b, Vector3 normal,
             Vector3 rel, Vector3 impulse)
         {
             Pair key = new Pair(a, b);
@@ -347,7 +345,6 @@ namespace UnityEngine
             Contact c = new Contact();
             c.A = a;
             c.B = b;
-            c.Point = point;
             c.Normal = normal;
             c.RelativeVelocity = rel;
             c.Impulse = impulse;
@@ -418,19 +415,12 @@ namespace UnityEngine
             if (rb != null && !ReferenceEquals(rb.gameObject, go)) Send(rb.gameObject, message, arg);
         }
 
-        static Collision MakeCollision(Collider self, Collider other, Vector3 point, Vector3 normal, Vector3 rel, Vector3 impulse)
+        static Collision MakeCollision(Vector3 normal, Vector3 rel)
         {
             Collision col = new Collision();
-            col.m_Collider = other;
-            col.m_Rigidbody = other.attachedRigidbody;
             col.m_RelativeVelocity = rel;
-            col.m_Impulse = impulse;
             ContactPoint cp = new ContactPoint();
-            cp.m_Point = point;
             cp.m_Normal = normal;
-            cp.m_Impulse = impulse;
-            cp.m_This = self;
-            cp.m_Other = other;
             col.m_Contacts = new[] { cp };
             return col;
         }
@@ -438,9 +428,9 @@ namespace UnityEngine
         static void SendCollision(Contact c, string message)
         {
             if (c.A == null || c.B == null) return;
-            SendBoth(c.A, message, MakeCollision(c.A, c.B, c.Point, c.Normal, c.RelativeVelocity, c.Impulse));
+            SendBoth(c.A, message, MakeCollision(c.Normal, c.RelativeVelocity));
             if (c.A == null || c.B == null) return;
-            SendBoth(c.B, message, MakeCollision(c.B, c.A, c.Point, -c.Normal, -c.RelativeVelocity, -c.Impulse));
+            SendBoth(c.B, message, MakeCollision(-c.Normal, -c.RelativeVelocity));
         }
 
         static void SendCollisionMessages(Dictionary<Pair, Contact> contacts)

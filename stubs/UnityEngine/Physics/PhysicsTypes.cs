@@ -1,7 +1,6 @@
 // Stand-in for Unity's physics value types and enums (see README): RaycastHit, ContactPoint, Collision,
 // ControllerColliderHit, PhysicsMaterial, ForceMode, RigidbodyConstraints and the other physics enums.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -70,13 +69,6 @@ namespace UnityEngine
         Maximum = 3
     }
 
-    public enum SimulationMode
-    {
-        FixedUpdate = 0,
-        Update = 1,
-        Script = 2
-    }
-
     public class PhysicsMaterial : Object
     {
         public float dynamicFriction = 0.6f;
@@ -140,82 +132,31 @@ namespace UnityEngine
                 return m_Collider != null ? m_Collider.transform : null;
             }
         }
-        public int triangleIndex => -1;
-        public Vector3 barycentricCoordinate => Vector3.zero;
-        public Vector2 textureCoord => Vector2.zero;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
     }
 
     public struct ContactPoint
     {
-        internal Vector3 m_Point;
         internal Vector3 m_Normal;
-        internal Vector3 m_Impulse;
-        internal float m_Separation;
-        internal Collider m_This;
-        internal Collider m_Other;
 
-        public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
-        public Vector3 impulse => m_Impulse;
-        public float separation => m_Separation;
-        public Collider thisCollider => m_This;
-        public Collider otherCollider => m_Other;
     }
 
     /// <summary>What one side of a contact pair receives in OnCollisionEnter/Stay/Exit.</summary>
     public class Collision
     {
-        internal Collider m_Collider;
-        internal Rigidbody m_Rigidbody;
         internal ContactPoint[] m_Contacts = new ContactPoint[0];
         internal Vector3 m_RelativeVelocity;
-        internal Vector3 m_Impulse;
 
-        public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Rigidbody;
-        public Component body => m_Rigidbody;
-        public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
-        public Transform transform => m_Rigidbody != null ? m_Rigidbody.transform : (m_Collider != null ? m_Collider.transform : null);
         /// <summary>This body's velocity minus the other's, before the contact was solved.</summary>
         public Vector3 relativeVelocity => m_RelativeVelocity;
-        public Vector3 impulse => m_Impulse;
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
         public int contactCount => m_Contacts.Length;
         public ContactPoint GetContact(int index) => m_Contacts[index];
-
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = Math.Min(contacts.Length, m_Contacts.Length);
-            Array.Copy(m_Contacts, contacts, n);
-            return n;
-        }
-
-        public int GetContacts(List<ContactPoint> contacts)
-        {
-            contacts.Clear();
-            contacts.AddRange(m_Contacts);
-            return m_Contacts.Length;
-        }
     }
 
     public class ControllerColliderHit
     {
-        internal CharacterController m_Controller;
-        internal Collider m_Collider;
-        internal Vector3 m_Point;
         internal Vector3 m_Normal;
-        internal Vector3 m_MoveDirection;
-        internal float m_MoveLength;
 
-        public CharacterController controller => m_Controller;
-        public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
-        public Vector3 moveDirection => m_MoveDirection;
-        public float moveLength => m_MoveLength;
     }
 }

@@ -1,50 +1,18 @@
-// Stand-in for Unity's UnityEngine.EventSystems (EventSystem, input modules, handler interfaces, event data)
+// Stand-in for Unity's UnityEngine.EventSystems (EventSystem, StandaloneInputModule, ISubmitHandler, event data)
 // (see README): EventSystem.current is the first enabled one; it keeps the selected object, and its input
-// module sends Submit/Cancel (legacy buttons) to the selected object's ISubmitHandler/ICancelHandler.
-using System;
+// module sends Submit (legacy button) to the selected object's ISubmitHandler.
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem)
         {
-            currentInputModule = eventSystem != null ? eventSystem.currentInputModule : null;
         }
-
-        public BaseInputModule currentInputModule { get; }
-        public GameObject selectedObject { get; set; }
-        public bool used { get; private set; }
-        public void Use() { used = true; }
-        public void Reset() { used = false; }
-    }
-
-    public class PointerEventData : BaseEventData
-    {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-
-        public InputButton button { get; set; }
-        public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public int clickCount { get; set; } = 1;
-        public float clickTime { get; set; }
-        public int pointerId { get; set; } = -1;
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerEnter { get; set; }
     }
 
     public abstract class UIBehaviour : MonoBehaviour
@@ -60,18 +28,11 @@ namespace UnityEngine.EventSystems
         public abstract void Process();
     }
 
-    public abstract class PointerInputModule : BaseInputModule
-    {
-    }
-
-    public class StandaloneInputModule : PointerInputModule
+    public class StandaloneInputModule : BaseInputModule
     {
         public string submitButton = "Submit";
-        public string cancelButton = "Cancel";
-        public string horizontalAxis = "Horizontal";
-        public string verticalAxis = "Vertical";
 
-        /// <summary>Submit/Cancel go to the selected object's handlers, as in Unity.</summary>
+        /// <summary>Submit goes to the selected object's handlers, as in Unity.</summary>
         public override void Process()
         {
             EventSystem es = GetComponent<EventSystem>();
@@ -80,20 +41,11 @@ namespace UnityEngine.EventSystems
             {
                 return;
             }
-            var data = new BaseEventData(es) { selectedObject = selected };
             if (Input.ButtonKeys.ContainsKey(submitButton) && Input.GetButtonDown(submitButton))
             {
-                ExecuteEvents.Execute<ISubmitHandler>(selected, data, (h, d) => h.OnSubmit(d));
-            }
-            if (Input.ButtonKeys.ContainsKey(cancelButton) && Input.GetButtonDown(cancelButton))
-            {
-                ExecuteEvents.Execute<ICancelHandler>(selected, data, (h, d) => h.OnCancel(d));
+                ExecuteEvents.Execute<ISubmitHandler>(selected, new BaseEventData(es), (h, d) => h.OnSubmit(d));
             }
         }
-    }
-
-    public abstract class BaseRaycaster : UIBehaviour
-    {
     }
 
     public static class ExecuteEvents
@@ -125,7 +77,6 @@ namespace UnityEngine.EventSystems
         static readonly List<EventSystem> s_Systems = new List<EventSystem>();
 
         GameObject m_Selected;
-        bool m_Selecting;
 
         public static EventSystem current
         {
@@ -134,19 +85,11 @@ namespace UnityEngine.EventSystems
                 s_Systems.RemoveAll(s => s == null);
                 return s_Systems.Count > 0 ? s_Systems[0] : null;
             }
-            set
-            {
-                s_Systems.Remove(value);
-                if (value != null) s_Systems.Insert(0, value);
-            }
         }
 
         public GameObject firstSelectedGameObject;
-        public bool sendNavigationEvents = true;
-        public int pixelDragThreshold = 10;
 
         public GameObject currentSelectedGameObject => m_Selected;
-        public bool alreadySelecting => m_Selecting;
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
 
         protected virtual void OnEnable()
@@ -182,43 +125,7 @@ namespace UnityEngine.EventSystems
 
         public void SetSelectedGameObject(GameObject selected)
         {
-            SetSelectedGameObject(selected, new BaseEventData(this));
-        }
-
-        /// <summary>Deselects the old object (IDeselectHandler) and selects the new one (ISelectHandler).</summary>
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
-        {
-            if (m_Selecting)
-            {
-                Debug.LogError("Attempting to select " + selected + "while already selecting an object.");
-                return;
-            }
-            if (selected == m_Selected)
-            {
-                return;
-            }
-            m_Selecting = true;
-            try
-            {
-                ExecuteEvents.Execute<IDeselectHandler>(m_Selected, pointer, (h, d) => h.OnDeselect(d));
-                m_Selected = selected;
-                ExecuteEvents.Execute<ISelectHandler>(m_Selected, pointer, (h, d) => h.OnSelect(d));
-            }
-            finally
-            {
-                m_Selecting = false;
-            }
-        }
-
-        /// <summary>Nothing is rendered, so no pointer is ever over a UI object.</summary>
-        public bool IsPointerOverGameObject()
-        {
-            return false;
-        }
-
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            return false;
+            m_Selected = selected;
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's legacy input (Input, KeyCode, Cursor, CursorLockMode) (see README): keys share their
 // state with the InputSystem devices (Input.Press(KeyCode.Space) also presses Keyboard.current.spaceKey);
-// stub-only Input.Press/Release/SetAxis drive it; GetKeyDown is true in the next frame only.
+// stub-only Input.Press/Release drive it; GetKeyDown is true in the next frame only.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
@@ -48,7 +48,6 @@ namespace UnityEngine
     public static class Input
     {
         static readonly Dictionary<KeyCode, ButtonControl> s_OtherKeys = new Dictionary<KeyCode, ButtonControl>();
-        static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
 
         /// <summary>
         /// Stub-only: the Input Manager's buttons, name to keys (the project's InputManager asset is not in the
@@ -65,23 +64,6 @@ namespace UnityEngine
             { "Shop Menu", new[] { KeyCode.Tab } },
         };
 
-        public static bool mousePresent => true;
-        public static bool touchSupported => false;
-        public static int touchCount => 0;
-        public static string inputString = "";
-        public static bool simulateMouseWithTouches = true;
-
-        public static Vector3 mousePosition
-        {
-            get
-            {
-                Vector2 p = Mouse.current.position.ReadValue();
-                return new Vector3(p.x, p.y, 0f);
-            }
-        }
-
-        public static Vector2 mouseScrollDelta => Mouse.current.scroll.ReadValue();
-
         /// <summary>The control that holds this key's state (shared with Keyboard.current / Mouse.current).</summary>
         static ButtonControl Control(KeyCode key)
         {
@@ -91,21 +73,6 @@ namespace UnityEngine
             {
                 case KeyCode.Mouse0: return Mouse.current.leftButton;
                 case KeyCode.Mouse1: return Mouse.current.rightButton;
-                case KeyCode.Mouse2: return Mouse.current.middleButton;
-                case KeyCode.Mouse3: return Mouse.current.backButton;
-                case KeyCode.Mouse4: return Mouse.current.forwardButton;
-            }
-            Gamepad pad = Gamepad.current;
-            if (pad != null)
-            {
-                switch (key)
-                {
-                    case KeyCode.JoystickButton0: return pad.buttonSouth;
-                    case KeyCode.JoystickButton1: return pad.buttonEast;
-                    case KeyCode.JoystickButton2: return pad.buttonWest;
-                    case KeyCode.JoystickButton3: return pad.buttonNorth;
-                    case KeyCode.JoystickButton7: return pad.startButton;
-                }
             }
             if (!s_OtherKeys.TryGetValue(key, out ButtonControl b))
             {
@@ -164,81 +131,27 @@ namespace UnityEngine
             return Key.None;
         }
 
-        /// <summary>Stub-only: holds a key (or mouse/joystick button) down from the next frame on.</summary>
+        /// <summary>Stub-only: holds a key (or mouse button) down from the next frame on.</summary>
         public static void Press(KeyCode key)
         {
             Control(key).Press();
         }
 
-        /// <summary>Stub-only: lets a key go; GetKeyUp is true in the next frame.</summary>
+        /// <summary>Stub-only: lets a key go.</summary>
         public static void Release(KeyCode key)
         {
             Control(key).Release();
         }
 
-        /// <summary>Stub-only: fixes an axis value (e.g. "Mouse X") until ClearAxis/ResetInputAxes.</summary>
-        public static void SetAxis(string axisName, float value)
-        {
-            s_Axes[axisName] = value;
-        }
-
-        /// <summary>Stub-only: drops a SetAxis value so the axis is read from keys/devices again.</summary>
-        public static void ClearAxis(string axisName)
-        {
-            s_Axes.Remove(axisName);
-        }
-
-        /// <summary>Stub-only: releases everything on keyboard, mouse and other keys and clears axes.</summary>
+        /// <summary>Stub-only: releases everything on keyboard, mouse and other keys.</summary>
         public static void ResetAll()
         {
             Keyboard.current.ResetState();
             Mouse.current.ResetState();
             foreach (ButtonControl b in s_OtherKeys.Values) b.Release();
-            s_Axes.Clear();
-            inputString = "";
         }
 
-        public static bool GetKey(KeyCode key) { return key != KeyCode.None && Control(key).isPressed; }
         public static bool GetKeyDown(KeyCode key) { return key != KeyCode.None && Control(key).wasPressedThisFrame; }
-        public static bool GetKeyUp(KeyCode key) { return key != KeyCode.None && Control(key).wasReleasedThisFrame; }
-        public static bool GetKey(string name) { return GetKey(ParseKey(name)); }
-        public static bool GetKeyDown(string name) { return GetKeyDown(ParseKey(name)); }
-        public static bool GetKeyUp(string name) { return GetKeyUp(ParseKey(name)); }
-
-        static KeyCode ParseKey(string name)
-        {
-            if (string.IsNullOrEmpty(name)) throw new ArgumentException("Input Key named: " + name + " is unknown");
-            string n = name.Trim().ToLowerInvariant();
-            if (n.Length == 1 && n[0] >= 'a' && n[0] <= 'z') return KeyCode.A + (n[0] - 'a');
-            if (n.Length == 1 && n[0] >= '0' && n[0] <= '9') return KeyCode.Alpha0 + (n[0] - '0');
-            switch (n)
-            {
-                case "space": return KeyCode.Space;
-                case "return": case "enter": return KeyCode.Return;
-                case "escape": return KeyCode.Escape;
-                case "tab": return KeyCode.Tab;
-                case "left shift": return KeyCode.LeftShift;
-                case "right shift": return KeyCode.RightShift;
-                case "left ctrl": return KeyCode.LeftControl;
-                case "right ctrl": return KeyCode.RightControl;
-                case "left alt": return KeyCode.LeftAlt;
-                case "right alt": return KeyCode.RightAlt;
-                case "up": return KeyCode.UpArrow;
-                case "down": return KeyCode.DownArrow;
-                case "left": return KeyCode.LeftArrow;
-                case "right": return KeyCode.RightArrow;
-                case "backspace": return KeyCode.Backspace;
-                case "mouse 0": return KeyCode.Mouse0;
-                case "mouse 1": return KeyCode.Mouse1;
-                case "mouse 2": return KeyCode.Mouse2;
-            }
-            if (Enum.TryParse(name, true, out KeyCode parsed)) return parsed;
-            throw new ArgumentException("Input Key named: " + name + " is unknown");
-        }
-
-        public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
 
         static KeyCode[] Buttons(string buttonName)
         {
@@ -246,89 +159,10 @@ namespace UnityEngine
             throw new ArgumentException("Input Button " + buttonName + " is not setup.");
         }
 
-        public static bool GetButton(string buttonName)
-        {
-            foreach (KeyCode k in Buttons(buttonName)) if (GetKey(k)) return true;
-            return false;
-        }
-
         public static bool GetButtonDown(string buttonName)
         {
             foreach (KeyCode k in Buttons(buttonName)) if (GetKeyDown(k)) return true;
             return false;
-        }
-
-        public static bool GetButtonUp(string buttonName)
-        {
-            foreach (KeyCode k in Buttons(buttonName)) if (GetKeyUp(k)) return true;
-            return false;
-        }
-
-        static float KeyAxis(KeyCode positive, KeyCode altPositive, KeyCode negative, KeyCode altNegative)
-        {
-            float v = 0f;
-            if (GetKey(positive) || GetKey(altPositive)) v += 1f;
-            if (GetKey(negative) || GetKey(altNegative)) v -= 1f;
-            return v;
-        }
-
-        /// <summary>SetAxis value if any; else keys/left stick (Horizontal, Vertical), mouse delta (Mouse X/Y), scroll.</summary>
-        public static float GetAxis(string axisName)
-        {
-            if (s_Axes.TryGetValue(axisName, out float fixedValue)) return fixedValue;
-            Gamepad pad = Gamepad.current;
-            switch (axisName)
-            {
-                case "Horizontal":
-                {
-                    float k = KeyAxis(KeyCode.D, KeyCode.RightArrow, KeyCode.A, KeyCode.LeftArrow);
-                    return k != 0f || pad == null ? k : pad.leftStick.ReadValue().x;
-                }
-                case "Vertical":
-                {
-                    float k = KeyAxis(KeyCode.W, KeyCode.UpArrow, KeyCode.S, KeyCode.DownArrow);
-                    return k != 0f || pad == null ? k : pad.leftStick.ReadValue().y;
-                }
-                case "Mouse X": return Mouse.current.delta.ReadValue().x * 0.1f;
-                case "Mouse Y": return Mouse.current.delta.ReadValue().y * 0.1f;
-                case "Mouse ScrollWheel": return Mouse.current.scroll.ReadValue().y / 120f;
-            }
-            if (ButtonKeys.ContainsKey(axisName)) return GetButton(axisName) ? 1f : 0f;
-            throw new ArgumentException("Input Axis " + axisName + " is not setup.");
-        }
-
-        public static float GetAxisRaw(string axisName)
-        {
-            float v = GetAxis(axisName);
-            if (axisName == "Horizontal" || axisName == "Vertical") return v > 0f ? 1f : v < 0f ? -1f : 0f;
-            return v;
-        }
-
-        public static bool anyKey
-        {
-            get
-            {
-                if (Keyboard.current.anyKey.isPressed) return true;
-                foreach (KeyCode k in new[] { KeyCode.Mouse0, KeyCode.Mouse1, KeyCode.Mouse2 }) if (GetKey(k)) return true;
-                foreach (ButtonControl b in s_OtherKeys.Values) if (b.isPressed) return true;
-                return false;
-            }
-        }
-
-        public static bool anyKeyDown
-        {
-            get
-            {
-                if (Keyboard.current.anyKey.wasPressedThisFrame) return true;
-                foreach (KeyCode k in new[] { KeyCode.Mouse0, KeyCode.Mouse1, KeyCode.Mouse2 }) if (GetKeyDown(k)) return true;
-                foreach (ButtonControl b in s_OtherKeys.Values) if (b.wasPressedThisFrame) return true;
-                return false;
-            }
-        }
-
-        public static void ResetInputAxes()
-        {
-            s_Axes.Clear();
         }
     }
 }

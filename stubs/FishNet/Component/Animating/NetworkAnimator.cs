@@ -11,8 +11,6 @@ namespace FishNet.Component.Animating
         [SerializeField]
         private Animator _animator;
 
-        public Animator Animator => _animator;
-
         public void SetAnimator(Animator animator)
         {
             _animator = animator;

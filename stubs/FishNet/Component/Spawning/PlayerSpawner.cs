@@ -1,7 +1,6 @@
 // Replacement for FishNet's FishNet.Component.Spawning.PlayerSpawner (see README): when a client has loaded the
 // start scenes, the server spawns the player prefab owned by that client, at the next of Spawns (or where the
 // prefab stands). Subscribes in Start, so a spawner disabled before its Start spawns nothing, as in FishNet.
-using System;
 using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Object;
@@ -11,9 +10,6 @@ namespace FishNet.Component.Spawning
 {
     public class PlayerSpawner : MonoBehaviour
     {
-        /// <summary>Raised on the server after a player was spawned.</summary>
-        public event Action<NetworkObject> OnSpawned;
-
         [SerializeField]
         private NetworkObject _playerPrefab;
 
@@ -22,11 +18,6 @@ namespace FishNet.Component.Spawning
 
         private NetworkManager _networkManager;
         private int _nextSpawn;
-
-        public void SetPlayerPrefab(NetworkObject nob)
-        {
-            _playerPrefab = nob;
-        }
 
         private void Start()
         {
@@ -59,7 +50,6 @@ namespace FishNet.Component.Spawning
             SetSpawn(_playerPrefab.transform, out Vector3 position, out Quaternion rotation);
             NetworkObject nob = _networkManager.GetPooledInstantiated(_playerPrefab, position, rotation, true);
             _networkManager.ServerManager.Spawn(nob, conn);
-            OnSpawned?.Invoke(nob);
         }
 
         private void SetSpawn(Transform prefab, out Vector3 position, out Quaternion rotation)

@@ -1,7 +1,6 @@
-// Replacement for FishNet's FishNet.Component.Transforming.NetworkTransform (see README): holds its settings.
-// In one process the host client shows the server's own transform, so nothing is sent or received:
-// Teleport/ForceSend only record the request and OnDataReceived is never raised here.
-using System;
+// Replacement for FishNet's FishNet.Component.Transforming.NetworkTransform (see README): in one process the
+// host client shows the server's own transform, so nothing is sent or received: the settings, Teleport and
+// ForceSend change nothing and OnDataReceived is never raised here.
 using FishNet.Object;
 using UnityEngine;
 
@@ -13,91 +12,26 @@ namespace FishNet.Component.Transforming
         /// <summary>A transform state as sent over the network.</summary>
         public class TransformData
         {
-            public uint Tick;
             public Vector3 Position;
-            public Quaternion Rotation;
-            public Vector3 Scale;
         }
 
         public delegate void DataReceivedChanged(TransformData prev, TransformData next);
 
-        [SerializeField]
-        private bool _synchronizePosition = true;
-        [SerializeField]
-        private bool _synchronizeRotation = true;
-        [SerializeField]
-        private bool _synchronizeScale = true;
-        [SerializeField]
-        private ushort _interpolation = 2;
-
         /// <summary>Raised on a client that receives transform data from the server (a remote client only).</summary>
         public event DataReceivedChanged OnDataReceived;
 
-        public bool SynchronizePosition => _synchronizePosition;
+        public void SetSynchronizePosition(bool value) { }
 
-        public bool SynchronizeRotation => _synchronizeRotation;
+        public void SetSynchronizeRotation(bool value) { }
 
-        public bool SynchronizeScale => _synchronizeScale;
+        public void SetSynchronizeScale(bool value) { }
 
-        public ushort Interpolation => _interpolation;
-
-        /// <summary>Stub-only: Teleport was called since the last send (observers would snap, not blend).</summary>
-        public bool TeleportPending { get; private set; }
-
-        /// <summary>Stub-only: ForceSend was called; the state would go out on the next tick.</summary>
-        public bool ForceSendPending { get; private set; }
-
-        public void SetSynchronizePosition(bool value)
-        {
-            _synchronizePosition = value;
-        }
-
-        public void SetSynchronizeRotation(bool value)
-        {
-            _synchronizeRotation = value;
-        }
-
-        public void SetSynchronizeScale(bool value)
-        {
-            _synchronizeScale = value;
-        }
-
-        public void SetInterpolation(ushort value)
-        {
-            _interpolation = value < 1 ? (ushort)1 : value;
-        }
+        public void SetInterpolation(ushort value) { }
 
         /// <summary>The next state is a teleport: receivers snap to it.</summary>
-        public void Teleport()
-        {
-            TeleportPending = true;
-        }
+        public void Teleport() { }
 
         /// <summary>The current state goes out on the next tick even if unchanged.</summary>
-        public void ForceSend()
-        {
-            ForceSendPending = true;
-        }
-
-        public override void OnStartNetwork()
-        {
-            if (TimeManager != null)
-                TimeManager.OnPostTick += OnPostTick;
-        }
-
-        public override void OnStopNetwork()
-        {
-            if (TimeManager != null)
-                TimeManager.OnPostTick -= OnPostTick;
-        }
-
-        private void OnPostTick()
-        {
-            // The server's send point: with no remote world to update, pending requests are consumed.
-            if (!isActiveAndEnabled || !IsServerInitialized)
-                return;
-            TeleportPending = false;
-            ForceSendPending = false;
-        }
+        public void ForceSend() { }
     }
 }

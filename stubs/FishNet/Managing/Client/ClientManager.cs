@@ -46,8 +46,6 @@ namespace FishNet.Managing.Client
 
         public event Action<ClientConnectionStateArgs> OnClientConnectionState;
 
-        public event Action OnAuthenticated;
-
         /// <summary>Begins connecting to the server in this process; completes in the next frame.</summary>
         public bool StartConnection()
         {
@@ -90,8 +88,6 @@ namespace FishNet.Managing.Client
             Connection = new NetworkConnection(NetworkManager, 0, true);
             Started = true;
             SetState(LocalConnectionState.Started);
-            if (Started)
-                OnAuthenticated?.Invoke();
             return true;
         }
 
@@ -120,7 +116,6 @@ namespace FishNet.Managing.Client
             SetState(LocalConnectionState.Started);
             if (!Started)
                 return;
-            OnAuthenticated?.Invoke();
             foreach (NetworkObject nob in NetworkManager.ServerManager.Objects.Spawned.Values.OrderBy(n => n.ObjectId).ToList())
                 StartObject(nob);
             NetworkManager.SceneManager.ClientLoadedStartScenes(conn, true);

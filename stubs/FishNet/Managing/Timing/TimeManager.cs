@@ -1,6 +1,6 @@
 // Replacement for FishNet's FishNet.Managing.Timing.TimeManager (see README): the network tick. Runs from its
 // own Update while the server or the client is started: unscaled frame time accumulates and every TickDelta
-// (1 / TickRate) raises OnPreTick, OnTick, the physics-simulation events, OnPostTick and advances Tick.
+// (1 / TickRate) raises OnTick, OnPostPhysicsSimulation, OnPostTick and advances Tick.
 using System;
 using FishNet.Managing;
 using UnityEngine;
@@ -16,20 +16,11 @@ namespace FishNet.Managing.Timing
         Disabled = 2
     }
 
-    public enum TickRounding : byte
-    {
-        RoundNearest = 0,
-        RoundDown = 1,
-        RoundUp = 2
-    }
-
     public delegate void PhysicsSimulationDel(float delta);
 
     [DisallowMultipleComponent]
     public sealed class TimeManager : MonoBehaviour
     {
-        public const uint UNSET_TICK = 0;
-
         [SerializeField]
         private ushort _tickRate = 30;
         [SerializeField]
@@ -44,13 +35,9 @@ namespace FishNet.Managing.Timing
         [NonSerialized]
         private NetworkManager _networkManager;
 
-        public event Action OnPreTick;
-
         public event Action OnTick;
 
         public event Action OnPostTick;
-
-        public event PhysicsSimulationDel OnPrePhysicsSimulation;
 
         public event PhysicsSimulationDel OnPostPhysicsSimulation;
 
@@ -63,12 +50,8 @@ namespace FishNet.Managing.Timing
         /// <summary>The network tick, the same on server and host client here.</summary>
         public uint Tick { get; private set; }
 
-        public uint LocalTick { get; private set; }
-
         /// <summary>Round trip to the server in milliseconds: 0 for a client in the server's process.</summary>
         public long RoundTripTime { get; private set; }
-
-        public bool FrameTicked { get; private set; }
 
         public PhysicsMode PhysicsMode => _physicsMode;
 
@@ -105,25 +88,6 @@ namespace FishNet.Managing.Timing
             return delta <= 0d ? 0d : Math.Min(1d, _elapsedTickTime / delta);
         }
 
-        public double TicksToTime(uint ticks)
-        {
-            return ticks * TickDelta;
-        }
-
-        public uint TimeToTicks(double time, TickRounding rounding = TickRounding.RoundNearest)
-        {
-            double ticks = time / TickDelta;
-            switch (rounding)
-            {
-                case TickRounding.RoundDown:
-                    return (uint)Math.Floor(ticks);
-                case TickRounding.RoundUp:
-                    return (uint)Math.Ceiling(ticks);
-                default:
-                    return (uint)Math.Round(ticks);
-            }
-        }
-
         /// <summary>Going online: the partial tick of an earlier session is dropped.</summary>
         internal void ResetTicks()
         {
@@ -133,7 +97,6 @@ namespace FishNet.Managing.Timing
         private void Update()
         {
             NetworkManager manager = NetworkManager;
-            FrameTicked = false;
             if (manager == null || manager.IsOffline)
             {
                 _elapsedTickTime = 0d;
@@ -154,18 +117,14 @@ namespace FishNet.Managing.Timing
             float tickDelta = (float)delta;
             while (_elapsedTickTime >= delta)
             {
-                FrameTicked = true;
-                Raise(OnPreTick);
                 Raise(OnTick);
                 if (_physicsMode == PhysicsMode.TimeManager)
                 {
-                    Raise(OnPrePhysicsSimulation, tickDelta);
                     Raise(OnPostPhysicsSimulation, tickDelta);
                 }
                 Raise(OnPostTick);
                 _elapsedTickTime -= delta;
                 Tick++;
-                LocalTick++;
                 if (NetworkManager == null || NetworkManager.IsOffline)
                     break;
             }

@@ -5,20 +5,12 @@ namespace FishNet.Managing.Transporting
 {
     public sealed class TransportManager
     {
-        internal TransportManager(NetworkManager networkManager)
+        internal TransportManager()
         {
-            NetworkManager = networkManager;
             Transport = new LocalTransport();
         }
 
-        public NetworkManager NetworkManager { get; }
-
         public Transport Transport { get; }
-
-        public T GetTransport<T>() where T : Transport
-        {
-            return Transport as T;
-        }
 
         internal LocalTransport Local => (LocalTransport)Transport;
     }

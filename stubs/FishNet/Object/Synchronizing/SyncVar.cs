@@ -60,8 +60,6 @@ namespace FishNet.Object.Synchronizing
 
         public NetworkBehaviour NetworkBehaviour { get; private set; }
 
-        public bool IsInitialized => NetworkBehaviour != null;
-
         internal NetworkBehaviour Owner => NetworkBehaviour;
 
         internal void Bind(NetworkBehaviour behaviour)
