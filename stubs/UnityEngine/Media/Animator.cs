@@ -229,7 +229,6 @@ namespace UnityEngine
             return null;
         }
 
-        public void SetFloat(string name, float value) { SetFloat(StringToHash(name), value); }
         public void SetFloat(int id, float value) { m_Floats[id] = value; }
         public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
 

@@ -80,43 +80,9 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// The audio clock: unscaled simulated time minus the time AudioListener.pause was on.
-    /// </summary>
-    internal static class AudioClock
-    {
-        private static double s_PausedTotal;
-        private static double s_PausedAt = double.NaN;
-
-        public static double Now
-        {
-            get
-            {
-                double t = Time.unscaledTime;
-                double paused = s_PausedTotal + (double.IsNaN(s_PausedAt) ? 0.0 : Math.Max(0.0, t - s_PausedAt));
-                return t - paused;
-            }
-        }
-
-        public static void SetPaused(bool paused)
-        {
-            double t = Time.unscaledTime;
-            if (paused && double.IsNaN(s_PausedAt))
-            {
-                s_PausedAt = t;
-            }
-            else if (!paused && !double.IsNaN(s_PausedAt))
-            {
-                s_PausedTotal += Math.Max(0.0, t - s_PausedAt);
-                s_PausedAt = double.NaN;
-            }
-        }
-    }
-
     public sealed class AudioListener : Behaviour
     {
         private static float s_Volume = 1f;
-        private static bool s_Pause;
 
         /// <summary>Master volume, clamped to 0..1.</summary>
         public static float volume
@@ -124,21 +90,10 @@ namespace UnityEngine
             get { return s_Volume; }
             set { s_Volume = Mathf.Clamp01(value); }
         }
-
-        /// <summary>While paused, sources' play positions do not advance.</summary>
-        public static bool pause
-        {
-            get { return s_Pause; }
-            set
-            {
-                s_Pause = value;
-                AudioClock.SetPaused(value);
-            }
-        }
     }
 
     /// <summary>
-    /// Play position advances on the audio clock by |pitch| per second; a non-looping clip stops
+    /// Play position advances on the unscaled clock by |pitch| per second; a non-looping clip stops
     /// when its length has passed. One-shots count toward isPlaying until they end.
     /// </summary>
     public sealed class AudioSource : Behaviour
@@ -147,23 +102,18 @@ namespace UnityEngine
         [SerializeField] private float m_Volume = 1f;
         [SerializeField] private float m_Pitch = 1f;
         private bool m_Playing;
-        private bool m_Paused;
         private double m_Position;
         private double m_Mark;
         private double m_StartAt;
         private readonly List<double> m_OneShotEnds = new List<double>();
 
         public bool loop;
-        public bool mute;
         public bool playOnAwake = true;
         public float spatialBlend;
-        public int priority = 128;
         public float minDistance = 1f;
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
         public float dopplerLevel = 1f;
-        public float spread;
-        public bool ignoreListenerPause;
         public AudioMixerGroup outputAudioMixerGroup;
 
         public AudioClip clip
@@ -177,7 +127,6 @@ namespace UnityEngine
                 }
                 m_Clip = value;
                 m_Playing = false;
-                m_Paused = false;
                 m_Position = 0.0;
             }
         }
@@ -198,13 +147,13 @@ namespace UnityEngine
             }
         }
 
-        private double Now => ignoreListenerPause ? Time.unscaledTime : AudioClock.Now;
+        private double Now => Time.unscaledTime;
 
         // Brings m_Position up to the clock and stops a finished, non-looping clip.
         private void Settle()
         {
             double now = Now;
-            if (m_Playing && !m_Paused)
+            if (m_Playing)
             {
                 if (now < m_StartAt)
                 {
@@ -228,48 +177,11 @@ namespace UnityEngine
             get
             {
                 Settle();
-                return (m_Playing && !m_Paused) || m_OneShotEnds.Count > 0;
+                return m_Playing || m_OneShotEnds.Count > 0;
             }
-        }
-
-        /// <summary>Seconds into the clip (wrapped for a looping clip).</summary>
-        public float time
-        {
-            get
-            {
-                Settle();
-                if (m_Clip == null || m_Clip.length <= 0f)
-                {
-                    return 0f;
-                }
-                return (float)(m_Position % m_Clip.length);
-            }
-            set
-            {
-                Settle();
-                float len = m_Clip != null ? m_Clip.length : 0f;
-                m_Position = Math.Max(0f, len > 0f ? Math.Min(value, len) : 0f);
-            }
-        }
-
-        public int timeSamples
-        {
-            get { return m_Clip != null ? (int)(time * m_Clip.frequency) : 0; }
-            set { time = m_Clip != null && m_Clip.frequency > 0 ? (float)value / m_Clip.frequency : 0f; }
         }
 
         public void Play()
-        {
-            PlayAt(0.0);
-        }
-
-        /// <summary>Unity's obsolete form: the delay is in samples at 44.1 kHz.</summary>
-        public void Play(ulong delay)
-        {
-            PlayAt(delay / 44100.0);
-        }
-
-        private void PlayAt(double delay)
         {
             if (m_Clip == null)
             {
@@ -277,10 +189,9 @@ namespace UnityEngine
             }
             double now = Now;
             m_Playing = true;
-            m_Paused = false;
             m_Position = 0.0;
             m_Mark = now;
-            m_StartAt = now + delay;
+            m_StartAt = now;
         }
 
         public void Stop()
@@ -291,26 +202,11 @@ namespace UnityEngine
         public void Stop(bool stopOneShots)
         {
             m_Playing = false;
-            m_Paused = false;
             m_Position = 0.0;
             if (stopOneShots)
             {
                 m_OneShotEnds.Clear();
             }
-        }
-
-        public void Pause()
-        {
-            Settle();
-            if (m_Playing)
-            {
-                m_Paused = true;
-            }
-        }
-
-        public void PlayOneShot(AudioClip clip)
-        {
-            PlayOneShot(clip, 1f);
         }
 
         public void PlayOneShot(AudioClip clip, float volumeScale)

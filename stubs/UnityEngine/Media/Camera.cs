@@ -1,22 +1,11 @@
-// Stand-in for Unity's Camera (see README): settings held, pinhole projection math done for real, nothing drawn.
-using System;
+// Stand-in for Unity's Camera (see README): settings held, `main` looked up among the live cameras, nothing drawn.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags
-    {
-        Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
-    }
-
     /// <summary>
     /// Live cameras are kept in attach order. `main` is the first enabled, active camera tagged
-    /// "MainCamera"; projections use Screen.width/height (or the target texture's size) and the
-    /// camera's world position and rotation (scale is ignored).
+    /// "MainCamera".
     /// </summary>
     public sealed class Camera : Behaviour
     {
@@ -24,20 +13,7 @@ namespace UnityEngine
 
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
-        public bool orthographic;
-        public float orthographicSize = 5f;
         public float depth;
-        public int cullingMask = -1;
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
-        public Color backgroundColor = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
-        public RenderTexture targetTexture;
-        public Rect rect = new Rect(0f, 0f, 1f, 1f);
-        public bool allowHDR = true;
-        public bool allowMSAA = true;
-        [SerializeField] private float m_Aspect = -1f;
-
-        public static Camera current => null;
 
         public static Camera main
         {
@@ -97,93 +73,6 @@ namespace UnityEngine
             {
                 s_Cameras.Remove(this);
             }
-        }
-
-        public int pixelWidth => Math.Max(1, (int)Math.Round(rect.width * TargetWidth));
-
-        public int pixelHeight => Math.Max(1, (int)Math.Round(rect.height * TargetHeight));
-
-        public Rect pixelRect
-        {
-            get { return new Rect(rect.x * TargetWidth, rect.y * TargetHeight, pixelWidth, pixelHeight); }
-            set
-            {
-                float w = TargetWidth;
-                float h = TargetHeight;
-                rect = new Rect(value.x / w, value.y / h, value.width / w, value.height / h);
-            }
-        }
-
-        private float TargetWidth => targetTexture != null ? targetTexture.width : Math.Max(1, Screen.width);
-
-        private float TargetHeight => targetTexture != null ? targetTexture.height : Math.Max(1, Screen.height);
-
-        public float aspect
-        {
-            get { return m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight; }
-            set { m_Aspect = value; }
-        }
-
-        public Vector3 velocity => Vector3.zero;
-
-        public Matrix4x4 worldToCameraMatrix
-        {
-            get
-            {
-                Matrix4x4 flip = Matrix4x4.Scale(new Vector3(1f, 1f, -1f));
-                return flip * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-            }
-        }
-
-        public Matrix4x4 projectionMatrix
-        {
-            get
-            {
-                var m = new Matrix4x4();
-                float n = nearClipPlane;
-                float f = farClipPlane;
-                if (orthographic)
-                {
-                    float w = orthographicSize * aspect;
-                    m.m00 = 1f / w;
-                    m.m11 = 1f / orthographicSize;
-                    m.m22 = -2f / (f - n);
-                    m.m23 = -(f + n) / (f - n);
-                    m.m33 = 1f;
-                    return m;
-                }
-                float cot = 1f / (float)Math.Tan(fieldOfView * 0.5f * Math.PI / 180.0);
-                m.m00 = cot / aspect;
-                m.m11 = cot;
-                m.m22 = -(f + n) / (f - n);
-                m.m23 = -2f * f * n / (f - n);
-                m.m32 = -1f;
-                return m;
-            }
-        }
-
-        public void Render() { }
-
-        public void CopyFrom(Camera other)
-        {
-            if (other == null)
-            {
-                return;
-            }
-            fieldOfView = other.fieldOfView;
-            nearClipPlane = other.nearClipPlane;
-            farClipPlane = other.farClipPlane;
-            orthographic = other.orthographic;
-            orthographicSize = other.orthographicSize;
-            depth = other.depth;
-            cullingMask = other.cullingMask;
-            clearFlags = other.clearFlags;
-            backgroundColor = other.backgroundColor;
-            targetTexture = other.targetTexture;
-            rect = other.rect;
-            allowHDR = other.allowHDR;
-            allowMSAA = other.allowMSAA;
-            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
     }
 }

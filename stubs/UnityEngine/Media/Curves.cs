@@ -1,4 +1,4 @@
-// Stand-in for Unity's AnimationCurve, Keyframe, Gradient and their keys (see README): real evaluation.
+// Stand-in for Unity's AnimationCurve, Keyframe, Gradient and their keys (see README): keys held sorted by time, nothing evaluated.
 using System;
 using System.Collections.Generic;
 
@@ -55,16 +55,9 @@ namespace UnityEngine
             weightedMode = WeightedMode.None;
             tangentMode = 0;
         }
-
-        public Keyframe(float time, float value, float inTangent, float outTangent, float inWeight, float outWeight)
-            : this(time, value, inTangent, outTangent)
-        {
-            this.inWeight = inWeight;
-            this.outWeight = outWeight;
-        }
     }
 
-    /// <summary>Keys sorted by time; Evaluate is cubic Hermite between keys, like Unity's unweighted curves.</summary>
+    /// <summary>Keys sorted by time.</summary>
     [Serializable]
     public class AnimationCurve : IEquatable<AnimationCurve>
     {
@@ -85,36 +78,6 @@ namespace UnityEngine
                 m_Keys.AddRange(keys);
                 Sort();
             }
-        }
-
-        public Keyframe[] keys
-        {
-            get { return m_Keys.ToArray(); }
-            set
-            {
-                m_Keys.Clear();
-                if (value != null)
-                {
-                    m_Keys.AddRange(value);
-                }
-                Sort();
-            }
-        }
-
-        public int length => m_Keys.Count;
-
-        public Keyframe this[int index] => m_Keys[index];
-
-        public int AddKey(float time, float value)
-        {
-            int index = AddKey(new Keyframe(time, value));
-            if (index >= 0)
-            {
-                SmoothTangents(index, 0f);
-                if (index > 0) SmoothTangents(index - 1, 0f);
-                if (index < m_Keys.Count - 1) SmoothTangents(index + 1, 0f);
-            }
-            return index;
         }
 
         /// <summary>Returns the index of the new key, or -1 when a key already sits at that time.</summary>
@@ -141,111 +104,6 @@ namespace UnityEngine
                 preWrapMode = other.preWrapMode;
                 postWrapMode = other.postWrapMode;
             }
-        }
-
-        /// <summary>Sets both tangents of a key from its neighbours (Catmull-Rom slope), blended toward flat by weight.</summary>
-        public void SmoothTangents(int index, float weight)
-        {
-            if (index < 0 || index >= m_Keys.Count)
-            {
-                return;
-            }
-            Keyframe k = m_Keys[index];
-            float slope = 0f;
-            if (m_Keys.Count > 1)
-            {
-                Keyframe a = m_Keys[Math.Max(0, index - 1)];
-                Keyframe b = m_Keys[Math.Min(m_Keys.Count - 1, index + 1)];
-                float dt = b.time - a.time;
-                slope = dt > 0f ? (b.value - a.value) / dt : 0f;
-            }
-            slope *= 1f - Mathf.Clamp01(weight);
-            k.inTangent = slope;
-            k.outTangent = slope;
-            m_Keys[index] = k;
-        }
-
-        public float Evaluate(float time)
-        {
-            int count = m_Keys.Count;
-            if (count == 0)
-            {
-                return 0f;
-            }
-            if (count == 1)
-            {
-                return m_Keys[0].value;
-            }
-            float start = m_Keys[0].time;
-            float end = m_Keys[count - 1].time;
-            float span = end - start;
-            if (time < start)
-            {
-                time = Wrap(time, start, span, preWrapMode);
-            }
-            else if (time > end)
-            {
-                time = Wrap(time, start, span, postWrapMode);
-            }
-            if (time <= start)
-            {
-                return m_Keys[0].value;
-            }
-            if (time >= end)
-            {
-                return m_Keys[count - 1].value;
-            }
-            for (int i = 0; i < count - 1; i++)
-            {
-                Keyframe k0 = m_Keys[i];
-                Keyframe k1 = m_Keys[i + 1];
-                if (time >= k0.time && time <= k1.time)
-                {
-                    return Hermite(k0, k1, time);
-                }
-            }
-            return m_Keys[count - 1].value;
-        }
-
-        private static float Wrap(float time, float start, float span, WrapMode mode)
-        {
-            if (span <= 0f)
-            {
-                return start;
-            }
-            if (mode == WrapMode.Loop)
-            {
-                return start + MediaMath.Repeat(time - start, span);
-            }
-            if (mode == WrapMode.PingPong)
-            {
-                return start + MediaMath.PingPong(time - start, span);
-            }
-            return time;
-        }
-
-        private static float Hermite(Keyframe k0, Keyframe k1, float time)
-        {
-            float dt = k1.time - k0.time;
-            if (dt <= 0f)
-            {
-                return k1.value;
-            }
-            // An infinite tangent means a step, as in Unity's constant keys.
-            if (float.IsInfinity(k0.outTangent) || float.IsInfinity(k1.inTangent))
-            {
-                return k0.value;
-            }
-            float t = (time - k0.time) / dt;
-            float t2 = t * t;
-            float t3 = t2 * t;
-            float m0 = k0.outTangent * dt;
-            float m1 = k1.inTangent * dt;
-            float h00 = 2f * t3 - 3f * t2 + 1f;
-            float h10 = t3 - 2f * t2 + t;
-            float h01 = -2f * t3 + 3f * t2;
-            float h11 = t3 - t2;
-            return h00 * k0.value + h10 * m0 + h01 * k1.value + h11 * m1;
         }
 
         private void Sort()
@@ -336,7 +194,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Colour and alpha keys; Evaluate blends them like Unity (default: opaque white).</summary>
+    /// <summary>Colour and alpha keys sorted by time (default: opaque white).</summary>
     [Serializable]
     public class Gradient : IEquatable<Gradient>
     {
@@ -361,68 +219,6 @@ namespace UnityEngine
         {
             m_ColorKeys = SortColor(colorKeys);
             m_AlphaKeys = SortAlpha(alphaKeys);
-        }
-
-        public Color Evaluate(float time)
-        {
-            time = Mathf.Clamp01(time);
-            Color c = EvaluateColor(time);
-            c.a = EvaluateAlpha(time);
-            return c;
-        }
-
-        private Color EvaluateColor(float time)
-        {
-            GradientColorKey[] k = m_ColorKeys;
-            if (k.Length == 0)
-            {
-                return Color.white;
-            }
-            if (time <= k[0].time)
-            {
-                return k[0].color;
-            }
-            for (int i = 0; i < k.Length - 1; i++)
-            {
-                if (time <= k[i + 1].time)
-                {
-                    if (mode == GradientMode.Fixed)
-                    {
-                        return k[i + 1].color;
-                    }
-                    float span = k[i + 1].time - k[i].time;
-                    float t = span > 0f ? (time - k[i].time) / span : 1f;
-                    return Color.Lerp(k[i].color, k[i + 1].color, t);
-                }
-            }
-            return k[k.Length - 1].color;
-        }
-
-        private float EvaluateAlpha(float time)
-        {
-            GradientAlphaKey[] k = m_AlphaKeys;
-            if (k.Length == 0)
-            {
-                return 1f;
-            }
-            if (time <= k[0].time)
-            {
-                return k[0].alpha;
-            }
-            for (int i = 0; i < k.Length - 1; i++)
-            {
-                if (time <= k[i + 1].time)
-                {
-                    if (mode == GradientMode.Fixed)
-                    {
-                        return k[i + 1].alpha;
-                    }
-                    float span = k[i + 1].time - k[i].time;
-                    float t = span > 0f ? (time - k[i].time) / span : 1f;
-                    return Mathf.Lerp(k[i].alpha, k[i + 1].alpha, t);
-                }
-            }
-            return k[k.Length - 1].alpha;
         }
 
         private static GradientColorKey[] SortColor(GradientColorKey[] keys)

@@ -6,11 +6,9 @@ namespace UnityEngine
     public static class Gizmos
     {
         public static Color color = Color.white;
-        public static Matrix4x4 matrix = Matrix4x4.identity;
 
         public static void DrawLine(Vector3 from, Vector3 to) { }
         public static void DrawRay(Vector3 from, Vector3 direction) { }
-        public static void DrawRay(Ray r) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
     }
 }

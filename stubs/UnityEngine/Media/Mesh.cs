@@ -41,13 +41,7 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] m_Vertices = new Vector3[0];
-        private Vector3[] m_Normals = new Vector3[0];
-        private Vector4[] m_Tangents = new Vector4[0];
-        private Vector2[] m_Uv = new Vector2[0];
-        private Vector2[] m_Uv2 = new Vector2[0];
-        private Color[] m_Colors = new Color[0];
         private BoneWeight[] m_BoneWeights = new BoneWeight[0];
-        private Matrix4x4[] m_Bindposes = new Matrix4x4[0];
         private int[][] m_SubMeshes = { new int[0] };
         private MeshTopology[] m_Topologies = { MeshTopology.Triangles };
         private string[] m_BlendShapes = new string[0];
@@ -69,73 +63,10 @@ namespace UnityEngine
             set { m_Bounds = value; }
         }
 
-        public Vector3[] vertices
-        {
-            get { return (Vector3[])m_Vertices.Clone(); }
-            set
-            {
-                m_Vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0];
-                RecalculateBounds();
-            }
-        }
-
-        public Vector3[] normals
-        {
-            get { return (Vector3[])m_Normals.Clone(); }
-            set { m_Normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
-        }
-
-        public Vector4[] tangents
-        {
-            get { return (Vector4[])m_Tangents.Clone(); }
-            set { m_Tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
-        }
-
-        public Vector2[] uv
-        {
-            get { return (Vector2[])m_Uv.Clone(); }
-            set { m_Uv = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        }
-
-        public Vector2[] uv2
-        {
-            get { return (Vector2[])m_Uv2.Clone(); }
-            set { m_Uv2 = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        }
-
-        public Color[] colors
-        {
-            get { return (Color[])m_Colors.Clone(); }
-            set { m_Colors = value != null ? (Color[])value.Clone() : new Color[0]; }
-        }
-
         public BoneWeight[] boneWeights
         {
             get { return (BoneWeight[])m_BoneWeights.Clone(); }
             set { m_BoneWeights = value != null ? (BoneWeight[])value.Clone() : new BoneWeight[0]; }
-        }
-
-        public Matrix4x4[] bindposes
-        {
-            get { return (Matrix4x4[])m_Bindposes.Clone(); }
-            set { m_Bindposes = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0]; }
-        }
-
-        /// <summary>All sub-meshes' indices joined, like Unity's triangles getter.</summary>
-        public int[] triangles
-        {
-            get
-            {
-                var all = new List<int>();
-                foreach (int[] sub in m_SubMeshes) all.AddRange(sub);
-                return all.ToArray();
-            }
-            set
-            {
-                m_SubMeshes = new[] { value != null ? (int[])value.Clone() : new int[0] };
-                m_Topologies = new[] { MeshTopology.Triangles };
-                RecalculateBounds();
-            }
         }
 
         public int subMeshCount
@@ -164,21 +95,10 @@ namespace UnityEngine
             return (int[])m_SubMeshes[submesh].Clone();
         }
 
-        public void SetTriangles(int[] triangles, int submesh) { SetTriangles(triangles, submesh, true); }
-
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
-        {
-            SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
-        }
-
-        public void SetTriangles(List<int> triangles, int submesh) { SetTriangles(triangles, submesh, true); }
-
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds)
         {
             SetIndices(triangles != null ? triangles.ToArray() : null, MeshTopology.Triangles, submesh, calculateBounds);
         }
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) { SetIndices(indices, topology, submesh, true); }
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
@@ -210,53 +130,9 @@ namespace UnityEngine
             }
         }
 
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-
-        public void Clear() { Clear(true); }
-
-        public void Clear(bool keepVertexLayout)
-        {
-            m_Vertices = new Vector3[0];
-            m_Normals = new Vector3[0];
-            m_Tangents = new Vector4[0];
-            m_Uv = new Vector2[0];
-            m_Uv2 = new Vector2[0];
-            m_Colors = new Color[0];
-            m_BoneWeights = new BoneWeight[0];
-            m_SubMeshes = new[] { new int[0] };
-            m_Topologies = new[] { MeshTopology.Triangles };
-            m_Bounds = new Bounds(Vector3.zero, Vector3.zero);
-        }
-
         public void RecalculateBounds()
         {
             m_Bounds = MediaMath.PointBounds(m_Vertices, m_Vertices.Length);
-        }
-
-        internal Mesh Duplicate(string newName)
-        {
-            var m = new Mesh();
-            m.CopyFrom(this);
-            m.name = newName;
-            return m;
-        }
-
-        /// <summary>Shares the arrays: they are replaced, never edited, so both meshes stay independent.</summary>
-        internal void CopyFrom(Mesh o)
-        {
-            m_Vertices = o.m_Vertices;
-            m_Normals = o.m_Normals;
-            m_Tangents = o.m_Tangents;
-            m_Uv = o.m_Uv;
-            m_Uv2 = o.m_Uv2;
-            m_Colors = o.m_Colors;
-            m_BoneWeights = o.m_BoneWeights;
-            m_Bindposes = o.m_Bindposes;
-            m_SubMeshes = o.m_SubMeshes;
-            m_Topologies = o.m_Topologies;
-            m_BlendShapes = o.m_BlendShapes;
-            m_Bounds = o.m_Bounds;
-            m_Readable = o.m_Readable;
         }
 
         private void CheckSubMesh(int submesh)

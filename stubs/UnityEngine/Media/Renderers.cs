@@ -1,6 +1,5 @@
 // Stand-in for Unity's Renderer family (Renderer, MeshRenderer, SkinnedMeshRenderer, TrailRenderer, LineRenderer), MeshFilter, LODGroup and Light (see README): values held, nothing drawn.
 using System;
-using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
@@ -50,28 +49,10 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum SkinQuality
-    {
-        Auto = 0,
-        Bone1 = 1,
-        Bone2 = 2,
-        Bone4 = 4
-    }
-
     public enum LineAlignment
     {
         View = 0,
         TransformZ = 1
-    }
-
-    public enum LightType
-    {
-        Spot = 0,
-        Directional = 1,
-        Point = 2,
-        Area = 3,
-        Rectangle = 3,
-        Disc = 4
     }
 
     public enum LightShadows
@@ -81,17 +62,10 @@ namespace UnityEngine
         Soft = 2
     }
 
-    public enum LightRenderMode
-    {
-        Auto = 0,
-        ForcePixel = 1,
-        ForceVertex = 2
-    }
-
     /// <summary>
     /// Material slots live in an array that is replaced, never edited in place, so a shallow copy
-    /// made by Instantiate cannot change its source's materials. `material`/`materials` hand out a
-    /// per-renderer instance the first time they are read, like Unity.
+    /// made by Instantiate cannot change its source's materials. `material` hands out a
+    /// per-renderer instance the first time it is read, like Unity.
     /// </summary>
     public class Renderer : Component
     {
@@ -99,7 +73,6 @@ namespace UnityEngine
         [SerializeField] private Material[] m_Materials = new Material[0];
         // Property blocks are per-instance runtime state: Instantiate does not copy them.
         [NonSerialized] private MediaPropertySheet m_Block;
-        [NonSerialized] private Dictionary<int, MediaPropertySheet> m_SlotBlocks;
         [SerializeField] private bool m_HasBoundsOverride;
         [SerializeField] private Bounds m_BoundsOverride;
         [SerializeField] private bool m_HasLocalBoundsOverride;
@@ -142,22 +115,6 @@ namespace UnityEngine
             set { SetSlot(0, value); }
         }
 
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_Materials.Length; i++)
-                {
-                    if (m_Materials[i] != null)
-                    {
-                        InstanceAt(i);
-                    }
-                }
-                return (Material[])m_Materials.Clone();
-            }
-            set { sharedMaterials = value; }
-        }
-
         private Material InstanceAt(int index)
         {
             Material current = m_Materials[index];
@@ -192,22 +149,6 @@ namespace UnityEngine
             m_Block = sheet;
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
-        {
-            var blocks = m_SlotBlocks != null ? new Dictionary<int, MediaPropertySheet>(m_SlotBlocks) : new Dictionary<int, MediaPropertySheet>();
-            if (properties == null || properties.isEmpty)
-            {
-                blocks.Remove(materialIndex);
-            }
-            else
-            {
-                var sheet = new MediaPropertySheet();
-                sheet.CopyFrom(properties.Values);
-                blocks[materialIndex] = sheet;
-            }
-            m_SlotBlocks = blocks;
-        }
-
         /// <summary>Fills the block with this renderer's values (empty when none were set).</summary>
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -216,17 +157,6 @@ namespace UnityEngine
                 throw new ArgumentNullException(nameof(properties));
             }
             properties.Values.CopyFrom(m_Block);
-        }
-
-        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
-        {
-            if (properties == null)
-            {
-                throw new ArgumentNullException(nameof(properties));
-            }
-            MediaPropertySheet sheet = null;
-            if (m_SlotBlocks != null) m_SlotBlocks.TryGetValue(materialIndex, out sheet);
-            properties.Values.CopyFrom(sheet);
         }
 
         /// <summary>World-space box: the local box carried through the transform, unless set.</summary>
@@ -288,7 +218,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         [SerializeField] private Mesh m_Mesh;
-        private bool m_Owned;
 
         public Mesh sharedMesh
         {
@@ -296,28 +225,7 @@ namespace UnityEngine
             set
             {
                 m_Mesh = value;
-                m_Owned = false;
             }
-        }
-
-        /// <summary>Like Unity: the first read copies the shared mesh so edits stay on this filter.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh == null)
-                {
-                    m_Mesh = new Mesh();
-                    m_Owned = true;
-                }
-                else if (!m_Owned)
-                {
-                    m_Mesh = m_Mesh.Duplicate(m_Mesh.name + " Instance");
-                    m_Owned = true;
-                }
-                return m_Mesh;
-            }
-            set { sharedMesh = value; }
         }
     }
 
@@ -329,7 +237,6 @@ namespace UnityEngine
 
         public Transform rootBone;
         public bool updateWhenOffscreen;
-        public SkinQuality quality = SkinQuality.Auto;
 
         public Mesh sharedMesh
         {
@@ -376,76 +283,6 @@ namespace UnityEngine
         public float WidthMultiplier = 1f;
         public Gradient ColorGradient = new Gradient();
 
-        public float StartWidth
-        {
-            get { return WidthCurve.Evaluate(0f) * WidthMultiplier; }
-            set { SetWidthKey(true, value); }
-        }
-
-        public float EndWidth
-        {
-            get { return WidthCurve.Evaluate(1f) * WidthMultiplier; }
-            set { SetWidthKey(false, value); }
-        }
-
-        private void SetWidthKey(bool start, float width)
-        {
-            float key = WidthMultiplier != 0f ? width / WidthMultiplier : width;
-            if (WidthMultiplier == 0f)
-            {
-                WidthMultiplier = 1f;
-            }
-            Keyframe[] keys = WidthCurve.keys;
-            if (keys.Length < 2)
-            {
-                float other = keys.Length == 1 ? keys[0].value : key;
-                keys = new[] { new Keyframe(0f, start ? key : other), new Keyframe(1f, start ? other : key) };
-            }
-            else
-            {
-                int i = start ? 0 : keys.Length - 1;
-                keys[i].value = key;
-            }
-            var curve = new AnimationCurve(keys);
-            WidthCurve = curve;
-        }
-
-        public Color StartColor
-        {
-            get { return ColorGradient.Evaluate(0f); }
-            set { SetColorKey(true, value); }
-        }
-
-        public Color EndColor
-        {
-            get { return ColorGradient.Evaluate(1f); }
-            set { SetColorKey(false, value); }
-        }
-
-        private void SetColorKey(bool start, Color c)
-        {
-            GradientColorKey[] colors = ColorGradient.colorKeys;
-            GradientAlphaKey[] alphas = ColorGradient.alphaKeys;
-            Color other = start ? ColorGradient.Evaluate(1f) : ColorGradient.Evaluate(0f);
-            if (colors.Length < 2 || alphas.Length < 2)
-            {
-                Color a = start ? c : other;
-                Color b = start ? other : c;
-                colors = new[] { new GradientColorKey(a, 0f), new GradientColorKey(b, 1f) };
-                alphas = new[] { new GradientAlphaKey(a.a, 0f), new GradientAlphaKey(b.a, 1f) };
-            }
-            else
-            {
-                int ci = start ? 0 : colors.Length - 1;
-                int ai = start ? 0 : alphas.Length - 1;
-                colors[ci].color = c;
-                alphas[ai].alpha = c.a;
-            }
-            var g = new Gradient { mode = ColorGradient.mode };
-            g.SetKeys(colors, alphas);
-            ColorGradient = g;
-        }
-
         public static AnimationCurve CopyCurve(AnimationCurve c)
         {
             var copy = new AnimationCurve();
@@ -476,7 +313,6 @@ namespace UnityEngine
         public float widthMultiplier { get { return m_Style.WidthMultiplier; } set { Restyle().WidthMultiplier = value; } }
         public AnimationCurve widthCurve { get { return MediaLineStyle.CopyCurve(m_Style.WidthCurve); } set { Restyle().WidthCurve = MediaLineStyle.CopyCurve(value); } }
         public Gradient colorGradient { get { return MediaLineStyle.CopyGradient(m_Style.ColorGradient); } set { Restyle().ColorGradient = MediaLineStyle.CopyGradient(value); } }
-        public Color startColor { get { return m_Style.StartColor; } set { Restyle().StartColor = value; } }
 
         private MediaLineStyle Restyle()
         {
@@ -490,16 +326,7 @@ namespace UnityEngine
             return style;
         }
 
-        public int positionCount => m_Positions.Length;
-
         public void Clear() { m_Positions = new Vector3[0]; }
-
-        public void SetPosition(int index, Vector3 position)
-        {
-            var copy = (Vector3[])m_Positions.Clone();
-            copy[index] = position;
-            m_Positions = copy;
-        }
 
         internal override Bounds ComputeWorldBounds()
         {
@@ -509,29 +336,9 @@ namespace UnityEngine
 
     public sealed class LineRenderer : Renderer
     {
-        [SerializeField] private MediaLineStyle m_Style = new MediaLineStyle();
         [SerializeField] private Vector3[] m_Positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
 
         public bool useWorldSpace = true;
-        public bool loop;
-        public LineAlignment alignment = LineAlignment.View;
-
-        public float widthMultiplier { get { return m_Style.WidthMultiplier; } set { Restyle().WidthMultiplier = value; } }
-        public AnimationCurve widthCurve { get { return MediaLineStyle.CopyCurve(m_Style.WidthCurve); } set { Restyle().WidthCurve = MediaLineStyle.CopyCurve(value); } }
-        public Gradient colorGradient { get { return MediaLineStyle.CopyGradient(m_Style.ColorGradient); } set { Restyle().ColorGradient = MediaLineStyle.CopyGradient(value); } }
-        public Color startColor { get { return m_Style.StartColor; } set { Restyle().StartColor = value; } }
-
-        private MediaLineStyle Restyle()
-        {
-            var style = new MediaLineStyle
-            {
-                WidthCurve = m_Style.WidthCurve,
-                WidthMultiplier = m_Style.WidthMultiplier,
-                ColorGradient = m_Style.ColorGradient
-            };
-            m_Style = style;
-            return style;
-        }
 
         /// <summary>Resizing keeps the existing points; new ones start at the origin.</summary>
         public int positionCount
@@ -572,43 +379,12 @@ namespace UnityEngine
         }
     }
 
-    public struct LOD
-    {
-        public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
-        public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-            fadeTransitionWidth = 0f;
-        }
-    }
-
     public sealed class LODGroup : Component
     {
-        [SerializeField] private bool m_Enabled = true;
-
-        public float size = 1f;
-
-        public bool enabled
-        {
-            get { return m_Enabled; }
-            set { m_Enabled = value; }
-        }
-
-        public void RecalculateBounds() { }
     }
 
     public sealed class Light : Behaviour
     {
-        public LightType type = LightType.Point;
-        public Color color = Color.white;
-        public float range = 10f;
         public LightShadows shadows = LightShadows.None;
-        public int cullingMask = -1;
-        public uint renderingLayerMask = 1;
-        public LightRenderMode renderMode = LightRenderMode.Auto;
     }
 }
