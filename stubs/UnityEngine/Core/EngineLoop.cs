@@ -485,6 +485,16 @@ namespace UnityEngine
                     SendOnDisable(mb);
                     Messages.Invoke(mb, mb.m_Messages.OnDestroy);
                 }
+            }
+            Detach(c);
+            if (go != null) go.m_Components.Remove(c);
+        }
+
+        /// <summary>Stops a component's coroutines and invokes, lets its registries drop it, marks it destroyed.</summary>
+        static void Detach(Component c)
+        {
+            if (c is MonoBehaviour mb)
+            {
                 Coroutines.StopAll(mb);
                 Invokes.Cancel(mb, null);
                 Unregister(mb);
@@ -498,7 +508,6 @@ namespace UnityEngine
                 Debug.LogException(e, c);
             }
             c.m_Destroyed = true;
-            if (go != null) go.m_Components.Remove(c);
         }
 
         static void DestroyGameObject(GameObject root)
@@ -527,22 +536,7 @@ namespace UnityEngine
                 if (go.m_Destroyed) continue;
                 foreach (Component c in go.m_Components.ToArray())
                 {
-                    if (c.m_Destroyed) continue;
-                    if (c is MonoBehaviour mb)
-                    {
-                        Coroutines.StopAll(mb);
-                        Invokes.Cancel(mb, null);
-                        Unregister(mb);
-                    }
-                    try
-                    {
-                        c.OnDetached();
-                    }
-                    catch (Exception e)
-                    {
-                        Debug.LogException(e, c);
-                    }
-                    c.m_Destroyed = true;
+                    if (!c.m_Destroyed) Detach(c);
                 }
                 go.m_Destroyed = true;
             }
