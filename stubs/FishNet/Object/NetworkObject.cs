@@ -149,37 +149,26 @@ namespace FishNet.Object
             if (_isGlobal && transform.parent == null)
                 DontDestroyOnLoad(gameObject);
 
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.InvokeStartNetwork());
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.InvokeStartServer());
-            NetworkConnection empty = NetworkManager.EmptyConnection;
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.OnOwnershipServer(empty));
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.FlushSyncTypes(true));
+            ForEachBehaviour(b => b.InvokeStartNetwork());
+            ForEachBehaviour(b => b.InvokeStartServer());
+            ForEachBehaviour(b => b.OnOwnershipServer(NetworkManager.EmptyConnection));
+            ForEachBehaviour(b => b.FlushSyncTypes(true));
         }
 
         internal void InitializeClient()
         {
             _clientInitialized = true;
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.InvokeStartNetwork());
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.InvokeStartClient());
-            NetworkConnection empty = NetworkManager.EmptyConnection;
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.OnOwnershipClient(empty));
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.FlushSyncTypes(false));
+            ForEachBehaviour(b => b.InvokeStartNetwork());
+            ForEachBehaviour(b => b.InvokeStartClient());
+            ForEachBehaviour(b => b.OnOwnershipClient(NetworkManager.EmptyConnection));
+            ForEachBehaviour(b => b.FlushSyncTypes(false));
         }
 
         /// <summary>Server side stops (first step of a despawn).</summary>
         internal void DeinitializeServer()
         {
             _deinitializing = true;
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.InvokeStopServer());
+            ForEachBehaviour(b => b.InvokeStopServer());
         }
 
         /// <summary>Client side stops: on despawn, or when the host client disconnects.</summary>
@@ -187,43 +176,43 @@ namespace FishNet.Object
         {
             if (!_clientInitialized)
                 return;
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.InvokeStopClient());
+            ForEachBehaviour(b => b.InvokeStopClient());
             _clientInitialized = false;
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.ResetClientSyncTypes());
+            ForEachBehaviour(b => b.ResetClientSyncTypes());
             // The network side ends when neither side is left.
             if (_deinitializing || !_serverInitialized)
             {
-                foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                    Guard(nb, b => b.InvokeStopNetwork());
+                ForEachBehaviour(b => b.InvokeStopNetwork());
             }
         }
 
         /// <summary>Last step of a despawn: OnStopNetwork if not run yet, ownership released.</summary>
         internal void FinishDeinitialize()
         {
-            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
-                Guard(nb, b => b.InvokeStopNetwork());
+            ForEachBehaviour(b => b.InvokeStopNetwork());
             _owner?.RemoveObject(this);
             _serverInitialized = false;
             _clientInitialized = false;
             _deinitializing = false;
         }
 
-        private static void Guard(NetworkBehaviour nb, Action<NetworkBehaviour> callback)
+        /// <summary>Runs one callback on each behaviour (a snapshot of the list, as callbacks may change it).</summary>
+        private void ForEachBehaviour(Action<NetworkBehaviour> callback)
         {
-            // A callback's exception is logged and the others still run, so one broken behaviour does not
-            // leave an object half spawned.
-            if (ReferenceEquals(nb, null))
-                return;
-            try
+            foreach (NetworkBehaviour nb in _networkBehaviours.ToArray())
             {
-                callback(nb);
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
+                // A callback's exception is logged and the others still run, so one broken behaviour does not
+                // leave an object half spawned.
+                if (ReferenceEquals(nb, null))
+                    continue;
+                try
+                {
+                    callback(nb);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
             }
         }
 
