@@ -69,7 +69,7 @@ namespace UnityEngine
                     t.rotation = rb.m_MoveRotation;
                     rb.m_HasMoveRotation = false;
                 }
-                if (rb.isKinematic || rb.Sleeping) continue;
+                if (rb.isKinematic) continue;
                 BodyState st = new BodyState();
                 st.Body = rb;
                 st.Start = t.position;

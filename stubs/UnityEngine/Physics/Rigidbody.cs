@@ -8,7 +8,6 @@ namespace UnityEngine
         Vector3 m_Velocity;
         Vector3 m_AngularVelocity;
         bool m_Kinematic;
-        bool m_Sleeping;
         internal Vector3 m_ForceAccel;
         internal Vector3 m_TorqueAccel;
         internal bool m_HasMovePosition;
@@ -32,31 +31,19 @@ namespace UnityEngine
         public bool isKinematic
         {
             get { return m_Kinematic; }
-            set
-            {
-                m_Kinematic = value;
-                if (!value) m_Sleeping = false;
-            }
+            set { m_Kinematic = value; }
         }
 
         public Vector3 linearVelocity
         {
             get { return m_Velocity; }
-            set
-            {
-                m_Velocity = value;
-                m_Sleeping = false;
-            }
+            set { m_Velocity = value; }
         }
 
         public Vector3 angularVelocity
         {
             get { return m_AngularVelocity; }
-            set
-            {
-                m_AngularVelocity = value;
-                m_Sleeping = false;
-            }
+            set { m_AngularVelocity = value; }
         }
 
         /// <summary>The body's world position (its transform's).</summary>
@@ -83,7 +70,6 @@ namespace UnityEngine
                 case ForceMode.Acceleration: m_ForceAccel += force; break;
                 default: m_ForceAccel += force / m; break;
             }
-            m_Sleeping = false;
         }
 
         /// <summary>Torque, treating the body as a unit-inertia solid (inertia = mass).</summary>
@@ -98,18 +84,11 @@ namespace UnityEngine
                 case ForceMode.Acceleration: m_TorqueAccel += torque; break;
                 default: m_TorqueAccel += torque / m; break;
             }
-            m_Sleeping = false;
         }
 
+        /// <summary>Bodies never sleep here, so there is nothing to wake.</summary>
         public void WakeUp()
         {
-            m_Sleeping = false;
-        }
-
-        internal bool Sleeping
-        {
-            get { return m_Sleeping; }
-            set { m_Sleeping = value; }
         }
 
         internal Vector3 RawVelocity
