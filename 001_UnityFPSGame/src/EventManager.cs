@@ -15,7 +15,9 @@ namespace Unity.FPS.Game
             public Action<GameEvent> Invoke;
         }
 
-        private static readonly Dictionary<Type, List<Listener>> s_Listeners = new Dictionary<Type, List<Listener>>();
+        // Each array is replaced, never changed in place, when a listener is added or removed, so a
+        // broadcast can walk the array it read without copying it.
+        private static readonly Dictionary<Type, Listener[]> s_Listeners = new Dictionary<Type, Listener[]>();
 
         /// <summary>
         /// Adding the same handler twice is ignored, so one broadcast never calls it twice.
@@ -25,21 +27,21 @@ namespace Unity.FPS.Game
             if (evt == null)
                 return;
 
-            if (!s_Listeners.TryGetValue(typeof(T), out var list))
-            {
-                list = new List<Listener>();
-                s_Listeners[typeof(T)] = list;
-            }
+            s_Listeners.TryGetValue(typeof(T), out var list);
+            list ??= Array.Empty<Listener>();
 
             // Delegates compare by target and method, so a handler made again from the same
             // method group is recognised as already present.
-            for (int i = 0; i < list.Count; i++)
+            for (int i = 0; i < list.Length; i++)
             {
                 if (list[i].Original.Equals(evt))
                     return;
             }
 
-            list.Add(new Listener { Original = evt, Invoke = e => evt((T)e) });
+            var grown = new Listener[list.Length + 1];
+            Array.Copy(list, grown, list.Length);
+            grown[list.Length] = new Listener { Original = evt, Invoke = e => evt((T)e) };
+            s_Listeners[typeof(T)] = grown;
         }
 
         public static void RemoveListener<T>(Action<T> evt) where T : GameEvent
@@ -47,23 +49,20 @@ namespace Unity.FPS.Game
             if (evt == null || !s_Listeners.TryGetValue(typeof(T), out var list))
                 return;
 
-            for (int i = list.Count - 1; i >= 0; i--)
-            {
-                if (list[i].Original.Equals(evt))
-                    list.RemoveAt(i);
-            }
+            Listener[] kept = Array.FindAll(list, l => !l.Original.Equals(evt));
+            if (kept.Length != list.Length)
+                s_Listeners[typeof(T)] = kept;
         }
 
         public static void Broadcast(GameEvent evt)
         {
-            if (evt == null || !s_Listeners.TryGetValue(evt.GetType(), out var list) || list.Count == 0)
+            if (evt == null || !s_Listeners.TryGetValue(evt.GetType(), out var list))
                 return;
 
-            // A snapshot is walked, so a listener that adds or removes listeners while handling
-            // the event does not disturb this broadcast.
-            Listener[] snapshot = list.ToArray();
-            for (int i = 0; i < snapshot.Length; i++)
-                snapshot[i].Invoke(evt);
+            // The array read here is never changed, so a listener that adds or removes listeners
+            // while handling the event does not disturb this broadcast.
+            for (int i = 0; i < list.Length; i++)
+                list[i].Invoke(evt);
         }
     }
 }
