@@ -16,13 +16,7 @@ namespace FishNet.Managing.Client
 {
     public sealed class ClientManager
     {
-        private sealed class Handler
-        {
-            public Delegate Callback;
-            public Action<SerializedMessage, Channel> Invoke;
-        }
-
-        private readonly Dictionary<Type, List<Handler>> _handlers = new Dictionary<Type, List<Handler>>();
+        private readonly BroadcastHandlers _handlers = new BroadcastHandlers();
         private LocalConnectionState _state = LocalConnectionState.Stopped;
 
         internal ClientManager(NetworkManager networkManager)
@@ -156,19 +150,12 @@ namespace FishNet.Managing.Client
 
         public void RegisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast
         {
-            if (handler == null)
-                return;
-            if (!_handlers.TryGetValue(typeof(T), out List<Handler> list))
-                _handlers[typeof(T)] = list = new List<Handler>();
-            if (list.Any(h => h.Callback.Equals(handler)))
-                return;
-            list.Add(new Handler { Callback = handler, Invoke = (data, channel) => handler(data.Read<T>(), channel) });
+            _handlers.Register<T>(handler, (_, data, channel) => handler(data.Read<T>(), channel), false);
         }
 
         public void UnregisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast
         {
-            if (handler != null && _handlers.TryGetValue(typeof(T), out List<Handler> list))
-                list.RemoveAll(h => h.Callback.Equals(handler));
+            _handlers.Unregister<T>(handler);
         }
 
         /// <summary>Sends a broadcast to the server.</summary>
@@ -185,20 +172,8 @@ namespace FishNet.Managing.Client
         /// <summary>A broadcast from the server arrives.</summary>
         internal void ReceiveBroadcast(SerializedMessage data, Type type, Channel channel)
         {
-            if (!Started || !_handlers.TryGetValue(type, out List<Handler> list) || list.Count == 0)
-                return;
-            foreach (Handler handler in list.ToList())
-            {
-                // As across a network: a receiver's exception is logged, not thrown into the sender.
-                try
-                {
-                    handler.Invoke(data, channel);
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
-            }
+            if (Started)
+                _handlers.Deliver(type, null, true, data, channel);
         }
 
         internal void Abandon()

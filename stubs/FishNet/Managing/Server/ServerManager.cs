@@ -16,14 +16,7 @@ namespace FishNet.Managing.Server
 {
     public sealed class ServerManager
     {
-        private sealed class Handler
-        {
-            public Delegate Callback;
-            public Action<NetworkConnection, SerializedMessage, Channel> Invoke;
-            public bool RequireAuthentication;
-        }
-
-        private readonly Dictionary<Type, List<Handler>> _handlers = new Dictionary<Type, List<Handler>>();
+        private readonly BroadcastHandlers _handlers = new BroadcastHandlers();
         private LocalConnectionState _state = LocalConnectionState.Stopped;
         private int _nextRemoteId = 1;
 
@@ -201,24 +194,13 @@ namespace FishNet.Managing.Server
         public void RegisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler, bool requireAuthentication = true)
             where T : struct, IBroadcast
         {
-            if (handler == null)
-                return;
-            if (!_handlers.TryGetValue(typeof(T), out List<Handler> list))
-                _handlers[typeof(T)] = list = new List<Handler>();
-            if (list.Any(h => h.Callback.Equals(handler)))
-                return;
-            list.Add(new Handler
-            {
-                Callback = handler,
-                Invoke = (conn, data, channel) => handler(conn, data.Read<T>(), channel),
-                RequireAuthentication = requireAuthentication
-            });
+            _handlers.Register<T>(handler, (conn, data, channel) => handler(conn, data.Read<T>(), channel),
+                requireAuthentication);
         }
 
         public void UnregisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler) where T : struct, IBroadcast
         {
-            if (handler != null && _handlers.TryGetValue(typeof(T), out List<Handler> list))
-                list.RemoveAll(h => h.Callback.Equals(handler));
+            _handlers.Unregister<T>(handler);
         }
 
         /// <summary>Sends to every client.</summary>
@@ -284,25 +266,8 @@ namespace FishNet.Managing.Server
         /// <summary>A broadcast from a client arrives: the handlers of its type run with the sender.</summary>
         internal void ReceiveBroadcast(NetworkConnection sender, SerializedMessage data, Type type, Channel channel)
         {
-            if (!Started || sender == null || !sender.IsActive)
-                return;
-            if (!_handlers.TryGetValue(type, out List<Handler> list) || list.Count == 0)
-                return;
-            foreach (Handler handler in list.ToList())
-            {
-                if (handler.RequireAuthentication && !sender.IsAuthenticated)
-                    continue;
-                // Each receiver runs on its own, as across a network: an exception is logged, not thrown
-                // into the sender.
-                try
-                {
-                    handler.Invoke(sender, data, channel);
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
-            }
+            if (Started && sender != null && sender.IsActive)
+                _handlers.Deliver(type, sender, sender.IsAuthenticated, data, channel);
         }
 
         /// <summary>Leaves without callbacks; used when the NetworkManager is destroyed.</summary>
