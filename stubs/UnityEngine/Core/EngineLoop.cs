@@ -23,51 +23,41 @@ namespace UnityEngine
         static bool s_InitializersRun;
         static bool s_AfterSceneInitializersRun;
         internal static bool s_Deferring;
-        static int s_Stepping;
 
         // ---- The frame ----
 
         public static void Step()
         {
-            s_Stepping++;
-            try
-            {
-                EnsureInitializers();
-                LoadPendingScenes();
-                RunAfterSceneInitializers();
-                Time.BeginFrame(FrameDelta);
-                RunStarts();
+            LoadPendingScenes();
+            RunAfterSceneInitializers();
+            Time.BeginFrame(FrameDelta);
+            RunStarts();
 
-                float fixedDt = Time.fixedDeltaTime;
-                while (fixedDt > 0f && Time.fixedTimeAsDouble + fixedDt <= Time.timeAsDouble + 1e-7)
+            float fixedDt = Time.fixedDeltaTime;
+            while (fixedDt > 0f && Time.fixedTimeAsDouble + fixedDt <= Time.timeAsDouble + 1e-7)
+            {
+                Time.BeginFixedStep();
+                try
                 {
-                    Time.BeginFixedStep();
-                    try
-                    {
-                        RunMessage(t => t.FixedUpdate);
-                        Physics.Simulate(Time.fixedDeltaTime);
-                        Coroutines.RunPhase(Coroutine.Wait.Fixed);
-                    }
-                    finally
-                    {
-                        Time.EndFixedStep();
-                    }
-                    fixedDt = Time.fixedDeltaTime;
+                    RunMessage(t => t.FixedUpdate);
+                    Physics.Simulate(Time.fixedDeltaTime);
+                    Coroutines.RunPhase(Coroutine.Wait.Fixed);
                 }
+                finally
+                {
+                    Time.EndFixedStep();
+                }
+                fixedDt = Time.fixedDeltaTime;
+            }
 
-                RunMessage(t => t.Update);
-                Coroutines.RunPhase(Coroutine.Wait.Frame);
-                Invokes.Run();
-                Animator.EvaluateAll();
-                RunMessage(t => t.LateUpdate);
-                RunMessage(t => t.OnGUI);
-                Coroutines.RunPhase(Coroutine.Wait.EndOfFrame);
-                ProcessDestroyQueue();
-            }
-            finally
-            {
-                s_Stepping--;
-            }
+            RunMessage(t => t.Update);
+            Coroutines.RunPhase(Coroutine.Wait.Frame);
+            Invokes.Run();
+            Animator.EvaluateAll();
+            RunMessage(t => t.LateUpdate);
+            RunMessage(t => t.OnGUI);
+            Coroutines.RunPhase(Coroutine.Wait.EndOfFrame);
+            ProcessDestroyQueue();
         }
 
         public static void StepFrames(int n)
