@@ -275,32 +275,10 @@ namespace UnityEngine
         internal override Transform BoundsSpace => rootBone != null ? rootBone : transform;
     }
 
-    /// <summary>Width and colour settings shared by TrailRenderer and LineRenderer (replaced, never edited, once in use).</summary>
-    [Serializable]
-    internal sealed class MediaLineStyle
-    {
-        public AnimationCurve WidthCurve = AnimationCurve.Constant(0f, 1f, 1f);
-        public float WidthMultiplier = 1f;
-        public Gradient ColorGradient = new Gradient();
-
-        public static AnimationCurve CopyCurve(AnimationCurve c)
-        {
-            var copy = new AnimationCurve();
-            copy.CopyFrom(c);
-            return copy;
-        }
-
-        public static Gradient CopyGradient(Gradient g)
-        {
-            var copy = new Gradient { mode = g.mode };
-            copy.SetKeys(g.colorKeys, g.alphaKeys);
-            return copy;
-        }
-    }
-
     public sealed class TrailRenderer : Renderer
     {
-        [SerializeField] private MediaLineStyle m_Style = new MediaLineStyle();
+        [SerializeField] private AnimationCurve m_WidthCurve = AnimationCurve.Constant(0f, 1f, 1f);
+        [SerializeField] private Gradient m_ColorGradient = new Gradient();
         private Vector3[] m_Positions = new Vector3[0];
 
         public float time = 5f;
@@ -308,22 +286,24 @@ namespace UnityEngine
         public bool autodestruct;
         public bool emitting = true;
         public LineAlignment alignment = LineAlignment.View;
+        public float widthMultiplier = 1f;
 
-        // Style values are copied on set and on get, as Unity does for its curve/gradient properties.
-        public float widthMultiplier { get { return m_Style.WidthMultiplier; } set { Restyle().WidthMultiplier = value; } }
-        public AnimationCurve widthCurve { get { return MediaLineStyle.CopyCurve(m_Style.WidthCurve); } set { Restyle().WidthCurve = MediaLineStyle.CopyCurve(value); } }
-        public Gradient colorGradient { get { return MediaLineStyle.CopyGradient(m_Style.ColorGradient); } set { Restyle().ColorGradient = MediaLineStyle.CopyGradient(value); } }
+        // Curve and gradient are copied on set and on get, as Unity does for these properties.
+        public AnimationCurve widthCurve { get { return CopyCurve(m_WidthCurve); } set { m_WidthCurve = CopyCurve(value); } }
+        public Gradient colorGradient { get { return CopyGradient(m_ColorGradient); } set { m_ColorGradient = CopyGradient(value); } }
 
-        private MediaLineStyle Restyle()
+        private static AnimationCurve CopyCurve(AnimationCurve c)
         {
-            var style = new MediaLineStyle
-            {
-                WidthCurve = m_Style.WidthCurve,
-                WidthMultiplier = m_Style.WidthMultiplier,
-                ColorGradient = m_Style.ColorGradient
-            };
-            m_Style = style;
-            return style;
+            var copy = new AnimationCurve();
+            copy.CopyFrom(c);
+            return copy;
+        }
+
+        private static Gradient CopyGradient(Gradient g)
+        {
+            var copy = new Gradient { mode = g.mode };
+            copy.SetKeys(g.colorKeys, g.alphaKeys);
+            return copy;
         }
 
         public void Clear() { m_Positions = new Vector3[0]; }
@@ -344,12 +324,7 @@ namespace UnityEngine
         public int positionCount
         {
             get { return m_Positions.Length; }
-            set
-            {
-                var copy = new Vector3[Math.Max(0, value)];
-                Array.Copy(m_Positions, copy, Math.Min(copy.Length, m_Positions.Length));
-                m_Positions = copy;
-            }
+            set { Array.Resize(ref m_Positions, Math.Max(0, value)); }
         }
 
         public void SetPosition(int index, Vector3 position)
@@ -358,9 +333,7 @@ namespace UnityEngine
             {
                 throw new IndexOutOfRangeException("LineRenderer.SetPosition index " + index + " out of bounds (" + m_Positions.Length + ")");
             }
-            var copy = (Vector3[])m_Positions.Clone();
-            copy[index] = position;
-            m_Positions = copy;
+            m_Positions[index] = position;
         }
 
         internal override Bounds ComputeWorldBounds()
