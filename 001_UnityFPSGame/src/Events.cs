@@ -9,5 +9,6 @@ namespace Unity.FPS.Game
         public static DisplayMessageEvent DisplayMessageEvent = new DisplayMessageEvent();
         public static MatchFeedEvent MatchFeedEvent = new MatchFeedEvent();
         public static PlayerKillEvent PlayerKillEvent = new PlayerKillEvent();
+        public static WeaponShotEvent WeaponShotEvent = new WeaponShotEvent();
     }
 }

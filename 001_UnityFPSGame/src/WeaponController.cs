@@ -388,12 +388,11 @@ namespace Unity.FPS.Game
             if (SuppressShotRecord)
                 return;
 
-            EventManager.Broadcast(new WeaponShotEvent
-            {
-                Owner = Owner,
-                MuzzlePosition = position,
-                MuzzleRotation = rotation
-            });
+            WeaponShotEvent shot = Events.WeaponShotEvent;
+            shot.Owner = Owner;
+            shot.MuzzlePosition = position;
+            shot.MuzzleRotation = rotation;
+            EventManager.Broadcast(shot);
         }
 
         private void PlayShotEffects(Vector3 position, Quaternion rotation)
