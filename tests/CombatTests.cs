@@ -114,7 +114,6 @@ public class CombatTests : EngineFixture
         Assert.True(m_Remote.FriendlyFire);
         m_Host.RequestDamage(m_Remote, 25f);
         Assert.Equal(75f, m_Remote.GetComponent<Health>().CurrentHealth);
-        CustomMatchSettings.SetFriendlyFire(false);
     }
 
     [Fact]

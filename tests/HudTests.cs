@@ -41,7 +41,6 @@ public class HudTests : EngineFixture
     [Fact]
     public void GameplayHudHidesForTheGoalAndReplayAndComesBackForKickoff()
     {
-        GameHost.Output = s => { };
         GameHost.Boot();
         var match = FootballGameManager.Instance;
         match.GoalFanfareSeconds = 1f;
@@ -73,7 +72,6 @@ public class HudTests : EngineFixture
     [Fact]
     public void KillFeedRowShowsBothNamesThenFadesAndRemovesItself()
     {
-        GameHost.Output = s => { };
         GameHost.Boot();
         GameHost.RunSeconds(0.2f);
         Transform feed = GameObject.Find("GameHUD").transform.Find("KillFeed");

@@ -19,15 +19,9 @@ public abstract class MatchFixture : EngineFixture
 {
     protected readonly List<string> Log = new List<string>();
     readonly Application.LogCallback m_LogHandler;
-    readonly bool m_GoldenGoal;
-    readonly int m_Duration;
 
     protected MatchFixture()
     {
-        CustomMatchSettings.EnsureLoaded();
-        m_GoldenGoal = CustomMatchSettings.GoldenGoalEnabled;
-        m_Duration = CustomMatchSettings.MatchDurationSeconds;
-        GameHost.Output = s => { };
         m_LogHandler = (text, stack, type) => Log.Add(type + ": " + text);
         Application.logMessageReceived += m_LogHandler;
     }
@@ -35,8 +29,6 @@ public abstract class MatchFixture : EngineFixture
     public override void Dispose()
     {
         Application.logMessageReceived -= m_LogHandler;
-        CustomMatchSettings.SetGoldenGoal(m_GoldenGoal);
-        CustomMatchSettings.SetMatchDurationSeconds(m_Duration);
         base.Dispose();
     }
 
@@ -47,9 +39,6 @@ public abstract class MatchFixture : EngineFixture
     /// <summary>MainScene as the host starts it, with the goal sequence shortened as a scene could set it.</summary>
     protected static void BootMatch(bool shortGoalSequence = true)
     {
-        // A new process starts with no party and no seats held for players of an earlier match.
-        PartySession.Reset();
-        MatchRosterState.Clear();
         GameHost.Boot("MainScene");
         if (shortGoalSequence)
         {

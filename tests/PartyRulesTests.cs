@@ -14,21 +14,6 @@ using Xunit;
 /// </summary>
 public class PartyRulesTests : EngineFixture
 {
-    public PartyRulesTests()
-    {
-        PartySession.Reset();
-        VerifiedServerPlayers.Resolve = null;
-        GameHost.Output = _ => { };
-    }
-
-    public override void Dispose()
-    {
-        PartySession.Reset();
-        VerifiedServerPlayers.Resolve = null;
-        PartyTests.RestoreCustomMatchDefaults();
-        base.Dispose();
-    }
-
     /// <summary>What a new process sees: the in-memory options are dropped and PlayerPrefs read from disk.</summary>
     static void NewProcess()
     {

@@ -17,31 +17,6 @@ using Xunit;
 /// </summary>
 public class PartyTests : EngineFixture
 {
-    public PartyTests()
-    {
-        PartySession.Reset();
-        VerifiedServerPlayers.Resolve = null;
-        GameHost.Output = _ => { };
-    }
-
-    public override void Dispose()
-    {
-        PartySession.Reset();
-        VerifiedServerPlayers.Resolve = null;
-        RestoreCustomMatchDefaults();
-        base.Dispose();
-    }
-
-    /// <summary>CustomMatchSettings keeps its values for the whole process: put the defaults back.</summary>
-    internal static void RestoreCustomMatchDefaults()
-    {
-        CustomMatchSettings.SetFillBots(true);
-        CustomMatchSettings.SetGoldenGoal(true);
-        CustomMatchSettings.SetFriendlyFire(false);
-        CustomMatchSettings.SetMatchDurationSeconds(CustomMatchSettings.DefaultMatchDurationSeconds);
-        CustomMatchSettings.SetTeamSize(CustomMatchSettings.DefaultTeamSize);
-    }
-
     internal static NetworkPlayer PlayerOf(NetworkConnection conn)
     {
         return NetworkPlayer.ActivePlayers.First(p => p != null && p.IsSpawned && !p.IsBot && p.Owner == conn);

@@ -17,7 +17,6 @@ public class PresentationTests : EngineFixture
     /// <summary>Hosts MainScene and lets a remote client join; returns that client's player on the host.</summary>
     internal static NetworkPlayer BootWithRemotePlayer()
     {
-        GameHost.Output = s => { };
         GameHost.Boot();
         GameHost.RunSeconds(0.3f);
         NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection("10.0.0.2");
@@ -156,7 +155,6 @@ public class PresentationTests : EngineFixture
     [Fact]
     public void LocalPlayersFirstPersonArmsGripTheWeapon()
     {
-        GameHost.Output = s => { };
         GameHost.Boot();
         GameHost.RunSeconds(0.5f);
         NetworkPlayer me = NetworkPlayer.FindLocalHumanPlayer();
@@ -247,7 +245,6 @@ public class PresentationTests : EngineFixture
     [Fact]
     public void ExteriorHazeWarmsNearFullTimeAndPulsesOnAGoal()
     {
-        GameHost.Output = s => { };
         GameHost.Boot();
         GameHost.RunSeconds(0.5f);
         var atmosphere = Object.FindFirstObjectByType<ArenaExteriorAtmosphere>();
@@ -277,7 +274,6 @@ public class PresentationTests : EngineFixture
     [Fact]
     public void InAMatchOnlyTheLocalPlayersCameraAndListenerAreOn()
     {
-        GameHost.Output = s => { };
         GameHost.Boot();
         var lobby = new GameObject("LobbyCamera");
         lobby.AddComponent<Camera>();

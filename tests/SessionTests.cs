@@ -21,19 +21,6 @@ public abstract class SessionFixture : EngineFixture
 {
     public const ulong HostSteam = 76561190000000100UL;
 
-    protected SessionFixture()
-    {
-        PartySession.Reset();
-    }
-
-    public override void Dispose()
-    {
-        PartySession.Reset();
-        CustomMatchSettings.SetMatchDurationSeconds(CustomMatchSettings.DefaultMatchDurationSeconds);
-        CustomMatchSettings.SetGoldenGoal(true);
-        base.Dispose();
-    }
-
     protected static FootballGameManager Match => FootballGameManager.Instance;
     protected static MatchSocialSession Social => MatchSocialSession.Instance;
 
