@@ -39,30 +39,35 @@ namespace UnityEngine
             public Vector3 Normal;
         }
 
-        List<Collider> Obstacles(Bounds reach)
+        /// <summary>A solid collider near the move, with its shape (nothing else moves during Move).</summary>
+        struct Obstacle
         {
-            List<Collider> list = new List<Collider>();
+            public Collider Collider;
+            public PhysShape Shape;
+        }
+
+        List<Obstacle> Obstacles(Bounds reach)
+        {
+            List<Obstacle> list = new List<Obstacle>();
             foreach (Collider c in Physics.LiveColliders())
             {
                 if (ReferenceEquals(c, this) || c.isTrigger) continue;
-                Rigidbody owner = c.attachedRigidbody;
-                if (owner != null && !owner.detectCollisions) continue;
-                CharacterController other = c as CharacterController;
-                if (other != null && !other.detectCollisions) continue;
+                if (!Physics.Detects(c, c.attachedRigidbody)) continue;
                 if (!Physics.CanCollide(this, c)) continue;
-                if (!Physics.BoundsOverlap(c.GetShape().WorldBounds(), reach)) continue;
-                list.Add(c);
+                PhysShape s = c.GetShape();
+                if (!Physics.BoundsOverlap(s.WorldBounds(), reach)) continue;
+                list.Add(new Obstacle { Collider = c, Shape = s });
             }
             return list;
         }
 
-        bool Sweep(List<Collider> obstacles, PhysShape me, Vector3 dir, float dist, out Hit hit)
+        bool Sweep(List<Obstacle> obstacles, PhysShape me, Vector3 dir, float dist, out Hit hit)
         {
             hit = new Hit();
             hit.Distance = float.MaxValue;
-            foreach (Collider c in obstacles)
+            foreach (Obstacle o in obstacles)
             {
-                PhysShape s = c.GetShape();
+                PhysShape s = o.Shape;
                 if (!PhysGeo.Sweep(s, me.A, me.B, me.Radius, dir, dist, out float d, out Vector3 point, out Vector3 normal, out bool inside))
                     continue;
                 if (inside)
@@ -73,7 +78,7 @@ namespace UnityEngine
                 }
                 if (d < hit.Distance)
                 {
-                    hit.Collider = c;
+                    hit.Collider = o.Collider;
                     hit.Distance = d;
                     hit.Point = point;
                     hit.Normal = normal;
@@ -108,17 +113,17 @@ namespace UnityEngine
             Vector3 pos = start;
             Bounds own = shape.WorldBounds();
             Bounds reach = new Bounds(own.center, own.size + Vector3.one * (2f * (motion.magnitude + stepOffset + skinWidth + 0.1f)));
-            List<Collider> obstacles = Obstacles(reach);
+            List<Obstacle> obstacles = Obstacles(reach);
 
             if (enableOverlapRecovery)
             {
                 for (int iter = 0; iter < 3; iter++)
                 {
                     bool moved = false;
-                    foreach (Collider c in obstacles)
+                    foreach (Obstacle o in obstacles)
                     {
                         PhysShape me = shape.Moved(pos - start);
-                        if (PhysGeo.Penetration(c.GetShape(), me.A, me.B, me.Radius, out Vector3 n, out float depth, out _) && depth > 1e-4f)
+                        if (PhysGeo.Penetration(o.Shape, me.A, me.B, me.Radius, out Vector3 n, out float depth, out _) && depth > 1e-4f)
                         {
                             pos += n * (depth + Gap);
                             moved = true;
@@ -203,7 +208,7 @@ namespace UnityEngine
         }
 
         /// <summary>Up by stepOffset, across, then down onto walkable ground; kept only if it gets further.</summary>
-        bool TryStep(List<Collider> obstacles, PhysShape shape, Vector3 start, ref Vector3 pos, ref Vector3 remaining, float cosLimit)
+        bool TryStep(List<Obstacle> obstacles, PhysShape shape, Vector3 start, ref Vector3 pos, ref Vector3 remaining, float cosLimit)
         {
             Vector3 across = new Vector3(remaining.x, 0f, remaining.z);
             float acrossLen = across.magnitude;

@@ -253,7 +253,8 @@ namespace UnityEngine
             UpdateTriggers();
         }
 
-        static bool Detects(Collider c, Rigidbody owner)
+        /// <summary>Does the collider take part in contacts (its body's and, for a controller, its own detectCollisions)?</summary>
+        internal static bool Detects(Collider c, Rigidbody owner)
         {
             if (owner != null && !owner.detectCollisions) return false;
             CharacterController cc = c as CharacterController;
