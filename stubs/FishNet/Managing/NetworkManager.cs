@@ -105,7 +105,9 @@ namespace FishNet.Managing
             _registered = false;
             s_Instances.Remove(this);
             UnitySceneManager.sceneLoaded -= OnUnitySceneLoaded;
-            // Torn down without callbacks: the objects around are being destroyed too.
+            // Torn down without connection events (the objects around are being destroyed too), but the spawned
+            // objects get their stop callbacks: the server side first, so each object's client side stops while
+            // the client still holds it.
             _serverManager?.Abandon();
             _clientManager?.Abandon();
         }

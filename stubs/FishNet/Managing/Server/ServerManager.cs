@@ -69,7 +69,7 @@ namespace FishNet.Managing.Server
             NetworkManager.ClientManager.ServerStopped();
             foreach (NetworkConnection conn in Clients.Values.ToList())
                 StopRemoteConnection(conn);
-            Objects.DespawnAll();
+            Objects.DespawnAll(true);
             SetState(LocalConnectionState.Stopped);
             return true;
         }
@@ -270,7 +270,10 @@ namespace FishNet.Managing.Server
                 _handlers.Deliver(type, sender, sender.IsAuthenticated, data, channel);
         }
 
-        /// <summary>Leaves without callbacks; used when the NetworkManager is destroyed.</summary>
+        /// <summary>
+        /// Leaves without connection events; used when the NetworkManager is destroyed. The spawned objects still
+        /// get their stop callbacks (see ServerObjects.Abandon).
+        /// </summary>
         internal void Abandon()
         {
             Started = false;

@@ -84,17 +84,17 @@ namespace FishNet.Managing.Server
             }
         }
 
-        internal void DespawnAll()
+        /// <summary>Despawns every object, newest first; destroy false leaves the GameObjects as they are.</summary>
+        internal void DespawnAll(bool destroy)
         {
             foreach (NetworkObject nob in Spawned.Values.OrderByDescending(n => n.ObjectId).ToList())
-                Despawn(nob, true);
+                Despawn(nob, destroy);
         }
 
         internal void Abandon()
         {
             // The manager is torn down with the world: its objects still get their stop callbacks.
-            foreach (NetworkObject nob in Spawned.Values.OrderByDescending(n => n.ObjectId).ToList())
-                Despawn(nob, false);
+            DespawnAll(false);
             Spawned.Clear();
         }
     }
