@@ -74,7 +74,6 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, Shader> s_Found = new Dictionary<string, Shader>();
         private static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
-        private static readonly List<string> s_Names = new List<string>();
         private static readonly object s_Lock = new object();
 
         public int renderQueue = 2000;
@@ -118,9 +117,8 @@ namespace UnityEngine
             {
                 if (!s_Ids.TryGetValue(name, out int id))
                 {
-                    id = s_Names.Count + 1;
+                    id = s_Ids.Count + 1;
                     s_Ids[name] = id;
-                    s_Names.Add(name);
                 }
                 return id;
             }
@@ -143,8 +141,6 @@ namespace UnityEngine
     {
         private Shader m_Shader;
         private readonly MediaPropertySheet m_Values = new MediaPropertySheet();
-        private readonly HashSet<string> m_Keywords = new HashSet<string>();
-        private readonly Dictionary<string, string> m_Tags = new Dictionary<string, string>();
         private int m_RenderQueue = -1;
 
         /// <summary>The renderer whose `material` getter made this copy (Unity's per-renderer instance).</summary>
@@ -174,10 +170,6 @@ namespace UnityEngine
         {
             m_Shader = source.m_Shader;
             m_Values.CopyFrom(source.m_Values);
-            m_Keywords.Clear();
-            foreach (string k in source.m_Keywords) m_Keywords.Add(k);
-            m_Tags.Clear();
-            foreach (var t in source.m_Tags) m_Tags[t.Key] = t.Value;
             m_RenderQueue = source.m_RenderQueue;
             enableInstancing = source.enableInstancing;
             doubleSidedGI = source.doubleSidedGI;

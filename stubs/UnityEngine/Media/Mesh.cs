@@ -1,4 +1,4 @@
-// Stand-in for Unity's Mesh and BoneWeight (see README): vertex/index data held in arrays, bounds and normals computed.
+// Stand-in for Unity's Mesh and BoneWeight (see README): vertex/index data held in arrays, bounds computed.
 using System;
 using System.Collections.Generic;
 
@@ -44,16 +44,14 @@ namespace UnityEngine
         private BoneWeight[] m_BoneWeights = new BoneWeight[0];
         private int[][] m_SubMeshes = { new int[0] };
         private MeshTopology[] m_Topologies = { MeshTopology.Triangles };
-        private string[] m_BlendShapes = new string[0];
         private Bounds m_Bounds;
-        private bool m_Readable = true;
 
         public Mesh()
         {
             name = "";
         }
 
-        public bool isReadable => m_Readable;
+        public bool isReadable => true;
 
         public int vertexCount => m_Vertices.Length;
 
@@ -87,7 +85,7 @@ namespace UnityEngine
             }
         }
 
-        public int blendShapeCount => m_BlendShapes.Length;
+        public int blendShapeCount => 0;
 
         public int[] GetTriangles(int submesh)
         {

@@ -279,7 +279,6 @@ namespace UnityEngine
     {
         [SerializeField] private AnimationCurve m_WidthCurve = AnimationCurve.Constant(0f, 1f, 1f);
         [SerializeField] private Gradient m_ColorGradient = new Gradient();
-        private Vector3[] m_Positions = new Vector3[0];
 
         public float time = 5f;
         public float minVertexDistance = 0.1f;
@@ -306,11 +305,12 @@ namespace UnityEngine
             return copy;
         }
 
-        public void Clear() { m_Positions = new Vector3[0]; }
+        /// <summary>No trail points are recorded, so there is nothing to clear.</summary>
+        public void Clear() { }
 
         internal override Bounds ComputeWorldBounds()
         {
-            return m_Positions.Length > 0 ? MediaMath.PointBounds(m_Positions, m_Positions.Length) : new Bounds(transform.position, Vector3.zero);
+            return new Bounds(transform.position, Vector3.zero);
         }
     }
 
