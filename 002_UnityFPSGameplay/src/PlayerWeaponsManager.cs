@@ -63,13 +63,11 @@ namespace Unity.FPS.Gameplay
         float m_BobFactor;
         bool m_WasCharging;
 
-        /// <summary>The weapons of the local human player (or of the only player offline).</summary>
+        /// <summary>The weapons of the local human player; null while there is none.</summary>
         public static PlayerWeaponsManager FindLocalManager()
         {
             NetworkPlayer local = NetworkPlayer.FindLocalHumanPlayer();
-            if (local != null)
-                return local.GetComponent<PlayerWeaponsManager>();
-            return NetworkPlayer.ActivePlayers.Count == 0 ? FindFirstObjectByType<PlayerWeaponsManager>() : null;
+            return local != null ? local.GetComponent<PlayerWeaponsManager>() : null;
         }
 
         void Awake()
