@@ -124,34 +124,9 @@ public static class LegacyScenes
 
         GameObject capsule = SceneKit.Child(go.transform, "Capsule", new Vector3(0f, 0.9f, 0f));
         SceneKit.Visual(capsule, "Capsule", "Player Capsule");
-        GameObject cameraGo = SceneKit.Child(go.transform, "Main Camera", new Vector3(0f, 1.6f, 0f));
-        cameraGo.tag = "MainCamera";
-        var camera = cameraGo.AddComponent<Camera>();
-        camera.fieldOfView = 75f;
-        camera.nearClipPlane = 0.05f;
-        cameraGo.AddComponent<AudioListener>();
-        GameObject weaponSocket = SceneKit.Child(cameraGo.transform, "WeaponParentSocket", new Vector3(0.22f, -0.22f, 0.45f));
-        GameObject weaponCameraGo = SceneKit.Child(cameraGo.transform, "WeaponCamera");
-        var weaponCamera = weaponCameraGo.AddComponent<Camera>();
-        weaponCamera.fieldOfView = 55f;
-        weaponCamera.depth = 1f;
-
-        var controller = go.AddComponent<CharacterController>();
-        controller.height = 1.8f;
-        controller.radius = 0.35f;
-        controller.center = new Vector3(0f, 0.9f, 0f);
-        controller.stepOffset = 0.3f;
-        go.AddComponent<PlayerInputHandler>();
-        var character = go.AddComponent<PlayerCharacterController>();
-        character.PlayerCamera = camera;
-
-        var health = go.AddComponent<Health>();
-        health.MaxHealth = 100f;
-        go.AddComponent<Actor>().AimPoint = cameraGo.transform;
-        var manager = go.AddComponent<PlayerWeaponsManager>();
-        manager.StartingWeapons = weapons;
-        manager.WeaponParentSocket = weaponSocket.transform;
-        manager.WeaponCamera = weaponCamera;
+        // Its camera is the level's Main Camera.
+        Scenes.AddFirstPersonPlayer(go, go.transform, "Main Camera", new Vector3(0f, 1.6f, 0f), null, weapons).gameObject.tag = "MainCamera";
+        var manager = go.GetComponent<PlayerWeaponsManager>();
         manager.currentMissiles = 5f;
         manager.maxMissiles = 10f;
         return go;

@@ -555,17 +555,9 @@ public static class Scenes
             capsuleCollider.radius = 0.35f;
 
             GameObject socket = SceneKit.Child(go.transform, "FirstPersonSocket", new Vector3(0f, 1.6f, 0f));
-            GameObject cameraGo = SceneKit.Child(socket.transform, "PlayerCamera");
-            var camera = cameraGo.AddComponent<Camera>();
-            camera.fieldOfView = 75f;
-            camera.nearClipPlane = 0.05f;
-            cameraGo.AddComponent<AudioListener>();
-            GameObject weaponSocket = SceneKit.Child(cameraGo.transform, "WeaponParentSocket", new Vector3(0.22f, -0.22f, 0.45f));
-            GameObject weaponCameraGo = SceneKit.Child(cameraGo.transform, "WeaponCamera");
-            var weaponCamera = weaponCameraGo.AddComponent<Camera>();
-            weaponCamera.fieldOfView = 55f;
-            weaponCamera.nearClipPlane = 0.01f;
-            weaponCamera.depth = 1f;
+            // Movement, input and combat, looking through PlayerCamera under the socket.
+            Camera camera = AddFirstPersonPlayer(go, socket.transform, "PlayerCamera", Vector3.zero, socket.transform, weapons);
+            Transform weaponSocket = go.GetComponent<PlayerWeaponsManager>().WeaponParentSocket;
 
             GameObject nameTag = SceneKit.Child(go.transform, "NameTag", new Vector3(0f, 2.35f, 0f));
             var nameLabel = nameTag.AddComponent<TextMeshPro>();
@@ -579,26 +571,6 @@ public static class Scenes
 
             SceneKit.Child(go.transform, "TpWeaponHold");
 
-            // Movement and input.
-            var controller = go.AddComponent<CharacterController>();
-            controller.height = 1.8f;
-            controller.radius = 0.35f;
-            controller.center = new Vector3(0f, 0.9f, 0f);
-            controller.stepOffset = 0.3f;
-            controller.slopeLimit = 45f;
-            go.AddComponent<PlayerInputHandler>();
-            var character = go.AddComponent<PlayerCharacterController>();
-            character.PlayerCamera = camera;
-
-            // Combat.
-            var health = go.AddComponent<Health>();
-            health.MaxHealth = 100f;
-            var actor = go.AddComponent<Actor>();
-            actor.AimPoint = socket.transform;
-            var manager = go.AddComponent<PlayerWeaponsManager>();
-            manager.StartingWeapons = weapons;
-            manager.WeaponParentSocket = weaponSocket.transform;
-            manager.WeaponCamera = weaponCamera;
             go.AddComponent<Jetpack>();
 
             // Network.
@@ -613,9 +585,9 @@ public static class Scenes
             var anim = go.AddComponent<PlayerAnimDriver>();
             anim.ThirdPersonPrefab = body;
             var attach = go.AddComponent<PlayerHandWeaponAttach>();
-            attach.FpWeaponSocket = weaponSocket.transform;
+            attach.FpWeaponSocket = weaponSocket;
             var arms = go.AddComponent<PitchFireFirstPersonArms>();
-            arms.CameraFollowRoot = cameraGo.transform;
+            arms.CameraFollowRoot = camera.transform;
             var tag = go.AddComponent<PlayerNameTag>();
             tag.LabelRoot = nameTag.transform;
             tag.Label = nameLabel;
@@ -623,6 +595,45 @@ public static class Scenes
             go.AddComponent<AudioSource>().playOnAwake = false;
             return nob;
         }
+    }
+
+    /// <summary>
+    /// What the match player and the legacy level's player share: the first-person camera (named
+    /// cameraName under cameraParent, with its AudioListener, the WeaponParentSocket and the
+    /// WeaponCamera), then on go a CharacterController (1.8 m), PlayerInputHandler,
+    /// PlayerCharacterController looking through that camera, Health (100), Actor aiming from
+    /// aimPoint (the camera when null) and PlayerWeaponsManager with the weapons.
+    /// </summary>
+    internal static Camera AddFirstPersonPlayer(GameObject go, Transform cameraParent, string cameraName, Vector3 cameraPosition, Transform aimPoint, List<WeaponController> weapons)
+    {
+        GameObject cameraGo = SceneKit.Child(cameraParent, cameraName, cameraPosition);
+        var camera = cameraGo.AddComponent<Camera>();
+        camera.fieldOfView = 75f;
+        camera.nearClipPlane = 0.05f;
+        cameraGo.AddComponent<AudioListener>();
+        GameObject weaponSocket = SceneKit.Child(cameraGo.transform, "WeaponParentSocket", new Vector3(0.22f, -0.22f, 0.45f));
+        GameObject weaponCameraGo = SceneKit.Child(cameraGo.transform, "WeaponCamera");
+        var weaponCamera = weaponCameraGo.AddComponent<Camera>();
+        weaponCamera.fieldOfView = 55f;
+        weaponCamera.nearClipPlane = 0.01f;
+        weaponCamera.depth = 1f;
+
+        var controller = go.AddComponent<CharacterController>();
+        controller.height = 1.8f;
+        controller.radius = 0.35f;
+        controller.center = new Vector3(0f, 0.9f, 0f);
+        controller.stepOffset = 0.3f;
+        controller.slopeLimit = 45f;
+        go.AddComponent<PlayerInputHandler>();
+        go.AddComponent<PlayerCharacterController>().PlayerCamera = camera;
+
+        go.AddComponent<Health>().MaxHealth = 100f;
+        go.AddComponent<Actor>().AimPoint = aimPoint != null ? aimPoint : cameraGo.transform;
+        var manager = go.AddComponent<PlayerWeaponsManager>();
+        manager.StartingWeapons = weapons;
+        manager.WeaponParentSocket = weaponSocket.transform;
+        manager.WeaponCamera = weaponCamera;
+        return camera;
     }
 
     /// <summary>
