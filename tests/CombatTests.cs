@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using FishNet.Connection;
 using FishNet.Managing;
 using Unity.FPS.Game;
@@ -45,15 +44,10 @@ public class CombatTests : EngineFixture
         m_Host = NetworkPlayer.FindLocalHumanPlayer();
         m_Conn = Object.FindFirstObjectByType<NetworkManager>().ServerManager.OpenRemoteConnection("198.51.100.7");
         GameHost.RunSeconds(0.3f);
-        m_Remote = NetworkPlayer.ActivePlayers.First(p => p != null && p.Owner == m_Conn);
+        m_Remote = PlayerOf(m_Conn);
         m_Host.ServerAssignTeamAndSlot((int)ArenaTeam.Red, 0);
         m_Remote.ServerAssignTeamAndSlot((int)(remoteOnBlue ? ArenaTeam.Blue : ArenaTeam.Red), 1);
         GameHost.RunSeconds(0.2f);
-    }
-
-    static void InvokeRpc(NetworkPlayer player, string method, params object[] args)
-    {
-        typeof(NetworkPlayer).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(player, args);
     }
 
     // ---- J27 damage and death ----
@@ -127,7 +121,7 @@ public class CombatTests : EngineFixture
         Assert.Equal(100f, hostHealth.CurrentHealth);
 
         // A client claiming damage through the RPC is only noted as suspicious.
-        InvokeRpc(m_Remote, "ServerRequestDamage", m_Host, 50f);
+        Rpc(m_Remote, "ServerRequestDamage", m_Host, 50f);
         Assert.Equal(100f, hostHealth.CurrentHealth);
         Assert.Contains(m_Remote.DisplayName + ": client damage request", m_Suspicions);
 
@@ -153,7 +147,7 @@ public class CombatTests : EngineFixture
         Assert.True(moved.z > 1.5f && moved.y > 0.3f, "knockback moved the host by " + moved);
 
         // A client asking for knockback itself is refused and noted.
-        InvokeRpc(m_Remote, "ServerRequestPlayerKnockback", m_Host, new Vector3(0f, 0f, 50f));
+        Rpc(m_Remote, "ServerRequestPlayerKnockback", m_Host, new Vector3(0f, 0f, 50f));
         Assert.Contains(m_Remote.DisplayName + ": client knockback request", m_Suspicions);
 
         // A goal: the explosion at the goal pushes the host away from it, upwards.
@@ -212,22 +206,22 @@ public class CombatTests : EngineFixture
         m_Suspicions.Clear();
 
         // On the ground: a jump and then the one air jump are fine.
-        InvokeRpc(m_Remote, "ServerMovementJump", 0, Vector3.up);
+        Rpc(m_Remote, "ServerMovementJump", 0, Vector3.up);
         GameHost.RunSeconds(0.15f);
-        InvokeRpc(m_Remote, "ServerMovementJump", 1, Vector3.up);
+        Rpc(m_Remote, "ServerMovementJump", 1, Vector3.up);
         Assert.Empty(m_Suspicions);
 
         // Up in the air: a ground jump, a second air jump and a wall jump with no wall are not.
         Vector3 valid = m_Remote.transform.position;
         m_Remote.transform.position = valid + Vector3.up * 3f;
-        InvokeRpc(m_Remote, "ServerMovementJump", 0, Vector3.up);
-        InvokeRpc(m_Remote, "ServerMovementJump", 1, Vector3.up);
-        InvokeRpc(m_Remote, "ServerMovementJump", 2, Vector3.right);
+        Rpc(m_Remote, "ServerMovementJump", 0, Vector3.up);
+        Rpc(m_Remote, "ServerMovementJump", 1, Vector3.up);
+        Rpc(m_Remote, "ServerMovementJump", 2, Vector3.right);
         Assert.Equal(3, m_Suspicions.Count(s => s.EndsWith("invalid jump count, cooldown or wall contact")));
         Assert.True(m_Remote.transform.position.y > valid.y + 2f);
 
         // The fourth invalid claim sends the client back to its last valid position.
-        InvokeRpc(m_Remote, "ServerMovementJump", 7, Vector3.up);
+        Rpc(m_Remote, "ServerMovementJump", 7, Vector3.up);
         Assert.True(Vector3.Distance(valid, m_Remote.transform.position) < 0.01f, "not corrected: " + m_Remote.transform.position);
     }
 

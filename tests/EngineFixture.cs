@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using FishNet.Connection;
 using Unity.FPS.Gameplay;
 using UnityEngine;
 
@@ -37,6 +40,33 @@ public abstract class EngineFixture : IDisposable
         CustomMatchSettings.SetFriendlyFire(false);
         CustomMatchSettings.SetMatchDurationSeconds(CustomMatchSettings.DefaultMatchDurationSeconds);
         CustomMatchSettings.SetTeamSize(CustomMatchSettings.DefaultTeamSize);
+    }
+
+    /// <summary>The spawned player a connection owns; null when it has none.</summary>
+    protected static NetworkPlayer PlayerOf(NetworkConnection conn)
+    {
+        return NetworkPlayer.ActivePlayers.FirstOrDefault(p => p != null && p.IsSpawned && p.Owner == conn);
+    }
+
+    /// <summary>
+    /// What a client's ServerRpc does on the server: the RPC methods are private and the FishNet
+    /// replacement runs an RPC's body where it is called.
+    /// </summary>
+    protected static void Rpc(NetworkPlayer player, string method, params object[] args)
+    {
+        typeof(NetworkPlayer).GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(player, args);
+    }
+
+    /// <summary>
+    /// What Unity runs once per play session: the type's [RuntimeInitializeOnLoadMethod]. The engine
+    /// stand-in runs them once per test process, and an earlier test's reset destroyed what they made.
+    /// </summary>
+    protected static void RunInitializerOf(Type type)
+    {
+        foreach (MethodInfo m in GameHost.FindInitializers().Where(m => m.DeclaringType == type))
+        {
+            m.Invoke(null, null);
+        }
     }
 
     public virtual void Dispose()

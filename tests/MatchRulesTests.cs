@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using FishNet.Connection;
 using Unity.FPS.Game;
 using Unity.FPS.Gameplay;
@@ -144,15 +143,6 @@ public class MatchRulesTests : MatchFixture
 
     // ---- Shot validation: a remote client's shots (ServerShootFx, as its RPC arrives) ----
 
-    static void EnsureDiagnostics()
-    {
-        // Created once per process before the first scene; the engine reset between tests removed it.
-        if (MatchNetworkDiagnostics.Instance == null)
-        {
-            typeof(MatchNetworkDiagnostics).GetMethod("Boot", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
-        }
-    }
-
     static void Shoot(NetworkPlayer shooter, int weapon, uint sequence, Vector3? cameraOffset = null, Vector3? muzzleOffset = null)
     {
         Vector3 torso = shooter.transform.position + Vector3.up * 1.44f;
@@ -172,7 +162,7 @@ public class MatchRulesTests : MatchFixture
     public void ShotValidation_AcceptsFairShotsAndRejectsFireRateOriginAndWall()
     {
         BootMatch();
-        EnsureDiagnostics();
+        RunInitializerOf(typeof(MatchNetworkDiagnostics));
         NetworkConnection remote = Net.ServerManager.OpenRemoteConnection();
         GameHost.RunSeconds(1.2f);
         NetworkPlayer shooter = PlayerOf(remote);
@@ -220,7 +210,7 @@ public class MatchRulesTests : MatchFixture
     public void ShotValidation_RejectsShotsBeyondTheAmmoAndChargeShotsNotChargedLongEnough()
     {
         BootMatch();
-        EnsureDiagnostics();
+        RunInitializerOf(typeof(MatchNetworkDiagnostics));
         NetworkConnection remote = Net.ServerManager.OpenRemoteConnection();
         GameHost.RunSeconds(1.2f);
         NetworkPlayer shooter = PlayerOf(remote);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using FishNet;
 using FishNet.Connection;
 using FishNet.Managing;
@@ -69,18 +68,6 @@ public abstract class MatchFixture : EngineFixture
     {
         Match.Ball.ResetTo(Match.BallSpawn.position + new Vector3(32f, 0f, 0f));
         shooter.RequestBallShot(Vector3.right * 30f, 40f);
-    }
-
-    /// <summary>What a remote client's ServerRpc call does on the server (the RPC body runs where called).</summary>
-    protected static void RemoteRpc(NetworkPlayer player, string rpc, params object[] args)
-    {
-        MethodInfo method = typeof(NetworkPlayer).GetMethod(rpc, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        method.Invoke(player, args);
-    }
-
-    protected static NetworkPlayer PlayerOf(NetworkConnection conn)
-    {
-        return NetworkPlayer.ActivePlayers.First(p => p != null && p.IsSpawned && p.Owner == conn);
     }
 
     protected static string Screen() => GameHost.DescribeScreen();
@@ -263,7 +250,7 @@ public class MatchTests : MatchFixture
 
         // The remote player votes too: the replay ends at once and kickoff follows.
         MatchSequenceBroadcast seq = remote.ReceivedOf<MatchSequenceBroadcast>().Last();
-        RemoteRpc(PlayerOf(remote), "ServerVoteReplaySkip", seq.ReplaySequence);
+        Rpc(PlayerOf(remote), "ServerVoteReplaySkip", seq.ReplaySequence);
         GameHost.RunSeconds(0.1f);
         Assert.Equal(MatchPhase.Kickoff, Match.Phase);
         Assert.False(replay.IsPlaying);
@@ -305,13 +292,13 @@ public class MatchTests : MatchFixture
         // A remote body touch from far away is refused, next to the ball it kicks it.
         ball.ResetTo(Match.BallSpawn.position);
         GameHost.RunSeconds(0.5f);
-        RemoteRpc(other, "ServerBallBodyHit", Vector3.right * 6f, Vector3.right, 18f);
+        Rpc(other, "ServerBallBodyHit", Vector3.right * 6f, Vector3.right, 18f);
         Assert.True(Mathf.Abs(ball.Body.linearVelocity.x) < 0.5f, "far body hit moved the ball: " + ball.Body.linearVelocity);
         Assert.Empty(ball.TouchHistory);
 
         other.transform.position = ball.transform.position + new Vector3(-1f, -0.5f, 0f);
         GameHost.RunSeconds(0.2f);
-        RemoteRpc(other, "ServerBallBodyHit", Vector3.right * 6f, Vector3.right, 18f);
+        Rpc(other, "ServerBallBodyHit", Vector3.right * 6f, Vector3.right, 18f);
         Assert.True(Vector3.ProjectOnPlane(ball.Body.linearVelocity, Vector3.up).magnitude > 4f, "body hit: " + ball.Body.linearVelocity);
         Assert.Equal(other.ObjectId, ball.TouchHistory[0].ObjectId);
 

@@ -52,13 +52,13 @@ public class PartyRulesTests : EngineFixture
         Application.logMessageReceived += onLog;
         try
         {
-            PartyTests.LocalPlayer().Cmd_ReadyUp();
+            NetworkPlayer.FindLocalHumanPlayer().Cmd_ReadyUp();
         }
         finally
         {
             Application.logMessageReceived -= onLog;
         }
-        Assert.False(PartyTests.LocalPlayer().IsReady);
+        Assert.False(NetworkPlayer.FindLocalHumanPlayer().IsReady);
         Assert.Contains(logs, l => l.Contains("Cmd_ReadyUp ignored"));
     }
 
@@ -68,16 +68,16 @@ public class PartyRulesTests : EngineFixture
         PartyTests.BootMatchScene();
         NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection();
         GameHost.RunSeconds(0.1f);
-        NetworkPlayer player = PartyTests.PlayerOf(conn);
+        NetworkPlayer player = PlayerOf(conn);
         string before = player.DisplayName;
 
-        PartyTests.Rpc(player, "Cmd_SetDisplayName", " \u0001<>  ");
+        Rpc(player, "Cmd_SetDisplayName", " \u0001<>  ");
         Assert.Equal(before, player.DisplayName);
-        PartyTests.Rpc(player, "Cmd_SetDisplayName", new string('x', 31) + " yz");
+        Rpc(player, "Cmd_SetDisplayName", new string('x', 31) + " yz");
         Assert.Equal(new string('x', 31), player.DisplayName);
 
-        PartyTests.Rpc(player, "Cmd_SetSteamIdentity", "First", 11UL);
-        PartyTests.Rpc(player, "Cmd_SetSteamIdentity", "Second", 12UL);
+        Rpc(player, "Cmd_SetSteamIdentity", "First", 11UL);
+        Rpc(player, "Cmd_SetSteamIdentity", "Second", 12UL);
         Assert.Equal(11UL, player.SteamIdValue);
     }
 
@@ -95,9 +95,9 @@ public class PartyRulesTests : EngineFixture
             PartyTests.BootMatchScene();
             NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection();
             GameHost.RunSeconds(0.1f);
-            NetworkPlayer player = PartyTests.PlayerOf(conn);
+            NetworkPlayer player = PlayerOf(conn);
 
-            PartyTests.Rpc(player, "Cmd_SetCharacterSetup", new string('a', 16 * 1024 + 1));
+            Rpc(player, "Cmd_SetCharacterSetup", new string('a', 16 * 1024 + 1));
             Assert.Equal("", player.CharacterSetupJson);
             Assert.Contains("oversized character setup", suspicions);
 
@@ -107,12 +107,12 @@ public class PartyRulesTests : EngineFixture
             // Identity calls come in a burst of 8, then one a second.
             for (int i = 0; i < 9; i++)
             {
-                PartyTests.Rpc(player, "Cmd_SetDisplayName", "Name" + i);
+                Rpc(player, "Cmd_SetDisplayName", "Name" + i);
             }
             Assert.Equal("Name7", player.DisplayName);
             Assert.Contains("Identity RPC flood", suspicions);
             GameHost.RunSeconds(1.1f);
-            PartyTests.Rpc(player, "Cmd_SetDisplayName", "Later");
+            Rpc(player, "Cmd_SetDisplayName", "Later");
             Assert.Equal("Later", player.DisplayName);
         }
         finally
@@ -129,7 +129,7 @@ public class PartyRulesTests : EngineFixture
         PartyTests.BootMatchScene();
         NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection();
         GameHost.RunSeconds(0.1f);
-        NetworkPlayer player = PartyTests.PlayerOf(conn);
+        NetworkPlayer player = PlayerOf(conn);
 
         player.Cmd_ClaimMatchPartyId(40UL);
         Assert.Equal(0UL, player.MatchPartyId);
@@ -158,7 +158,7 @@ public class PartyRulesTests : EngineFixture
         bool asked = false;
         Action<ulong> onJoin = _ => asked = true;
         PartySession.JoinMatchmakingLobbyRequested += onJoin;
-        PartyTests.LocalPlayer().ServerSendJoinMatchmakingLobby(0UL, 41UL);
+        NetworkPlayer.FindLocalHumanPlayer().ServerSendJoinMatchmakingLobby(0UL, 41UL);
         PartySession.JoinMatchmakingLobbyRequested -= onJoin;
         Assert.False(asked);
     }
@@ -173,8 +173,8 @@ public class PartyRulesTests : EngineFixture
         NetworkConnection a = InstanceFinder.ServerManager.OpenRemoteConnection();
         NetworkConnection b = InstanceFinder.ServerManager.OpenRemoteConnection();
         GameHost.RunSeconds(0.1f);
-        NetworkPlayer one = PartyTests.PlayerOf(a);
-        NetworkPlayer two = PartyTests.PlayerOf(b);
+        NetworkPlayer one = PlayerOf(a);
+        NetworkPlayer two = PlayerOf(b);
 
         // The balancer follows the roster, not the headcount.
         NetworkPlayer.ServerBalanceAllTeams();

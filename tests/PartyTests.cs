@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using FishNet;
 using FishNet.Connection;
 using Unity.FPS.Gameplay;
@@ -17,23 +16,6 @@ using Xunit;
 /// </summary>
 public class PartyTests : EngineFixture
 {
-    internal static NetworkPlayer PlayerOf(NetworkConnection conn)
-    {
-        return NetworkPlayer.ActivePlayers.First(p => p != null && p.IsSpawned && !p.IsBot && p.Owner == conn);
-    }
-
-    internal static NetworkPlayer LocalPlayer()
-    {
-        return NetworkPlayer.ActivePlayers.First(p => p != null && p.IsSpawned && !p.IsBot && p.Owner.ClientId == 0);
-    }
-
-    /// <summary>Runs an RPC method of the player (the stand-in runs its body where it is called).</summary>
-    internal static void Rpc(NetworkPlayer player, string method, params object[] args)
-    {
-        MethodInfo info = typeof(NetworkPlayer).GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        info.Invoke(player, args);
-    }
-
     /// <summary>Boots MainScene (the host starts server + local client) and lets the local player spawn.</summary>
     internal static void BootMatchScene()
     {
@@ -123,7 +105,7 @@ public class PartyTests : EngineFixture
         NetworkConnection friend = InstanceFinder.ServerManager.OpenRemoteConnection();
         GameHost.RunSeconds(0.1f);
         NetworkPlayer guest = PlayerOf(friend);
-        NetworkPlayer host = LocalPlayer();
+        NetworkPlayer host = NetworkPlayer.FindLocalHumanPlayer();
         host.EnterPartyLobbyMode();
         GameHost.RunSeconds(0.1f);
 
@@ -215,7 +197,7 @@ public class PartyTests : EngineFixture
         PartySession.JoinMatchmakingLobbyRequested += onJoin;
         try
         {
-            LocalPlayer().ServerSendJoinMatchmakingLobby(9001UL, 77UL);
+            NetworkPlayer.FindLocalHumanPlayer().ServerSendJoinMatchmakingLobby(9001UL, 77UL);
         }
         finally
         {
@@ -244,16 +226,16 @@ public class PartyTests : EngineFixture
         // The match starts: teams are split with the party on one side.
         PartySession.MatchmakingSearchActive = false;
         PartySession.MarkMatchStarted();
-        LocalPlayer().EnterPartyLobbyMode();
+        NetworkPlayer.FindLocalHumanPlayer().EnterPartyLobbyMode();
         foreach (NetworkConnection conn in new[] { a, b, c })
         {
             PlayerOf(conn).EnterMatchFromParty();
         }
-        LocalPlayer().EnterMatchFromParty();
+        NetworkPlayer.FindLocalHumanPlayer().EnterMatchFromParty();
         NetworkPlayer.ServerBalanceAllTeams();
         Assert.Equal(PlayerOf(a).Team, PlayerOf(b).Team);
         Assert.NotEqual(PlayerOf(a).Team, PlayerOf(c).Team);
-        Assert.NotEqual(PlayerOf(a).Team, LocalPlayer().Team);
+        Assert.NotEqual(PlayerOf(a).Team, NetworkPlayer.FindLocalHumanPlayer().Team);
     }
 
     [Fact]
@@ -268,7 +250,7 @@ public class PartyTests : EngineFixture
             InstanceFinder.ServerManager.OpenRemoteConnection(),
         };
         GameHost.RunSeconds(0.1f);
-        LocalPlayer().EnterPartyLobbyMode();
+        NetworkPlayer.FindLocalHumanPlayer().EnterPartyLobbyMode();
         List<NetworkPlayer> party = NetworkPlayer.ActivePlayers.Where(p => p != null && p.IsSpawned && !p.IsBot).ToList();
         Assert.Equal(4, party.Count);
         foreach (NetworkPlayer p in party)
@@ -303,7 +285,7 @@ public class PartyTests : EngineFixture
         GameHost.RunSeconds(1.2f);
         Assert.Equal(MatchPhase.Live, match.Phase);
         Assert.False(match.IsPlayFrozen);
-        Assert.True(LocalPlayer().GetComponent<PlayerCharacterController>().enabled);
+        Assert.True(NetworkPlayer.FindLocalHumanPlayer().GetComponent<PlayerCharacterController>().enabled);
     }
 
     [Fact]

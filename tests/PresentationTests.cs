@@ -21,7 +21,7 @@ public class PresentationTests : EngineFixture
         GameHost.RunSeconds(0.3f);
         NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection("10.0.0.2");
         GameHost.RunSeconds(0.7f);
-        return NetworkPlayer.ActivePlayers.First(p => p.Owner != null && p.Owner.ClientId == conn.ClientId);
+        return PlayerOf(conn);
     }
 
     /// <summary>Puts the ball at rest inside the goal Blue defends (+x end), so Red scores.</summary>
@@ -281,7 +281,7 @@ public class PresentationTests : EngineFixture
         GameHost.RunSeconds(0.3f);
         NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection("10.0.0.3");
         GameHost.RunSeconds(0.7f);
-        NetworkPlayer remote = NetworkPlayer.ActivePlayers.First(p => p.Owner != null && p.Owner.ClientId == conn.ClientId);
+        NetworkPlayer remote = PlayerOf(conn);
         NetworkPlayer me = NetworkPlayer.FindLocalHumanPlayer();
 
         Assert.False(GameObject.Find("Main Camera").GetComponent<Camera>().enabled);

@@ -40,7 +40,7 @@ public class SessionRulesTests : SessionFixture
         NetworkConnection alice = Join("Alice", AliceSteam);
         NetworkConnection bob = Join("Bob", BobSteam);
         // Two humans share a team (the host and one remote); the other remote is alone on the other team.
-        NetworkConnection sender = new[] { alice, bob }.First(c => PlayerOf(c).Team == NetworkPlayer.ActivePlayers.First(p => p.IsOwner).Team);
+        NetworkConnection sender = new[] { alice, bob }.First(c => PlayerOf(c).Team == NetworkPlayer.FindLocalHumanPlayer().Team);
         NetworkConnection rival = sender == alice ? bob : alice;
         List<MatchChatMessage> chat = HostChat();
 
@@ -65,7 +65,7 @@ public class SessionRulesTests : SessionFixture
     {
         BootMatchmade(1);
         NetworkConnection alice = Join("Alice", AliceSteam);
-        int hostTeam = (int)NetworkPlayer.ActivePlayers.First(p => p.IsOwner).Team;
+        int hostTeam = (int)NetworkPlayer.FindLocalHumanPlayer().Team;
         LeaveController.ReconnectSeconds = 2f;
         List<MatchChatMessage> chat = HostChat();
 

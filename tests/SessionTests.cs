@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Linq;
-using System.Reflection;
 using FishNet;
 using FishNet.Connection;
 using Unity.FPS.Game;
@@ -31,11 +30,11 @@ public abstract class SessionFixture : EngineFixture
         PartySession.MarkMatchStarted();
         PartySession.StartedFromMatchmaking = true;
         PartySession.MatchmakingTeamSize = teamSize;
-        SendIdentity(NetworkPlayer.ActivePlayers.First(p => p.IsOwner), "Host", HostSteam);
+        SendIdentity(NetworkPlayer.FindLocalHumanPlayer(), "Host", HostSteam);
         GameHost.RunSeconds(0.1f);
         // Created once per play session before/after the first scene load (see RunInitializerOf).
-        if (MatchNetworkDiagnostics.Instance == null) RunInitializerOf(typeof(MatchNetworkDiagnostics));
-        if (MatchReplayRecorder.Instance == null) RunInitializerOf(typeof(MatchReplayRecorder));
+        RunInitializerOf(typeof(MatchNetworkDiagnostics));
+        RunInitializerOf(typeof(MatchReplayRecorder));
     }
 
     /// <summary>Puts the ball wholly inside the net the given team defends (the other team scores).</summary>
@@ -57,26 +56,10 @@ public abstract class SessionFixture : EngineFixture
         return conn;
     }
 
-    protected static NetworkPlayer PlayerOf(NetworkConnection conn)
-    {
-        return NetworkPlayer.ActivePlayers.FirstOrDefault(p => p != null && p.IsSpawned && p.Owner == conn);
-    }
-
-    /// <summary>The owning client's ServerRpc (runs its body, as the stand-in does for RPCs).</summary>
+    /// <summary>The owning client's identity ServerRpc.</summary>
     protected static void SendIdentity(NetworkPlayer player, string name, ulong steamId)
     {
-        typeof(NetworkPlayer).GetMethod("Cmd_SetSteamIdentity", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
-            .Invoke(player, new object[] { name, steamId });
-    }
-
-    /// <summary>What Unity runs once per play session: the type's [RuntimeInitializeOnLoadMethod] (the engine
-    /// stand-in runs them once per test process, and an earlier test's reset destroyed the object).</summary>
-    protected static void RunInitializerOf(Type type)
-    {
-        foreach (MethodInfo m in GameHost.FindInitializers().Where(m => m.DeclaringType == type))
-        {
-            m.Invoke(null, null);
-        }
+        Rpc(player, "Cmd_SetSteamIdentity", name, steamId);
     }
 
     protected static List<MatchChatMessage> HostChat()
@@ -200,7 +183,7 @@ public class SessionTests : SessionFixture
     {
         BootMatchmade(1);
         NetworkConnection alice = Join("Alice", 76561190000000001UL);
-        ArenaTeam hostTeam = NetworkPlayer.ActivePlayers.First(p => p.IsOwner).Team;
+        ArenaTeam hostTeam = NetworkPlayer.FindLocalHumanPlayer().Team;
         List<MatchChatMessage> chat = HostChat();
 
         // Alice's client: MatchSocialSession.RequestLeave sends MatchLeaveRequest, then she disconnects.
