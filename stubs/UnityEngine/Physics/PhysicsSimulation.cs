@@ -434,22 +434,35 @@ namespace UnityEngine
             SendBoth(c.B, message, MakeCollision(-c.Normal, -c.RelativeVelocity));
         }
 
+        /// <summary>
+        /// The messages for this step's pairs against the last step's: prefix + "Enter" or "Stay" for each pair
+        /// now, prefix + "Exit" for each pair gone that mayExit accepts.
+        /// </summary>
+        static List<KeyValuePair<string, T>> Transitions<T>(Dictionary<Pair, T> previous, Dictionary<Pair, T> now,
+            string prefix, Func<T, bool> mayExit)
+        {
+            string enter = prefix + "Enter", stay = prefix + "Stay", exit = prefix + "Exit";
+            List<KeyValuePair<string, T>> sends = new List<KeyValuePair<string, T>>();
+            foreach (KeyValuePair<Pair, T> kv in now)
+            {
+                sends.Add(new KeyValuePair<string, T>(previous.ContainsKey(kv.Key) ? stay : enter, kv.Value));
+            }
+            foreach (KeyValuePair<Pair, T> kv in previous)
+            {
+                if (now.ContainsKey(kv.Key) || !mayExit(kv.Value)) continue;
+                sends.Add(new KeyValuePair<string, T>(exit, kv.Value));
+            }
+            return sends;
+        }
+
         static void SendCollisionMessages(Dictionary<Pair, Contact> contacts)
         {
             Dictionary<Pair, Contact> previous = s_Contacts;
             s_Contacts = contacts;
-            List<KeyValuePair<string, Contact>> sends = new List<KeyValuePair<string, Contact>>();
-            foreach (KeyValuePair<Pair, Contact> kv in contacts)
+            foreach (KeyValuePair<string, Contact> s in Transitions(previous, contacts, "OnCollision", c => c.A != null && c.B != null))
             {
-                sends.Add(new KeyValuePair<string, Contact>(previous.ContainsKey(kv.Key) ? "OnCollisionStay" : "OnCollisionEnter", kv.Value));
+                SendCollision(s.Value, s.Key);
             }
-            foreach (KeyValuePair<Pair, Contact> kv in previous)
-            {
-                if (contacts.ContainsKey(kv.Key)) continue;
-                if (kv.Value.A == null || kv.Value.B == null) continue;
-                sends.Add(new KeyValuePair<string, Contact>("OnCollisionExit", kv.Value));
-            }
-            foreach (KeyValuePair<string, Contact> s in sends) SendCollision(s.Value, s.Key);
         }
 
         /// <summary>Finds trigger overlaps (one side a Rigidbody or CharacterController) and sends enter/stay/exit.</summary>
@@ -496,18 +509,11 @@ namespace UnityEngine
             }
             Dictionary<Pair, Pair> previous = s_Triggers;
             s_Triggers = now;
-            List<KeyValuePair<string, Pair>> sends = new List<KeyValuePair<string, Pair>>();
-            foreach (KeyValuePair<Pair, Pair> kv in now)
+            List<KeyValuePair<string, Pair>> sends = Transitions(previous, now, "OnTrigger", p =>
             {
-                sends.Add(new KeyValuePair<string, Pair>(previous.ContainsKey(kv.Key) ? "OnTriggerStay" : "OnTriggerEnter", kv.Value));
-            }
-            foreach (KeyValuePair<Pair, Pair> kv in previous)
-            {
-                if (now.ContainsKey(kv.Key)) continue;
-                Collider t = (Collider)kv.Value.X, o = (Collider)kv.Value.Y;
-                if (t == null || o == null || !t.IsLive || !o.IsLive) continue;
-                sends.Add(new KeyValuePair<string, Pair>("OnTriggerExit", kv.Value));
-            }
+                Collider t = (Collider)p.X, o = (Collider)p.Y;
+                return t != null && o != null && t.IsLive && o.IsLive;
+            });
             foreach (KeyValuePair<string, Pair> s in sends)
             {
                 Collider t = (Collider)s.Value.X, o = (Collider)s.Value.Y;
