@@ -219,7 +219,7 @@ namespace FishNet.Object
         private void OnDestroy()
         {
             // Destroyed while spawned (a scene unload, a plain Destroy): despawned without destroying again.
-            if (_networkManager != null && IsRegistered && !_deinitializing)
+            if (IsSpawned)
                 _networkManager.ServerManager.Objects.Despawn(this, false);
         }
     }
