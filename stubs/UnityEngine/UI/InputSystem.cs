@@ -131,15 +131,16 @@ namespace UnityEngine.InputSystem
 
     /// <summary>
     /// Polled action built in code: bindings are control paths ("&lt;Keyboard&gt;/space", "&lt;Mouse&gt;/delta",
-    /// "&lt;Gamepad&gt;/leftStick") and "2DVector" composites. Reads the bound controls when asked.
+    /// "&lt;Gamepad&gt;/leftStick") and "2DVector" composites. Paths are resolved when bound (the devices
+    /// never change); the bound controls are read when asked.
     /// </summary>
     public class InputAction
     {
         sealed class Binding
         {
-            public string Path;
+            public InputControl Control;
             public string Composite;
-            public readonly Dictionary<string, List<string>> Parts = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            public readonly Dictionary<string, List<InputControl>> Parts = new Dictionary<string, List<InputControl>>(StringComparer.OrdinalIgnoreCase);
         }
 
         readonly List<Binding> m_Bindings = new List<Binding>();
@@ -155,7 +156,7 @@ namespace UnityEngine.InputSystem
 
         public void AddBinding(string path)
         {
-            m_Bindings.Add(new Binding { Path = path });
+            m_Bindings.Add(new Binding { Control = Resolve(path) });
         }
 
         public CompositeSyntax AddCompositeBinding(string composite)
@@ -172,11 +173,11 @@ namespace UnityEngine.InputSystem
 
             public CompositeSyntax With(string part, string path)
             {
-                if (!m_Binding.Parts.TryGetValue(part, out List<string> list))
+                if (!m_Binding.Parts.TryGetValue(part, out List<InputControl> list))
                 {
-                    m_Binding.Parts[part] = list = new List<string>();
+                    m_Binding.Parts[part] = list = new List<InputControl>();
                 }
-                list.Add(path);
+                list.Add(Resolve(path));
                 return this;
             }
         }
@@ -212,11 +213,11 @@ namespace UnityEngine.InputSystem
         static float PartValue(Binding b, string part)
         {
             float best = 0f;
-            if (b.Parts.TryGetValue(part, out List<string> paths))
+            if (b.Parts.TryGetValue(part, out List<InputControl> controls))
             {
-                foreach (string p in paths)
+                foreach (InputControl c in controls)
                 {
-                    object v = Resolve(p)?.ReadValueAsObject();
+                    object v = c?.ReadValueAsObject();
                     if (v is float f && Mathf.Abs(f) > Mathf.Abs(best)) best = f;
                 }
             }
@@ -225,7 +226,7 @@ namespace UnityEngine.InputSystem
 
         object BindingValue(Binding b)
         {
-            if (b.Composite == null) return Resolve(b.Path)?.ReadValueAsObject();
+            if (b.Composite == null) return b.Control?.ReadValueAsObject();
             var v = new Vector2(PartValue(b, "right") - PartValue(b, "left"), PartValue(b, "up") - PartValue(b, "down"));
             return v.sqrMagnitude > 1f ? v.normalized : v;
         }
@@ -254,13 +255,13 @@ namespace UnityEngine.InputSystem
             {
                 if (b.Composite == null)
                 {
-                    if (Resolve(b.Path) is ButtonControl bc) yield return bc;
+                    if (b.Control is ButtonControl bc) yield return bc;
                 }
                 else
                 {
-                    foreach (List<string> paths in b.Parts.Values)
-                        foreach (string p in paths)
-                            if (Resolve(p) is ButtonControl pc) yield return pc;
+                    foreach (List<InputControl> controls in b.Parts.Values)
+                        foreach (InputControl c in controls)
+                            if (c is ButtonControl pc) yield return pc;
                 }
             }
         }
