@@ -299,10 +299,7 @@ namespace UnityEngine
         {
             foreach (Animator animator in s_Live.ToArray())
             {
-                if (animator != null && animator.isActiveAndEnabled)
-                {
-                    animator.WritePose();
-                }
+                animator.WritePose();
             }
         }
 
