@@ -189,11 +189,12 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        static int CopyHits(List<RaycastHit> hits, RaycastHit[] results)
+        /// <summary>The NonAlloc queries: as many results as fit, and how many that was.</summary>
+        static int CopyInto<T>(List<T> found, T[] results)
         {
             if (results == null) return 0;
-            int n = Math.Min(hits.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = hits[i];
+            int n = Math.Min(found.Count, results.Length);
+            found.CopyTo(0, results, 0, n);
             return n;
         }
 
@@ -214,7 +215,7 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return CopyHits(CastAll(origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
+            return CopyInto(CastAll(origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
         }
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
@@ -243,7 +244,7 @@ namespace UnityEngine
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return CopyHits(CastAll(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
+            return CopyInto(CastAll(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
         }
 
         // ---- Overlaps ----
@@ -263,18 +264,10 @@ namespace UnityEngine
             return list;
         }
 
-        static int CopyColliders(List<Collider> found, Collider[] results)
-        {
-            if (results == null) return 0;
-            int n = Math.Min(found.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = found[i];
-            return n;
-        }
-
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return CopyColliders(OverlapShape(PhysShape.Capsule(position, position, radius), layerMask, queryTriggerInteraction), results);
+            return CopyInto(OverlapShape(PhysShape.Capsule(position, position, radius), layerMask, queryTriggerInteraction), results);
         }
     }
 }
