@@ -268,10 +268,7 @@ namespace UnityEngine
             }
             if (!asset && root.activeInHierarchy && !EngineLoop.s_Deferring)
             {
-                foreach (GameObject c in clones)
-                {
-                    if (!c.m_Destroyed && c.activeInHierarchy) EngineLoop.ActivateGameObject(c);
-                }
+                foreach (GameObject c in clones) EngineLoop.ActivateGameObject(c);
             }
             return root;
         }

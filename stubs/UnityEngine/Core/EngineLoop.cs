@@ -369,10 +369,7 @@ namespace UnityEngine
         /// <summary>Activates every live object after a scene builder ran (deferred Awake/OnEnable).</summary>
         internal static void ActivateAllPending()
         {
-            foreach (GameObject go in LiveGameObjects())
-            {
-                if (!go.m_Destroyed && go.activeInHierarchy) ActivateGameObject(go);
-            }
+            foreach (GameObject go in LiveGameObjects()) ActivateGameObject(go);
         }
 
         internal static bool SendMessageTo(GameObject go, string methodName, object value)

@@ -170,7 +170,7 @@ namespace UnityEngine.SceneManagement
         {
             foreach (GameObject go in EngineLoop.LiveGameObjects())
             {
-                if (!go.m_Destroyed && go.m_Transform.m_Parent == null && go.m_SceneHandle == d.Handle) EngineLoop.DestroyNow(go);
+                if (go.m_Transform.m_Parent == null && go.m_SceneHandle == d.Handle) EngineLoop.DestroyNow(go);
             }
             d.Loaded = false;
             s_Loaded.Remove(d);
