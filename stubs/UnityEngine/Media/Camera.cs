@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     /// <summary>
-    /// Live cameras are kept in attach order. `main` is the first enabled, active camera tagged
-    /// "MainCamera".
+    /// Live cameras (not prefab assets) are kept in attach order until destroyed. `main` is the
+    /// first enabled, active camera tagged "MainCamera".
     /// </summary>
     public sealed class Camera : Behaviour
     {
@@ -19,38 +19,18 @@ namespace UnityEngine
         {
             get
             {
-                foreach (Camera cam in Live())
+                lock (s_Cameras)
                 {
-                    if (cam.CompareTag("MainCamera"))
+                    foreach (Camera cam in s_Cameras)
                     {
-                        return cam;
+                        if (cam.isActiveAndEnabled && cam.CompareTag("MainCamera"))
+                        {
+                            return cam;
+                        }
                     }
                 }
                 return null;
             }
-        }
-
-        private static List<Camera> Live()
-        {
-            var result = new List<Camera>();
-            lock (s_Cameras)
-            {
-                for (int i = s_Cameras.Count - 1; i >= 0; i--)
-                {
-                    if (s_Cameras[i] == null)
-                    {
-                        s_Cameras.RemoveAt(i);
-                    }
-                }
-                foreach (Camera cam in s_Cameras)
-                {
-                    if (cam.isActiveAndEnabled && !cam.gameObject.IsPrefabAsset)
-                    {
-                        result.Add(cam);
-                    }
-                }
-            }
-            return result;
         }
 
         internal override void OnAttached()
