@@ -78,14 +78,8 @@ namespace UnityEngine.EventSystems
 
         GameObject m_Selected;
 
-        public static EventSystem current
-        {
-            get
-            {
-                s_Systems.RemoveAll(s => s == null);
-                return s_Systems.Count > 0 ? s_Systems[0] : null;
-            }
-        }
+        /// <summary>The first enabled system (each leaves the list in OnDisable, which destroy also sends).</summary>
+        public static EventSystem current => s_Systems.Count > 0 ? s_Systems[0] : null;
 
         public GameObject firstSelectedGameObject;
 
