@@ -17,7 +17,6 @@ public class CombatTests : EngineFixture
 {
     NetworkPlayer m_Host;
     NetworkPlayer m_Remote;
-    NetworkConnection m_Conn;
     readonly List<string> m_Suspicions = new List<string>();
 
     public CombatTests()
@@ -39,12 +38,8 @@ public class CombatTests : EngineFixture
     /// <summary>MainScene hosted, a second player joins; the party's team split puts them on Red and Blue.</summary>
     void BootWithRemote(bool remoteOnBlue = true)
     {
-        GameHost.Boot(Scenes.MainScene);
-        GameHost.RunSeconds(0.3f);
+        m_Remote = BootWithRemotePlayer();
         m_Host = NetworkPlayer.FindLocalHumanPlayer();
-        m_Conn = Object.FindFirstObjectByType<NetworkManager>().ServerManager.OpenRemoteConnection("198.51.100.7");
-        GameHost.RunSeconds(0.3f);
-        m_Remote = PlayerOf(m_Conn);
         m_Host.ServerAssignTeamAndSlot((int)ArenaTeam.Red, 0);
         m_Remote.ServerAssignTeamAndSlot((int)(remoteOnBlue ? ArenaTeam.Blue : ArenaTeam.Red), 1);
         GameHost.RunSeconds(0.2f);
@@ -155,7 +150,7 @@ public class CombatTests : EngineFixture
         FootballGameManager match = FootballGameManager.Instance;
         match.GoalFanfareSeconds = 1f;
         Vector3 before = m_Host.transform.position;
-        match.Ball.ResetTo(Scenes.PitchCenter + new Vector3(Scenes.HalfLength + Scenes.GoalDepth * 0.5f, 1.5f, 0f));
+        BallIntoNetOf(ArenaTeam.Blue);
         for (int i = 0; i < 30 && match.Phase == MatchPhase.Live; i++)
         {
             GameHost.RunSeconds(0.05f);

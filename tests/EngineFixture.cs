@@ -2,14 +2,15 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using FishNet;
 using FishNet.Connection;
 using Unity.FPS.Gameplay;
 using UnityEngine;
 
 /// <summary>
 /// Base class for tests that touch the engine: each test starts with an empty world, a reset clock,
-/// its own empty persistentDataPath (so PlayerPrefs start empty too), the game's process-wide match
-/// state as a new process has it, and the host's own lines muted.
+/// its own empty persistentDataPath (so PlayerPrefs start empty too), no key or button held, the
+/// game's process-wide match state as a new process has it, and the host's own lines muted.
 /// </summary>
 public abstract class EngineFixture : IDisposable
 {
@@ -23,6 +24,7 @@ public abstract class EngineFixture : IDisposable
         Application.persistentDataPath = DataPath;
         PlayerPrefs.Reload();
         GameHost.Output = _ => { };
+        Input.ResetAll();
         ResetProcessState();
     }
 
@@ -40,6 +42,32 @@ public abstract class EngineFixture : IDisposable
         CustomMatchSettings.SetFriendlyFire(false);
         CustomMatchSettings.SetMatchDurationSeconds(CustomMatchSettings.DefaultMatchDurationSeconds);
         CustomMatchSettings.SetTeamSize(CustomMatchSettings.DefaultTeamSize);
+    }
+
+    /// <summary>Hosts MainScene (server + local client) and lets a remote client join; returns that client's player on the host.</summary>
+    protected static NetworkPlayer BootWithRemotePlayer()
+    {
+        GameHost.Boot(Scenes.MainScene);
+        GameHost.RunSeconds(0.3f);
+        NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection("10.0.0.2");
+        GameHost.RunSeconds(0.7f);
+        return PlayerOf(conn);
+    }
+
+    /// <summary>Shortens the match's goal sequence, as a scene could set its serialized timings.</summary>
+    protected static void ShortenGoalSequence(float fanfare, float replay, float kickoff)
+    {
+        FootballGameManager match = FootballGameManager.Instance;
+        match.GoalFanfareSeconds = fanfare;
+        match.ReplaySeconds = replay;
+        match.KickoffSeconds = kickoff;
+    }
+
+    /// <summary>Puts the ball wholly inside the net the given team defends (the other team scores).</summary>
+    protected static void BallIntoNetOf(ArenaTeam defending)
+    {
+        GoalTrigger net = UnityEngine.Object.FindObjectsByType<GoalTrigger>(FindObjectsSortMode.None).First(g => g.DefendingTeam == defending);
+        FootballGameManager.Instance.Ball.ResetTo(net.GetComponent<Collider>().bounds.center);
     }
 
     /// <summary>The spawned player a connection owns; null when it has none.</summary>

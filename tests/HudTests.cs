@@ -17,7 +17,7 @@ public class HudTests : EngineFixture
     [Fact]
     public void CombatHudShowsHealthJetpackWeaponSlotsAndAmmo()
     {
-        NetworkPlayer remote = PresentationTests.BootWithRemotePlayer();
+        NetworkPlayer remote = BootWithRemotePlayer();
         NetworkPlayer me = NetworkPlayer.FindLocalHumanPlayer();
         remote.ServerAssignTeamAndSlot(me.Team == ArenaTeam.Red ? (int)ArenaTeam.Blue : (int)ArenaTeam.Red, 0);
         GameHost.RunSeconds(0.1f);
@@ -43,13 +43,12 @@ public class HudTests : EngineFixture
     {
         GameHost.Boot();
         var match = FootballGameManager.Instance;
-        match.GoalFanfareSeconds = 1f;
-        match.ReplaySeconds = 1f;
-        match.KickoffSeconds = 1f;
+        ShortenGoalSequence(1f, 1f, 1f);
         GameHost.RunSeconds(0.5f);
         Assert.True(Shows("GameHUD/HUD/CombatHud/Vitals/HealthText: 100%"));
 
-        PresentationTests.ScoreRedGoal();
+        BallIntoNetOf(ArenaTeam.Blue);
+        GameHost.RunSeconds(0.2f);
         Assert.Equal(MatchPhase.GoalFanfare, match.Phase);
         Assert.DoesNotContain(GameHost.DescribeScreenLines(), l => l.StartsWith("GameHUD/HUD/"));
         Assert.True(GameObject.Find("GameHUD").transform.Find("KillFeed").gameObject.activeSelf);

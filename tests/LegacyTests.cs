@@ -13,7 +13,6 @@ public class LegacyTests : EngineFixture
 {
     public override void Dispose()
     {
-        Input.ResetAll();
         Application.ResetQuit();
         base.Dispose();
     }

@@ -41,9 +41,7 @@ public abstract class MatchFixture : EngineFixture
         GameHost.Boot("MainScene");
         if (shortGoalSequence)
         {
-            Match.GoalFanfareSeconds = 0.5f;
-            Match.ReplaySeconds = 1f;
-            Match.KickoffSeconds = 0.5f;
+            ShortenGoalSequence(0.5f, 1f, 0.5f);
         }
         GameHost.RunSeconds(0.1f);
     }

@@ -14,27 +14,6 @@ using Xunit;
 /// </summary>
 public class PresentationTests : EngineFixture
 {
-    /// <summary>Hosts MainScene and lets a remote client join; returns that client's player on the host.</summary>
-    internal static NetworkPlayer BootWithRemotePlayer()
-    {
-        GameHost.Boot();
-        GameHost.RunSeconds(0.3f);
-        NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection("10.0.0.2");
-        GameHost.RunSeconds(0.7f);
-        return PlayerOf(conn);
-    }
-
-    /// <summary>Puts the ball at rest inside the goal Blue defends (+x end), so Red scores.</summary>
-    internal static void ScoreRedGoal()
-    {
-        FootballBall ball = FootballGameManager.Instance.Ball;
-        Vector3 inside = Scenes.PitchCenter + new Vector3(Scenes.HalfLength + 2.5f, 1.5f, 0f);
-        ball.Body.linearVelocity = Vector3.zero;
-        ball.Body.position = inside;
-        ball.transform.position = inside;
-        GameHost.RunSeconds(0.2f);
-    }
-
     static List<Collider> BoneHitboxes(NetworkPlayer player)
     {
         GameObject body = player.GetComponent<PlayerAnimDriver>().BodyInstance;
@@ -228,7 +207,8 @@ public class PresentationTests : EngineFixture
 
             FootballGameManager.Instance.GoalFanfareSeconds = 0.5f;
             GameHost.RunSeconds(1f);
-            ScoreRedGoal();
+            BallIntoNetOf(ArenaTeam.Blue);
+            GameHost.RunSeconds(0.2f);
             GameHost.RunSeconds(0.5f);
             ReplayAppearance[] appearances = GoalReplayDirector.Instance.ExportClipData().Extension.Appearances;
             Assert.Contains(appearances, a => a.PlayerId == remote.ObjectId && a.WeaponSkins == "neon|factory|factory");
@@ -263,7 +243,8 @@ public class PresentationTests : EngineFixture
         Color tense = block.GetColor("_HazeColor");
         Assert.True(tense.r > calm.r && tense.b < calm.b, "tension tints toward the warm colour");
 
-        ScoreRedGoal();
+        BallIntoNetOf(ArenaTeam.Blue);
+        GameHost.RunSeconds(0.2f);
         GameHost.RunSeconds(0.2f);
         atmosphere.HazeLayers[0].GetPropertyBlock(block);
         Assert.True(block.GetColor("_HazeColor").r > tense.r + 0.05f, "a Red goal pulses the haze red");

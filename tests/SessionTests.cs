@@ -37,13 +37,6 @@ public abstract class SessionFixture : EngineFixture
         RunInitializerOf(typeof(MatchReplayRecorder));
     }
 
-    /// <summary>Puts the ball wholly inside the net the given team defends (the other team scores).</summary>
-    protected static void BallIntoNetOf(ArenaTeam defending)
-    {
-        GoalTrigger net = UnityEngine.Object.FindObjectsByType<GoalTrigger>(FindObjectsSortMode.None).First(g => g.DefendingTeam == defending);
-        Match.Ball.ResetTo(net.GetComponent<Collider>().bounds.center);
-    }
-
     protected static MatchLeaveController LeaveController => Match.GetComponent<MatchLeaveController>();
 
     /// <summary>A remote player connects (its address carries its Steam id) and its client sends its identity.</summary>
@@ -80,9 +73,7 @@ public class SessionTests : SessionFixture
         NetworkConnection alice = Join("Alice", 76561190000000001UL);
         Social.FinalWhistleSeconds = 0f;
         Social.RematchCountdownSeconds = 1f;
-        Match.GoalFanfareSeconds = 0.3f;
-        Match.ReplaySeconds = 0.3f;
-        Match.KickoffSeconds = 0.3f;
+        ShortenGoalSequence(0.3f, 0.3f, 0.3f);
 
         // Red scores (ball wholly inside the net Blue defends), then the clock runs out.
         BallIntoNetOf(ArenaTeam.Blue);
@@ -207,9 +198,7 @@ public class SessionTests : SessionFixture
     {
         BootMatchmade(1);
         NetworkConnection alice = Join("Alice", 76561190000000001UL);
-        Match.GoalFanfareSeconds = 0.3f;
-        Match.ReplaySeconds = 0.3f;
-        Match.KickoffSeconds = 0.3f;
+        ShortenGoalSequence(0.3f, 0.3f, 0.3f);
         BallIntoNetOf(ArenaTeam.Red);
         GameHost.RunSeconds(3f);
         Assert.Equal(1, Match.BlueScore);
@@ -320,9 +309,7 @@ public class SessionTests : SessionFixture
         {
             BootMatchmade(1);
             NetworkConnection alice = Join("Alice", 76561190000000001UL);
-            Match.GoalFanfareSeconds = 0.3f;
-            Match.ReplaySeconds = 0.3f;
-            Match.KickoffSeconds = 0.3f;
+            ShortenGoalSequence(0.3f, 0.3f, 0.3f);
             BallIntoNetOf(ArenaTeam.Blue);
             GameHost.RunSeconds(30.5f);
 
