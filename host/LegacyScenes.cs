@@ -311,7 +311,7 @@ public static class LegacyScenes
         var list = new List<WeaponController>();
         foreach (string name in new[] { "Arm cannon", "Ice beam", "Fire beam", "Shock beam" })
         {
-            ProjectileStandard shot = BuildBeamProjectilePrefab("Projectile_" + name);
+            ProjectileStandard shot = Scenes.BuildProjectilePrefab("Projectile_" + name, speed: 60f, gravity: 0f, damage: 20f, radius: 0.1f, lifeTime: 3f, mesh: "Beam");
             using (new PrefabScope())
             {
                 var go = new GameObject(name);
@@ -333,26 +333,6 @@ public static class LegacyScenes
             }
         }
         return list;
-    }
-
-    static ProjectileStandard BuildBeamProjectilePrefab(string name)
-    {
-        using (new PrefabScope())
-        {
-            var go = new GameObject(name);
-            GameObject root = SceneKit.Child(go.transform, "Root");
-            GameObject tip = SceneKit.Child(go.transform, "Tip", new Vector3(0f, 0f, 0.3f));
-            SceneKit.Visual(root, "Beam", name);
-            var projectile = go.AddComponent<ProjectileStandard>();
-            projectile.Speed = 60f;
-            projectile.GravityDownAcceleration = 0f;
-            projectile.Damage = 20f;
-            projectile.Radius = 0.1f;
-            projectile.MaxLifeTime = 3f;
-            projectile.Root = root.transform;
-            projectile.Tip = tip.transform;
-            return projectile;
-        }
     }
 
     /// <summary>An enemy: tag "enemy", Health, a body collider, and LegacyEnemy (kill event on death).</summary>

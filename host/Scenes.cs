@@ -768,20 +768,21 @@ public static class Scenes
         }
     }
 
-    static ProjectileStandard BuildProjectilePrefab(string name, float speed, float gravity, float damage, float radius)
+    /// <summary>A projectile asset: ProjectileStandard with its Root (blank mesh) and Tip children.</summary>
+    internal static ProjectileStandard BuildProjectilePrefab(string name, float speed, float gravity, float damage, float radius, float lifeTime = 4f, string mesh = "Bolt")
     {
         using (new PrefabScope())
         {
             var go = new GameObject(name);
             GameObject root = SceneKit.Child(go.transform, "Root");
             GameObject tip = SceneKit.Child(go.transform, "Tip", new Vector3(0f, 0f, 0.3f));
-            SceneKit.Visual(root, "Bolt", name);
+            SceneKit.Visual(root, mesh, name);
             var projectile = go.AddComponent<ProjectileStandard>();
             projectile.Speed = speed;
             projectile.GravityDownAcceleration = gravity;
             projectile.Damage = damage;
             projectile.Radius = radius;
-            projectile.MaxLifeTime = 4f;
+            projectile.MaxLifeTime = lifeTime;
             projectile.Root = root.transform;
             projectile.Tip = tip.transform;
             return projectile;
