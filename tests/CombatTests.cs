@@ -151,10 +151,7 @@ public class CombatTests : EngineFixture
         match.GoalFanfareSeconds = 1f;
         Vector3 before = m_Host.transform.position;
         BallIntoNetOf(ArenaTeam.Blue);
-        for (int i = 0; i < 30 && match.Phase == MatchPhase.Live; i++)
-        {
-            GameHost.RunSeconds(0.05f);
-        }
+        RunUntil(() => match.Phase != MatchPhase.Live, 1.5f);
         Assert.Equal(MatchPhase.GoalFanfare, match.Phase);
         GameHost.RunSeconds(0.3f);
         Vector3 pushed = m_Host.transform.position - before;
@@ -179,16 +176,10 @@ public class CombatTests : EngineFixture
 
         // A client that shows up 30 m away: each sample is suspect; the fourth snaps it back.
         m_Remote.transform.position = valid + Vector3.forward * 30f;
-        for (int i = 0; i < 60 && m_Suspicions.Count < 3; i++)
-        {
-            GameHost.RunSeconds(1f / 60f);
-        }
+        RunUntil(() => m_Suspicions.Count >= 3, 1f);
         Assert.Equal(3, m_Suspicions.Count(s => s.EndsWith("movement envelope")));
         Assert.True(m_Remote.transform.position.z > valid.z + 20f);
-        for (int i = 0; i < 20 && m_Suspicions.Count < 4; i++)
-        {
-            GameHost.RunSeconds(1f / 60f);
-        }
+        RunUntil(() => m_Suspicions.Count >= 4, 20f / 60f);
         Assert.Equal(4, m_Suspicions.Count(s => s.EndsWith("movement envelope")));
         Assert.True(Vector3.Distance(valid, m_Remote.transform.position) < 0.01f, "not corrected: " + m_Remote.transform.position);
     }

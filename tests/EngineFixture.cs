@@ -54,6 +54,21 @@ public abstract class EngineFixture : IDisposable
         return PlayerOf(conn);
     }
 
+    /// <summary>Runs frames until the condition holds; false when it never did within the time.</summary>
+    protected static bool RunUntil(Func<bool> condition, float maxSeconds)
+    {
+        int frames = Mathf.CeilToInt(maxSeconds / EngineLoop.FrameDelta);
+        for (int i = 0; i < frames; i++)
+        {
+            if (condition())
+            {
+                return true;
+            }
+            GameHost.RunSeconds(EngineLoop.FrameDelta);
+        }
+        return condition();
+    }
+
     /// <summary>Shortens the match's goal sequence, as a scene could set its serialized timings.</summary>
     protected static void ShortenGoalSequence(float fanfare, float replay, float kickoff)
     {

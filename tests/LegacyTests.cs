@@ -102,10 +102,7 @@ public class LegacyTests : EngineFixture
         player.transform.rotation = Quaternion.LookRotation(flat);
 
         Input.Press(KeyCode.Mouse0);
-        for (int i = 0; i < 120 && target != null; i++)
-        {
-            EngineLoop.Step();
-        }
+        RunUntil(() => target == null, 2f);
         Input.Release(KeyCode.Mouse0);
         GameHost.RunSeconds(0.1f);
 

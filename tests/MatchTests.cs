@@ -46,21 +46,6 @@ public abstract class MatchFixture : EngineFixture
         GameHost.RunSeconds(0.1f);
     }
 
-    /// <summary>Runs frames until the condition holds; false when it never did within the time.</summary>
-    protected static bool RunUntil(Func<bool> condition, float maxSeconds)
-    {
-        int frames = Mathf.CeilToInt(maxSeconds / EngineLoop.FrameDelta);
-        for (int i = 0; i < frames; i++)
-        {
-            if (condition())
-            {
-                return true;
-            }
-            GameHost.RunSeconds(EngineLoop.FrameDelta);
-        }
-        return condition();
-    }
-
     /// <summary>Lays the ball 8 m before the Blue (+x) goal and has the player shoot it in.</summary>
     protected static void ShootIntoBlueGoal(NetworkPlayer shooter)
     {

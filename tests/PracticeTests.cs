@@ -13,11 +13,7 @@ public class PracticeTests : EngineFixture
     static PracticeArena BootPractice()
     {
         GameHost.Boot(Scenes.PracticeArena);
-        for (int i = 0; i < 60 && (PracticeArena.Instance == null || !PracticeArena.Instance.Ready); i++)
-        {
-            GameHost.RunSeconds(0.1f);
-        }
-        Assert.True(PracticeArena.Instance != null && PracticeArena.Instance.Ready, "practice did not start: " + PracticeArena.Instance?.Status);
+        Assert.True(RunUntil(() => PracticeArena.Instance != null && PracticeArena.Instance.Ready, 6f), "practice did not start: " + PracticeArena.Instance?.Status);
         return PracticeArena.Instance;
     }
 
@@ -45,10 +41,7 @@ public class PracticeTests : EngineFixture
         Assert.Equal("FREE PLAY", practice.Status);
         GameHost.RunSeconds(0.2f);
         ShootAtBlueGoal(ball);
-        for (int i = 0; i < 40 && !practice.Status.StartsWith("GOAL!"); i++)
-        {
-            GameHost.RunSeconds(0.1f);
-        }
+        RunUntil(() => practice.Status.StartsWith("GOAL!"), 4f);
         Assert.StartsWith("GOAL!  ", practice.Status);
         int kmh = int.Parse(practice.Status.Substring(7).Replace(" KM/H", ""));
         Assert.InRange(kmh, 60, 110);
@@ -87,10 +80,7 @@ public class PracticeTests : EngineFixture
         practice.AttemptSeconds = 12f;
         practice.ResetArena();
         ShootAtBlueGoal(FootballGameManager.Instance.Ball);
-        for (int i = 0; i < 40 && !practice.Status.StartsWith("GOAL!"); i++)
-        {
-            GameHost.RunSeconds(0.1f);
-        }
+        RunUntil(() => practice.Status.StartsWith("GOAL!"), 4f);
         Assert.StartsWith("GOAL!", practice.Status);
         Assert.Equal(1, practice.Streak);
         PlayerPrefs.Reload();

@@ -124,8 +124,7 @@ public class SessionRulesTests : SessionFixture
         NetworkConnection alice = Join("Alice", AliceSteam);
         NetworkConnection bob = Join("Bob", BobSteam);
         Social.RematchCountdownSeconds = 2f;
-        for (int i = 0; i < 10 && !Match.MatchEnded; i++) GameHost.RunSeconds(0.5f);
-        Assert.True(Match.MatchEnded);
+        Assert.True(RunUntil(() => Match.MatchEnded, 5f));
         GameHost.RunSeconds(0.3f);
         int round = Social.State.Round;
 

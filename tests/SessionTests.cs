@@ -79,8 +79,7 @@ public class SessionTests : SessionFixture
         BallIntoNetOf(ArenaTeam.Blue);
         GameHost.RunSeconds(1f);
         Assert.Equal(1, Match.RedScore + Match.BlueScore);
-        for (int i = 0; i < 20 && !Match.MatchEnded; i++) GameHost.RunSeconds(0.5f);
-        Assert.True(Match.MatchEnded);
+        Assert.True(RunUntil(() => Match.MatchEnded, 10f));
         GameHost.RunSeconds(0.3f);
         Assert.True(Social.State.Ended);
         int round = Social.State.Round;
@@ -111,7 +110,7 @@ public class SessionTests : SessionFixture
         NetworkConnection alice = Join("Alice", 76561190000000001UL);
         // Alice's client answers the server's next ping probe (every 2 s) 0.1 s after it arrives.
         alice.Received.Clear();
-        while (alice.ReceivedOf<MatchPingProbe>().Count == 0) GameHost.RunSeconds(1f / 60f);
+        Assert.True(RunUntil(() => alice.ReceivedOf<MatchPingProbe>().Count > 0, 3f), "no ping probe");
         MatchPingProbe probe = alice.ReceivedOf<MatchPingProbe>().Last();
         GameHost.RunSeconds(0.1f);
         alice.SendToServer(probe);
@@ -256,7 +255,7 @@ public class SessionTests : SessionFixture
         NetworkConnection alice = Join("Alice", 76561190000000001UL);
         // Alice's client leaves one probe unanswered and echoes the next 0.1 s after it arrives.
         alice.Received.Clear();
-        while (alice.ReceivedOf<MatchPingProbe>().Count < 2) GameHost.RunSeconds(1f / 60f);
+        Assert.True(RunUntil(() => alice.ReceivedOf<MatchPingProbe>().Count >= 2, 5f), "no second ping probe");
         MatchPingProbe probe = alice.ReceivedOf<MatchPingProbe>().Last();
         int missed = alice.ReceivedOf<CombatDiagnosticSample>().Last().UnansweredProbes;
         Assert.True(missed >= 1);
