@@ -39,45 +39,16 @@ public static class SceneKit
     /// <summary>Sets a serialized field (private [SerializeField] included) declared on the type or a base type.</summary>
     public static void SetField(object target, string field, object value)
     {
-        if (!TrySetField(target, field, value))
-        {
-            throw new MissingFieldException(target.GetType().FullName, field);
-        }
-    }
-
-    /// <summary>Like SetField, for fields whose presence depends on the stand-in; false when it is absent.</summary>
-    public static bool TrySetField(object target, string field, object value)
-    {
         for (Type t = target.GetType(); t != null; t = t.BaseType)
         {
             FieldInfo info = t.GetField(field, k_Members | BindingFlags.DeclaredOnly);
             if (info != null && (value == null || info.FieldType.IsInstanceOfType(value)))
             {
                 info.SetValue(target, value);
-                return true;
-            }
-            PropertyInfo prop = t.GetProperty(field, k_Members | BindingFlags.DeclaredOnly);
-            if (prop != null && prop.CanWrite && (value == null || prop.PropertyType.IsInstanceOfType(value)))
-            {
-                prop.SetValue(target, value);
-                return true;
+                return;
             }
         }
-        return false;
-    }
-
-    /// <summary>Reads a field (private included) declared on the type or a base type; default when absent.</summary>
-    public static T GetField<T>(object target, string field)
-    {
-        for (Type t = target.GetType(); t != null; t = t.BaseType)
-        {
-            FieldInfo info = t.GetField(field, k_Members | BindingFlags.DeclaredOnly);
-            if (info != null && info.GetValue(target) is T value)
-            {
-                return value;
-            }
-        }
-        return default(T);
+        throw new MissingFieldException(target.GetType().FullName, field);
     }
 
     /// <summary>A blank material standing in for the missing art.</summary>
@@ -125,11 +96,5 @@ public static class SceneKit
         GameObject live = UnityEngine.Object.Instantiate(template);
         live.name = template.name;
         return live;
-    }
-
-    /// <summary>The live copy's component of the same type (for references between scene roots).</summary>
-    public static T Live<T>(GameObject live) where T : Component
-    {
-        return live != null ? live.GetComponent<T>() : null;
     }
 }

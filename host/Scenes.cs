@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using FishNet.Component.Spawning;
 using FishNet.Component.Transforming;
 using FishNet.Managing;
+using FishNet.Managing.Timing;
 using FishNet.Object;
 using TMPro;
 using Unity.FPS.Game;
@@ -137,16 +138,12 @@ public static class Scenes
 
         // References between scene roots (a template can only point inside itself or at assets).
         live.Match.GetComponent<FootballGameManager>().BallSpawn = live.BallSpawn.transform;
-        var spawner = live.NetworkManager.GetComponent<PlayerSpawner>();
-        if (spawner != null)
+        var points = new Transform[live.Spawns.Count];
+        for (int i = 0; i < points.Length; i++)
         {
-            var points = new Transform[live.Spawns.Count];
-            for (int i = 0; i < points.Length; i++)
-            {
-                points[i] = live.Spawns[i].transform;
-            }
-            SceneKit.TrySetField(spawner, "Spawns", points);
+            points[i] = live.Spawns[i].transform;
         }
+        live.NetworkManager.GetComponent<PlayerSpawner>().Spawns = points;
         return live;
     }
 
@@ -178,24 +175,12 @@ public static class Scenes
     {
         var go = new GameObject("NetworkManager");
         go.AddComponent<NetworkManager>();
-        // FishNet keeps its managers as components beside the NetworkManager; the replacement may
-        // hold them as plain objects instead, then nothing is added here.
-        AddIfComponent(go, "FishNet.Managing.Timing.TimeManager");
-        AddIfComponent(go, "FishNet.Managing.Server.ServerManager");
-        AddIfComponent(go, "FishNet.Managing.Client.ClientManager");
+        // The TimeManager sits beside it (the server and client managers are plain objects it holds).
+        go.AddComponent<TimeManager>();
         var spawner = go.AddComponent<PlayerSpawner>();
         SceneKit.SetField(spawner, "_playerPrefab", playerPrefab);
         go.AddComponent<ArenaNetworkHud>().AutoStartHost = true;
         return go;
-    }
-
-    static void AddIfComponent(GameObject go, string typeName)
-    {
-        System.Type type = typeof(NetworkManager).Assembly.GetType(typeName);
-        if (type != null && typeof(Component).IsAssignableFrom(type) && go.GetComponent(type) == null)
-        {
-            go.AddComponent(type);
-        }
     }
 
     /// <summary>
