@@ -1,5 +1,6 @@
-// The start (does Unity's part): runs the [RuntimeInitializeOnLoadMethod] methods of the game assembly in
-// Unity's order around the first scene load, drives the frame loop and describes what the screen shows.
+// The start (does Unity's part): boots a scene in the engine stand-in (which runs the game's
+// [RuntimeInitializeOnLoadMethod] methods; the host lists them), drives the frame loop and describes
+// what the screen shows.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,13 +16,14 @@ using UnityEngine.SceneManagement;
 
 public static class GameHost
 {
-    /// <summary>Unity's order of the load types around the first scene load.</summary>
-    public static readonly RuntimeInitializeLoadType[] BeforeFirstScene =
+    /// <summary>Unity's order of the load types: four before the first scene load, AfterSceneLoad after it.</summary>
+    static readonly RuntimeInitializeLoadType[] s_LoadOrder =
     {
         RuntimeInitializeLoadType.SubsystemRegistration,
         RuntimeInitializeLoadType.AfterAssembliesLoaded,
         RuntimeInitializeLoadType.BeforeSplashScreen,
         RuntimeInitializeLoadType.BeforeSceneLoad,
+        RuntimeInitializeLoadType.AfterSceneLoad,
     };
 
     /// <summary>The game's script assembly (Assembly-CSharp).</summary>
@@ -62,19 +64,11 @@ public static class GameHost
         WatchNetwork();
     }
 
-    /// <summary>The game's static [RuntimeInitializeOnLoadMethod] methods (public or not) in Unity's load-type order.</summary>
+    /// <summary>
+    /// The game's static [RuntimeInitializeOnLoadMethod] methods (public or not) in Unity's load-type
+    /// order, by type name within a load type.
+    /// </summary>
     public static List<MethodInfo> FindInitializers()
-    {
-        var found = new List<MethodInfo>();
-        foreach (RuntimeInitializeLoadType loadType in BeforeFirstScene.Append(RuntimeInitializeLoadType.AfterSceneLoad))
-        {
-            found.AddRange(FindInitializers(loadType));
-        }
-        return found;
-    }
-
-    /// <summary>The game's static [RuntimeInitializeOnLoadMethod] methods of one load type.</summary>
-    public static List<MethodInfo> FindInitializers(RuntimeInitializeLoadType loadType)
     {
         var found = new List<MethodInfo>();
         Type[] types;
@@ -90,14 +84,14 @@ public static class GameHost
         {
             foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
-                var attribute = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                if (attribute != null && attribute.loadType == loadType && method.GetParameters().Length == 0)
+                if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false) && method.GetParameters().Length == 0)
                 {
                     found.Add(method);
                 }
             }
         }
-        return found;
+        // OrderBy is stable: the type-name order stays within each load type.
+        return found.OrderBy(m => Array.IndexOf(s_LoadOrder, m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>().loadType)).ToList();
     }
 
     /// <summary>Simulated seconds run by the host since Boot (frames x EngineLoop.FrameDelta; time scale aside).</summary>
