@@ -229,7 +229,8 @@ public static class GameHost
 
     static void WatchNetwork()
     {
-        NetworkManager manager = UnityEngine.Object.FindFirstObjectByType<NetworkManager>();
+        // The replacement's registry of live managers, not a search of the scene: this runs every frame.
+        NetworkManager manager = FishNet.InstanceFinder.NetworkManager;
         if (manager == null || manager == s_WatchedManager)
         {
             return;
