@@ -38,7 +38,7 @@ public class CombatTests : EngineFixture
     /// <summary>MainScene hosted, a second player joins; the party's team split puts them on Red and Blue.</summary>
     void BootWithRemote(bool remoteOnBlue = true)
     {
-        m_Remote = BootWithRemotePlayer();
+        m_Remote = BootWithRemotePlayer(joinSeconds: 0.3f);
         m_Host = NetworkPlayer.FindLocalHumanPlayer();
         m_Host.ServerAssignTeamAndSlot((int)ArenaTeam.Red, 0);
         m_Remote.ServerAssignTeamAndSlot((int)(remoteOnBlue ? ArenaTeam.Blue : ArenaTeam.Red), 1);

@@ -44,13 +44,16 @@ public abstract class EngineFixture : IDisposable
         CustomMatchSettings.SetTeamSize(CustomMatchSettings.DefaultTeamSize);
     }
 
-    /// <summary>Hosts MainScene (server + local client) and lets a remote client join; returns that client's player on the host.</summary>
-    protected static NetworkPlayer BootWithRemotePlayer()
+    /// <summary>
+    /// Hosts MainScene (server + local client) and lets a remote client join for joinSeconds; returns
+    /// that client's player on the host.
+    /// </summary>
+    protected static NetworkPlayer BootWithRemotePlayer(float joinSeconds = 0.7f)
     {
         GameHost.Boot(Scenes.MainScene);
         GameHost.RunSeconds(0.3f);
         NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection("10.0.0.2");
-        GameHost.RunSeconds(0.7f);
+        GameHost.RunSeconds(joinSeconds);
         return PlayerOf(conn);
     }
 
