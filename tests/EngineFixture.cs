@@ -24,7 +24,6 @@ public abstract class EngineFixture : IDisposable
         Application.persistentDataPath = DataPath;
         PlayerPrefs.Reload();
         GameHost.Output = _ => { };
-        Input.ResetAll();
         ResetProcessState();
     }
 

@@ -89,8 +89,10 @@ namespace UnityEngine
             s_Deferring = false;
             Time.Reset();
             SceneManager.ResetScenes();
-            // The frame count starts over, so the last world's OnGUI recording must not pass for this one's.
+            // The frame count starts over, so the last world's OnGUI recording and key presses must not pass
+            // for this one's.
             GUI.ResetState();
+            Input.ResetAll();
         }
 
         public static void LoadPendingScenes()

@@ -143,12 +143,12 @@ namespace UnityEngine
             Control(key).Release();
         }
 
-        /// <summary>Stub-only: releases everything on keyboard, mouse and other keys.</summary>
+        /// <summary>Stub-only: lets go of everything on keyboard, mouse and other keys, with no press pending.</summary>
         public static void ResetAll()
         {
             Keyboard.current.ResetState();
             Mouse.current.ResetState();
-            foreach (ButtonControl b in s_OtherKeys.Values) b.Release();
+            foreach (ButtonControl b in s_OtherKeys.Values) b.ResetState();
         }
 
         public static bool GetKeyDown(KeyCode key) { return key != KeyCode.None && Control(key).wasPressedThisFrame; }

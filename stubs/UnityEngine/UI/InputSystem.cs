@@ -63,12 +63,12 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        /// <summary>Stub-only: releases every button of this device.</summary>
+        /// <summary>Stub-only: lets go of every button of this device and forgets its press and release frames.</summary>
         public void ResetState()
         {
             foreach (InputControl c in m_Controls.Values)
             {
-                if (c is ButtonControl b) b.Release();
+                if (c is ButtonControl b) b.ResetState();
             }
         }
     }
@@ -317,6 +317,14 @@ namespace UnityEngine.InputSystem.Controls
             if (!m_Pressed) return;
             m_Pressed = false;
             m_ReleaseFrame = InputClock.NextFrame;
+        }
+
+        /// <summary>Stub-only: up, with no press or release pending (the frame count starts over on a reset).</summary>
+        internal void ResetState()
+        {
+            m_Pressed = false;
+            m_PressFrame = int.MinValue;
+            m_ReleaseFrame = int.MinValue;
         }
     }
 
