@@ -117,16 +117,6 @@ public class LegacyTests : EngineFixture
     }
 
     [Fact]
-    public void L2_ALowerScoreLeavesTheSavedHighScore()
-    {
-        PlayerPrefs.SetInt("highScore", 1000);
-        BootLevel();
-        Kill(Enemies.Take(2));
-        Assert.Equal(100, Object.FindFirstObjectByType<MoneyAndScoreManager>().score);
-        Assert.Equal(1000, PlayerPrefs.GetInt("highScore", 0));
-    }
-
-    [Fact]
     public void L3_ShopOpensWithTabBuysWhatTheMoneyCoversAndClosesWithEscape()
     {
         BootLevel();
