@@ -88,6 +88,7 @@ namespace UnityEngine
             PrefabScope.ResetDepth();
             s_Deferring = false;
             Time.Reset();
+            Random.Reset();
             SceneManager.ResetScenes();
             // The frame count starts over, so the last world's OnGUI recording and key presses must not pass
             // for this one's.

@@ -363,10 +363,19 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Unity's Random API over a seedable generator.</summary>
+    /// <summary>
+    /// Unity's Random API over a generator seeded the same way for each world (EngineLoop.Reset), so a
+    /// simulated run repeats like the simulated clock does.
+    /// </summary>
     public static class Random
     {
-        static System.Random s_Rng = new System.Random();
+        const int k_Seed = 1;
+        static System.Random s_Rng = new System.Random(k_Seed);
+
+        internal static void Reset()
+        {
+            s_Rng = new System.Random(k_Seed);
+        }
 
         public static float Range(float minInclusive, float maxInclusive)
         {
