@@ -89,7 +89,7 @@ public static class Scenes
     }
 
     /// <summary>The objects MainScene and PracticeArena share: network, match, pitch, HUD, camera.</summary>
-    public static ArenaObjects BuildArena()
+    public static void BuildArena()
     {
         // Prefab assets (not in the scene; referenced by the scene objects).
         NetworkObject playerPrefab = BuildPlayerPrefab();
@@ -118,36 +118,29 @@ public static class Scenes
             t.Actors.AddComponent<ActorsManager>();
         }
 
-        var live = new ArenaObjects();
         // The Main Camera first, so later Awake/OnEnable calls find it.
-        live.MainCamera = SceneKit.Place(t.MainCamera);
-        live.Pitch = SceneKit.Place(t.Pitch);
-        live.BallSpawn = SceneKit.Place(t.BallSpawn);
-        live.Spawns = new List<GameObject>();
-        foreach (GameObject spawn in t.Spawns)
-        {
-            live.Spawns.Add(SceneKit.Place(spawn));
-        }
-        live.Actors = SceneKit.Place(t.Actors);
-        live.Atmosphere = SceneKit.Place(t.Atmosphere);
-        live.Hud = SceneKit.Place(t.Hud);
-        live.Social = SceneKit.Place(t.Social);
-        live.Match = SceneKit.Place(t.Match);
-        live.Pickups = SceneKit.Place(t.Pickups);
-        live.NetworkManager = SceneKit.Place(t.NetworkManager);
-
-        // References between scene roots (a template can only point inside itself or at assets).
-        live.Match.GetComponent<FootballGameManager>().BallSpawn = live.BallSpawn.transform;
-        var points = new Transform[live.Spawns.Count];
+        SceneKit.Place(t.MainCamera);
+        SceneKit.Place(t.Pitch);
+        GameObject ballSpawn = SceneKit.Place(t.BallSpawn);
+        var points = new Transform[t.Spawns.Count];
         for (int i = 0; i < points.Length; i++)
         {
-            points[i] = live.Spawns[i].transform;
+            points[i] = SceneKit.Place(t.Spawns[i]).transform;
         }
-        live.NetworkManager.GetComponent<PlayerSpawner>().Spawns = points;
-        return live;
+        SceneKit.Place(t.Actors);
+        SceneKit.Place(t.Atmosphere);
+        SceneKit.Place(t.Hud);
+        SceneKit.Place(t.Social);
+        GameObject match = SceneKit.Place(t.Match);
+        SceneKit.Place(t.Pickups);
+        GameObject networkManager = SceneKit.Place(t.NetworkManager);
+
+        // References between scene roots (a template can only point inside itself or at assets).
+        match.GetComponent<FootballGameManager>().BallSpawn = ballSpawn.transform;
+        networkManager.GetComponent<PlayerSpawner>().Spawns = points;
     }
 
-    /// <summary>The scene roots of an arena (live objects after BuildArena).</summary>
+    /// <summary>The scene roots of an arena, as templates before they are placed.</summary>
     public sealed class ArenaObjects
     {
         public GameObject NetworkManager;
