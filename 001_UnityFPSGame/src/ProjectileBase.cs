@@ -16,8 +16,6 @@ namespace Unity.FPS.Game
         public Vector3 InitialDirection { get; private set; }
         /// <summary>Velocity of the weapon's muzzle when fired, for the projectile to carry.</summary>
         public Vector3 InheritedMuzzleVelocity { get; private set; }
-        /// <summary>Charge of the shot, 0 to 1 (0 for weapons that do not charge).</summary>
-        public float InitialCharge { get; private set; }
         /// <summary>
         /// True when the shooter's own machine fired it through its weapon; false when the server
         /// re-simulates a shot sent by a remote client.
@@ -42,7 +40,6 @@ namespace Unity.FPS.Game
             InitialPosition = transform.position;
             InitialDirection = transform.forward;
             InheritedMuzzleVelocity = controller != null ? controller.MuzzleWorldVelocity : Vector3.zero;
-            InitialCharge = Mathf.Clamp01(charge);
             IsLocalShot = localShot;
             CameraPosition = cameraPosition;
             CameraForward = cameraForward;
