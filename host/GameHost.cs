@@ -94,6 +94,17 @@ public static class GameHost
         return found.OrderBy(m => Array.IndexOf(s_LoadOrder, m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>().loadType)).ToList();
     }
 
+    /// <summary>
+    /// Ends the run as Unity's quit does: OnApplicationQuit, then the scene's objects destroyed
+    /// (OnDisable, OnDestroy), then PlayerPrefs saved.
+    /// </summary>
+    public static void Quit()
+    {
+        Application.Quit();
+        EngineLoop.Reset();
+        PlayerPrefs.Save();
+    }
+
     /// <summary>Simulated seconds run by the host since Boot (frames x EngineLoop.FrameDelta; time scale aside).</summary>
     public static float Elapsed { get; private set; }
 

@@ -46,6 +46,7 @@ public static class Program
             Unity.FPS.Gameplay.ArenaBotManager.EnsureExists().SetFillEnabled(true);
         }
         GameHost.Run(seconds, ReportEverySeconds);
+        GameHost.Quit();
         Console.WriteLine("[host] done at t=" + GameHost.Elapsed.ToString("0.00", CultureInfo.InvariantCulture) + "s");
         return 0;
     }

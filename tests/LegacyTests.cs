@@ -112,8 +112,11 @@ public class LegacyTests : EngineFixture
         Assert.Equal(1, manager.kills);
         Assert.True(ScreenShows("Money: $50"));
         Assert.True(ScreenShows("Score: 50"));
-        Assert.Equal(50, PlayerPrefs.GetInt("highScore", 0));
         Assert.Equal(50, GameObject.Find("Scene Holder").GetComponent<SceneNameHolder>().score);
+        // The high score is on disk when the run ends.
+        GameHost.Quit();
+        PlayerPrefs.Reload();
+        Assert.Equal(50, PlayerPrefs.GetInt("highScore", 0));
     }
 
     [Fact]
