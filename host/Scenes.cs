@@ -290,12 +290,13 @@ public static class Scenes
         SceneKit.Block(parent, prefix + "NetSideRight", c + new Vector3(netMidX, GoalHeight * 0.5f, GoalHalfWidth + 0.5f), new Vector3(GoalDepth + 1f, GoalHeight + 1f, 1f));
         SceneKit.Block(parent, prefix + "NetRoof", c + new Vector3(netMidX, GoalHeight + 0.5f, 0f), new Vector3(GoalDepth + 1f, 1f, 2f * GoalHalfWidth + 2f));
 
-        // The scoring volume: the inside of the net, from the goal line (x = ±40) to the back net.
+        // The scoring volume: the inside of the net, from the goal line (x = ±40) to the back net,
+        // 1.5 m under the crossbar, so a shot aimed into it (PracticeArena.GoalAim) passes under the bar.
         GameObject goal = SceneKit.Child(parent, prefix + "GoalTrigger");
-        goal.transform.position = c + new Vector3(side * (HalfLength + 0.5f + GoalDepth * 0.5f), GoalHeight * 0.5f, 0f);
+        goal.transform.position = c + new Vector3(side * (HalfLength + 0.5f + GoalDepth * 0.5f), (GoalHeight - 1.5f) * 0.5f, 0f);
         var box = goal.AddComponent<BoxCollider>();
         box.isTrigger = true;
-        box.size = new Vector3(GoalDepth + 1f, GoalHeight, 2f * GoalHalfWidth);
+        box.size = new Vector3(GoalDepth + 1f, GoalHeight - 1.5f, 2f * GoalHalfWidth);
         var trigger = goal.AddComponent<GoalTrigger>();
         trigger.DefendingTeam = defending;
         trigger.GoalName = goalName;

@@ -52,9 +52,10 @@ public class PracticeTests : EngineFixture
         GameHost.RunSeconds(practice.AttemptResetDelay + 0.2f);
         Assert.Equal("FREEPLAY", practice.Status);
 
-        // The best speed is on disk and the next run of the program starts from it.
+        // The best speed is on disk when the run ends, and the next run of the program starts from it.
         float best = practice.BestSpeed;
         Assert.True(best > 15f);
+        GameHost.Quit();
         PlayerPrefs.Reload();
         practice = BootPractice();
         Assert.Equal(best, practice.BestSpeed, 3);
@@ -86,8 +87,18 @@ public class PracticeTests : EngineFixture
         PlayerPrefs.Reload();
         Assert.Equal(1, PlayerPrefs.GetInt("PitchFire.Practice.BestStreak", 0));
 
-        // Aerial practice gives unlimited jetpack fuel; the last preset wraps round to free play.
+        // Goalkeeping: with the keeper away from the goal, each of the drill's aimed shots goes in under the bar.
         practice.NextPreset();
+        Assert.Equal(TrainingPreset.Goalkeeping, practice.Preset);
+        for (int shot = 0; shot < 6; shot++)
+        {
+            practice.ResetArena();
+            NetworkPlayer.FindLocalHumanPlayer().ServerPracticeTeleport(Scenes.PitchCenter + new Vector3(0f, 1f, 20f), Quaternion.identity);
+            RunUntil(() => practice.Status != "GOALKEEPING", 14f);
+            Assert.Equal("CONCEDED", practice.Status);
+        }
+
+        // Aerial practice gives unlimited jetpack fuel; the last preset wraps round to free play.
         practice.NextPreset();
         Assert.Equal(TrainingPreset.AerialPractice, practice.Preset);
         Assert.True(practice.UnlimitedJetpack);
