@@ -427,7 +427,7 @@ namespace Unity.FPS.Gameplay
         {
             if (m_NetworkPlayer == null || !m_NetworkPlayer.IsSpawned || Time.time < m_NextBallTouch)
                 return;
-            FootballBall ball = FootballGameManager.Instance != null ? FootballGameManager.Instance.Ball : null;
+            FootballBall ball = NetworkedFootball.Current != null ? NetworkedFootball.Current.GetComponent<FootballBall>() : null;
             if (ball == null)
                 return;
 
