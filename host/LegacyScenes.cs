@@ -35,7 +35,7 @@ public static class LegacyScenes
     public static void BuildVoidSpace()
     {
         // Prefab assets.
-        List<WeaponController> weapons = BuildBeamPrefabs();
+        List<WeaponController> weapons = BuildBeamPrefabs("Arm cannon", "Ice beam", "Fire beam", "Shock beam");
         var enemies = new List<GameObject>
         {
             BuildEnemyPrefab("Enemy_HoverBot", 40f, 50),
@@ -45,7 +45,8 @@ public static class LegacyScenes
             BuildEnemyPrefab("Enemy_Walker", 100f, 80),
         };
         var bosses = new List<GameObject> { BuildEnemyPrefab("Boss_VoidTitan", 500f, 500) };
-        Pickup waveBeamPickup = BuildPickupPrefab<Pickup>("Pickup_WaveBeam");
+        var waveBeamPickup = BuildPickupPrefab<WeaponPickup>("Pickup_WaveBeam");
+        waveBeamPickup.WeaponPrefab = BuildBeamPrefabs("Wave beam")[0];
 
         var t = new Dictionary<string, GameObject>();
         using (new PrefabScope())
@@ -303,13 +304,13 @@ public static class LegacyScenes
     // ---- Prefab assets ----
 
     /// <summary>
-    /// The player's beam cannons; ShopMenuManager finds them by their spawned names ("Arm cannon(Clone)",
-    /// "Ice beam(Clone)", "Fire beam(Clone)", "Shock beam(Clone)").
+    /// The beam cannons; ShopMenuManager finds them by their spawned names ("Arm cannon(Clone)",
+    /// "Ice beam(Clone)", "Fire beam(Clone)", "Shock beam(Clone)", the shop pickup's "Wave beam(Clone)").
     /// </summary>
-    static List<WeaponController> BuildBeamPrefabs()
+    static List<WeaponController> BuildBeamPrefabs(params string[] names)
     {
         var list = new List<WeaponController>();
-        foreach (string name in new[] { "Arm cannon", "Ice beam", "Fire beam", "Shock beam" })
+        foreach (string name in names)
         {
             ProjectileStandard shot = Scenes.BuildProjectilePrefab("Projectile_" + name, speed: 60f, gravity: 0f, damage: 20f, radius: 0.1f, lifeTime: 3f, mesh: "Beam");
             using (new PrefabScope())

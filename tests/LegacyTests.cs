@@ -147,6 +147,15 @@ public class LegacyTests : EngineFixture
         Assert.True(ScreenShows("ShopMenu/MissilesRow/Cost: $200"));
         Assert.True(ScreenShows("ShopMenu/HealthRow/Level: Health: 0/3"));
 
+        // The Homing Beam: the first purchase gives the wave beam's pickup, the second ($300) raises it.
+        shop.waveBeamUpgradeButton.onClick.Invoke();
+        EngineLoop.Step();
+        Object.FindFirstObjectByType<MoneyAndScoreManager>().money = 300;
+        shop.waveBeamUpgradeButton.onClick.Invoke();
+        Assert.Equal(1.2f, weapons.m_WeaponSlots[4].damageMulti);
+        Assert.Equal("Wave beam(Clone)", weapons.m_WeaponSlots[4].name);
+        Assert.True(GameObject.Find("Pickup_WaveBeam(Clone)") == null, "the pickup is used up");
+
         Tap(KeyCode.Escape);
         Assert.False(shop.rootMenu.activeSelf);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);

@@ -193,17 +193,27 @@ namespace Unity.FPS.Gameplay
             m_WorldLayers = new int[m_WeaponSlots.Length];
             for (int i = 0; i < count; i++)
             {
-                WeaponController prefab = StartingWeapons[i];
-                if (prefab == null)
-                    continue;
-                WeaponController weapon = Instantiate(prefab, WeaponParentSocket);
-                weapon.transform.localPosition = Vector3.zero;
-                weapon.transform.localRotation = Quaternion.identity;
-                weapon.Owner = gameObject;
-                m_WorldLayers[i] = weapon.gameObject.layer;
-                weapon.ShowWeapon(false);
-                m_WeaponSlots[i] = weapon;
+                if (StartingWeapons[i] != null)
+                    SpawnWeapon(StartingWeapons[i], i);
             }
+        }
+
+        /// <summary>Spawns the weapon into the first empty slot, as the starting weapons are.</summary>
+        public void AddWeapon(WeaponController prefab)
+        {
+            EnsureInventorySpawned();
+            SpawnWeapon(prefab, Array.IndexOf(m_WeaponSlots, null));
+        }
+
+        void SpawnWeapon(WeaponController prefab, int slot)
+        {
+            WeaponController weapon = Instantiate(prefab, WeaponParentSocket);
+            weapon.transform.localPosition = Vector3.zero;
+            weapon.transform.localRotation = Quaternion.identity;
+            weapon.Owner = gameObject;
+            m_WorldLayers[slot] = weapon.gameObject.layer;
+            weapon.ShowWeapon(false);
+            m_WeaponSlots[slot] = weapon;
         }
 
         public WeaponController GetWeaponAtSlotIndex(int index)
