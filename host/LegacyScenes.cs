@@ -47,6 +47,7 @@ public static class LegacyScenes
         var bosses = new List<GameObject> { BuildEnemyPrefab("Boss_VoidTitan", 500f, 500) };
         var waveBeamPickup = BuildPickupPrefab<WeaponPickup>("Pickup_WaveBeam");
         waveBeamPickup.WeaponPrefab = BuildBeamPrefabs("Wave beam")[0];
+        waveBeamPickup.WeaponPrefab.Homing = true;
 
         var t = new Dictionary<string, GameObject>();
         using (new PrefabScope())

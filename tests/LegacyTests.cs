@@ -254,17 +254,29 @@ public class LegacyTests : EngineFixture
         GameHost.RunSeconds(20.5f);
         Assert.True(ScreenShows("SongDisplay/SongText: Current song: Nebula Drift"));
 
-        var weapons = Player.GetComponent<PlayerWeaponsManager>();
+        GameObject player = Player;
+        var weapons = player.GetComponent<PlayerWeaponsManager>();
         var icon = Object.FindFirstObjectByType<LockOnHUDManager>().targetIcon;
-        Assert.Equal(0f, icon.color.a);
-        GameObject target = Enemies.First();
-        weapons.GetActiveWeapon().homingTarget = target;
+        Object.FindFirstObjectByType<ShopMenuManager>().waveBeamUpgradeButton.onClick.Invoke();
         EngineLoop.Step();
+        Tap(KeyCode.Alpha5);
+        Assert.Equal("Wave beam(Clone)", weapons.GetActiveWeapon().name);
+
+        // An enemy 10 degrees off the aim: the icon shows at it and the shot steers into it.
+        GameObject target = Enemies.OrderBy(e => (e.transform.position - player.transform.position).sqrMagnitude).First();
+        Vector3 flat = target.transform.position - player.transform.position;
+        flat.y = 0f;
+        player.transform.rotation = Quaternion.LookRotation(Quaternion.Euler(0f, 10f, 0f) * flat);
+        GameHost.RunSeconds(0.05f);
         Assert.Equal(1f, icon.color.a);
         Assert.Equal(target.transform.position, icon.transform.position);
+        Input.Press(KeyCode.Mouse0);
+        RunUntil(() => target == null, 2f);
+        Input.Release(KeyCode.Mouse0);
+        Assert.True(target == null, "the steered shots killed the enemy");
 
-        weapons.GetActiveWeapon().homingTarget = null;
-        EngineLoop.Step();
+        player.transform.rotation = Quaternion.LookRotation(Vector3.back);
+        GameHost.RunSeconds(0.05f);
         Assert.Equal(0f, icon.color.a);
     }
 }

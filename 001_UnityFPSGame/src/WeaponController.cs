@@ -18,6 +18,9 @@ namespace Unity.FPS.Game
 
         /// <summary>Most pellets one shot may fire; the server applies the same cap.</summary>
         private const int k_MaxPellets = 32;
+        /// <summary>A homing weapon locks on within this distance and this angle of its aim.</summary>
+        private const float k_HomingRange = 60f;
+        private const float k_HomingAngle = 20f;
 
         [Header("Information")]
         public string WeaponName;
@@ -38,6 +41,8 @@ namespace Unity.FPS.Game
         public int BulletsPerShot = 1;
         [Tooltip("Damage factor bought in the shop, read by the projectiles")]
         public float damageMulti = 1f;
+        [Tooltip("While active, locks on to the \"enemy\" nearest its aim (homingTarget), and its shots steer to it")]
+        public bool Homing;
 
         [Header("Ammo Parameters")]
         [Tooltip("Ammo refills on its own, AmmoReloadDelay seconds after the last shot")]
@@ -115,6 +120,8 @@ namespace Unity.FPS.Game
         private void Update()
         {
             EnsureInitialized();
+            if (Homing)
+                homingTarget = FindHomingTarget();
             RefreshAmmo();
             UpdateCharge();
             UpdateReload();
@@ -130,6 +137,7 @@ namespace Unity.FPS.Game
             // A weapon put away mid-charge drops the charge; the ammo it took stays spent.
             IsCharging = false;
             m_CurrentCharge = 0f;
+            homingTarget = null;
         }
 
         /// <summary>Whole rounds left.</summary>
@@ -213,6 +221,25 @@ namespace Unity.FPS.Game
         public void PlayRemoteShotEffects()
         {
             PlayShotEffects(MuzzlePosition, MuzzleRotation);
+        }
+
+        /// <summary>The "enemy" within range and cone whose direction is nearest the aim, else null.</summary>
+        private GameObject FindHomingTarget()
+        {
+            Vector3 aim = WeaponMuzzle != null ? WeaponMuzzle.forward : transform.forward;
+            GameObject nearest = null;
+            float nearestAngle = k_HomingAngle;
+            foreach (GameObject enemy in GameObject.FindGameObjectsWithTag("enemy"))
+            {
+                Vector3 toEnemy = enemy.transform.position - MuzzlePosition;
+                float angle = Vector3.Angle(aim, toEnemy);
+                if (angle <= nearestAngle && toEnemy.magnitude <= k_HomingRange)
+                {
+                    nearest = enemy;
+                    nearestAngle = angle;
+                }
+            }
+            return nearest;
         }
 
         private void EnsureInitialized()

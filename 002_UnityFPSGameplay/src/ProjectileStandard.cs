@@ -118,6 +118,9 @@ namespace Unity.FPS.Gameplay
                 transform.rotation = Quaternion.LookRotation(m_Velocity.normalized);
             if (GravityDownAcceleration > 0f)
                 m_Velocity += Vector3.down * GravityDownAcceleration * dt;
+            // A homing weapon's shot heads for the weapon's target.
+            if (Weapon != null && Weapon.homingTarget != null)
+                m_Velocity = (Weapon.homingTarget.transform.position - transform.position).normalized * m_Velocity.magnitude;
 
             Vector3 start = m_LastRootPosition;
             Vector3 end = TipPoint.position;
