@@ -383,11 +383,25 @@ public static class Scenes
 
         // Kill feed (rows are added under it)
         GameObject feed = SceneKit.UiChild(root.transform, "KillFeed");
+        feed.AddComponent<KillFeed>().KillNotificationPrefab = BuildKillNotificationPrefab();
 
         var gate = root.AddComponent<PlayerGameplayHudGate>();
         SceneKit.SetField(gate, "m_HudRoot", hud);
         SceneKit.SetField(gate, "m_KillFeedRoot", feed);
         return root;
+    }
+
+    /// <summary>A kill-feed row: KillNotification, a CanvasGroup, texts Player1 (killer) and Player2 (victim).</summary>
+    static KillNotification BuildKillNotificationPrefab()
+    {
+        using (new PrefabScope())
+        {
+            GameObject row = SceneKit.UiChild(null, "KillNotification");
+            row.AddComponent<CanvasGroup>();
+            Label(row.transform, "Player1", "");
+            Label(row.transform, "Player2", "");
+            return row.AddComponent<KillNotification>();
+        }
     }
 
     static void BuildCombatHud(Transform parent)

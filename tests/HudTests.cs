@@ -1,5 +1,4 @@
 using System.Linq;
-using TMPro;
 using Unity.FPS.Gameplay;
 using Unity.FPS.UI;
 using UnityEngine;
@@ -69,34 +68,26 @@ public class HudTests : EngineFixture
     }
 
     [Fact]
-    public void KillFeedRowShowsBothNamesThenFadesAndRemovesItself()
+    public void AKillAddsAFeedRowWithBothNamesThatFadesAndRemovesItself()
     {
-        GameHost.Boot();
-        GameHost.RunSeconds(0.2f);
+        NetworkPlayer remote = BootWithRemotePlayer();
+        NetworkPlayer me = NetworkPlayer.FindLocalHumanPlayer();
+        remote.ServerAssignTeamAndSlot(me.Team == ArenaTeam.Red ? (int)ArenaTeam.Blue : (int)ArenaTeam.Red, 0);
+        GameHost.RunSeconds(0.1f);
         Transform feed = GameObject.Find("GameHUD").transform.Find("KillFeed");
-        // A row as the kill-feed prefab holds it: Player1 (killer) and Player2 (victim) labels, a fade group.
-        var row = new GameObject("KillRow", typeof(RectTransform));
-        row.transform.SetParent(feed, false);
-        var group = row.AddComponent<CanvasGroup>();
-        foreach (string side in new[] { "Player1", "Player2" })
-        {
-            var label = new GameObject(side, typeof(RectTransform));
-            label.transform.SetParent(row.transform, false);
-            new GameObject("Name", typeof(RectTransform)).transform.SetParent(label.transform, false);
-            label.transform.GetChild(0).gameObject.AddComponent<TextMeshProUGUI>();
-        }
-        var kill = row.AddComponent<KillNotification>();
 
-        kill.Initialize("Bot Bob", "Player 1");
+        me.RequestDamage(remote, 200f);
+        var kill = Assert.Single(feed.GetComponentsInChildren<KillNotification>());
+        var group = kill.GetComponent<CanvasGroup>();
         GameHost.RunSeconds(0.1f);
         Assert.True(group.alpha > 0f && group.alpha < 1f);
         GameHost.RunSeconds(0.5f);
-        Assert.True(Shows("GameHUD/KillFeed/KillRow/Player1/Name: Bot Bob"));
-        Assert.True(Shows("GameHUD/KillFeed/KillRow/Player2/Name: Player 1"));
+        Assert.True(Shows("GameHUD/KillFeed/KillNotification(Clone)/Player1: " + me.DisplayName));
+        Assert.True(Shows("GameHUD/KillFeed/KillNotification(Clone)/Player2: " + remote.DisplayName));
 
         GameHost.RunSeconds(kill.VisibleDuration);
         Assert.True(group.alpha < 1f);
         GameHost.RunSeconds(kill.FadeOutDuration);
-        Assert.True(row == null);
+        Assert.Equal(0, feed.childCount);
     }
 }
