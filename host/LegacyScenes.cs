@@ -246,6 +246,8 @@ public static class LegacyScenes
         score.moneyDispaly = Scenes.Label(scoreGo.transform, "MoneyText", "Money: $0");
         score.scoreDisplay = Scenes.Label(scoreGo.transform, "ScoreText", "Score: 0");
 
+        root.AddComponent<HudMessage>().MessageText = Scenes.Label(root.transform, "MessageText", "");
+
         GameObject itemsGo = SceneKit.UiChild(root.transform, "Items");
         var items = itemsGo.AddComponent<PlayerItem>();
         items.grenadeText = Scenes.Graphic<Text>(itemsGo.transform, "GrenadeCount");

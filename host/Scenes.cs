@@ -351,8 +351,8 @@ public static class Scenes
     /// <summary>
     /// GameHUD (screen canvas, PlayerGameplayHudGate): Scoreboard (MatchScoreboardHUD: score, clock,
     /// goal/replay/kickoff banners, respawn), HUD (the player's gameplay HUD the gate hides during
-    /// goals and replays: ShiftCombatHud) and KillFeed. The scoreboard sits beside HUD, not in it, so
-    /// its GOAL and replay banners stay up while the gate hides HUD.
+    /// goals and replays: ShiftCombatHud), KillFeed and MessageText. The scoreboard sits beside HUD, not
+    /// in it, so its GOAL and replay banners stay up while the gate hides HUD.
     /// </summary>
     public static GameObject BuildGameHud()
     {
@@ -381,9 +381,10 @@ public static class Scenes
         hud.AddComponent<CanvasGroup>();
         BuildCombatHud(hud.transform);
 
-        // Kill feed (rows are added under it)
+        // Kill feed (rows are added under it) and the HUD message text
         GameObject feed = SceneKit.UiChild(root.transform, "KillFeed");
         feed.AddComponent<KillFeed>().KillNotificationPrefab = BuildKillNotificationPrefab();
+        root.AddComponent<HudMessage>().MessageText = Label(root.transform, "MessageText", "");
 
         var gate = root.AddComponent<PlayerGameplayHudGate>();
         SceneKit.SetField(gate, "m_HudRoot", hud);

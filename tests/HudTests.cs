@@ -49,6 +49,7 @@ public class HudTests : EngineFixture
         BallIntoNetOf(ArenaTeam.Blue);
         GameHost.RunSeconds(0.2f);
         Assert.Equal(MatchPhase.GoalFanfare, match.Phase);
+        Assert.Contains(GameHost.DescribeScreenLines(), l => l.StartsWith("GameHUD/MessageText: GOAL!"));
         Assert.DoesNotContain(GameHost.DescribeScreenLines(), l => l.StartsWith("GameHUD/HUD/"));
         Assert.True(GameObject.Find("GameHUD").transform.Find("KillFeed").gameObject.activeSelf);
 

@@ -64,6 +64,7 @@ public class LegacyTests : EngineFixture
             Assert.Equal(5, Enemies.Length);
             Kill(Enemies.Take(1));
             Assert.Contains("4 enemies remaining", messages);
+            Assert.True(ScreenShows("LevelHUD/MessageText: 4 enemies remaining"));
             Kill(Enemies);
             Assert.Contains("Wave complete", messages);
             Assert.Equal(1, objective.waveNumber);
