@@ -13,17 +13,13 @@ namespace Unity.FPS.Game
         public GameObject Owner { get; private set; }
         public WeaponController Weapon { get; private set; }
         public Vector3 InitialPosition { get; private set; }
-        public Vector3 InitialDirection { get; private set; }
-        /// <summary>Velocity of the weapon's muzzle when fired, for the projectile to carry.</summary>
-        public Vector3 InheritedMuzzleVelocity { get; private set; }
         /// <summary>
         /// True when the shooter's own machine fired it through its weapon; false when the server
         /// re-simulates a shot sent by a remote client.
         /// </summary>
         public bool IsLocalShot { get; private set; }
-        /// <summary>Shooter's camera when firing, to steer the shot toward the crosshair.</summary>
+        /// <summary>Shooter's camera when firing; what lies between it and the muzzle is hit at once.</summary>
         public Vector3 CameraPosition { get; private set; }
-        public Vector3 CameraForward { get; private set; }
         /// <summary>Seconds of ball-contact history to accept for the shooter's latency.</summary>
         public float BallRewind { get; private set; }
 
@@ -38,11 +34,8 @@ namespace Unity.FPS.Game
             Weapon = controller;
             Owner = controller != null ? controller.Owner : null;
             InitialPosition = transform.position;
-            InitialDirection = transform.forward;
-            InheritedMuzzleVelocity = controller != null ? controller.MuzzleWorldVelocity : Vector3.zero;
             IsLocalShot = localShot;
             CameraPosition = cameraPosition;
-            CameraForward = cameraForward;
             BallRewind = Mathf.Max(0f, ballRewind);
 
             OnShoot?.Invoke();

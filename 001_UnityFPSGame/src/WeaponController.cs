@@ -89,8 +89,6 @@ namespace Unity.FPS.Game
         public bool IsReloading { get; private set; }
         public bool IsCharging { get; private set; }
         public float CurrentAmmoRatio => MaxAmmo > 0 ? Mathf.Clamp01(CurrentAmmo() / MaxAmmo) : 0f;
-        /// <summary>World velocity of the muzzle, measured frame to frame.</summary>
-        public Vector3 MuzzleWorldVelocity { get; private set; }
 
         public Vector3 LastShotOrigin { get; private set; }
         /// <summary>Unit aim direction of the last shot, before pellet spread.</summary>
@@ -107,7 +105,6 @@ namespace Unity.FPS.Game
         private float m_ReloadEndsAt;
         private float m_CurrentCharge;
         private uint m_ShotSequence;
-        private Vector3 m_LastMuzzlePosition;
 
         private Vector3 MuzzlePosition => WeaponMuzzle != null ? WeaponMuzzle.position : transform.position;
         private Quaternion MuzzleRotation => WeaponMuzzle != null ? WeaponMuzzle.rotation : transform.rotation;
@@ -125,11 +122,6 @@ namespace Unity.FPS.Game
             RefreshAmmo();
             UpdateCharge();
             UpdateReload();
-
-            Vector3 muzzle = MuzzlePosition;
-            if (Time.deltaTime > 0f)
-                MuzzleWorldVelocity = (muzzle - m_LastMuzzlePosition) / Time.deltaTime;
-            m_LastMuzzlePosition = muzzle;
         }
 
         private void OnDisable()
@@ -250,7 +242,6 @@ namespace Unity.FPS.Game
             m_Initialized = true;
             m_CurrentAmmo = MaxAmmo;
             m_AmmoUpdatedAt = Time.time;
-            m_LastMuzzlePosition = MuzzlePosition;
         }
 
         private float CurrentAmmo()
@@ -383,11 +374,10 @@ namespace Unity.FPS.Game
             LastShotCharge = charge;
             LastShotSequence = m_ShotSequence;
 
-            // The camera the weapon hangs under (first person) lets the projectile steer toward
-            // the crosshair; a weapon held in a hand shoots from the muzzle alone.
+            // The camera the weapon hangs under (first person) lets the projectile hit what lies
+            // between it and the muzzle; a weapon held in a hand shoots from the muzzle alone.
             Camera view = GetComponentInParent<Camera>();
             Vector3 cameraPosition = view != null ? view.transform.position : origin;
-            Vector3 cameraForward = view != null ? view.transform.forward : direction;
 
             // Pellet count and spread match what the server computes for the same shot.
             int pellets = ShootType == WeaponShootType.Charge ? Mathf.CeilToInt(charge * BulletsPerShot) : BulletsPerShot;
@@ -400,7 +390,7 @@ namespace Unity.FPS.Game
                 {
                     ProjectileBase projectile = CombatFxPool.Spawn(ProjectilePrefab, origin, rotation);
                     if (projectile != null)
-                        projectile.Shoot(this, true, charge, cameraPosition, cameraForward, 0f);
+                        projectile.Shoot(this, true, charge, cameraPosition, direction, 0f);
                 }
 
                 RaiseShotEvent(origin, rotation);

@@ -4,8 +4,8 @@ using UnityEngine;
 namespace Unity.FPS.Gameplay
 {
     /// <summary>
-    /// A flying projectile: moves each frame (with optional drop and a correction toward the
-    /// shooter's crosshair line) and sweeps a sphere along the move. On a hit the server decides:
+    /// A flying projectile: moves each frame (with optional drop) and sweeps a sphere along the
+    /// move. On a hit the server decides:
     /// only a projectile simulated where the server runs asks NetworkPlayer for damage, knockback
     /// or a ball shot. A pure client's own projectile only predicts the ball's flight for its view.
     /// </summary>
@@ -21,19 +21,10 @@ namespace Unity.FPS.Gameplay
         public float MaxLifeTime = 5f;
         public LayerMask HittableLayers = -1;
 
-        [Header("Impact")]
-        public GameObject ImpactVfx;
-        public float ImpactVfxLifetime = 5f;
-        public float ImpactVfxSpawnOffset = 0.1f;
-        public AudioClip ImpactSfxClip;
-
         [Header("Movement")]
         public float Speed = 20f;
         [Tooltip("Downward acceleration (0 flies straight)")]
         public float GravityDownAcceleration;
-        [Tooltip("Distance over which the shot moves onto the camera's line (negative: never, 0: at once)")]
-        public float TrajectoryCorrectionDistance = -1f;
-        public bool InheritWeaponVelocity;
 
         [Header("Damage")]
         public float Damage = 40f;
@@ -46,9 +37,6 @@ namespace Unity.FPS.Gameplay
         float m_ShootTime;
         bool m_Flying;
         NetworkPlayer m_Shooter;
-        bool m_HasTrajectoryOverride;
-        Vector3 m_TrajectoryCorrectionVector;
-        Vector3 m_ConsumedTrajectoryCorrection;
 
         Transform RootPoint => Root != null ? Root : transform;
         Transform TipPoint => Tip != null ? Tip : transform;
@@ -64,31 +52,15 @@ namespace Unity.FPS.Gameplay
             m_ShootTime = Time.time;
             m_Velocity = transform.forward * Speed;
             m_Shooter = Owner != null ? Owner.GetComponent<NetworkPlayer>() : null;
-            transform.position += InheritedMuzzleVelocity * Time.deltaTime;
             m_LastRootPosition = RootPoint.position;
 
-            // The shot leaves the muzzle but aims along the camera's line: the sideways gap
-            // between the two is closed over TrajectoryCorrectionDistance.
             Vector3 cameraToMuzzle = InitialPosition - CameraPosition;
-            m_HasTrajectoryOverride = TrajectoryCorrectionDistance >= 0f && CameraForward.sqrMagnitude > 0.5f;
-            m_ConsumedTrajectoryCorrection = Vector3.zero;
-            if (m_HasTrajectoryOverride)
-            {
-                m_TrajectoryCorrectionVector = Vector3.ProjectOnPlane(-cameraToMuzzle, CameraForward);
-                if (TrajectoryCorrectionDistance == 0f)
-                {
-                    transform.position += m_TrajectoryCorrectionVector;
-                    m_ConsumedTrajectoryCorrection = m_TrajectoryCorrectionVector;
-                    m_HasTrajectoryOverride = false;
-                }
-            }
-
             // Something between the camera and the muzzle (a muzzle poking through a wall) is hit
             // at once.
             if (cameraToMuzzle.sqrMagnitude > 0.0001f
-                && FindHit(CameraPosition, cameraToMuzzle, out Vector3 point, out Vector3 normal, out Collider hitCollider))
+                && FindHit(CameraPosition, cameraToMuzzle, out Collider hitCollider))
             {
-                OnHit(point, normal, hitCollider);
+                OnHit(hitCollider);
             }
         }
 
@@ -98,21 +70,7 @@ namespace Unity.FPS.Gameplay
                 return;
 
             float dt = Time.deltaTime;
-            Vector3 rootBefore = RootPoint.position;
             transform.position += m_Velocity * dt;
-            if (InheritWeaponVelocity)
-                transform.position += InheritedMuzzleVelocity * dt;
-
-            if (m_HasTrajectoryOverride && TrajectoryCorrectionDistance > 0f)
-            {
-                float distanceThisFrame = (RootPoint.position - rootBefore).magnitude;
-                Vector3 left = m_TrajectoryCorrectionVector - m_ConsumedTrajectoryCorrection;
-                Vector3 step = Vector3.ClampMagnitude(m_TrajectoryCorrectionVector * (distanceThisFrame / TrajectoryCorrectionDistance), left.magnitude);
-                m_ConsumedTrajectoryCorrection += step;
-                transform.position += step;
-                if (left.magnitude - step.magnitude <= 0.0001f)
-                    m_HasTrajectoryOverride = false;
-            }
 
             if (m_Velocity.sqrMagnitude > 0.0001f)
                 transform.rotation = Quaternion.LookRotation(m_Velocity.normalized);
@@ -124,9 +82,9 @@ namespace Unity.FPS.Gameplay
 
             Vector3 start = m_LastRootPosition;
             Vector3 end = TipPoint.position;
-            if (FindHit(start, end - start, out Vector3 point, out Vector3 normal, out Collider hitCollider))
+            if (FindHit(start, end - start, out Collider hitCollider))
             {
-                OnHit(point, normal, hitCollider);
+                OnHit(hitCollider);
                 return;
             }
             if (BallRewind > 0f && HitRewoundBall(start, end, dt))
@@ -137,10 +95,8 @@ namespace Unity.FPS.Gameplay
                 Finish();
         }
 
-        bool FindHit(Vector3 origin, Vector3 displacement, out Vector3 point, out Vector3 normal, out Collider hitCollider)
+        bool FindHit(Vector3 origin, Vector3 displacement, out Collider hitCollider)
         {
-            point = Vector3.zero;
-            normal = Vector3.zero;
             hitCollider = null;
             float distance = displacement.magnitude;
             if (distance < 0.00001f)
@@ -155,9 +111,6 @@ namespace Unity.FPS.Gameplay
                     continue;
                 closest = hit.distance;
                 hitCollider = hit.collider;
-                // Already touching at the start: the hit is where the projectile is.
-                point = hit.distance <= 0f ? RootPoint.position : hit.point;
-                normal = hit.distance <= 0f ? -transform.forward : hit.normal;
             }
             return hitCollider != null;
         }
@@ -184,19 +137,17 @@ namespace Unity.FPS.Gameplay
             float now = Time.time - BallRewind;
             if (!ball.ContactHistory.TryPosition(now - dt, out Vector3 ballStart) || !ball.ContactHistory.TryPosition(now, out Vector3 ballEnd))
                 return false;
-            if (!BallContactHistory.Sweep(start, end, ballStart, ballEnd, ball.Radius + Radius, out float fraction))
+            if (!BallContactHistory.Sweep(start, end, ballStart, ballEnd, ball.Radius + Radius, out _))
                 return false;
 
-            Vector3 point = Vector3.Lerp(start, end, fraction);
-            Vector3 normal = (point - Vector3.Lerp(ballStart, ballEnd, fraction)).normalized;
             Collider ballCollider = ball.GetComponent<Collider>();
             if (ballCollider == null)
                 return false;
-            OnHit(point, normal, ballCollider);
+            OnHit(ballCollider);
             return true;
         }
 
-        void OnHit(Vector3 point, Vector3 normal, Collider hitCollider)
+        void OnHit(Collider hitCollider)
         {
             float damage = Damage * (Weapon != null ? Weapon.damageMulti : 1f);
             NetworkPlayer victim = hitCollider.GetComponentInParent<NetworkPlayer>();
@@ -233,15 +184,6 @@ namespace Unity.FPS.Gameplay
                 if (health != null)
                     health.TakeDamage(damage, Owner);
             }
-
-            if (ImpactVfx != null)
-            {
-                Quaternion rotation = normal.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(normal) : Quaternion.identity;
-                GameObject impact = CombatFxPool.Spawn(ImpactVfx, point + normal * ImpactVfxSpawnOffset, rotation);
-                CombatFxPool.Release(impact, ImpactVfxLifetime);
-            }
-            if (ImpactSfxClip != null)
-                AudioUtility.CreateSFX(ImpactSfxClip, point, 1f, 3f);
 
             Finish();
         }
