@@ -14,8 +14,6 @@ namespace Unity.FPS.Gameplay
         [Tooltip("Seconds of jetpack granted (0 or less unlocks it for good)")]
         public float JetpackDuration = 8f;
 
-        public float RotatingSpeed = 90f;
-
         NetworkObject m_NetworkObject;
         float m_SpawnTime;
         bool m_Taken;
@@ -33,7 +31,6 @@ namespace Unity.FPS.Gameplay
 
         void Update()
         {
-            transform.Rotate(Vector3.up, RotatingSpeed * Time.deltaTime, Space.Self);
             if (IsAuthority() && Time.time - m_SpawnTime >= WorldLifetime)
                 Remove();
         }
