@@ -10,7 +10,7 @@ namespace Unity.FPS.Game
         {
             if (obj == null)
             {
-                Debug.LogError("Error: Component of type " + typeof(TS) + " on GameObject " + NameOf(source) +
+                Debug.LogError("Error: Component of type " + typeof(TS) + " on GameObject " + source.gameObject.name +
                                " expected to find an object of type " + typeof(TO) + " in the scene, but none were found.");
             }
         }
@@ -19,15 +19,10 @@ namespace Unity.FPS.Game
         {
             if (component == null)
             {
-                Debug.LogError("Error: Component of type " + typeof(TS) + " on GameObject " + NameOf(source) +
+                Debug.LogError("Error: Component of type " + typeof(TS) + " on GameObject " + source.gameObject.name +
                                " expected to find a component of type " + typeof(TO) + " on GameObject " +
-                               (onObject != null ? onObject.name : "<null>") + ", but none were found.");
+                               onObject.name + ", but none were found.");
             }
-        }
-
-        private static string NameOf(Component source)
-        {
-            return source != null ? source.gameObject.name : "<null>";
         }
     }
 }

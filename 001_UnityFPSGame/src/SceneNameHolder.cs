@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace Unity.FPS.Game
 {
@@ -10,7 +9,7 @@ namespace Unity.FPS.Game
     public class SceneNameHolder : MonoBehaviour
     {
         public int score;
-        /// <summary>Level name; left empty, it is the scene this holder was created in.</summary>
+        /// <summary>Level to play again.</summary>
         public string sceneName;
 
         private static SceneNameHolder s_Current;
@@ -22,9 +21,6 @@ namespace Unity.FPS.Game
             if (s_Current != null && s_Current != this)
                 Destroy(s_Current.gameObject);
             s_Current = this;
-
-            if (string.IsNullOrEmpty(sceneName))
-                sceneName = SceneManager.GetActiveScene().name;
 
             DontDestroyOnLoad(gameObject);
         }

@@ -264,10 +264,6 @@ namespace Unity.FPS.Game
                 float from = Mathf.Max(m_AmmoUpdatedAt, m_LastTimeShot + AmmoReloadDelay);
                 m_CurrentAmmo = Mathf.Min(MaxAmmo, m_CurrentAmmo + Mathf.Max(0f, now - from) * AmmoReloadRate);
             }
-
-            // A capacity lowered after the weapon was set up also caps what it holds.
-            if (m_CurrentAmmo > MaxAmmo)
-                m_CurrentAmmo = MaxAmmo;
             m_AmmoUpdatedAt = now;
         }
 

@@ -60,8 +60,6 @@ namespace Unity.FPS.Gameplay
         /// <summary>Unlocks for the given seconds (added to a running timed unlock) with a full tank.</summary>
         public void GrantTimedUnlock(float seconds)
         {
-            if (!float.IsFinite(seconds) || seconds <= 0f)
-                return;
             m_TimedUnlockUntil = Mathf.Max(m_TimedUnlockUntil, Time.time) + seconds;
             CurrentFillRatio = 1f;
         }

@@ -106,10 +106,7 @@ namespace Unity.FPS.Gameplay
             m_Input = GetComponent<PlayerInputHandler>();
             m_Weapons = GetComponent<PlayerWeaponsManager>();
             m_NetworkPlayer = GetComponent<NetworkPlayer>();
-            if (PlayerCamera == null)
-                PlayerCamera = GetComponentInChildren<Camera>(true);
-            if (PlayerCamera != null)
-                m_CameraBaseLocalPosition = PlayerCamera.transform.localPosition;
+            m_CameraBaseLocalPosition = PlayerCamera.transform.localPosition;
 
             SetCrouchingState(false, true);
             UpdateCharacterHeight(true);
@@ -142,8 +139,7 @@ namespace Unity.FPS.Gameplay
         public void SetCameraPitch(float pitch)
         {
             m_CameraVerticalAngle = Mathf.Clamp(pitch, -89f, 89f);
-            if (PlayerCamera != null)
-                PlayerCamera.transform.localRotation = Quaternion.Euler(m_CameraVerticalAngle, 0f, 0f);
+            PlayerCamera.transform.localRotation = Quaternion.Euler(m_CameraVerticalAngle, 0f, 0f);
         }
 
         /// <summary>
@@ -415,8 +411,7 @@ namespace Unity.FPS.Gameplay
 
             m_Controller.height = height;
             m_Controller.center = Vector3.up * height * 0.5f;
-            if (PlayerCamera != null)
-                PlayerCamera.transform.localPosition = m_CameraBaseLocalPosition + Vector3.up * (height - CapsuleHeightStanding) * CameraHeightRatio;
+            PlayerCamera.transform.localPosition = m_CameraBaseLocalPosition + Vector3.up * (height - CapsuleHeightStanding) * CameraHeightRatio;
         }
 
         /// <summary>

@@ -75,26 +75,6 @@ namespace Unity.FPS.Gameplay
             m_Input = GetComponent<PlayerInputHandler>();
             m_Character = GetComponent<PlayerCharacterController>();
             m_NetworkPlayer = GetComponent<NetworkPlayer>();
-            if (WeaponCamera == null)
-            {
-                Camera view = m_Character != null ? m_Character.PlayerCamera : null;
-                foreach (Camera cam in GetComponentsInChildren<Camera>(true))
-                {
-                    if (cam != view)
-                    {
-                        WeaponCamera = cam;
-                        break;
-                    }
-                }
-                if (WeaponCamera == null)
-                    WeaponCamera = view;
-            }
-            if (WeaponParentSocket == null)
-            {
-                // A socket of its own, so moving it never drags the camera along.
-                WeaponParentSocket = new GameObject("WeaponParentSocket").transform;
-                WeaponParentSocket.SetParent(WeaponCamera != null ? WeaponCamera.transform : transform, false);
-            }
             m_SocketLocalPosition = WeaponParentSocket.localPosition;
         }
 
@@ -152,7 +132,7 @@ namespace Unity.FPS.Gameplay
         {
             // Bob and recoil move the socket of the local first-person view only; a bot's or a
             // remote player's socket sits on the body.
-            if (WeaponParentSocket == null || (m_NetworkPlayer != null && m_NetworkPlayer.IsSpawned && (!m_NetworkPlayer.IsOwner || m_NetworkPlayer.IsBot)))
+            if (m_NetworkPlayer != null && m_NetworkPlayer.IsSpawned && (!m_NetworkPlayer.IsOwner || m_NetworkPlayer.IsBot))
                 return;
 
             float dt = Time.deltaTime;
@@ -297,10 +277,7 @@ namespace Unity.FPS.Gameplay
 
         public void SetWeaponCameraOverlayEnabled(bool enabled)
         {
-            // The overlay is a camera of its own; the fallback view camera is never switched off.
-            Camera view = m_Character != null ? m_Character.PlayerCamera : null;
-            if (WeaponCamera != null && WeaponCamera != view)
-                WeaponCamera.enabled = enabled;
+            WeaponCamera.enabled = enabled;
         }
 
         /// <summary>Back to the owner's first-person weapon after a replay or respawn.</summary>
@@ -316,12 +293,9 @@ namespace Unity.FPS.Gameplay
             }
 
             WeaponController weapon = GetActiveWeapon();
-            if (WeaponParentSocket != null)
-            {
-                WeaponParentSocket.localPosition = m_SocketLocalPosition;
-                if (weapon.transform.parent != WeaponParentSocket)
-                    weapon.transform.SetParent(WeaponParentSocket, false);
-            }
+            WeaponParentSocket.localPosition = m_SocketLocalPosition;
+            if (weapon.transform.parent != WeaponParentSocket)
+                weapon.transform.SetParent(WeaponParentSocket, false);
             HideInactiveWeapons(weapon);
             ApplyFpsWeaponLayers(weapon);
             weapon.ShowWeapon(true);
