@@ -5,64 +5,41 @@ namespace Unity.FPS.Game
 {
     /// <summary>
     /// Global message bus. Each broadcast reaches the listeners registered for the event's runtime
-    /// type, in the order they were added.
+    /// type, in the order they were added. A listener added or removed during a broadcast does not
+    /// change that broadcast, since a delegate never changes once made.
     /// </summary>
     public static class EventManager
     {
-        private sealed class Listener
-        {
-            public Delegate Original;
-            public Action<GameEvent> Invoke;
-        }
-
-        // Each array is replaced, never changed in place, when a listener is added or removed, so a
-        // broadcast can walk the array it read without copying it.
-        private static readonly Dictionary<Type, Listener[]> s_Listeners = new Dictionary<Type, Listener[]>();
+        private static readonly Dictionary<Type, Action<GameEvent>> s_Events = new Dictionary<Type, Action<GameEvent>>();
+        // Each handler's wrapper, so RemoveListener can take out what AddListener put in.
+        private static readonly Dictionary<Delegate, Action<GameEvent>> s_Wrappers = new Dictionary<Delegate, Action<GameEvent>>();
 
         /// <summary>
         /// Adding the same handler twice is ignored, so one broadcast never calls it twice.
         /// </summary>
         public static void AddListener<T>(Action<T> evt) where T : GameEvent
         {
-            if (evt == null)
+            if (s_Wrappers.ContainsKey(evt))
                 return;
 
-            s_Listeners.TryGetValue(typeof(T), out var list);
-            list ??= Array.Empty<Listener>();
-
-            // Delegates compare by target and method, so a handler made again from the same
-            // method group is recognised as already present.
-            for (int i = 0; i < list.Length; i++)
-            {
-                if (list[i].Original.Equals(evt))
-                    return;
-            }
-
-            var grown = new Listener[list.Length + 1];
-            Array.Copy(list, grown, list.Length);
-            grown[list.Length] = new Listener { Original = evt, Invoke = e => evt((T)e) };
-            s_Listeners[typeof(T)] = grown;
+            Action<GameEvent> wrapper = e => evt((T)e);
+            s_Wrappers[evt] = wrapper;
+            s_Events.TryGetValue(typeof(T), out var listeners);
+            s_Events[typeof(T)] = listeners + wrapper;
         }
 
         public static void RemoveListener<T>(Action<T> evt) where T : GameEvent
         {
-            if (evt == null || !s_Listeners.TryGetValue(typeof(T), out var list))
+            if (!s_Wrappers.Remove(evt, out var wrapper))
                 return;
 
-            Listener[] kept = Array.FindAll(list, l => !l.Original.Equals(evt));
-            if (kept.Length != list.Length)
-                s_Listeners[typeof(T)] = kept;
+            s_Events[typeof(T)] -= wrapper;
         }
 
         public static void Broadcast(GameEvent evt)
         {
-            if (evt == null || !s_Listeners.TryGetValue(evt.GetType(), out var list))
-                return;
-
-            // The array read here is never changed, so a listener that adds or removes listeners
-            // while handling the event does not disturb this broadcast.
-            for (int i = 0; i < list.Length; i++)
-                list[i].Invoke(evt);
+            if (s_Events.TryGetValue(evt.GetType(), out var listeners))
+                listeners?.Invoke(evt);
         }
     }
 }
