@@ -9,8 +9,6 @@ namespace Unity.FPS.Game
         /// <summary>Index into songs of the one playing.</summary>
         public int currentSong;
 
-        private float m_SongEndsAt;
-
         private void Start()
         {
             if (songs == null || songs.Length == 0)
@@ -26,8 +24,7 @@ namespace Unity.FPS.Game
                 return;
 
             AudioSource song = songs[currentSong];
-            // Unscaled time keeps the music going while the game is paused.
-            if (song != null && (song.isPlaying || Time.unscaledTime < m_SongEndsAt))
+            if (song != null && song.isPlaying)
                 return;
 
             currentSong = (currentSong + 1) % songs.Length;
@@ -37,9 +34,6 @@ namespace Unity.FPS.Game
         private void PlayCurrent()
         {
             AudioSource song = songs[currentSong];
-            float length = song != null && song.clip != null ? song.clip.length : 0f;
-            // At least a second per song, so a list of empty clips does not skip every frame.
-            m_SongEndsAt = Time.unscaledTime + Mathf.Max(1f, length);
             if (song == null)
                 return;
 
