@@ -15,9 +15,6 @@ namespace Unity.FPS.Game
 
         protected virtual void Start()
         {
-            // The objective announces itself when the level starts.
-            if (!string.IsNullOrEmpty(Description))
-                ShowMessage(Description);
         }
 
         /// <summary>
