@@ -16,7 +16,6 @@ namespace Unity.FPS.Game
         }
 
         private static readonly Stack<AudioSource> s_FreeSfx = new Stack<AudioSource>(16);
-        private static readonly Dictionary<AudioGroups, AudioMixerGroup> s_Groups = new Dictionary<AudioGroups, AudioMixerGroup>();
         private static Transform s_Root;
 
         /// <summary>0 is silent and 1 full volume; the value is clamped to that range.</summary>
@@ -31,13 +30,7 @@ namespace Unity.FPS.Game
         /// </summary>
         public static AudioMixerGroup GetAudioGroup(AudioGroups group)
         {
-            if (s_Groups.TryGetValue(group, out var cached) && cached != null)
-                return cached;
-
-            var loaded = Resources.Load<AudioMixerGroup>("AudioMixerGroups/" + group);
-            if (loaded != null)
-                s_Groups[group] = loaded;
-            return loaded;
+            return Resources.Load<AudioMixerGroup>("AudioMixerGroups/" + group);
         }
 
         /// <summary>
