@@ -4,12 +4,12 @@ using UnityEngine.InputSystem;
 namespace Unity.FPS.Gameplay
 {
     /// <summary>
-    /// Gameplay input of one player. A human reads keyboard, mouse and gamepad through input
-    /// actions; a bot (BotDriven) reads the Bot* fields its brain writes each frame.
+    /// Gameplay input of one player. A human reads keyboard, mouse and gamepad buttons through
+    /// input actions; a bot (BotDriven) reads the Bot* fields its brain writes each frame.
     /// </summary>
     public class PlayerInputHandler : MonoBehaviour
     {
-        [Tooltip("Multiplier applied to mouse and stick look input")]
+        [Tooltip("Multiplier applied to mouse look input")]
         public float LookSensitivity = 1f;
 
         [Tooltip("Inverts the vertical look")]
@@ -32,7 +32,6 @@ namespace Unity.FPS.Gameplay
 
         InputAction m_Move;
         InputAction m_Look;
-        InputAction m_StickLook;
         InputAction m_Jump;
         InputAction m_Fire;
         InputAction m_Aim;
@@ -68,12 +67,8 @@ namespace Unity.FPS.Gameplay
                 m_Move = new InputAction("Move", InputActionType.Value);
                 m_Move.AddCompositeBinding("2DVector")
                     .With("Up", "<Keyboard>/w").With("Down", "<Keyboard>/s")
-                    .With("Left", "<Keyboard>/a").With("Right", "<Keyboard>/d")
-                    .With("Up", "<Keyboard>/upArrow").With("Down", "<Keyboard>/downArrow")
-                    .With("Left", "<Keyboard>/leftArrow").With("Right", "<Keyboard>/rightArrow");
-                m_Move.AddBinding("<Gamepad>/leftStick");
+                    .With("Left", "<Keyboard>/a").With("Right", "<Keyboard>/d");
                 m_Look = new InputAction("Look", InputActionType.Value, "<Mouse>/delta");
-                m_StickLook = new InputAction("StickLook", InputActionType.Value, "<Gamepad>/rightStick");
                 m_Jump = new InputAction("Jump", InputActionType.Button, "<Keyboard>/space");
                 m_Jump.AddBinding("<Gamepad>/buttonSouth");
                 m_Fire = new InputAction("Fire", InputActionType.Button, "<Mouse>/leftButton");
@@ -83,7 +78,6 @@ namespace Unity.FPS.Gameplay
                 m_Sprint = new InputAction("Sprint", InputActionType.Button, "<Keyboard>/leftShift");
                 m_Sprint.AddBinding("<Gamepad>/leftStickPress");
                 m_Crouch = new InputAction("Crouch", InputActionType.Button, "<Keyboard>/c");
-                m_Crouch.AddBinding("<Keyboard>/leftCtrl");
                 m_Crouch.AddBinding("<Gamepad>/buttonEast");
                 m_Dash = new InputAction("Dash", InputActionType.Button, "<Keyboard>/q");
                 m_Dash.AddBinding("<Gamepad>/rightShoulder");
@@ -92,7 +86,6 @@ namespace Unity.FPS.Gameplay
 
             m_Move.Enable();
             m_Look.Enable();
-            m_StickLook.Enable();
             m_Jump.Enable();
             m_Fire.Enable();
             m_Aim.Enable();
@@ -141,8 +134,7 @@ namespace Unity.FPS.Gameplay
                 return BotLookX;
             if (!CanProcessHumanInput())
                 return 0f;
-            return (m_Look.ReadValue<Vector2>().x * k_MouseLookScale
-                    + m_StickLook.ReadValue<Vector2>().x * Time.deltaTime) * LookSensitivity;
+            return m_Look.ReadValue<Vector2>().x * k_MouseLookScale * LookSensitivity;
         }
 
         /// <summary>Positive looks down (the camera pitch grows); moving the mouse up looks up.</summary>
@@ -152,8 +144,7 @@ namespace Unity.FPS.Gameplay
                 return BotLookY;
             if (!CanProcessHumanInput())
                 return 0f;
-            float value = -(m_Look.ReadValue<Vector2>().y * k_MouseLookScale
-                            + m_StickLook.ReadValue<Vector2>().y * Time.deltaTime) * LookSensitivity;
+            float value = -m_Look.ReadValue<Vector2>().y * k_MouseLookScale * LookSensitivity;
             return InvertYAxis ? -value : value;
         }
 
