@@ -33,9 +33,20 @@ public static class Scenes
     public const float GoalDepth = 4f;
     public const float BallRadius = 0.5f;
 
-    /// <summary>Registers every scene the code names in SceneManager.SceneBuilders.</summary>
+    /// <summary>
+    /// Registers every scene the code names in SceneManager.SceneBuilders, and the assets the code
+    /// loads from Resources: the weapon skin catalog (blank materials) and the rank rules (defaults).
+    /// </summary>
     public static void Register()
     {
+        var catalog = ScriptableObject.CreateInstance<WeaponSkinCatalog>();
+        catalog.Skins = new[]
+        {
+            new WeaponSkinCatalog.Skin { Id = WeaponSkinCatalog.DefaultId, Material = SceneKit.Placeholder("Skin Factory") },
+            new WeaponSkinCatalog.Skin { Id = "neon", Material = SceneKit.Placeholder("Skin Neon") },
+        };
+        Resources.Register("WeaponSkinCatalog", catalog);
+        Resources.Register("RankConfiguration", ScriptableObject.CreateInstance<RankConfiguration>());
         SceneManager.SceneBuilders[MainScene] = BuildMainScene;
         SceneManager.SceneBuilders[PracticeArena] = BuildPracticeArena;
         foreach (string name in PregameScenes)

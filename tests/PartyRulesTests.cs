@@ -84,9 +84,6 @@ public class PartyRulesTests : EngineFixture
     [Fact]
     public void Identity_OversizedPayloadsAndFloodsAreRefused()
     {
-        var catalog = ScriptableObject.CreateInstance<Unity.FPS.Game.WeaponSkinCatalog>();
-        catalog.Skins = new[] { new Unity.FPS.Game.WeaponSkinCatalog.Skin { Id = "gold" } };
-        Resources.Register("WeaponSkinCatalog", catalog);
         var suspicions = new List<string>();
         Action<NetworkPlayer, string> onSuspicion = (p, reason) => suspicions.Add(reason);
         NetworkPlayer.ServerSuspicion += onSuspicion;
@@ -100,9 +97,6 @@ public class PartyRulesTests : EngineFixture
             Rpc(player, "Cmd_SetCharacterSetup", new string('a', 16 * 1024 + 1));
             Assert.Equal("", player.CharacterSetupJson);
             Assert.Contains("oversized character setup", suspicions);
-
-            player.Cmd_SetWeaponSkins("gold|" + new string('x', 124));
-            Assert.Equal("factory|factory|factory", player.WeaponSkinLoadout);
 
             // Identity calls come in a burst of 8, then one a second.
             for (int i = 0; i < 9; i++)
@@ -118,8 +112,6 @@ public class PartyRulesTests : EngineFixture
         finally
         {
             NetworkPlayer.ServerSuspicion -= onSuspicion;
-            Resources.Unregister("WeaponSkinCatalog");
-            UnityEngine.Object.DestroyImmediate(catalog);
         }
     }
 

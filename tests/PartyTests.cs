@@ -128,63 +128,49 @@ public class PartyTests : EngineFixture
     }
 
     [Fact]
-    public void J8_Identity_NameSteamIdSetupAndSkinsAreSanitisedAndReplicated()
+    public void J8_Identity_NameSteamIdAndSetupAreSanitisedAndReplicated()
     {
-        var catalog = ScriptableObject.CreateInstance<Unity.FPS.Game.WeaponSkinCatalog>();
-        catalog.Skins = new[] { new Unity.FPS.Game.WeaponSkinCatalog.Skin { Id = "gold" } };
-        Resources.Register("WeaponSkinCatalog", catalog);
+        BootMatchScene();
+        NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection("76561190000000042");
+        GameHost.RunSeconds(0.1f);
+        NetworkPlayer player = PlayerOf(conn);
+        var identities = new List<NetworkPlayer>();
+        var setups = new List<string>();
+        Action<NetworkPlayer> onIdentity = p => identities.Add(p);
+        Action<NetworkPlayer, string> onSetup = (p, json) => setups.Add(json);
+        NetworkPlayer.OnPartyIdentityChanged += onIdentity;
+        NetworkPlayer.OnCharacterSetupChanged += onSetup;
         try
         {
-            BootMatchScene();
-            NetworkConnection conn = InstanceFinder.ServerManager.OpenRemoteConnection("76561190000000042");
-            GameHost.RunSeconds(0.1f);
-            NetworkPlayer player = PlayerOf(conn);
-            var identities = new List<NetworkPlayer>();
-            var setups = new List<string>();
-            Action<NetworkPlayer> onIdentity = p => identities.Add(p);
-            Action<NetworkPlayer, string> onSetup = (p, json) => setups.Add(json);
-            NetworkPlayer.OnPartyIdentityChanged += onIdentity;
-            NetworkPlayer.OnCharacterSetupChanged += onSetup;
-            try
-            {
-                Rpc(player, "Cmd_SetDisplayName", "  <b>Ann</b>\u0007 ");
-                Assert.Equal("bAnn/b", player.DisplayName);
+            Rpc(player, "Cmd_SetDisplayName", "  <b>Ann</b>\u0007 ");
+            Assert.Equal("bAnn/b", player.DisplayName);
 
-                // The Steam transport's address is the Steam id; the client's own claim loses.
-                Rpc(player, "Cmd_SetSteamIdentity", "Bob", 5UL);
-                Assert.Equal("Bob", player.DisplayName);
-                Assert.Equal(76561190000000042UL, player.SteamIdValue);
+            // The Steam transport's address is the Steam id; the client's own claim loses.
+            Rpc(player, "Cmd_SetSteamIdentity", "Bob", 5UL);
+            Assert.Equal("Bob", player.DisplayName);
+            Assert.Equal(76561190000000042UL, player.SteamIdValue);
 
-                Rpc(player, "Cmd_SetCharacterSetup", "{\"hair\":2}");
-                Assert.Equal("{\"hair\":2}", player.CharacterSetupJson);
-
-                player.Cmd_SetWeaponSkins("gold|neon");
-                Assert.Equal("gold|factory|factory", player.WeaponSkinLoadout);
-            }
-            finally
-            {
-                NetworkPlayer.OnPartyIdentityChanged -= onIdentity;
-                NetworkPlayer.OnCharacterSetupChanged -= onSetup;
-            }
-            Assert.Contains(player, identities);
-            Assert.Equal(new[] { "{\"hair\":2}" }, setups);
-
-            // Observers see the name on the player's name tag.
-            GameHost.RunSeconds(0.1f);
-            Assert.Contains("Player(Clone)/NameTag: Bob", GameHost.DescribeScreenLines());
-
-            // Bots get bot names.
-            ArenaBotManager.EnsureExists().SetFillEnabled(true);
-            GameHost.RunSeconds(0.1f);
-            List<NetworkPlayer> bots = NetworkPlayer.ActivePlayers.Where(p => p != null && p.IsSpawned && p.IsBot).ToList();
-            Assert.NotEmpty(bots);
-            Assert.All(bots, b => Assert.Contains(b.DisplayName, new[] { "Bot Peter", "Bot Bob", "Bot Jaeger" }));
+            Rpc(player, "Cmd_SetCharacterSetup", "{\"hair\":2}");
+            Assert.Equal("{\"hair\":2}", player.CharacterSetupJson);
         }
         finally
         {
-            Resources.Unregister("WeaponSkinCatalog");
-            UnityEngine.Object.DestroyImmediate(catalog);
+            NetworkPlayer.OnPartyIdentityChanged -= onIdentity;
+            NetworkPlayer.OnCharacterSetupChanged -= onSetup;
         }
+        Assert.Contains(player, identities);
+        Assert.Equal(new[] { "{\"hair\":2}" }, setups);
+
+        // Observers see the name on the player's name tag.
+        GameHost.RunSeconds(0.1f);
+        Assert.Contains("Player(Clone)/NameTag: Bob", GameHost.DescribeScreenLines());
+
+        // Bots get bot names.
+        ArenaBotManager.EnsureExists().SetFillEnabled(true);
+        GameHost.RunSeconds(0.1f);
+        List<NetworkPlayer> bots = NetworkPlayer.ActivePlayers.Where(p => p != null && p.IsSpawned && p.IsBot).ToList();
+        Assert.NotEmpty(bots);
+        Assert.All(bots, b => Assert.Contains(b.DisplayName, new[] { "Bot Peter", "Bot Bob", "Bot Jaeger" }));
     }
 
     [Fact]

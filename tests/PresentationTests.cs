@@ -188,15 +188,12 @@ public class PresentationTests : EngineFixture
     public void WeaponSkinLoadoutIsNormalisedReplicatedAndKeptInTheReplay()
     {
         NetworkPlayer remote = BootWithRemotePlayer();
-        var catalog = ScriptableObject.CreateInstance<WeaponSkinCatalog>();
-        catalog.Skins = new[] { new WeaponSkinCatalog.Skin { Id = "factory" }, new WeaponSkinCatalog.Skin { Id = "neon" } };
-        Resources.Register("WeaponSkinCatalog", catalog);
         NetworkPlayer changed = null;
         System.Action<NetworkPlayer> onChanged = p => changed = p;
         NetworkPlayer.OnWeaponSkinsChanged += onChanged;
         try
         {
-            remote.Cmd_SetWeaponSkins("neon|gold");
+            remote.Cmd_SetWeaponSkins("neon|gold|factory");
             Assert.Equal("neon|factory|factory", remote.WeaponSkinLoadout);
             Assert.Same(remote, changed);
 
@@ -216,7 +213,6 @@ public class PresentationTests : EngineFixture
         finally
         {
             NetworkPlayer.OnWeaponSkinsChanged -= onChanged;
-            Object.DestroyImmediate(catalog);
         }
     }
 

@@ -105,7 +105,6 @@ public class SessionTests : SessionFixture
     [Fact]
     public void ResultsBroadcastCarriesRowsReadyRankedAndPingFourTimesASecond()
     {
-        Resources.Register("RankConfiguration", ScriptableObject.CreateInstance<RankConfiguration>());
         BootMatchmade(1);
         NetworkConnection alice = Join("Alice", 76561190000000001UL);
         // Alice's client answers the server's next ping probe (every 2 s) 0.1 s after it arrives.

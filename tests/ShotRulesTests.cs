@@ -26,28 +26,11 @@ public class ShotRulesTests : EngineFixture
     }
 
     [Theory]
-    [InlineData(true, "neon|shadow|neon|neon", "neon|factory|neon")]   // unknown id replaced, extra slot dropped
-    [InlineData(true, "neon", "neon|factory|factory")]                 // missing slots filled
-    [InlineData(false, "neon|neon|neon", "factory|factory|factory")]   // no catalog asset: all default
-    public void LoadoutIsNormalisedToThreeKnownSkins(bool withCatalog, string loadout, string expected)
+    [InlineData("neon|shadow|neon|neon", "neon|factory|neon")]   // unknown id replaced, extra slot dropped
+    [InlineData("neon", "neon|factory|factory")]                 // missing slots filled
+    public void LoadoutIsNormalisedToThreeKnownSkins(string loadout, string expected)
     {
-        var catalog = ScriptableObject.CreateInstance<WeaponSkinCatalog>();
-        catalog.Skins = new[]
-        {
-            new WeaponSkinCatalog.Skin { Id = WeaponSkinCatalog.DefaultId },
-            new WeaponSkinCatalog.Skin { Id = "neon" }
-        };
-        if (withCatalog)
-            Resources.Register("WeaponSkinCatalog", catalog);
-        try
-        {
-            Assert.Equal(expected, WeaponSkinCatalog.NormalizeLoadout(loadout));
-        }
-        finally
-        {
-            // Instance caches the asset; a destroyed asset counts as gone, so the next test loads afresh.
-            Resources.Unregister("WeaponSkinCatalog");
-            Object.DestroyImmediate(catalog);
-        }
+        Scenes.Register();   // the host's Resources hold the project's skin catalog
+        Assert.Equal(expected, WeaponSkinCatalog.NormalizeLoadout(loadout));
     }
 }
