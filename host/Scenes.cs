@@ -751,7 +751,9 @@ public static class Scenes
         {
             var go = new GameObject("Weapon_" + name);
             GameObject mesh = SceneKit.Child(go.transform, "Mesh");
-            SceneKit.Visual(mesh, name, name);
+            var skin = go.AddComponent<WeaponSkinTarget>();
+            skin.WeaponId = name.ToLowerInvariant();
+            skin.PaintRenderers = new Renderer[] { SceneKit.Visual(mesh, name, name) };
             GameObject muzzle = SceneKit.Child(go.transform, "Muzzle", new Vector3(0f, 0.05f, 0.5f));
             GameObject hands = SceneKit.Child(go.transform, "FpHands");
             SceneKit.Visual(hands, "Hands", "Hands");

@@ -196,6 +196,10 @@ public class PresentationTests : EngineFixture
             remote.Cmd_SetWeaponSkins("neon|gold|factory");
             Assert.Equal("neon|factory|factory", remote.WeaponSkinLoadout);
             Assert.Same(remote, changed);
+            // The player's blaster is re-tinted with the catalog's neon material.
+            WeaponController blaster = remote.GetComponent<PlayerWeaponsManager>().GetWeaponAtSlotIndex(0);
+            Material neon = WeaponSkinCatalog.Instance.Find("neon").Material;
+            Assert.All(blaster.GetComponent<WeaponSkinTarget>().PaintRenderers, r => Assert.Same(neon, r.sharedMaterial));
 
             changed = null;
             remote.Cmd_SetWeaponSkins(new string('x', 200));

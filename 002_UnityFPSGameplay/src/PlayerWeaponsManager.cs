@@ -76,6 +76,8 @@ namespace Unity.FPS.Gameplay
             m_Character = GetComponent<PlayerCharacterController>();
             m_NetworkPlayer = GetComponent<NetworkPlayer>();
             m_SocketLocalPosition = WeaponParentSocket.localPosition;
+            // Subscribed while the object lives: a remote player's manager is disabled, yet its weapons are seen.
+            NetworkPlayer.OnWeaponSkinsChanged += OnWeaponSkinsChanged;
         }
 
         void Update()
@@ -311,6 +313,27 @@ namespace Unity.FPS.Gameplay
             EquipSlotImmediate(index);
             if (m_NetworkPlayer != null && ActiveWeaponIndex == index)
                 m_NetworkPlayer.NotifyWeaponIndex(index);
+        }
+
+        void OnDestroy()
+        {
+            NetworkPlayer.OnWeaponSkinsChanged -= OnWeaponSkinsChanged;
+        }
+
+        /// <summary>Re-tints this player's weapons: each takes the catalog material of its id's loadout slot.</summary>
+        void OnWeaponSkinsChanged(NetworkPlayer player)
+        {
+            if (player != m_NetworkPlayer)
+                return;
+            EnsureInventorySpawned();
+            string[] skins = player.WeaponSkinLoadout.Split('|');
+            foreach (WeaponController weapon in m_WeaponSlots)
+            {
+                WeaponSkinTarget target = weapon != null ? weapon.GetComponent<WeaponSkinTarget>() : null;
+                int slot = target != null ? WeaponSkinCatalog.WeaponIndex(target.WeaponId) : -1;
+                if (slot >= 0)
+                    target.Apply(WeaponSkinCatalog.Instance.Find(skins[slot]).Material);
+            }
         }
 
         int FirstSpawnedIndex()
