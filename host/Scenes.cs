@@ -769,7 +769,8 @@ public static class Scenes
             weapon.ProjectilePrefab = projectile;
             weapon.WeaponMuzzle = muzzle.transform;
             weapon.AutomaticReload = true;
-            weapon.ShootSfx = null;
+            weapon.MuzzleFlashPrefab = BuildVfxPrefab("MuzzleFlash_" + name);
+            weapon.ShootSfx = AudioClip.Create(name + " Shot", 22050, 1, 44100, false);   // 0.5 s
             go.AddComponent<AudioSource>().playOnAwake = false;
             return weapon;
         }

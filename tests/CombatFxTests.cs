@@ -1,5 +1,9 @@
+using System.Collections.Generic;
+using System.Linq;
 using Unity.FPS.Game;
+using Unity.FPS.Gameplay;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 /// <summary>J36: CombatFxPool (with its CombatFxTicker) and the SFX sources handed back by SfxReturnMarker.</summary>
@@ -16,30 +20,36 @@ public class CombatFxTests : EngineFixture
     [Fact]
     public void WeaponShotTakesFlashAndSoundFromThePoolsAndGetsThemBack()
     {
-        var weapon = new GameObject("Weapon").AddComponent<WeaponController>();
-        weapon.transform.position = new Vector3(1f, 2f, 3f);
-        weapon.MuzzleFlashPrefab = Prefab("MuzzleFlash");
-        weapon.ShootSfx = AudioClip.Create("shot", 22050, 1, 44100, false);   // 0.5 s
-        weapon.DelayBetweenShots = 0.1f;
-
-        Assert.True(weapon.HandleShootInputs(true, false, false));
-        var flash = Object.FindFirstObjectByType<PooledCombatFx>();
-        var sfx = Object.FindFirstObjectByType<AudioSource>();
-        Assert.Equal(new Vector3(1f, 2f, 3f), flash.transform.position);
+        GameHost.Boot();
+        GameHost.RunSeconds(0.1f);
+        WeaponController blaster = PlayerWeaponsManager.FindLocalManager().GetActiveWeapon();
+        Fire();
+        GameObject flash = Pooled(blaster.MuzzleFlashPrefab.name).Single();
+        AudioSource sfx = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Single(a => a.clip == blaster.ShootSfx);
         Assert.True(sfx.isPlaying);
 
-        EngineLoop.RunSeconds(0.7f);            // the clip (+0.1 s) is over, the flash (2 s) is not
+        GameHost.RunSeconds(0.6f);              // the clip (0.5 s +0.1 s) is over, the flash (2 s) is not
         Assert.False(sfx.gameObject.activeSelf);
-        Assert.True(flash.gameObject.activeSelf);
-        EngineLoop.RunSeconds(1.4f);
-        Assert.False(flash.gameObject.activeSelf);
+        Assert.True(flash.activeSelf);
+        GameHost.RunSeconds(1.4f);
+        Assert.False(flash.activeSelf);
 
-        weapon.transform.position = new Vector3(5f, 0f, 0f);
-        Assert.True(weapon.HandleShootInputs(true, false, false));
-        Assert.Same(flash, Object.FindFirstObjectByType<PooledCombatFx>());
-        Assert.Same(sfx, Object.FindFirstObjectByType<AudioSource>());
-        Assert.Equal(new Vector3(5f, 0f, 0f), flash.transform.position);
-        Assert.Single(Object.FindObjectsByType<PooledCombatFx>(FindObjectsInactive.Include, FindObjectsSortMode.None));
+        Fire();
+        Assert.Same(flash, Pooled(blaster.MuzzleFlashPrefab.name).Single());
+        Assert.True(flash.activeSelf && sfx.isPlaying);
+    }
+
+    static void Fire()
+    {
+        Mouse.current.leftButton.Press();
+        GameHost.RunSeconds(0.05f);
+        Mouse.current.leftButton.Release();
+    }
+
+    static IEnumerable<GameObject> Pooled(string prefab)
+    {
+        return Object.FindObjectsByType<PooledCombatFx>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+            .Select(f => f.gameObject).Where(g => g.name.StartsWith(prefab));
     }
 
     [Fact]
