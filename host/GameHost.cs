@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using FishNet.Managing;
 using FishNet.Transporting;
@@ -16,24 +15,8 @@ using UnityEngine.SceneManagement;
 
 public static class GameHost
 {
-    /// <summary>Unity's order of the load types: four before the first scene load, AfterSceneLoad after it.</summary>
-    static readonly RuntimeInitializeLoadType[] s_LoadOrder =
-    {
-        RuntimeInitializeLoadType.SubsystemRegistration,
-        RuntimeInitializeLoadType.AfterAssembliesLoaded,
-        RuntimeInitializeLoadType.BeforeSplashScreen,
-        RuntimeInitializeLoadType.BeforeSceneLoad,
-        RuntimeInitializeLoadType.AfterSceneLoad,
-    };
-
-    /// <summary>The game's script assembly (Assembly-CSharp).</summary>
-    public static Assembly GameAssembly => typeof(FootballGameManager).Assembly;
-
     /// <summary>Where the host's own lines go (the console in the program; tests may swap it).</summary>
     public static Action<string> Output = Console.WriteLine;
-
-    /// <summary>When set, Run also writes where the ball and players are after each screen report.</summary>
-    public static bool ReportWorld;
 
     static FootballBall s_SeenBall;
     static readonly HashSet<int> s_SeenPlayers = new HashSet<int>();
@@ -62,36 +45,6 @@ public static class GameHost
         SceneManager.LoadScene(scene);
         EngineLoop.LoadPendingScenes();
         WatchNetwork();
-    }
-
-    /// <summary>
-    /// The game's static [RuntimeInitializeOnLoadMethod] methods (public or not) in Unity's load-type
-    /// order, by type name within a load type.
-    /// </summary>
-    public static List<MethodInfo> FindInitializers()
-    {
-        var found = new List<MethodInfo>();
-        Type[] types;
-        try
-        {
-            types = GameAssembly.GetTypes();
-        }
-        catch (ReflectionTypeLoadException e)
-        {
-            types = e.Types.Where(t => t != null).ToArray();
-        }
-        foreach (Type type in types.OrderBy(t => t.FullName, StringComparer.Ordinal))
-        {
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-            {
-                if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false) && method.GetParameters().Length == 0)
-                {
-                    found.Add(method);
-                }
-            }
-        }
-        // OrderBy is stable: the type-name order stays within each load type.
-        return found.OrderBy(m => Array.IndexOf(s_LoadOrder, m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>().loadType)).ToList();
     }
 
     /// <summary>
@@ -140,13 +93,6 @@ public static class GameHost
             foreach (string line in DescribeScreenLines())
             {
                 Output(prefix + " " + line);
-            }
-            if (ReportWorld)
-            {
-                foreach (string line in DescribeWorldLines())
-                {
-                    Output("[world t=" + Elapsed.ToString("0.##", CultureInfo.InvariantCulture) + "s] " + line);
-                }
             }
         }
     }
@@ -283,44 +229,6 @@ public static class GameHost
             s_SeenBall = ball;
             Output("[host] ball spawned at " + Format(ball.transform.position) + " (t=" + Elapsed.ToString("0.00", CultureInfo.InvariantCulture) + "s)");
         }
-    }
-
-    /// <summary>Where the ball and the players are (for runs with --world; not part of the screen).</summary>
-    public static List<string> DescribeWorldLines()
-    {
-        var lines = new List<string>();
-        FootballGameManager match = FootballGameManager.Instance;
-        if (match != null)
-        {
-            string ball = match.Ball != null
-                ? Format(match.Ball.transform.position) + " speed " + (match.Ball.Body != null ? match.Ball.Body.linearVelocity.magnitude : 0f).ToString("0.0", CultureInfo.InvariantCulture)
-                : "none";
-            lines.Add("match " + match.Phase + " " + match.RedScore + "-" + match.BlueScore
-                + " clock " + match.MatchTimeRemaining.ToString("0.0", CultureInfo.InvariantCulture) + "s, ball " + ball);
-        }
-        foreach (NetworkPlayer player in NetworkPlayer.ActivePlayers)
-        {
-            if (player == null || !player.IsSpawned)
-            {
-                continue;
-            }
-            var health = player.GetComponent<Unity.FPS.Game.Health>();
-            lines.Add((player.IsBot ? "bot " : "player ") + player.DisplayName + " (" + player.Team + ") at " + Format(player.transform.position)
-                + (player.IsDead ? " dead" : "") + " health " + (health != null ? health.CurrentHealth : 0f).ToString("0", CultureInfo.InvariantCulture)
-                + " goals " + player.Goals + " kills " + player.Kills + WeaponState(player));
-        }
-        return lines;
-    }
-
-    static string WeaponState(NetworkPlayer player)
-    {
-        var weapons = player.GetComponent<PlayerWeaponsManager>();
-        Unity.FPS.Game.WeaponController active = weapons != null ? weapons.GetActiveWeapon() : null;
-        if (active == null)
-        {
-            return ", no weapon";
-        }
-        return ", " + active.WeaponName + " ammo " + active.GetCurrentAmmo() + " shots " + active.LastShotSequence;
     }
 
     static string Format(Vector3 v)

@@ -14,8 +14,6 @@ public static class Program
         // --bots: after the start, make the call CustomMatchBootstrap makes in a started match
         // (ArenaBotManager.EnsureExists().SetFillEnabled(true)), so bots fill both teams.
         bool bots = Array.IndexOf(argv, "--bots") >= 0;
-        // --world: after each screen report, also where the ball and the players are.
-        GameHost.ReportWorld = Array.IndexOf(argv, "--world") >= 0;
         string[] args = Array.FindAll(argv, a => !a.StartsWith("--", StringComparison.Ordinal));
         string scene = args.Length > 0 && !string.IsNullOrWhiteSpace(args[0]) ? args[0] : Scenes.MainScene;
         float seconds = 60f;
@@ -26,7 +24,7 @@ public static class Program
         }
 
         Console.WriteLine("[host] starting " + scene + " for " + seconds.ToString(CultureInfo.InvariantCulture) + " simulated seconds");
-        foreach (System.Reflection.MethodInfo m in GameHost.FindInitializers())
+        foreach (System.Reflection.MethodInfo m in UnityEngine.EngineLoop.Initializers)
         {
             var attribute = (UnityEngine.RuntimeInitializeOnLoadMethodAttribute)Attribute.GetCustomAttribute(m, typeof(UnityEngine.RuntimeInitializeOnLoadMethodAttribute));
             Console.WriteLine("[host] runtime initializer (" + attribute.loadType + "): " + m.DeclaringType.Name + "." + m.Name);

@@ -108,7 +108,7 @@ public abstract class EngineFixture : IDisposable
     /// </summary>
     protected static void RunInitializerOf(Type type)
     {
-        foreach (MethodInfo m in GameHost.FindInitializers().Where(m => m.DeclaringType == type))
+        foreach (MethodInfo m in EngineLoop.Initializers.Where(m => m.DeclaringType == type))
         {
             m.Invoke(null, null);
         }

@@ -162,10 +162,12 @@ namespace UnityEngine
 
         static List<MethodInfo> s_InitializerMethods;
 
+        /// <summary>The static [RuntimeInitializeOnLoadMethod] methods of the loaded game, host and tests, by name.</summary>
+        public static List<MethodInfo> Initializers => s_InitializerMethods ??= FindInitializers();
+
         static void RunInitializers(RuntimeInitializeLoadType type)
         {
-            if (s_InitializerMethods == null) s_InitializerMethods = FindInitializers();
-            foreach (MethodInfo m in s_InitializerMethods)
+            foreach (MethodInfo m in Initializers)
             {
                 var attr = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
                 if (attr.loadType != type) continue;
