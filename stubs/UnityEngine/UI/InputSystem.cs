@@ -16,16 +16,8 @@ namespace UnityEngine.InputSystem
 
     public enum Key
     {
-        None = 0, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket,
-        RightBracket, Minus, Equals, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0, LeftShift, RightShift,
-        LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu, Escape, LeftArrow, RightArrow,
-        UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete, CapsLock, NumLock, PrintScreen,
-        ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus, NumpadPeriod,
-        NumpadEquals, Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, OEM1, OEM2, OEM3, OEM4, OEM5,
-        AltGr = RightAlt, LeftWindows = LeftMeta, RightWindows = RightMeta, LeftCommand = LeftMeta,
-        RightCommand = RightMeta, LeftApple = LeftMeta, RightApple = RightMeta
+        None = 0, Space, Enter, Tab, A, C, D, Q, S, W, Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8,
+        Digit9, LeftShift, LeftCtrl, Escape, LeftArrow, RightArrow, UpArrow, DownArrow, NumpadEnter
     }
 
     public abstract class InputControl
@@ -85,7 +77,7 @@ namespace UnityEngine.InputSystem
         {
             foreach (Key key in Enum.GetValues(typeof(Key)))
             {
-                if (key == Key.None || m_Keys.ContainsKey(key)) continue;
+                if (key == Key.None) continue;
                 string n = key.ToString();
                 m_Keys[key] = AddControl(new KeyControl(), char.ToLowerInvariant(n[0]) + n.Substring(1));
             }
