@@ -122,8 +122,6 @@ namespace UnityEngine
                 st.V *= 1f / (1f + step * Mathf.Max(0f, rb.linearDamping));
                 st.W *= 1f / (1f + step * Mathf.Max(0f, rb.angularDamping));
                 if (st.W.magnitude > rb.maxAngularVelocity) st.W = st.W.normalized * rb.maxAngularVelocity;
-                if (st.V.magnitude > rb.maxLinearVelocity) st.V = st.V.normalized * rb.maxLinearVelocity;
-                ApplyConstraints(st);
 
                 float timeLeft = step;
                 for (int iter = 0; iter < 4 && timeLeft > 0f; iter++)
@@ -280,18 +278,6 @@ namespace UnityEngine
             return cc != null ? cc.velocity : Vector3.zero;
         }
 
-        static void ApplyConstraints(BodyState st)
-        {
-            RigidbodyConstraints k = st.Body.constraints;
-            if (k == RigidbodyConstraints.None) return;
-            if ((k & RigidbodyConstraints.FreezePositionX) != 0) st.V.x = 0f;
-            if ((k & RigidbodyConstraints.FreezePositionY) != 0) st.V.y = 0f;
-            if ((k & RigidbodyConstraints.FreezePositionZ) != 0) st.V.z = 0f;
-            if ((k & RigidbodyConstraints.FreezeRotationX) != 0) st.W.x = 0f;
-            if ((k & RigidbodyConstraints.FreezeRotationY) != 0) st.W.y = 0f;
-            if ((k & RigidbodyConstraints.FreezeRotationZ) != 0) st.W.z = 0f;
-        }
-
         static PhysicsMaterial MaterialOf(Collider c)
         {
             return c.sharedMaterial;
@@ -332,7 +318,6 @@ namespace UnityEngine
                 if (dvt.magnitude > limit) dvt = dvt.normalized * limit;
                 st.V += dvn + dvt;
                 st.W += Vector3.Cross(normal, dvt) * (-2.5f / r);
-                ApplyConstraints(st);
                 impulse = (dvn + dvt) * st.Body.mass;
             }
             AddContact(contacts, sp.Collider, other, normal, rel, impulse);

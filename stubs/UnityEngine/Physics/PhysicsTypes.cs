@@ -1,5 +1,5 @@
 // Stand-in for Unity's physics value types and enums (see README): RaycastHit, ContactPoint, Collision,
-// ControllerColliderHit, PhysicsMaterial, ForceMode, RigidbodyConstraints and the other physics enums.
+// ControllerColliderHit, PhysicsMaterial, ForceMode and the other physics enums.
 using System;
 
 namespace UnityEngine
@@ -10,21 +10,6 @@ namespace UnityEngine
         Acceleration = 5,
         Impulse = 1,
         VelocityChange = 2
-    }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126
     }
 
     public enum RigidbodyInterpolation

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.Rigidbody (see README): state that Physics.Simulate integrates each fixed
-// step (gravity, forces, damping, constraints); VelocityChange/Impulse apply at once, Force/Acceleration at
+// step (gravity, forces, damping); VelocityChange/Impulse apply at once, Force/Acceleration at
 // the next step.
 namespace UnityEngine
 {
@@ -23,9 +23,7 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
         public float maxAngularVelocity { get; set; } = 7f;
-        public float maxLinearVelocity { get; set; } = 1e16f;
         public bool detectCollisions { get; set; } = true;
 
         public bool isKinematic
