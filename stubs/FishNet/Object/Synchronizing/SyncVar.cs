@@ -1,63 +1,27 @@
 // Replacement for FishNet's FishNet.Object.Synchronizing SyncVar<T> (see README): a value the server owns.
 // As in FishNet on a host, a change raises OnChange twice: asServer true at once (or after OnStartServer when
 // set before), then asServer false for the host client once its side of the object has started. Settings are
-// accepted and kept; nothing is sent, the client reads the same instance.
+// accepted and dropped: nothing is sent, the client reads the same instance.
 using System;
 using System.Collections.Generic;
 using FishNet.Transporting;
 
 namespace FishNet.Object.Synchronizing
 {
-    public enum WritePermission : byte
-    {
-        ServerOnly = 0,
-        ClientUnsynchronized = 1
-    }
-
-    public enum ReadPermission : byte
-    {
-        Observers = 0,
-        OwnerOnly = 1,
-        ExcludeOwner = 2
-    }
-
     public struct SyncTypeSettings
     {
-        public WritePermission WritePermission;
-        public ReadPermission ReadPermission;
-        public float SendRate;
-        public Channel Channel;
-
         public SyncTypeSettings(float sendRate)
-            : this(WritePermission.ServerOnly, ReadPermission.Observers, sendRate, Channel.Reliable)
         {
         }
 
         public SyncTypeSettings(float sendRate, Channel channel)
-            : this(WritePermission.ServerOnly, ReadPermission.Observers, sendRate, channel)
         {
-        }
-
-        public SyncTypeSettings(WritePermission writePermission, ReadPermission readPermission, float sendRate,
-            Channel channel)
-        {
-            WritePermission = writePermission;
-            ReadPermission = readPermission;
-            SendRate = sendRate;
-            Channel = channel;
         }
     }
 
     /// <summary>Base of the synchronized types a NetworkBehaviour holds in its fields.</summary>
     public abstract class SyncBase
     {
-        protected SyncBase(SyncTypeSettings settings)
-        {
-            Settings = settings;
-        }
-
-        public SyncTypeSettings Settings { get; protected set; }
-
         public NetworkBehaviour NetworkBehaviour { get; private set; }
 
         internal NetworkBehaviour Owner => NetworkBehaviour;
@@ -86,19 +50,15 @@ namespace FishNet.Object.Synchronizing
         private bool _serverChangePending;
         private T _serverPendingPrevious;
 
-        public SyncVar() : this(default(T), new SyncTypeSettings(0.1f))
+        public SyncVar() : this(default(T))
         {
         }
 
-        public SyncVar(T initialValue) : this(initialValue, new SyncTypeSettings(0.1f))
+        public SyncVar(SyncTypeSettings settings) : this(default(T))
         {
         }
 
-        public SyncVar(SyncTypeSettings settings) : this(default(T), settings)
-        {
-        }
-
-        public SyncVar(T initialValue, SyncTypeSettings settings) : base(settings)
+        public SyncVar(T initialValue)
         {
             _initialValue = initialValue;
             _value = initialValue;
@@ -150,7 +110,7 @@ namespace FishNet.Object.Synchronizing
 
         internal override SyncBase CreateFresh()
         {
-            return new SyncVar<T>(_initialValue, Settings);
+            return new SyncVar<T>(_initialValue);
         }
 
         internal override void OnStartCallback(bool asServer)
