@@ -8,6 +8,8 @@ namespace UnityEngine
     public class CharacterController : Collider
     {
         const float Gap = 0.002f;
+        /// <summary>Shorter moves are ignored (Unity's default minMoveDistance).</summary>
+        const float MinMoveDistance = 0.001f;
 
         public Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
@@ -15,9 +17,6 @@ namespace UnityEngine
         public float slopeLimit { get; set; } = 45f;
         public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
-        public float minMoveDistance { get; set; } = 0.001f;
-        public bool detectCollisions { get; set; } = true;
-        public bool enableOverlapRecovery { get; set; } = true;
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
@@ -52,7 +51,7 @@ namespace UnityEngine
             foreach (Collider c in Physics.LiveColliders())
             {
                 if (ReferenceEquals(c, this) || c.isTrigger) continue;
-                if (!Physics.Detects(c, c.attachedRigidbody)) continue;
+                if (!Physics.Detects(c.attachedRigidbody)) continue;
                 if (!Physics.CanCollide(this, c)) continue;
                 PhysShape s = c.GetShape();
                 if (!Physics.BoundsOverlap(s.WorldBounds(), reach)) continue;
@@ -102,7 +101,7 @@ namespace UnityEngine
             if (!IsLive) return CollisionFlags.None;
             Vector3 start = transform.position;
             float dt = Time.deltaTime;
-            if (motion.magnitude < minMoveDistance)
+            if (motion.magnitude < MinMoveDistance)
             {
                 velocity = Vector3.zero;
                 return collisionFlags;
@@ -115,22 +114,19 @@ namespace UnityEngine
             Bounds reach = new Bounds(own.center, own.size + Vector3.one * (2f * (motion.magnitude + stepOffset + skinWidth + 0.1f)));
             List<Obstacle> obstacles = Obstacles(reach);
 
-            if (enableOverlapRecovery)
+            for (int iter = 0; iter < 3; iter++)
             {
-                for (int iter = 0; iter < 3; iter++)
+                bool moved = false;
+                foreach (Obstacle o in obstacles)
                 {
-                    bool moved = false;
-                    foreach (Obstacle o in obstacles)
+                    PhysShape me = shape.Moved(pos - start);
+                    if (PhysGeo.Penetration(o.Shape, me.A, me.B, me.Radius, out Vector3 n, out float depth, out _) && depth > 1e-4f)
                     {
-                        PhysShape me = shape.Moved(pos - start);
-                        if (PhysGeo.Penetration(o.Shape, me.A, me.B, me.Radius, out Vector3 n, out float depth, out _) && depth > 1e-4f)
-                        {
-                            pos += n * (depth + Gap);
-                            moved = true;
-                        }
+                        pos += n * (depth + Gap);
+                        moved = true;
                     }
-                    if (!moved) break;
                 }
+                if (!moved) break;
             }
 
             float cosLimit = Mathf.Cos(slopeLimit * Mathf.Deg2Rad);

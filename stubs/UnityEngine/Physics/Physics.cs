@@ -14,9 +14,8 @@ namespace UnityEngine
         public const int AllLayers = -1;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
-        /// <summary>Closing speeds below this do not bounce.</summary>
-        public static float bounceThreshold { get; set; } = 2f;
+        /// <summary>Closing speeds below this do not bounce (Unity's default bounceThreshold).</summary>
+        const float BounceThreshold = 2f;
 
         static readonly List<Collider> s_Colliders = new List<Collider>();
         static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
@@ -82,12 +81,7 @@ namespace UnityEngine
         {
             if (!c.IsLive) return false;
             if ((layerMask & (1 << c.gameObject.layer)) == 0) return false;
-            if (c.isTrigger)
-            {
-                if (qti == QueryTriggerInteraction.Ignore) return false;
-                if (qti == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers) return false;
-            }
-            return true;
+            return !c.isTrigger || qti != QueryTriggerInteraction.Ignore;
         }
 
         internal static List<Collider> LiveColliders()

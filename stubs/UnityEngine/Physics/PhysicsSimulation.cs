@@ -95,7 +95,7 @@ namespace UnityEngine
                 shapes[i] = c.GetShape();
                 bounds[i] = shapes[i].WorldBounds();
                 owners[i] = c.attachedRigidbody;
-                solid[i] = !c.isTrigger && Detects(c, owners[i]);
+                solid[i] = !c.isTrigger && Detects(owners[i]);
                 if (solid[i] && owners[i] != null && byBody.TryGetValue(owners[i], out BodyState st))
                 {
                     BodySphere sp = new BodySphere();
@@ -223,7 +223,7 @@ namespace UnityEngine
                             Vector3 impulse = Vector3.zero;
                             if (vn < 0f)
                             {
-                                float e = -vn < bounceThreshold ? 0f : Bounce(pa.Collider, pb.Collider);
+                                float e = -vn < BounceThreshold ? 0f : Bounce(pa.Collider, pb.Collider);
                                 float j = -(1f + e) * vn / wsum;
                                 sa.V += nrm * (j * sa.InvMass);
                                 sb.V -= nrm * (j * sb.InvMass);
@@ -251,12 +251,10 @@ namespace UnityEngine
             UpdateTriggers();
         }
 
-        /// <summary>Does the collider take part in contacts (its body's and, for a controller, its own detectCollisions)?</summary>
-        internal static bool Detects(Collider c, Rigidbody owner)
+        /// <summary>Does a collider with this body (or none) take part in contacts (its detectCollisions)?</summary>
+        internal static bool Detects(Rigidbody owner)
         {
-            if (owner != null && !owner.detectCollisions) return false;
-            CharacterController cc = c as CharacterController;
-            return cc == null || cc.detectCollisions;
+            return owner == null || owner.detectCollisions;
         }
 
         static bool IsDynamic(Rigidbody owner, Dictionary<Rigidbody, BodyState> byBody)
@@ -299,7 +297,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Contact of a dynamic body's sphere with a non-dynamic collider (normal points toward the body):
-        /// bounce along the normal (none under bounceThreshold), Coulomb friction that turns sliding into rolling.
+        /// bounce along the normal (none under BounceThreshold), Coulomb friction that turns sliding into rolling.
         /// </summary>
         static void Resolve(BodyState st, BodySphere sp, Collider other, Rigidbody otherBody, Vector3 normal,
             Dictionary<Pair, Contact> contacts)
@@ -309,7 +307,7 @@ namespace UnityEngine
             Vector3 impulse = Vector3.zero;
             if (vn < 0f)
             {
-                float e = -vn < bounceThreshold ? 0f : Bounce(sp.Collider, other);
+                float e = -vn < BounceThreshold ? 0f : Bounce(sp.Collider, other);
                 Vector3 dvn = normal * (-(1f + e) * vn);
                 float r = Mathf.Max(sp.Radius, 1e-4f);
                 Vector3 slip = rel - normal * vn + Vector3.Cross(st.W, -normal * r);
@@ -463,7 +461,7 @@ namespace UnityEngine
             for (int i = 0; i < n; i++)
             {
                 owners[i] = live[i].attachedRigidbody;
-                active[i] = Detects(live[i], owners[i]);
+                active[i] = Detects(owners[i]);
                 if (live[i].isTrigger && active[i]) anyTrigger = true;
             }
             Dictionary<Pair, Pair> now = new Dictionary<Pair, Pair>();
