@@ -64,8 +64,6 @@ namespace FishNet.Object
 
         public TimeManager TimeManager => _networkManager != null ? _networkManager.TimeManager : null;
 
-        public List<NetworkBehaviour> NetworkBehaviours => _networkBehaviours;
-
         /// <summary>Global objects are kept across scene loads (DontDestroyOnLoad when spawned).</summary>
         public bool IsGlobal => _isGlobal;
 

@@ -42,8 +42,6 @@ namespace FishNet.Managing.Server
 
         public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
 
-        public event Action<NetworkConnection, bool> OnAuthenticationResult;
-
         /// <summary>Starts the server. Scene network objects already loaded are spawned.</summary>
         public bool StartConnection()
         {
@@ -123,7 +121,6 @@ namespace FishNet.Managing.Server
             if (!conn.IsActive)
                 return;
             conn.IsAuthenticated = true;
-            OnAuthenticationResult?.Invoke(conn, true);
         }
 
         private void SetState(LocalConnectionState state)
