@@ -14,14 +14,6 @@ namespace UnityEngine
         ClampForever = 8
     }
 
-    public enum WeightedMode
-    {
-        None = 0,
-        In = 1,
-        Out = 2,
-        Both = 3
-    }
-
     public enum GradientMode
     {
         Blend = 0,
@@ -35,10 +27,6 @@ namespace UnityEngine
         public float value;
         public float inTangent;
         public float outTangent;
-        public float inWeight;
-        public float outWeight;
-        public WeightedMode weightedMode;
-        public int tangentMode;
 
         public Keyframe(float time, float value) : this(time, value, 0f, 0f)
         {
@@ -50,10 +38,6 @@ namespace UnityEngine
             this.value = value;
             this.inTangent = inTangent;
             this.outTangent = outTangent;
-            inWeight = 1f / 3f;
-            outWeight = 1f / 3f;
-            weightedMode = WeightedMode.None;
-            tangentMode = 0;
         }
     }
 
