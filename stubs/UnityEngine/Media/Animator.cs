@@ -92,8 +92,6 @@ namespace UnityEngine
     {
         public string name = "";
         public AnimatorControllerParameterType type = AnimatorControllerParameterType.Float;
-        public float defaultFloat;
-        public bool defaultBool;
     }
 
     /// <summary>Stand-in controller asset: the parameters it declares (no layers, states or clips).</summary>
@@ -213,30 +211,12 @@ namespace UnityEngine
             return unchecked((int)~crc);
         }
 
-        private AnimatorControllerParameter Declared(int id)
-        {
-            if (m_Controller == null)
-            {
-                return null;
-            }
-            foreach (AnimatorControllerParameter p in m_Controller.parameters)
-            {
-                if (StringToHash(p.name) == id)
-                {
-                    return p;
-                }
-            }
-            return null;
-        }
-
         public void SetFloat(int id, float value) { m_Floats[id] = value; }
         public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
 
         public float GetFloat(int id)
         {
-            if (m_Floats.TryGetValue(id, out float v)) return v;
-            AnimatorControllerParameter p = Declared(id);
-            return p != null ? p.defaultFloat : 0f;
+            return m_Floats.TryGetValue(id, out float v) ? v : 0f;
         }
 
         public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
@@ -245,16 +225,14 @@ namespace UnityEngine
 
         public bool GetBool(int id)
         {
-            if (m_Bools.TryGetValue(id, out bool v)) return v;
-            AnimatorControllerParameter p = Declared(id);
-            return p != null && p.defaultBool;
+            return m_Bools.TryGetValue(id, out bool v) && v;
         }
 
         /// <summary>A trigger stays set until Rebind (no state machine consumes it here).</summary>
         public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
         public void SetTrigger(int id) { m_Bools[id] = true; }
 
-        /// <summary>Back to the controller's parameter defaults.</summary>
+        /// <summary>Back to the parameter defaults (0, false).</summary>
         public void Rebind()
         {
             ResetState();
