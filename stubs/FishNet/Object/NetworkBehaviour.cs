@@ -97,10 +97,10 @@ namespace FishNet.Object
         {
         }
 
-        public void Despawn(DespawnType? despawnType = null)
+        public void Despawn()
         {
             if (Nob != null)
-                Nob.Despawn(despawnType);
+                Nob.Despawn();
         }
 
         internal NetworkObject FindNetworkObject()

@@ -13,12 +13,6 @@ using UnityEngine;
 
 namespace FishNet.Object
 {
-    public enum DespawnType : byte
-    {
-        Destroy = 0,
-        Pool = 1
-    }
-
     [DisallowMultipleComponent]
     public sealed class NetworkObject : MonoBehaviour
     {
@@ -116,7 +110,7 @@ namespace FishNet.Object
         /// <summary>As FishNet: true only once the client side has started and the owner is this process's client.</summary>
         public bool IsOwner => IsClientInitialized && Owner.IsLocalClient;
 
-        public void Despawn(DespawnType? despawnType = null)
+        public void Despawn()
         {
             if (!IsSpawned)
             {
