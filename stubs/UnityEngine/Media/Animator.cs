@@ -18,72 +18,32 @@ namespace UnityEngine
         Chest = 8,
         Neck = 9,
         Head = 10,
-        LeftShoulder = 11,
-        RightShoulder = 12,
         LeftUpperArm = 13,
         RightUpperArm = 14,
         LeftLowerArm = 15,
         RightLowerArm = 16,
         LeftHand = 17,
         RightHand = 18,
-        LeftToes = 19,
-        RightToes = 20,
-        LeftEye = 21,
-        RightEye = 22,
-        Jaw = 23,
-        LeftThumbProximal = 24,
-        LeftThumbIntermediate = 25,
-        LeftThumbDistal = 26,
-        LeftIndexProximal = 27,
-        LeftIndexIntermediate = 28,
-        LeftIndexDistal = 29,
-        LeftMiddleProximal = 30,
-        LeftMiddleIntermediate = 31,
-        LeftMiddleDistal = 32,
-        LeftRingProximal = 33,
-        LeftRingIntermediate = 34,
-        LeftRingDistal = 35,
-        LeftLittleProximal = 36,
-        LeftLittleIntermediate = 37,
-        LeftLittleDistal = 38,
-        RightThumbProximal = 39,
-        RightThumbIntermediate = 40,
-        RightThumbDistal = 41,
         RightIndexProximal = 42,
         RightIndexIntermediate = 43,
         RightIndexDistal = 44,
-        RightMiddleProximal = 45,
-        RightMiddleIntermediate = 46,
-        RightMiddleDistal = 47,
-        RightRingProximal = 48,
-        RightRingIntermediate = 49,
-        RightRingDistal = 50,
-        RightLittleProximal = 51,
-        RightLittleIntermediate = 52,
-        RightLittleDistal = 53,
         UpperChest = 54,
         LastBone = 55
     }
 
     public enum AnimatorCullingMode
     {
-        AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2
+        AlwaysAnimate = 0
     }
 
     public enum AnimatorUpdateMode
     {
-        Normal = 0,
-        Fixed = 1,
-        AnimatePhysics = 1,
-        UnscaledTime = 2
+        Normal = 0
     }
 
     public enum AnimatorControllerParameterType
     {
         Float = 1,
-        Int = 3,
         Bool = 4,
         Trigger = 9
     }

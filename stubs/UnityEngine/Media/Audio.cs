@@ -15,8 +15,7 @@ namespace UnityEngine
     public enum AudioRolloffMode
     {
         Logarithmic = 0,
-        Linear = 1,
-        Custom = 2
+        Linear = 1
     }
 
     /// <summary>Sample data held in memory (interleaved floats), as made by AudioClip.Create.</summary>

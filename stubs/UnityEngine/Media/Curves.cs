@@ -4,23 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum WrapMode
-    {
-        Default = 0,
-        Once = 1,
-        Clamp = 1,
-        Loop = 2,
-        PingPong = 4,
-        ClampForever = 8
-    }
-
-    public enum GradientMode
-    {
-        Blend = 0,
-        Fixed = 1,
-        PerceptualBlend = 2
-    }
-
     public struct Keyframe
     {
         public float time;
@@ -47,9 +30,6 @@ namespace UnityEngine
     {
         // Not readonly: Instantiate's deep copy of engine types copies it.
         private List<Keyframe> m_Keys = new List<Keyframe>();
-
-        public WrapMode preWrapMode = WrapMode.ClampForever;
-        public WrapMode postWrapMode = WrapMode.ClampForever;
 
         public AnimationCurve()
         {
@@ -85,8 +65,6 @@ namespace UnityEngine
             if (other != null)
             {
                 m_Keys.AddRange(other.m_Keys);
-                preWrapMode = other.preWrapMode;
-                postWrapMode = other.postWrapMode;
             }
         }
 
@@ -129,7 +107,7 @@ namespace UnityEngine
             {
                 return true;
             }
-            if (other.m_Keys.Count != m_Keys.Count || other.preWrapMode != preWrapMode || other.postWrapMode != postWrapMode)
+            if (other.m_Keys.Count != m_Keys.Count)
             {
                 return false;
             }
@@ -185,8 +163,6 @@ namespace UnityEngine
         private GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         private GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-        public GradientMode mode = GradientMode.Blend;
-
         public GradientColorKey[] colorKeys
         {
             get { return (GradientColorKey[])m_ColorKeys.Clone(); }
@@ -229,7 +205,7 @@ namespace UnityEngine
             {
                 return true;
             }
-            if (mode != other.mode || m_ColorKeys.Length != other.m_ColorKeys.Length || m_AlphaKeys.Length != other.m_AlphaKeys.Length)
+            if (m_ColorKeys.Length != other.m_ColorKeys.Length || m_AlphaKeys.Length != other.m_AlphaKeys.Length)
             {
                 return false;
             }

@@ -7,11 +7,7 @@ namespace UnityEngine
     [Flags]
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        EmissiveIsBlack = 4,
-        AnyEmissive = 3
+        EmissiveIsBlack = 4
     }
 
     /// <summary>Named property values (floats, colours, vectors) keyed by Shader.PropertyToID.</summary>

@@ -7,43 +7,24 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 
     public enum LightProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
+        BlendProbes = 1
     }
 
     public enum BlendMode
     {
-        Zero = 0,
-        One = 1,
-        DstColor = 2,
-        SrcColor = 3,
-        OneMinusDstColor = 4,
         SrcAlpha = 5,
-        OneMinusSrcColor = 6,
-        DstAlpha = 7,
-        OneMinusDstAlpha = 8,
-        SrcAlphaSaturate = 9,
         OneMinusSrcAlpha = 10
     }
 
     public enum GraphicsDeviceType
     {
-        Direct3D11 = 2,
-        Null = 4,
-        OpenGLES3 = 11,
-        Metal = 16,
-        OpenGLCore = 17,
-        Direct3D12 = 18,
-        Vulkan = 21
+        Null = 4
     }
 }
 
@@ -51,15 +32,12 @@ namespace UnityEngine
 {
     public enum LineAlignment
     {
-        View = 0,
-        TransformZ = 1
+        View = 0
     }
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2
+        None = 0
     }
 
     /// <summary>
@@ -300,7 +278,7 @@ namespace UnityEngine
 
         private static Gradient CopyGradient(Gradient g)
         {
-            var copy = new Gradient { mode = g.mode };
+            var copy = new Gradient();
             copy.SetKeys(g.colorKeys, g.alphaKeys);
             return copy;
         }

@@ -15,14 +15,11 @@ namespace UnityEngine
     public enum RigidbodyInterpolation
     {
         None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
+        Interpolate = 1
     }
 
     public enum CollisionDetectionMode
     {
-        Discrete = 0,
-        Continuous = 1,
         ContinuousDynamic = 2,
         ContinuousSpeculative = 3
     }
@@ -39,11 +36,8 @@ namespace UnityEngine
     {
         None = 0,
         Sides = 1,
-        CollidedSides = 1,
         Above = 2,
-        CollidedAbove = 2,
-        Below = 4,
-        CollidedBelow = 4
+        Below = 4
     }
 
     public enum PhysicsMaterialCombine

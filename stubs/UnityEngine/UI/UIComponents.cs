@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public enum RenderMode
     {
-        ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace
+        ScreenSpaceOverlay
     }
 
     public sealed class Canvas : Behaviour
@@ -61,7 +61,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Filled = 3 }
 
         float m_FillAmount = 1f;
 

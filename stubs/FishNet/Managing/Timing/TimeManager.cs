@@ -9,11 +9,8 @@ namespace FishNet.Managing.Timing
 {
     public enum PhysicsMode : byte
     {
-        /// <summary>Unity simulates physics in its fixed update.</summary>
         Unity = 0,
-        /// <summary>The TimeManager's tick is the physics step (see README: here Unity's loop still steps it).</summary>
-        TimeManager = 1,
-        Disabled = 2
+        TimeManager = 1
     }
 
     public delegate void PhysicsSimulationDel(float delta);
