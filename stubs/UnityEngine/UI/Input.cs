@@ -30,10 +30,10 @@ namespace UnityEngine
         static readonly Dictionary<KeyCode, ButtonControl> s_OtherKeys = new Dictionary<KeyCode, ButtonControl>();
 
         /// <summary>
-        /// Stub-only: the Input Manager's buttons, name to keys (the project's InputManager asset is not in the
-        /// checkout; these are Unity's defaults plus "Shop Menu" = Tab). Editable by host/tests.
+        /// The Input Manager's buttons, name to keys (the project's InputManager asset is not in the checkout):
+        /// the ones the game reads, Unity's default Submit and Cancel, and "Shop Menu" = Tab.
         /// </summary>
-        public static readonly Dictionary<string, KeyCode[]> ButtonKeys = new Dictionary<string, KeyCode[]>
+        internal static readonly Dictionary<string, KeyCode[]> ButtonKeys = new Dictionary<string, KeyCode[]>
         {
             { "Submit", new[] { KeyCode.Return, KeyCode.KeypadEnter, KeyCode.JoystickButton0 } },
             { "Cancel", new[] { KeyCode.Escape, KeyCode.JoystickButton1 } },
