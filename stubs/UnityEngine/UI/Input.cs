@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0, Tab = 9, Return = 13, Escape = 27, KeypadEnter = 271, Mouse0 = 323, JoystickButton0 = 330,
+        None = 0, Tab = 9, Return = 13, Escape = 27, Alpha5 = 53, KeypadEnter = 271, Mouse0 = 323, JoystickButton0 = 330,
         JoystickButton1 = 331
     }
 
@@ -49,6 +49,7 @@ namespace UnityEngine
                 case KeyCode.KeypadEnter: return Keyboard.current[Key.NumpadEnter];
                 case KeyCode.Tab: return Keyboard.current[Key.Tab];
                 case KeyCode.Escape: return Keyboard.current[Key.Escape];
+                case KeyCode.Alpha5: return Keyboard.current[Key.Digit5];
                 case KeyCode.Mouse0: return Mouse.current.leftButton;
             }
             if (!s_OtherKeys.TryGetValue(key, out ButtonControl b))
