@@ -17,7 +17,7 @@ namespace UnityEngine.InputSystem
     public enum Key
     {
         None = 0, Space, Enter, Tab, A, C, D, Q, S, W, Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8,
-        Digit9, LeftShift, LeftCtrl, Escape, LeftArrow, RightArrow, UpArrow, DownArrow, NumpadEnter
+        Digit9, LeftShift, Escape, NumpadEnter
     }
 
     public abstract class InputControl
