@@ -152,6 +152,17 @@ public class MatchRulesTests : MatchFixture
         shooter.ServerShootFx(weapon, muzzle, forward, 0f, camera, forward, sequence);
     }
 
+    /// <summary>Hosts the match with combat diagnostics on; a remote player joins, facing the touchline, away from the ball.</summary>
+    static NetworkConnection BootRemoteShooter()
+    {
+        BootMatch();
+        RunInitializerOf(typeof(MatchNetworkDiagnostics));
+        NetworkConnection remote = Net.ServerManager.OpenRemoteConnection();
+        GameHost.RunSeconds(1.2f);
+        PlayerOf(remote).transform.rotation = Quaternion.LookRotation(Vector3.forward);
+        return remote;
+    }
+
     static CombatDiagnosticSample LastSample(NetworkConnection remote)
     {
         GameHost.RunSeconds(2.1f);
@@ -161,13 +172,8 @@ public class MatchRulesTests : MatchFixture
     [Fact]
     public void ShotValidation_AcceptsFairShotsAndRejectsFireRateOriginAndWall()
     {
-        BootMatch();
-        RunInitializerOf(typeof(MatchNetworkDiagnostics));
-        NetworkConnection remote = Net.ServerManager.OpenRemoteConnection();
-        GameHost.RunSeconds(1.2f);
+        NetworkConnection remote = BootRemoteShooter();
         NetworkPlayer shooter = PlayerOf(remote);
-        // Facing the touchline, away from the ball.
-        shooter.transform.rotation = Quaternion.LookRotation(Vector3.forward);
         var accepted = new List<int>();
         Action<NetworkPlayer, int, Vector3, Vector3> onShot = (p, i, o, d) => { if (p == shooter) accepted.Add(i); };
         NetworkPlayer.ServerShotAccepted += onShot;
@@ -209,13 +215,8 @@ public class MatchRulesTests : MatchFixture
     [Fact]
     public void ShotValidation_RejectsShotsBeyondTheAmmoAndChargeShotsNotChargedLongEnough()
     {
-        BootMatch();
-        RunInitializerOf(typeof(MatchNetworkDiagnostics));
-        NetworkConnection remote = Net.ServerManager.OpenRemoteConnection();
-        GameHost.RunSeconds(1.2f);
+        NetworkConnection remote = BootRemoteShooter();
         NetworkPlayer shooter = PlayerOf(remote);
-        // Facing the touchline, away from the ball.
-        shooter.transform.rotation = Quaternion.LookRotation(Vector3.forward);
         int accepted = 0;
         Action<NetworkPlayer, int, Vector3, Vector3> onShot = (p, i, o, d) => { if (p == shooter) accepted++; };
         NetworkPlayer.ServerShotAccepted += onShot;
