@@ -74,9 +74,12 @@ public class LegacyTests : EngineFixture
             {
                 GameHost.RunSeconds(0.6f);
                 waveSizes.Add(Enemies.Length);
+                // Messages sent in one frame all show, oldest first.
+                Assert.True(ScreenShows($"New wave starting | {Enemies.Length} enemies remaining"));
                 Kill(Enemies);
             }
             GameHost.RunSeconds(0.6f);
+            Assert.True(ScreenShows("New wave starting | 7 enemies remaining | Boss incoming!"));
 
             Assert.Equal(new[] { 5, 6, 6, 7 }, waveSizes);
             Assert.Contains("New wave starting", messages);
@@ -85,6 +88,8 @@ public class LegacyTests : EngineFixture
             Assert.Single(Enemies, e => e.name.StartsWith("Boss_"));
             Assert.Equal(8, objective.killsNeeded);
             Assert.Equal("Wave 5 - enemies remaining:", objective.Description);
+            GameHost.RunSeconds(3f);
+            Assert.DoesNotContain(GameHost.DescribeScreenLines(), l => l.StartsWith("LevelHUD/MessageText"));
         }
         finally
         {

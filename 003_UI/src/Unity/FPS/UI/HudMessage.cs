@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using Unity.FPS.Game;
 using UnityEngine;
@@ -5,8 +7,8 @@ using UnityEngine;
 namespace Unity.FPS.UI
 {
     /// <summary>
-    /// Shows the last <see cref="DisplayMessageEvent"/> in one text after its delay, for
-    /// <see cref="VisibleDuration"/> seconds, then clears it.
+    /// Shows every <see cref="DisplayMessageEvent"/> after its delay, for <see cref="VisibleDuration"/>
+    /// seconds, in one text: the messages shown at one time stand one under the other, oldest first.
     /// </summary>
     public class HudMessage : MonoBehaviour
     {
@@ -14,8 +16,8 @@ namespace Unity.FPS.UI
 
         public float VisibleDuration = 3f;
 
-        private string m_Message;
-        private float m_ShowTime;
+        // Message and the time it shows; the event instance is reused, so its values are copied.
+        private readonly List<KeyValuePair<string, float>> m_Messages = new List<KeyValuePair<string, float>>();
 
         private void OnEnable()
         {
@@ -29,14 +31,13 @@ namespace Unity.FPS.UI
 
         private void OnDisplayMessage(DisplayMessageEvent evt)
         {
-            m_Message = evt.Message;
-            m_ShowTime = Time.time + evt.DelayBeforeDisplay;
+            m_Messages.Add(new KeyValuePair<string, float>(evt.Message, Time.time + evt.DelayBeforeDisplay));
         }
 
         private void Update()
         {
-            float shown = Time.time - m_ShowTime;
-            MessageText.text = shown >= 0f && shown < VisibleDuration ? m_Message : "";
+            m_Messages.RemoveAll(m => Time.time - m.Value >= VisibleDuration);
+            MessageText.text = string.Join("\n", m_Messages.Where(m => Time.time >= m.Value).OrderBy(m => m.Value).Select(m => m.Key));
         }
     }
 }
