@@ -174,14 +174,28 @@ public class CombatTests : EngineFixture
         Assert.Empty(m_Suspicions);
         valid = m_Remote.transform.position;
 
-        // A client that shows up 30 m away: each sample is suspect; the fourth snaps it back.
-        m_Remote.transform.position = valid + Vector3.forward * 30f;
+        // A client that shows up 40 m away: each sample is suspect; the fourth snaps it back.
+        m_Remote.transform.position = valid + Vector3.forward * 40f;
         RunUntil(() => m_Suspicions.Count >= 3, 1f);
         Assert.Equal(3, m_Suspicions.Count(s => s.EndsWith("movement envelope")));
         Assert.True(m_Remote.transform.position.z > valid.z + 20f);
         RunUntil(() => m_Suspicions.Count >= 4, 20f / 60f);
         Assert.Equal(4, m_Suspicions.Count(s => s.EndsWith("movement envelope")));
         Assert.True(Vector3.Distance(valid, m_Remote.transform.position) < 0.01f, "not corrected: " + m_Remote.transform.position);
+
+        // A lag spike (one 15 m step) and then walking on at 8 m/s: the window from the last
+        // valid point soon covers it, so the player is not snapped back.
+        GameHost.RunSeconds(0.5f);
+        m_Suspicions.Clear();
+        m_Remote.transform.position += Vector3.forward * 15f;
+        Vector3 spiked = m_Remote.transform.position;
+        for (int frame = 0; frame < 90; frame++)
+        {
+            m_Remote.transform.position += Vector3.forward * 8f * EngineLoop.FrameDelta;
+            EngineLoop.Step();
+        }
+        Assert.InRange(m_Suspicions.Count, 1, 3);
+        Assert.True(m_Remote.transform.position.z > spiked.z + 10f, "snapped back to " + m_Remote.transform.position);
     }
 
     [Fact]
@@ -209,6 +223,20 @@ public class CombatTests : EngineFixture
         // The fourth invalid claim sends the client back to its last valid position.
         Rpc(m_Remote, "ServerMovementJump", 7, Vector3.up);
         Assert.True(Vector3.Distance(valid, m_Remote.transform.position) < 0.01f, "not corrected: " + m_Remote.transform.position);
+
+        // A lag spike (one 15 m step) and then walking on at 8 m/s: the window from the last
+        // valid point soon covers it, so the player is not snapped back.
+        GameHost.RunSeconds(0.5f);
+        m_Suspicions.Clear();
+        m_Remote.transform.position += Vector3.forward * 15f;
+        Vector3 spiked = m_Remote.transform.position;
+        for (int frame = 0; frame < 90; frame++)
+        {
+            m_Remote.transform.position += Vector3.forward * 8f * EngineLoop.FrameDelta;
+            EngineLoop.Step();
+        }
+        Assert.InRange(m_Suspicions.Count, 1, 3);
+        Assert.True(m_Remote.transform.position.z > spiked.z + 10f, "snapped back to " + m_Remote.transform.position);
     }
 
     // ---- J30 pickups ----
@@ -236,6 +264,7 @@ public class CombatTests : EngineFixture
         GameHost.RunSeconds(0.1f);
         Assert.InRange(jetpack.TimedUnlockRemaining, spawner.JetpackDuration - 0.5f, spawner.JetpackDuration);
         Assert.Null(Object.FindFirstObjectByType<JetpackPickup>());
+        m_Host.transform.position += Vector3.right * 3f;
 
         // The next can comes RespawnDelay later.
         GameHost.RunSeconds(spawner.RespawnDelay - 0.5f);
@@ -351,6 +380,16 @@ public class CombatTests : EngineFixture
         var samples = new float[wind.clip.samples];
         wind.clip.GetData(samples, 0);
         Assert.True(samples.Max() > 0.05f);
+        // The loop wraps without a click: neither the crossfade's start nor the wrap steps further
+        // than the clip's own sound does.
+        int crossfadeStart = samples.Length - 2200;
+        float step = 0f;
+        for (int i = 1; i < crossfadeStart; i++)
+        {
+            step = Mathf.Max(step, Mathf.Abs(samples[i] - samples[i - 1]));
+        }
+        Assert.InRange(Mathf.Abs(samples[crossfadeStart] - samples[crossfadeStart - 1]), 0f, step);
+        Assert.InRange(Mathf.Abs(samples[0] - samples[samples.Length - 1]), 0f, step);
         Assert.True(ball.GetComponentsInChildren<AudioSource>(true).Any(s => !s.loop && s.isPlaying), "no threshold whoosh");
 
         FootballGameManager.Instance.ResetBallImmediate();

@@ -98,6 +98,30 @@ public class LegacyTests : EngineFixture
     }
 
     [Fact]
+    public void L1_EnemiesSpawnOutsideEveryAvoidObject()
+    {
+        BootLevel();
+        var objective = Object.FindFirstObjectByType<ObjectiveSurvival>();
+        objective.waveDelay = 0.1f;
+        // Two blocks fill the spawn area but for a 3 m strip between them.
+        Bounds area = objective.spawnArea;
+        var blocks = new List<GameObject>();
+        foreach (float centerX in new[] { area.min.x + area.extents.x / 2f, area.max.x - (area.extents.x - 3f) / 2f })
+        {
+            var block = new GameObject("Block");
+            float width = centerX < area.center.x ? area.extents.x : area.extents.x - 3f;
+            block.AddComponent<MeshRenderer>().bounds = new Bounds(new Vector3(centerX, area.center.y, area.center.z), new Vector3(width, area.size.y + 1f, area.size.z + 1f));
+            blocks.Add(block);
+        }
+        objective.avoidSpawns = blocks;
+
+        Kill(Enemies);
+        GameHost.RunSeconds(0.3f);
+        Assert.Equal(5, Enemies.Length);
+        Assert.All(Enemies, e => Assert.InRange(e.transform.position.x, area.center.x, area.center.x + 3f));
+    }
+
+    [Fact]
     public void L2_ShootingAnEnemyPaysMoneyAndScoreAndSavesTheHighScore()
     {
         BootLevel();
@@ -168,6 +192,30 @@ public class LegacyTests : EngineFixture
     }
 
     [Fact]
+    public void L3_UpgradingABeamThePlayerHasNotGotChargesNothing()
+    {
+        BootLevel();
+        var shop = Object.FindFirstObjectByType<ShopMenuManager>();
+        var weapons = Player.GetComponent<PlayerWeaponsManager>();
+        var manager = Object.FindFirstObjectByType<MoneyAndScoreManager>();
+        // A player with the arm cannon alone.
+        for (int i = 1; i < 4; i++)
+        {
+            Object.Destroy(weapons.m_WeaponSlots[i].gameObject);
+            weapons.m_WeaponSlots[i] = null;
+        }
+        manager.money = 500;
+
+        shop.iceBeamUpgradeButton.onClick.Invoke();
+        shop.fireBeamUpgradeButton.onClick.Invoke();
+        shop.shockBeamUpgradeButton.onClick.Invoke();
+        Assert.Equal(500, manager.money);
+        Assert.Equal(0, shop.iceBeamLevel + shop.fireBeamLevel + shop.shockBeamLevel);
+        shop.beamUpgradeButton.onClick.Invoke();
+        Assert.Equal(350, manager.money);
+    }
+
+    [Fact]
     public void L4_PickupsGiveMissilesAndAGrenadeAndThePortalMovesThePlayer()
     {
         BootLevel();
@@ -177,10 +225,17 @@ public class LegacyTests : EngineFixture
         weapons.currentMissiles = 7f;
 
         GameObject missiles = GameObject.Find("Pickup_Missiles");
+        // A second pickup, set to give 2.
+        GameObject two = Object.Instantiate(missiles, missiles.transform.position + Vector3.right * 6f, Quaternion.identity);
+        two.GetComponent<MissilesPickup>().missilesAmount = 2f;
         player.transform.position = new Vector3(missiles.transform.position.x, 0f, missiles.transform.position.z);
         GameHost.RunSeconds(0.1f);
         Assert.Equal(10f, weapons.currentMissiles);
         Assert.True(missiles == null, "the missiles pickup is used up");
+        weapons.currentMissiles = 3f;
+        player.transform.position = new Vector3(two.transform.position.x, 0f, two.transform.position.z);
+        GameHost.RunSeconds(0.1f);
+        Assert.Equal(5f, weapons.currentMissiles);
 
         GameObject grenade = GameObject.Find("Pickup_Grenade");
         player.transform.position = new Vector3(grenade.transform.position.x, 0f, grenade.transform.position.z);
@@ -195,23 +250,38 @@ public class LegacyTests : EngineFixture
         player.transform.position = portal.position + Vector3.down * 1.5f;
         GameHost.RunSeconds(0.1f);
         Assert.True(Vector3.Distance(exit.position, player.transform.position) < 0.5f, "teleported to " + player.transform.position);
+
+        // With a second player, the one that walks in is the one moved.
+        GameHost.RunSeconds(1f);
+        player.transform.position = Vector3.zero;
+        GameObject second = Object.Instantiate(player, new Vector3(5f, 0f, 5f), Quaternion.identity);
+        GameHost.RunSeconds(0.1f);
+        second.transform.position = portal.position + Vector3.down * 1.5f;
+        GameHost.RunSeconds(0.1f);
+        Assert.True(Vector3.Distance(exit.position, second.transform.position) < 0.5f, "teleported to " + second.transform.position);
+        Assert.Equal(Vector3.zero, player.transform.position);
     }
 
     [Fact]
     public void L4_GrenadeExplosionDamagesEnemiesInItsBlastOnly()
     {
         BootLevel();
-        GameObject near = Enemies.First();
-        GameObject[] far = Enemies.Where(e => e != near).ToArray();
+        // Two enemies in the blast; the first is shot dead during the fuse.
+        GameObject shot = Enemies[0];
+        GameObject near = Enemies[1];
+        GameObject[] far = Enemies.Where(e => e != near && e != shot).ToArray();
+        shot.transform.position = near.transform.position + Vector3.left * 2f;
         Object.Instantiate(LegacyScenes.BuildGrenadePrefab(), near.transform.position + Vector3.right * 2f, Quaternion.identity);
+        GameHost.RunSeconds(1f);
+        Kill(new[] { shot });
 
-        GameHost.RunSeconds(2.9f);
+        GameHost.RunSeconds(1.9f);
         Assert.True(near != null, "the fuse lasts 3 s");
         GameHost.RunSeconds(0.2f);
 
         Assert.True(near == null, "the enemy in the blast died");
         Assert.All(far, e => Assert.Equal(e.GetComponent<Health>().MaxHealth, e.GetComponent<Health>().CurrentHealth));
-        Assert.Equal(50, Object.FindFirstObjectByType<MoneyAndScoreManager>().money);
+        Assert.Equal(100, Object.FindFirstObjectByType<MoneyAndScoreManager>().money);
     }
 
     [Fact]

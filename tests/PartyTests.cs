@@ -46,6 +46,10 @@ public class PartyTests : EngineFixture
         FootballGameManager match = FootballGameManager.Instance;
         Assert.Equal(1f, match.MatchDurationSeconds);
         Assert.True(match.IsPlayFrozen);
+        // However long the players take to load, play waits for the opening kickoff.
+        GameHost.RunSeconds(9.5f);
+        Assert.Equal(MatchPhase.Kickoff, match.Phase);
+        Assert.True(match.IsPlayFrozen);
 
         // Kickoff, one second of play, a 0-0 draw: without golden goal the match ends.
         match.OpeningKickoffSeconds = 1f;
@@ -236,7 +240,12 @@ public class PartyTests : EngineFixture
             InstanceFinder.ServerManager.OpenRemoteConnection(),
         };
         GameHost.RunSeconds(0.1f);
+        // The body stands in a lobby idle controller while in the lobby.
+        var body = NetworkPlayer.FindLocalHumanPlayer().GetComponent<PlayerAnimDriver>();
+        body.LobbyAnimatorController = new RuntimeAnimatorController { name = "LobbyIdle" };
         NetworkPlayer.FindLocalHumanPlayer().EnterPartyLobbyMode();
+        GameHost.RunSeconds(0.05f);
+        Assert.Equal("LobbyIdle", body.BodyAnimator.runtimeAnimatorController.name);
         List<NetworkPlayer> party = NetworkPlayer.ActivePlayers.Where(p => p != null && p.IsSpawned && !p.IsBot).ToList();
         Assert.Equal(4, party.Count);
         foreach (NetworkPlayer p in party)
@@ -272,6 +281,7 @@ public class PartyTests : EngineFixture
         Assert.Equal(MatchPhase.Live, match.Phase);
         Assert.False(match.IsPlayFrozen);
         Assert.True(NetworkPlayer.FindLocalHumanPlayer().GetComponent<PlayerCharacterController>().enabled);
+        Assert.Equal("Locomotion", body.BodyAnimator.runtimeAnimatorController.name);
     }
 
     [Fact]

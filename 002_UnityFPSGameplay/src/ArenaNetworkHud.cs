@@ -121,11 +121,10 @@ namespace Unity.FPS.Gameplay
             {
                 if (GUILayout.Button(
                         m_ServerState == LocalConnectionState.Started ? "Stop Server" : "Start Server",
-                        GUILayout.Height(28)))
+                        GUILayout.Height(28)) && m_NetworkManager != null)
                 {
                     // Null when Start found no NetworkManager; the buttons still draw but do
                     // nothing.
-                    if (m_NetworkManager == null) return;
                     if (m_ServerState == LocalConnectionState.Started)
                         m_NetworkManager.ServerManager.StopConnection(true);
                     else
@@ -135,9 +134,8 @@ namespace Unity.FPS.Gameplay
 
             if (GUILayout.Button(
                     m_ClientState == LocalConnectionState.Started ? "Stop Client" : "Start Client",
-                    GUILayout.Height(28)))
+                    GUILayout.Height(28)) && m_NetworkManager != null)
             {
-                if (m_NetworkManager == null) return;
                 if (m_ClientState == LocalConnectionState.Started)
                     m_NetworkManager.ClientManager.StopConnection();
                 else

@@ -138,6 +138,11 @@ namespace Unity.FPS.Gameplay
         {
             m_LastPosition = transform.position;
             m_HasLastPosition = false;
+            // OnDisable stopped the sparks; UpdateSparks only sets their emission.
+            if (m_Sparks != null)
+            {
+                m_Sparks.Play();
+            }
         }
 
         private void OnDisable()
@@ -698,8 +703,8 @@ namespace Unity.FPS.Gameplay
             }
 
             // The last 2200 samples are blended into the first 2200 so the loop wraps without a
-            // click. Both ends are rewritten from the same pair of old samples, so the start fades
-            // from the tail's value into its own, and the tail fades back toward the head's value.
+            // click. The start fades from the tail's value into its own, and the tail fades from
+            // its own value into the new first sample, which the wrap reaches next.
             int crossfade = 2200;
             for (int i = 0; i < crossfade; i++)
             {
@@ -708,7 +713,7 @@ namespace Unity.FPS.Gameplay
                 float s0 = data[i];
                 float s1 = data[idxEnd];
                 data[i] = Mathf.Lerp(s1, s0, alpha);
-                data[idxEnd] = Mathf.Lerp(s1, s0, 1f - alpha);
+                data[idxEnd] = Mathf.Lerp(s1, data[0], alpha);
             }
 
             // The peak starts at 0.001 rather than zero, so the division below never divides by

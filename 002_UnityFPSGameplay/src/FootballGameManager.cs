@@ -198,6 +198,9 @@ namespace Unity.FPS.Gameplay
                     {
                         if (m_Replay != null) m_Replay.SetRecording(false);
                         HoldFrozenForOpeningKickoff();
+                        // However long the players take to load, the phase watchdog must not
+                        // force Live before the countdown.
+                        m_PhaseEndsAt = 0f;
                     }
                     else if (m_Replay != null)
                     {
@@ -699,8 +702,8 @@ namespace Unity.FPS.Gameplay
             // the replay, with no kickoff.
             if (m_GoldenGoalActive)
             {
-                BeginEndMatch();
                 m_ServerSequence = null;
+                BeginEndMatch();
                 yield break;
             }
 

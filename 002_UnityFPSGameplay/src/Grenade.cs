@@ -25,8 +25,8 @@ namespace Unity.FPS.Gameplay
         {
             for (int i = 0; i < enemies.Length; i++)
             {
-                // Uses a fixed 5-unit radius; damageArea is not read here.
-                if (Vector3.Distance(transform.position, enemies[i].transform.position) <= 5f)
+                // Enemies killed during the fuse are gone and skipped.
+                if (enemies[i] != null && Vector3.Distance(transform.position, enemies[i].transform.position) <= damageArea)
                 {
                     // One effect instance is spawned per enemy in range, so three hit enemies
                     // create three copies.

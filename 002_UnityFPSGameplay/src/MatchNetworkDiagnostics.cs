@@ -160,6 +160,8 @@ namespace Unity.FPS.Gameplay
                     // cannot be changed while its keys are enumerated.
                     foreach (int id in samples.Keys)
                         if (!network.ServerManager.Clients.ContainsKey(id)) stale.Add(id);
+                    foreach (int id in combat.Keys)
+                        if (!network.ServerManager.Clients.ContainsKey(id)) stale.Add(id);
                     foreach (int id in stale) { samples.Remove(id); combat.Remove(id); }
 
                     foreach (NetworkConnection client in network.ServerManager.Clients.Values)

@@ -14,8 +14,7 @@ namespace Unity.FPS.Gameplay
             PlayerWeaponsManager playerWeaponsManager = player.GetComponent<PlayerWeaponsManager>();
             if (playerWeaponsManager)
             {
-                // Adds a fixed 5, so the missilesAmount field has no effect on the amount given.
-                playerWeaponsManager.currentMissiles += 5f;
+                playerWeaponsManager.currentMissiles += missilesAmount;
                 // Clamp to maxMissiles; a pickup at full ammo is still consumed.
                 if (playerWeaponsManager.currentMissiles > playerWeaponsManager.maxMissiles)
                 {

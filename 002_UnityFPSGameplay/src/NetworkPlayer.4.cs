@@ -366,7 +366,7 @@ namespace Unity.FPS.Gameplay
             // This stops a teleport or respawn from counting as movement.
             if (!m_HasMovementSample || m_PartyLobbyMode || m_MatchFrozen || _isDead.Value || now < m_MovementExemptUntil)
             {
-                m_HasMovementSample = true; m_LastValidPosition = transform.position; m_LastMovementSample = now; m_InvalidMovementSamples = 0; return;
+                m_HasMovementSample = true; m_LastValidPosition = transform.position; m_LastMovementSample = now; m_LastValidMovementTime = now; m_InvalidMovementSamples = 0; return;
             }
             if (now - m_LastMovementSample < MovementSampleSeconds) return;
             Vector3 delta = transform.position - m_LastValidPosition;
@@ -380,13 +380,13 @@ namespace Unity.FPS.Gameplay
             // Horizontal and vertical limits are checked separately. Example: maxSpeed 10 over
             // 0.25 s with allowance 6 permits 8.5 units of horizontal travel. The vertical limit
             // is skipped under practice unlimited jetpack.
-            bool bad = Mathf.Sqrt(delta.x * delta.x + delta.z * delta.z) > maxSpeed * (now - m_LastMovementSample) + MovementLatencyAllowance || (!unlimitedJetpack && delta.y > maxVertical * (now - m_LastMovementSample) + MovementLatencyAllowance);
+            bool bad = Mathf.Sqrt(delta.x * delta.x + delta.z * delta.z) > maxSpeed * (now - m_LastValidMovementTime) + MovementLatencyAllowance || (!unlimitedJetpack && delta.y > maxVertical * (now - m_LastValidMovementTime) + MovementLatencyAllowance);
             if (bad)
             {
                 RecordSuspicion("movement envelope");
                 // A bad sample does not move the last valid position, so the next window is
-                // measured from that same point. Only InvalidMovementSamplesBeforeCorrection bad
-                // samples in a row trigger a snap back.
+                // measured from that same point and time. Only InvalidMovementSamplesBeforeCorrection
+                // bad samples in a row trigger a snap back.
                 m_InvalidMovementSamples++;
                 if (!Finite(transform.position) || m_InvalidMovementSamples >= InvalidMovementSamplesBeforeCorrection)
                 {
@@ -396,7 +396,7 @@ namespace Unity.FPS.Gameplay
                     m_InvalidMovementSamples = 0;
                 }
             }
-            else { m_ObservedVelocity = delta / (now - m_LastMovementSample); m_LastValidPosition = transform.position; m_InvalidMovementSamples = 0; }
+            else { m_ObservedVelocity = delta / (now - m_LastValidMovementTime); m_LastValidPosition = transform.position; m_LastValidMovementTime = now; m_InvalidMovementSamples = 0; }
             m_LastMovementSample = now;
         }
         static readonly System.Collections.Generic.List<NetworkPlayer> s_ActivePlayers = new System.Collections.Generic.List<NetworkPlayer>(8);

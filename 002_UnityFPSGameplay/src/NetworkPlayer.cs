@@ -56,6 +56,7 @@ namespace Unity.FPS.Gameplay
         int m_InvalidMovementSamples;
         float m_NextSuspicionLog;
         float m_LastMovementSample;
+        float m_LastValidMovementTime;
         float m_MovementExemptUntil;
         float m_LastBodyTouch;
         Vector3 m_LastValidPosition;

@@ -164,14 +164,13 @@ namespace Unity.FPS.Gameplay
                 Vector3 randomPos = new Vector3(posX, posY, posZ);
 
                 //we don't want enemies to spawn inside other gameobjects, so keep picking positions while inside an object of the avoidspawn list
+                int tries = 0;
                 foreach(GameObject avoidObject in avoidSpawns)
                 {
-                    var renderer = avoidObject.GetComponent<Renderer>();
-
-                    // Loops until the point is outside this object; an object whose bounds cover
-                    // the whole spawn area never exits. Each object is checked in turn, so a new
-                    // point can land in an earlier checked object.
-                    while(renderer.bounds.Contains(randomPos))
+                    // Loops until the point is outside every object, since a new point can land in
+                    // an earlier checked one. After 100 picks (objects covering the whole spawn
+                    // area) the last point is kept.
+                    while(tries++ < 100 && avoidSpawns.Exists(avoid => avoid.GetComponent<Renderer>().bounds.Contains(randomPos)))
                     {
                         Debug.Log("Is in object");
                         posX = Random.Range(spawnArea.min.x, spawnArea.max.x);
@@ -217,11 +216,10 @@ namespace Unity.FPS.Gameplay
 
                 Vector3 randomPos = new Vector3(posX, posY, posZ);
                 //we don't want the boss to spawn inside other gameobjects, so keep picking positions while inside an object of the avoidspawn list
+                int tries = 0;
                 foreach (GameObject avoidObject in avoidSpawns)
                 {
-                    var renderer = avoidObject.GetComponent<Renderer>();
-
-                    while (renderer.bounds.Contains(randomPos))
+                    while (tries++ < 100 && avoidSpawns.Exists(avoid => avoid.GetComponent<Renderer>().bounds.Contains(randomPos)))
                     {
                         Debug.Log("Is in object");
                         posX = Random.Range(spawnArea.min.x, spawnArea.max.x);

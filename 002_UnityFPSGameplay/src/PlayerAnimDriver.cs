@@ -63,6 +63,8 @@ namespace Unity.FPS.Gameplay
         /// ApplyRemoteLocomotion.
         /// </summary>
         Vector3   m_LastRemotePosition;
+        /// <summary>Frame of m_LastRemotePosition; the fallback only trusts the previous frame's.</summary>
+        int       m_LastRemoteFrame = int.MinValue;
 
         /// <summary>Pitch (degrees) currently written to the look bones.</summary>
         public float AppliedLookPitch => m_AppliedLookPitch;
@@ -171,6 +173,11 @@ namespace Unity.FPS.Gameplay
             if (LocomotionController != null)
             {
                 m_Animator.runtimeAnimatorController = LocomotionController;
+            }
+            else
+            {
+                // Kept so the lobby idle controller can be swapped back to the prefab's own.
+                LocomotionController = m_Animator.runtimeAnimatorController;
             }
 
             // Movement comes from the character controller or network, never from clip root
@@ -975,8 +982,9 @@ namespace Unity.FPS.Gameplay
             float speed    = m_NetworkPlayer.AnimSpeed;
             bool  grounded = m_NetworkPlayer.AnimGrounded;
 
-            // Fallback: compute speed from position if synced value is 0
-            if (speed < 0.01f)
+            // Fallback: compute speed from position if synced value is 0 and the last position
+            // is from the previous frame, not from before a death, lobby or replay.
+            if (speed < 0.01f && m_LastRemoteFrame == Time.frameCount - 1)
             {
                 Vector3 moved = transform.position - m_LastRemotePosition;
                 // Avoids dividing by a zero frame time, e.g. while paused.
@@ -985,6 +993,7 @@ namespace Unity.FPS.Gameplay
             }
             // Updated every frame so the fallback always measures one frame of movement.
             m_LastRemotePosition = transform.position;
+            m_LastRemoteFrame = Time.frameCount;
 
             m_Animator.SetFloat(SpeedHash,   speed);
             m_Animator.SetBool(GroundedHash, grounded);

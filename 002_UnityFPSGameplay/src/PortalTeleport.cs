@@ -7,7 +7,7 @@ namespace Unity.FPS.Gameplay
     {
 
         /// <summary>
-        /// Cached once; triggers affect this player regardless of which collider actually entered.
+        /// Found in Awake to report a scene with no player, then set to the player that enters.
         /// </summary>
         private PlayerCharacterController m_PlayerCharacterController;
 
@@ -34,7 +34,8 @@ namespace Unity.FPS.Gameplay
         public void OnTriggerEnter(Collider other)
         {
             //if we find a player character controller, set new player pos to our destination
-            if(other.GetComponent<PlayerCharacterController>() != null)
+            m_PlayerCharacterController = other.GetComponent<PlayerCharacterController>();
+            if(m_PlayerCharacterController != null)
             {
                 // Strictly below zero, so a cooldown at exactly 0 still blocks; the controller is
                 // expected to count it down.

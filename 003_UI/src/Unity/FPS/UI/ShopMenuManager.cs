@@ -290,17 +290,15 @@ namespace Unity.FPS.UI
             for (int i = 0; i < m_PlayerWeaponsManager.m_WeaponSlots.Length; i++)
             {
                 WeaponController weapon = m_PlayerWeaponsManager.m_WeaponSlots[i];
-                // Every slot is dereferenced, so an empty slot earlier in the array ends the
-                // search before the match.
-                if (weapon.name == "Arm cannon(Clone)")
+                // Empty slots are skipped.
+                if (weapon != null && weapon.name == "Arm cannon(Clone)")
                 {
                     basicBeam = weapon;
                     break;
                 }
             }
-            // Money is checked and spent before damageMulti is written. If no weapon matched, the
-            // write fails after the money is already gone.
-            if (MoneyManager.money >= beamCost && beamCannonLevel < 2)
+            // Without the weapon nothing is bought and no money is spent.
+            if (basicBeam != null && MoneyManager.money >= beamCost && beamCannonLevel < 2)
             {
                 MoneyManager.money -= beamCost;
                 if (beamCannonLevel == 0)
@@ -326,13 +324,13 @@ namespace Unity.FPS.UI
             for (int i = 0; i < m_PlayerWeaponsManager.m_WeaponSlots.Length; i++)
             {
                 WeaponController weapon = m_PlayerWeaponsManager.m_WeaponSlots[i];
-                if (weapon.name == "Ice beam(Clone)")
+                if (weapon != null && weapon.name == "Ice beam(Clone)")
                 {
                     iceBeam = weapon;
                     break;
                 }
             }
-            if (MoneyManager.money >= iceBeamCost && iceBeamLevel < 2)
+            if (iceBeam != null && MoneyManager.money >= iceBeamCost && iceBeamLevel < 2)
             {
 
                 MoneyManager.money -= iceBeamCost;
@@ -358,13 +356,13 @@ namespace Unity.FPS.UI
             {
                 WeaponController weapon = m_PlayerWeaponsManager.m_WeaponSlots[i];
 
-                if (weapon.name == "Fire beam(Clone)")
+                if (weapon != null && weapon.name == "Fire beam(Clone)")
                 {
                     fireBeam = weapon;
                     break;
                 }
             }
-            if (MoneyManager.money >= fireBeamCost && fireBeamLevel < 2)
+            if (fireBeam != null && MoneyManager.money >= fireBeamCost && fireBeamLevel < 2)
             {
 
                 MoneyManager.money -= fireBeamCost;
@@ -390,14 +388,14 @@ namespace Unity.FPS.UI
             {
                 WeaponController weapon = m_PlayerWeaponsManager.m_WeaponSlots[i];
 
-                if (weapon.name == "Shock beam(Clone)")
+                if (weapon != null && weapon.name == "Shock beam(Clone)")
                 {
                     shockBeam = weapon;
                     break;
                 }
             }
 
-            if (MoneyManager.money >= shockBeamCost && shockBeamLevel < 2)
+            if (shockBeam != null && MoneyManager.money >= shockBeamCost && shockBeamLevel < 2)
             {
 
                 MoneyManager.money -= shockBeamCost;
@@ -432,7 +430,7 @@ namespace Unity.FPS.UI
             {
                 WeaponController weapon = m_PlayerWeaponsManager.m_WeaponSlots[i];
 
-                if (weapon.name == "Wave beam(Clone)")
+                if (weapon != null && weapon.name == "Wave beam(Clone)")
                 {
                     waveBeam = weapon;
                     break;
@@ -441,7 +439,7 @@ namespace Unity.FPS.UI
 
             // Levels 1 and 2 charge 300 and then 500 and set damageMulti to 1.2 and then 1.5, for
             // three levels in all.
-            if (MoneyManager.money >= waveBeamCost && waveBeamLevel < 3)
+            if (waveBeam != null && MoneyManager.money >= waveBeamCost && waveBeamLevel < 3)
             {
 
                 MoneyManager.money -= waveBeamCost;
