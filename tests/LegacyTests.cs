@@ -103,13 +103,13 @@ public class LegacyTests : EngineFixture
         BootLevel();
         var objective = Object.FindFirstObjectByType<ObjectiveSurvival>();
         objective.waveDelay = 0.1f;
-        // Two blocks fill the spawn area but for a 3 m strip between them.
+        // Two blocks fill the spawn area but for a 6 m strip between them.
         Bounds area = objective.spawnArea;
         var blocks = new List<GameObject>();
-        foreach (float centerX in new[] { area.min.x + area.extents.x / 2f, area.max.x - (area.extents.x - 3f) / 2f })
+        foreach (float centerX in new[] { area.min.x + area.extents.x / 2f, area.max.x - (area.extents.x - 6f) / 2f })
         {
             var block = new GameObject("Block");
-            float width = centerX < area.center.x ? area.extents.x : area.extents.x - 3f;
+            float width = centerX < area.center.x ? area.extents.x : area.extents.x - 6f;
             block.AddComponent<MeshRenderer>().bounds = new Bounds(new Vector3(centerX, area.center.y, area.center.z), new Vector3(width, area.size.y + 1f, area.size.z + 1f));
             blocks.Add(block);
         }
@@ -118,7 +118,7 @@ public class LegacyTests : EngineFixture
         Kill(Enemies);
         GameHost.RunSeconds(0.3f);
         Assert.Equal(5, Enemies.Length);
-        Assert.All(Enemies, e => Assert.InRange(e.transform.position.x, area.center.x, area.center.x + 3f));
+        Assert.All(Enemies, e => Assert.InRange(e.transform.position.x, area.center.x, area.center.x + 6f));
     }
 
     [Fact]
