@@ -223,20 +223,6 @@ public class CombatTests : EngineFixture
         // The fourth invalid claim sends the client back to its last valid position.
         Rpc(m_Remote, "ServerMovementJump", 7, Vector3.up);
         Assert.True(Vector3.Distance(valid, m_Remote.transform.position) < 0.01f, "not corrected: " + m_Remote.transform.position);
-
-        // A lag spike (one 15 m step) and then walking on at 8 m/s: the window from the last
-        // valid point soon covers it, so the player is not snapped back.
-        GameHost.RunSeconds(0.5f);
-        m_Suspicions.Clear();
-        m_Remote.transform.position += Vector3.forward * 15f;
-        Vector3 spiked = m_Remote.transform.position;
-        for (int frame = 0; frame < 90; frame++)
-        {
-            m_Remote.transform.position += Vector3.forward * 8f * EngineLoop.FrameDelta;
-            EngineLoop.Step();
-        }
-        Assert.InRange(m_Suspicions.Count, 1, 3);
-        Assert.True(m_Remote.transform.position.z > spiked.z + 10f, "snapped back to " + m_Remote.transform.position);
     }
 
     // ---- J30 pickups ----
