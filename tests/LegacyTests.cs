@@ -106,11 +106,12 @@ public class LegacyTests : EngineFixture
         // Two blocks fill the spawn area but for a 6 m strip between them.
         Bounds area = objective.spawnArea;
         var blocks = new List<GameObject>();
-        foreach (float centerX in new[] { area.min.x + area.extents.x / 2f, area.max.x - (area.extents.x - 6f) / 2f })
+        foreach ((float fromX, float toX) in new[] { (area.min.x, area.center.x), (area.center.x + 6f, area.max.x) })
         {
+            var bounds = new Bounds();
+            bounds.SetMinMax(new Vector3(fromX, area.min.y - 1f, area.min.z - 1f), new Vector3(toX, area.max.y + 1f, area.max.z + 1f));
             var block = new GameObject("Block");
-            float width = centerX < area.center.x ? area.extents.x : area.extents.x - 6f;
-            block.AddComponent<MeshRenderer>().bounds = new Bounds(new Vector3(centerX, area.center.y, area.center.z), new Vector3(width, area.size.y + 1f, area.size.z + 1f));
+            block.AddComponent<MeshRenderer>().bounds = bounds;
             blocks.Add(block);
         }
         objective.avoidSpawns = blocks;

@@ -198,9 +198,6 @@ namespace Unity.FPS.Gameplay
                     {
                         if (m_Replay != null) m_Replay.SetRecording(false);
                         HoldFrozenForOpeningKickoff();
-                        // However long the players take to load, the phase watchdog must not
-                        // force Live before the countdown.
-                        m_PhaseEndsAt = 0f;
                     }
                     else if (m_Replay != null)
                     {
@@ -763,19 +760,15 @@ namespace Unity.FPS.Gameplay
             m_MatchTimeRemaining = MatchDurationSeconds;
             m_OpeningKickoffStarted = false;
             HoldFrozenForOpeningKickoff();
-            // The end time is cleared after the freeze so the phase watchdog cannot force Live
-            // while waiting for the first player.
-            m_PhaseEndsAt = 0f;
         }
 
         /// <summary>Instant local freeze so nobody can move before ServerBeginOpeningKickoff runs.</summary>
         void HoldFrozenForOpeningKickoff()
         {
-            // The opening countdown lasts at least 1 s, even if OpeningKickoffSeconds is set
-            // lower.
-            float duration = Mathf.Max(1f, OpeningKickoffSeconds);
             m_Phase = MatchPhase.Kickoff;
-            m_PhaseEndsAt = Time.unscaledTime + duration;
+            // No end time, so the phase watchdog cannot force Live however long the players take
+            // to arrive; the countdown of ServerBeginOpeningKickoff sets one.
+            m_PhaseEndsAt = 0f;
             FreezePlayers(true);
             PauseBallPhysics(true);
             SetBallHidden(false);

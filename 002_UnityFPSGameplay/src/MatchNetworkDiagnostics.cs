@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using FishNet;
 using FishNet.Connection;
 using FishNet.Managing;
@@ -158,9 +159,7 @@ namespace Unity.FPS.Gameplay
                     stale.Clear();
                     // Removal is collected first and applied afterwards because a dictionary
                     // cannot be changed while its keys are enumerated.
-                    foreach (int id in samples.Keys)
-                        if (!network.ServerManager.Clients.ContainsKey(id)) stale.Add(id);
-                    foreach (int id in combat.Keys)
+                    foreach (int id in samples.Keys.Concat(combat.Keys))
                         if (!network.ServerManager.Clients.ContainsKey(id)) stale.Add(id);
                     foreach (int id in stale) { samples.Remove(id); combat.Remove(id); }
 

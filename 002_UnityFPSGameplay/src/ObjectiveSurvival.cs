@@ -164,21 +164,17 @@ namespace Unity.FPS.Gameplay
                 Vector3 randomPos = new Vector3(posX, posY, posZ);
 
                 //we don't want enemies to spawn inside other gameobjects, so keep picking positions while inside an object of the avoidspawn list
+                // Every object is checked again for each new point. After 100 picks (objects
+                // covering the whole spawn area) the last point is kept.
                 int tries = 0;
-                foreach(GameObject avoidObject in avoidSpawns)
+                while(tries++ < 100 && avoidSpawns.Exists(avoid => avoid.GetComponent<Renderer>().bounds.Contains(randomPos)))
                 {
-                    // Loops until the point is outside every object, since a new point can land in
-                    // an earlier checked one. After 100 picks (objects covering the whole spawn
-                    // area) the last point is kept.
-                    while(tries++ < 100 && avoidSpawns.Exists(avoid => avoid.GetComponent<Renderer>().bounds.Contains(randomPos)))
-                    {
-                        Debug.Log("Is in object");
-                        posX = Random.Range(spawnArea.min.x, spawnArea.max.x);
-                        posY = Random.Range(spawnArea.min.y, spawnArea.max.y);
-                        posZ = Random.Range(spawnArea.min.z, spawnArea.max.z);
+                    Debug.Log("Is in object");
+                    posX = Random.Range(spawnArea.min.x, spawnArea.max.x);
+                    posY = Random.Range(spawnArea.min.y, spawnArea.max.y);
+                    posZ = Random.Range(spawnArea.min.z, spawnArea.max.z);
 
-                        randomPos = new Vector3(posX, posY, posZ);
-                    }
+                    randomPos = new Vector3(posX, posY, posZ);
                 }
 
                 //now we spawn a random enemy from the enemy list that we can edit in the unity editor
@@ -217,17 +213,14 @@ namespace Unity.FPS.Gameplay
                 Vector3 randomPos = new Vector3(posX, posY, posZ);
                 //we don't want the boss to spawn inside other gameobjects, so keep picking positions while inside an object of the avoidspawn list
                 int tries = 0;
-                foreach (GameObject avoidObject in avoidSpawns)
+                while (tries++ < 100 && avoidSpawns.Exists(avoid => avoid.GetComponent<Renderer>().bounds.Contains(randomPos)))
                 {
-                    while (tries++ < 100 && avoidSpawns.Exists(avoid => avoid.GetComponent<Renderer>().bounds.Contains(randomPos)))
-                    {
-                        Debug.Log("Is in object");
-                        posX = Random.Range(spawnArea.min.x, spawnArea.max.x);
-                        posY = Random.Range(spawnArea.min.y, spawnArea.max.y);
-                        posZ = Random.Range(spawnArea.min.z, spawnArea.max.z);
+                    Debug.Log("Is in object");
+                    posX = Random.Range(spawnArea.min.x, spawnArea.max.x);
+                    posY = Random.Range(spawnArea.min.y, spawnArea.max.y);
+                    posZ = Random.Range(spawnArea.min.z, spawnArea.max.z);
 
-                        randomPos = new Vector3(posX, posY, posZ);
-                    }
+                    randomPos = new Vector3(posX, posY, posZ);
                 }
 
                 // The boss counts toward killsNeeded via the +1 above; the bosses list must not be
