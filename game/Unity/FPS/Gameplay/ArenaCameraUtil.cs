@@ -41,14 +41,14 @@ namespace Unity.FPS.Gameplay
                 string n = cam.gameObject.name;
                 if (n.IndexOf("Replay", StringComparison.OrdinalIgnoreCase) >= 0)
                     continue;
-                bool lobbyOrSTable = false;
+                bool lobbyOrMenu = false;
                 if (n.IndexOf("Lobby", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     n.IndexOf("Menu", StringComparison.OrdinalIgnoreCase) >= 0)
-                    lobbyOrSTable = true;
+                    lobbyOrMenu = true;
                 // Only a root-level object named exactly "Main Camera" counts as an orphan; a
                 // nested one is kept.
                 bool orphanMainCamera = n == "Main Camera" && cam.transform.parent == null;
-                if (!lobbyOrSTable && !orphanMainCamera)
+                if (!lobbyOrMenu && !orphanMainCamera)
                     continue;
 
                 cam.enabled = false;
