@@ -111,7 +111,7 @@ namespace Unity.FPS.Game
 
         static int[] s_Options;
 
-        public static float FieldOfView { get; private set; } = 60f;
+        public static float FieldOfView { get; private set; } = DefaultFieldOfView;
         public const float DefaultFieldOfView = 60f;
         public const float MinFieldOfView = 60f;
         public const float MaxFieldOfView = 100f;
@@ -147,7 +147,7 @@ namespace Unity.FPS.Game
         {
             EnsureLoaded();
             s_Options = (int[])s_OptionDefaults.Clone();
-            FieldOfView = 60f;
+            FieldOfView = DefaultFieldOfView;
             SaveAndNotify();
         }
 
