@@ -104,7 +104,7 @@ namespace Unity.FPS.Gameplay
             switch (seconds)
             {
                 case 180: return 0;
-                case 300: return 1;
+                case DefaultMatchDurationSeconds: return 1;
                 case 600: return 2;
                 case 0: return 3;
                 default: return 1;

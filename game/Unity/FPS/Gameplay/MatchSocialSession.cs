@@ -83,8 +83,7 @@ namespace Unity.FPS.Gameplay
             m_Network.ClientManager.UnregisterBroadcast<MatchFlowBroadcast>(OnState);
             m_Network.ClientManager.UnregisterBroadcast<MatchProtocolHello>(OnHello);
             m_Network.ClientManager.UnregisterBroadcast<MatchChatMessage>(OnMessage);
-            bool closed = false;
-            MatchUiState.ResultsOpen = closed; MatchUiState.ChatOpen = closed;
+            MatchUiState.ResultsOpen = false; MatchUiState.ChatOpen = false;
         }
         static NetworkPlayer Sender(NetworkConnection connection)
         {
@@ -98,9 +97,9 @@ namespace Unity.FPS.Gameplay
             // The host already runs the server build, so it never checks itself.
             if (m_Network.IsServerStarted) return;
             m_LastHello = Time.unscaledTime;
-            string warning = hello.Version == 4 ? ""
+            string warning = hello.Version == MatchProtocol.Version ? ""
                 : string.Format("Server build is out of date (protocol {0}, this game {1}). Scoreboard and match info may be wrong.",
-                    hello.Version, 4);
+                    hello.Version, MatchProtocol.Version);
             // Logs once per change of warning text instead of on every hello, which arrives every
             // 4 seconds.
             if (warning != MatchProtocol.Warning && warning.Length > 0)
@@ -135,7 +134,7 @@ namespace Unity.FPS.Gameplay
                 m_NextHello = Time.unscaledTime + 4f;
                 m_Network.ServerManager.Broadcast(new MatchProtocolHello
                 {
-                    Version = 4,
+                    Version = MatchProtocol.Version,
                     Build = Application.version
                 });
             }
