@@ -21,8 +21,7 @@ namespace Unity.FPS.UI
             if (SceneManager.GetActiveScene().name == "LoseScene") {
                 if (GameObject.Find("Scene Holder")) {
                     sceneObject = GameObject.Find("Scene Holder");
-                    SceneNameHolder currentScene = sceneObject.GetComponent<SceneNameHolder>();
-                    SceneName = currentScene.sceneName;
+                    SceneName = sceneObject.GetComponent<SceneNameHolder>().sceneName;
                 }
             }
             // Submit only triggers while this button is the selected UI object, so keyboard and
