@@ -297,9 +297,8 @@ namespace Unity.FPS.Gameplay
             // practice count.
             m_FillEnabled = false; // practice keeps bot count exact
             // Three slots, matching MaxPlayersPerTeam; SpawnSlot values outside 0..2 are ignored.
-            bool[] slots = new bool[3];
-            var players = NetworkPlayer.ActivePlayers;
-            foreach (var p in players)
+            bool[] slots = new bool[MaxPlayersPerTeam];
+            foreach (var p in NetworkPlayer.ActivePlayers)
             {
                 if (p != null && p.IsSpawned && !p.IsBot && p.Team == team &&
                     p.SpawnSlot >= 0 && p.SpawnSlot < slots.Length)
@@ -427,8 +426,7 @@ namespace Unity.FPS.Gameplay
                 // player prefab and are skipped here.
                 if (nob == null || existing[i].IsBot)
                     continue;
-                int prefabId = nob.PrefabId;
-                m_PlayerPrefab = m_NetworkManager.GetPrefab(prefabId, true);
+                m_PlayerPrefab = m_NetworkManager.GetPrefab(nob.PrefabId, true);
                 if (m_PlayerPrefab != null)
                     return m_PlayerPrefab;
             }

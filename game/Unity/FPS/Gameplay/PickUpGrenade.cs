@@ -7,7 +7,6 @@ namespace Unity.FPS.Gameplay
     {
         protected override void OnPicked(PlayerCharacterController player)
         {
-            Health health = player.GetComponent<Health>();
             // Adds exactly one grenade per pickup, with no upper limit checked.
             player.having_grenade += 1;
             PlayPickupFeedback();
