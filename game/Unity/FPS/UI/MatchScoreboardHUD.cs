@@ -244,10 +244,10 @@ namespace Unity.FPS.UI
                 return null;
             }
 
-            IReadOnlyList<NetworkPlayer> found = NetworkPlayer.ActivePlayers;
-            for (int i = 0; i < found.Count; i++)
+            IReadOnlyList<NetworkPlayer> players = NetworkPlayer.ActivePlayers;
+            for (int i = 0; i < players.Count; i++)
             {
-                NetworkPlayer player = found[i];
+                NetworkPlayer player = players[i];
                 if (player != null && player.IsSpawned && player.ObjectId == objectId)
                 {
                     return player.DisplayName;
