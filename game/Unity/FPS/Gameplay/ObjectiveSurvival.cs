@@ -64,9 +64,9 @@ namespace Unity.FPS.Gameplay
 
                 DisplayMessageEvent displayMessage = Events.DisplayMessageEvent;
 
-                displayMessage.Message = $"{killsNeeded.ToString() + " enemies remaining"}";
+                displayMessage.Message = killsNeeded + " enemies remaining";
 
-                UpdateObjective($"{Description + " "}", $"{killsNeeded.ToString() + "/" + ((waveKills + killsNeeded).ToString())}", $"{killsNeeded.ToString() + " enemies remaining"}");
+                UpdateObjective(Description + " ", killsNeeded + "/" + (waveKills + killsNeeded), killsNeeded + " enemies remaining");
         }
 
         void Update()
@@ -83,12 +83,12 @@ namespace Unity.FPS.Gameplay
                 timeLeftBetweenWaves = waveDelay;
 
                 //update UI text
-                UpdateObjective($"", "", $"Wave complete");
+                UpdateObjective("", "", "Wave complete");
                 //increase wave number
                 waveNumber++;
 
-                DisplayMessageEvent displayMessage2 = Events.DisplayMessageEvent;
-                displayMessage2.Message = "Wave Complete";
+                DisplayMessageEvent displayMessage = Events.DisplayMessageEvent;
+                displayMessage.Message = "Wave Complete";
 
                 //every two levels we get more enemies spawned
                 if (waveNumber % 2 == 0 && waveNumber != 0)
@@ -115,7 +115,7 @@ namespace Unity.FPS.Gameplay
                 if (timeLeftBetweenWaves <= 0)
                 {
                     //update text from last time before
-                    UpdateObjective($"", "", $"New wave starting");
+                    UpdateObjective("", "", "New wave starting");
 
                     // Base of 5 plus the bonus; on boss waves spawnEnemies adds one more for the
                     // boss.
@@ -127,11 +127,11 @@ namespace Unity.FPS.Gameplay
 
                     //refresh displayMessage to swap back to enemy counter
                     DisplayMessageEvent displayMessage = Events.DisplayMessageEvent;
-                    displayMessage.Message = $"{killsNeeded.ToString() + " enemies remaining"}";
+                    displayMessage.Message = killsNeeded + " enemies remaining";
 
                     // Sent before spawnEnemies, so on a boss wave the counter shows the size
                     // without the boss, e.g. 9/9 rather than 10/10.
-                    UpdateObjective($"{Description + " "}", $"{killsNeeded.ToString() + "/" + ((waveKills + killsNeeded).ToString())}", $"{killsNeeded.ToString() + " enemies remaining"}");
+                    UpdateObjective(Description + " ", killsNeeded + "/" + (waveKills + killsNeeded), killsNeeded + " enemies remaining");
 
                     //spawn enemies
                     spawnEnemies();
@@ -142,7 +142,7 @@ namespace Unity.FPS.Gameplay
                     {
                         // Same modulo test as in spawnEnemies, so the message appears exactly when
                         // a boss spawns.
-                        UpdateObjective($"", "", $"Boss incoming!");
+                        UpdateObjective("", "", "Boss incoming!");
                     }
                     
                 }
