@@ -1254,7 +1254,7 @@ namespace Unity.FPS.Gameplay
                                    m_NetworkPlayer != null &&
                                    !m_NetworkPlayer.IsOwner &&
                                    !m_NetworkPlayer.IsPartyLobbyMode;
-            var team = m_NetworkPlayer != null ? (ArenaTeam)m_NetworkPlayer.Team : ArenaTeam.Red;
+            var team = m_NetworkPlayer != null ? m_NetworkPlayer.Team : ArenaTeam.Red;
             outline.Apply(m_BodyInstance, team, showTeamOutline);
         }
 
@@ -1278,7 +1278,7 @@ namespace Unity.FPS.Gameplay
                                && !m_NetworkPlayer.IsDead
                                && !m_NetworkPlayer.IsPartyLobbyMode;
             var team = m_NetworkPlayer != null
-                ? (ArenaTeam)m_NetworkPlayer.Team
+                ? m_NetworkPlayer.Team
                 : ArenaTeam.Red;
             outline.Apply(m_BodyInstance, team, showOutline);
         }
