@@ -607,8 +607,7 @@ namespace Unity.FPS.Gameplay
                 return;
             }
 
-            var go = new GameObject("TpWeaponHold");
-            m_HoldRoot = go.transform;
+            m_HoldRoot = new GameObject("TpWeaponHold").transform;
             m_HoldRoot.SetParent(transform, false);
             m_HoldRoot.localPosition = Vector3.zero;
             m_HoldRoot.localRotation = Quaternion.identity;
@@ -666,8 +665,7 @@ namespace Unity.FPS.Gameplay
                 }
                 else
                 {
-                    var go = new GameObject("WeaponBone");
-                    m_WeaponBone = go.transform;
+                    m_WeaponBone = new GameObject("WeaponBone").transform;
                     m_WeaponBone.SetParent(parent, false);
                 }
 
@@ -703,8 +701,7 @@ namespace Unity.FPS.Gameplay
                 }
                 else
                 {
-                    var go = new GameObject("LeftHandGrip");
-                    LeftHandGrip = go.transform;
+                    LeftHandGrip = new GameObject("LeftHandGrip").transform;
                     LeftHandGrip.SetParent(m_WeaponBone, false);
                 }
             }
@@ -736,8 +733,7 @@ namespace Unity.FPS.Gameplay
                 }
                 else
                 {
-                    var go = new GameObject("RightHandGrip");
-                    RightHandGrip = go.transform;
+                    RightHandGrip = new GameObject("RightHandGrip").transform;
                     RightHandGrip.SetParent(m_WeaponBone, false);
                 }
             }
