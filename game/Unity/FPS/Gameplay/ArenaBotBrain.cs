@@ -304,7 +304,7 @@ namespace Unity.FPS.Gameplay
 
             // ---- Weapons: shoot the ball when the shot sends it somewhere useful ----
             var weapon = m_Weapons != null ? m_Weapons.GetActiveWeapon() : null;
-            bool shootingAtBall = false;
+            bool shooting = false;
 
             if (weapon != null && seekBall)
             {
@@ -316,23 +316,23 @@ namespace Unity.FPS.Gameplay
                     && IsGoodBallShot(ballPos, shotDir, ballInOurHalf, ballThreatensOwnGoal)
                     && ClearLine(weapon, aimAt, targetIsBall: true))
                 {
-                    shootingAtBall = true;
+                    shooting = true;
                     TryFire(weapon, aimAt);
                 }
             }
 
-            if (!shootingAtBall && weapon != null)
+            if (!shooting && weapon != null)
             {
                 // Otherwise shoot at a visible opponent close to us and the ball.
                 var enemy = PickEnemy(ballPos);
                 if (enemy != null)
                 {
-                    shootingAtBall = true;
+                    shooting = true;
                     TryFire(weapon, LeadPlayer(weapon, enemy));
                 }
             }
 
-            if (!shootingAtBall)
+            if (!shooting)
             {
                 m_ShotReadySince = -1f;
                 // Watch the ball when going for it, otherwise its predicted position.
@@ -342,7 +342,7 @@ namespace Unity.FPS.Gameplay
                 ReleaseChargeIfHeld(weapon);
             }
 
-            TryReload(weapon, shootingAtBall);
+            TryReload(weapon, shooting);
             UpdateStuck();
         }
 
@@ -545,14 +545,14 @@ namespace Unity.FPS.Gameplay
 
                 // Score = our distance plus 0.6 × the enemy's distance to the ball. Opponents near
                 // both us and the ball rank first.
-                float ballThreat = dMe + Vector3.Distance(p.transform.position, ballPos) * 0.6f;
+                float score = dMe + Vector3.Distance(p.transform.position, ballPos) * 0.6f;
                 // The costly line-of-sight raycast runs only for candidates that would beat the
                 // current best.
-                if (ballThreat >= bestScore) continue;
+                if (score >= bestScore) continue;
                 if (!HasLineOfSight(p)) continue;
 
                 best = p;
-                bestScore = ballThreat;
+                bestScore = score;
             }
             return best;
         }
