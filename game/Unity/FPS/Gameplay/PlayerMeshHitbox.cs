@@ -46,7 +46,7 @@ namespace Unity.FPS.Gameplay
             "Thigh.L", "Shin.L", "Thigh.R", "Shin.R"
         };
 
-        /// <summary>bodyRoot는 표시 body(PlayerBodyDriver의 hips)입니다.</summary>
+        /// <summary>bodyRoot는 표시 body(PlayerAnimDriver의 hips)입니다.</summary>
         public void BuildFromBody(GameObject bodyRoot)
         {
             // Clear runs first so repeated builds never stack duplicate hitboxes, even when
@@ -84,7 +84,7 @@ namespace Unity.FPS.Gameplay
 
         void EnsureBlocker()
         {
-            // 본 레벨 콜라이더가 아닌 CC 계층 바로 아래에 두어 PlayerBodyDriver의
+            // 본 레벨 콜라이더가 아닌 CC 계층 바로 아래에 두어 PlayerAnimDriver의
             // 본 트랜스폼 쓰기의 영향을 받지 않도록 합니다.
             Transform existing = transform.Find("PlayerBlocker");
             // Reuses an existing PlayerBlocker child, so repeated builds keep one blocker and one
