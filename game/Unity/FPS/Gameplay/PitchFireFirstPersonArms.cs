@@ -170,7 +170,7 @@ namespace Unity.FPS.Gameplay
             Transform right=sourceAnimator.GetBoneTransform(HumanBodyBones.RightUpperArm), left=sourceAnimator.GetBoneTransform(HumanBodyBones.LeftUpperArm);
             foreach (var renderer in body.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
-                if (renderer.sharedMesh==null || !Selected(renderer,body.transform)) continue;
+                if (renderer.sharedMesh==null || !IsRendererShown(renderer,body.transform)) continue;
                 // Marks the bones that are either upper arm or below it. Torso and head bones are
                 // not marked.
                 var selection=new bool[renderer.bones.Length]; for(int i=0;i<selection.Length;i++) selection[i]=renderer.bones[i]!=null && (renderer.bones[i]==right || renderer.bones[i].IsChildOf(right) || renderer.bones[i]==left || renderer.bones[i].IsChildOf(left));
@@ -190,7 +190,7 @@ namespace Unity.FPS.Gameplay
             // turned off so the anchor alone places the rig.
             if(m_Bones.TryGetValue(sourceAnimator.transform,out var fpAnimatorRoot)){m_Animator=fpAnimatorRoot.gameObject.AddComponent<Animator>();m_Animator.avatar=sourceAnimator.avatar;m_Animator.applyRootMotion=false;m_Animator.cullingMode=AnimatorCullingMode.AlwaysAnimate;m_Animator.runtimeAnimatorController=m_Pose!=null?m_Pose.ArmsAnimatorController:null;} m_Dirty=false;
         }
-        private static bool Selected(Renderer renderer, Transform body)
+        private static bool IsRendererShown(Renderer renderer, Transform body)
         {
             if (!renderer.enabled) return false;
             for (Transform current = renderer.transform; current != null && current != body; current = current.parent)
@@ -296,9 +296,9 @@ namespace Unity.FPS.Gameplay
                 // space, so the hands never scale.
                 for(int pass=0;pass<4;pass++)
                 {
-                    Vector3 rightTarget=ReachDelta(m_RightUpper,m_RightLower,m_RightHand,m_Pose.EnableFpRightHandIk?m_Pose.RightHandGrip:null)
+                    Vector3 reachDelta=ReachDelta(m_RightUpper,m_RightLower,m_RightHand,m_Pose.EnableFpRightHandIk?m_Pose.RightHandGrip:null)
                         + ReachDelta(m_LeftUpper,m_LeftLower,m_LeftHand,m_Pose.EnableFpLeftHandIk?m_Pose.LeftHandGrip:null);
-                    correction=Vector3.ClampMagnitude(correction+ArmsAnchor.InverseTransformVector(rightTarget),MaxReachCorrection);
+                    correction=Vector3.ClampMagnitude(correction+ArmsAnchor.InverseTransformVector(reachDelta),MaxReachCorrection);
                     m_Rig.transform.localPosition=-m_Center+correction;
                 }
             }
@@ -327,10 +327,10 @@ namespace Unity.FPS.Gameplay
                     var tip=m_TriggerFinger[2].TransformPoint(0f,0.018f,0f);
                     Vector3 current=joint.InverseTransformDirection(tip-joint.position),target=joint.InverseTransformDirection(m_Pose.TriggerFingerTarget.position-joint.position);
                     float angle=Vector3.SignedAngle(new Vector3(0f,current.y,current.z),new Vector3(0f,target.y,target.z),Vector3.right);
-                    float current2=Mathf.DeltaAngle(0f,(Quaternion.Inverse(rest)*joint.localRotation).eulerAngles.x);
+                    float currentBend=Mathf.DeltaAngle(0f,(Quaternion.Inverse(rest)*joint.localRotation).eulerAngles.x);
                     // The bend is limited to between -35 and 40 degrees from rest, so an
                     // unreachable target cannot fold the finger through the grip.
-                    joint.localRotation=rest*Quaternion.Euler(Mathf.Clamp(current2+angle*m_Pose.TriggerFingerWeight,-35f,40f),0f,0f);
+                    joint.localRotation=rest*Quaternion.Euler(Mathf.Clamp(currentBend+angle*m_Pose.TriggerFingerWeight,-35f,40f),0f,0f);
                 }
             }
         }
@@ -359,16 +359,16 @@ namespace Unity.FPS.Gameplay
         private void Solve(Transform upper,Transform lower,Transform hand,Transform target,Transform hint,float weight,bool right)
         {
             if(upper==null || lower==null || hand==null || target==null || weight<=0f) return;
-            Quaternion bu=upper.rotation,bl=lower.rotation,bh=hand.rotation;
+            Quaternion upperStart=upper.rotation,lowerStart=lower.rotation,handStart=hand.rotation;
             // If no elbow hint is given, the elbow points outward, down and back from the shoulder
             // centre in anchor space, mirrored on X for each side.
             Vector3 fallback=ArmsAnchor.TransformPoint(new Vector3(right?.5f:-.5f,-.3f,-.1f));
-            PlayerAnimDriver.SolveTwoBoneIk(upper,lower,hand,target.position,hint!=null?hint.position:fallback,Quaternion.Slerp(bh,target.rotation,m_Pose.HandRotationWeight));
+            PlayerAnimDriver.SolveTwoBoneIk(upper,lower,hand,target.position,hint!=null?hint.position:fallback,Quaternion.Slerp(handStart,target.rotation,m_Pose.HandRotationWeight));
             // The full IK result is blended with the incoming pose by weight. A weight of 0 never
             // gets here, and a weight of 1 keeps the IK result as it is.
-            upper.rotation=Quaternion.Slerp(bu,upper.rotation,weight);
-            lower.rotation=Quaternion.Slerp(bl,lower.rotation,weight);
-            hand.rotation=Quaternion.Slerp(bh,hand.rotation,weight);
+            upper.rotation=Quaternion.Slerp(upperStart,upper.rotation,weight);
+            lower.rotation=Quaternion.Slerp(lowerStart,lower.rotation,weight);
+            hand.rotation=Quaternion.Slerp(handStart,hand.rotation,weight);
         }
     }
 }
