@@ -73,7 +73,7 @@ namespace Unity.FPS.Gameplay
                 presenter.renderingLayerMask = source.renderingLayerMask;
                 sources.Add(source);
                 copies.Add(presenter);
-                previousVisibility.Add(source.forceRenderingOff);
+                previousRenderingOff.Add(source.forceRenderingOff);
                 // The original stays active for physics and scripts but stops drawing; its earlier
                 // forceRenderingOff is kept for restoring.
                 source.forceRenderingOff = true;
@@ -177,7 +177,7 @@ namespace Unity.FPS.Gameplay
                 // A copy draws only while its source would have drawn, including a source that was
                 // already hidden before it was copied.
                 copies[i].enabled = source != null && source.enabled &&
-                    source.gameObject.activeInHierarchy && !previousVisibility[i];
+                    source.gameObject.activeInHierarchy && !previousRenderingOff[i];
                 if (source == null)
                     continue;
                 // Per-renderer property overrides on the source are copied across every frame so
@@ -224,7 +224,7 @@ namespace Unity.FPS.Gameplay
             for (int i = 0; i < sources.Count; i++)
             {
                 if (sources[i] != null)
-                    sources[i].forceRenderingOff = previousVisibility[i];
+                    sources[i].forceRenderingOff = previousRenderingOff[i];
             }
             if (visual != null)
                 Destroy(visual.gameObject);
@@ -232,7 +232,7 @@ namespace Unity.FPS.Gameplay
 
         private readonly List<MeshRenderer> sources = new List<MeshRenderer>();
         private readonly List<MeshRenderer> copies = new List<MeshRenderer>();
-        private readonly List<bool> previousVisibility = new List<bool>();
+        private readonly List<bool> previousRenderingOff = new List<bool>();
         private readonly List<Transform> followers = new List<Transform>();
         private int followerScanChildCount = -1;
         private MaterialPropertyBlock properties;
