@@ -417,7 +417,7 @@ namespace Unity.FPS.Gameplay
             ScorerPov = false;
             m_Playing = false;
             IsReplayPlaying = false; WeaponController.SuppressReplayShotAudio = false; WeaponController.SuppressShotRecord = false;
-            DestroyGhostBall();
+            HideGhostBall();
             SetReplayCameraActive(false);
             if (ReplayCamera != null && m_HasDefaultFov)
                 ReplayCamera.fieldOfView = m_DefaultFov;
@@ -766,9 +766,9 @@ namespace Unity.FPS.Gameplay
                 side = Vector3.right;
             side.Normalize();
             if (scorerPos != default) {
-                Vector3 scorerType = Vector3.ProjectOnPlane(scorerPos - ballPos, Vector3.up);
+                Vector3 scorerOffset = Vector3.ProjectOnPlane(scorerPos - ballPos, Vector3.up);
                 // The side offset flips toward the scorer so both ball and scorer stay in frame.
-                if (Vector3.Dot(side, scorerType) < 0f)
+                if (Vector3.Dot(side, scorerOffset) < 0f)
                     side = -side;
             }
 
@@ -822,7 +822,7 @@ namespace Unity.FPS.Gameplay
             GhostBall.SetActive(true);
         }
 
-        void DestroyGhostBall() {
+        void HideGhostBall() {
             if (GhostBall != null)
                 GhostBall.SetActive(false);
         }
@@ -1072,10 +1072,10 @@ namespace Unity.FPS.Gameplay
                     if (ms.Position < ms.Length) {
                         if (reader.ReadInt32() != 0x50465232) throw new InvalidDataException("Unknown replay extension");
                         data.Extension = JsonUtility.FromJson<ReplayClipExtension>(reader.ReadString());
-                        var x = data.Extension; int ref_ = data.PlayerPositions?.Length ?? 0;
+                        var extension = data.Extension; int sampleCount = data.PlayerPositions?.Length ?? 0;
                         // Eye arrays must match the player sample count one to one, because
                         // ImportClipData indexes them with the same running sample index.
-                        if (x == null || x.EyePositions?.Length != ref_ || x.EyeRotations?.Length != ref_ || x.EyeFovs?.Length != ref_ || (x.Appearances?.Length ?? 0) > 32 || (x.Events?.Length ?? 0) > 1024) throw new InvalidDataException("Invalid replay presentation data");
+                        if (extension == null || extension.EyePositions?.Length != sampleCount || extension.EyeRotations?.Length != sampleCount || extension.EyeFovs?.Length != sampleCount || (extension.Appearances?.Length ?? 0) > 32 || (extension.Events?.Length ?? 0) > 1024) throw new InvalidDataException("Invalid replay presentation data");
                     }
                     ImportClipData(data);
                 }
