@@ -207,7 +207,7 @@ namespace Unity.FPS.Gameplay
             // drawn rather than the raw transform.
             Vector3 pos = m_Ball != null ? m_Ball.RenderPosition : transform.position;
             float dt = Time.deltaTime;
-            float position_speed = 0f;
+            float positionSpeed = 0f;
             // Without a previous position, or with a near-zero frame time, the position speed
             // stays 0 instead of dividing by a tiny dt.
             if (m_HasLastPosition && dt > 0.0001f)
@@ -222,7 +222,7 @@ namespace Unity.FPS.Gameplay
                     m_LastPosition = pos;
                     return 0f;
                 }
-                position_speed = dist / dt;
+                positionSpeed = dist / dt;
             }
             m_LastPosition = pos;
             m_HasLastPosition = true;
@@ -234,7 +234,7 @@ namespace Unity.FPS.Gameplay
             {
                 return m_Body.linearVelocity.magnitude;
             }
-            return position_speed;
+            return positionSpeed;
         }
 
         private int DetermineTier(float speed)
@@ -255,16 +255,13 @@ namespace Unity.FPS.Gameplay
         {
             if (normSpeed < 0.35f)
             {
-                float t = normSpeed / 0.35f;
-                return Color.Lerp(Tier1White, Tier2Yellow, t);
+                return Color.Lerp(Tier1White, Tier2Yellow, normSpeed / 0.35f);
             }
             if (normSpeed < 0.70f)
             {
-                float t = (normSpeed - 0.35f) / 0.35f;
-                return Color.Lerp(Tier2Yellow, Tier3Red, t);
+                return Color.Lerp(Tier2Yellow, Tier3Red, (normSpeed - 0.35f) / 0.35f);
             }
-            float t2 = (normSpeed - 0.70f) / 0.30f;
-            return Color.Lerp(Tier3Red, Tier4Purple, t2);
+            return Color.Lerp(Tier3Red, Tier4Purple, (normSpeed - 0.70f) / 0.30f);
         }
 
         private void UpdateTrail(float speed)
@@ -698,8 +695,7 @@ namespace Unity.FPS.Gameplay
                 float whistle = Mathf.Sin((whistleFreq * t) + vibrato) * 0.16f;
                 float highShimmer = Mathf.Sin(9676.105f * t) * 0.07f;
 
-                float mixed = airNoise * 0.7f + whistle + highShimmer;
-                data[i] = mixed;
+                data[i] = airNoise * 0.7f + whistle + highShimmer;
             }
 
             // The last 2200 samples are blended into the first 2200 so the loop wraps without a
