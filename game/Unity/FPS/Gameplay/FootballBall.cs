@@ -90,7 +90,7 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        private readonly List<BallTouch> m_TouchHistory = new List<BallTouch>(12);
+        private readonly List<BallTouch> m_TouchHistory = new List<BallTouch>(MaxTouchHistory);
         private const int MaxTouchHistory = 12;
         public const float AssistWindowSeconds = 10f;
 
@@ -478,17 +478,17 @@ namespace Unity.FPS.Gameplay
                 return;
             }
 
-            float incomingSpeedAlongNormal = UnityEngine.Vector3.Dot(m_Body.linearVelocity, normal);
+            float reboundSpeed = UnityEngine.Vector3.Dot(m_Body.linearVelocity, normal);
             float target = incoming * Bounciness;
 
             // Top the bounce up toward the restitution target, but never reduce
             // an existing fast rebound.
-            if (incomingSpeedAlongNormal >= target * 0.75f)
+            if (reboundSpeed >= target * 0.75f)
             {
                 return;
             }
 
-            m_Body.linearVelocity += normal * (target - incomingSpeedAlongNormal);
+            m_Body.linearVelocity += normal * (target - reboundSpeed);
             ClampSpeed();
         }
 
@@ -662,8 +662,7 @@ namespace Unity.FPS.Gameplay
                 return;
             }
 
-            float maxSpeedSquared = MaxSpeed * MaxSpeed;
-            if (m_Body.linearVelocity.sqrMagnitude > maxSpeedSquared)
+            if (m_Body.linearVelocity.sqrMagnitude > MaxSpeed * MaxSpeed)
             {
                 m_Body.linearVelocity = m_Body.linearVelocity.normalized * MaxSpeed;
             }
