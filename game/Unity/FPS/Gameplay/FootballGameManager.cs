@@ -609,8 +609,7 @@ namespace Unity.FPS.Gameplay
                     // Scoring player stays visible in the replay instead of the usual ghost fade.
                     m_Replay.SetHighlightPlayer(m_ScoringPlayerObjectId);
                     // Ball travels toward the defended goal — use its exit line for shot direction.
-                    Vector3 goalAxis = -goal.transform.forward;
-                    m_Replay.SetGoalContext(goal.transform.position, goalAxis);
+                    m_Replay.SetGoalContext(goal.transform.position, -goal.transform.forward);
                     // The recording window is extended to cover the fanfare, so the clip captured
                     // after it still contains the shot.
                     m_Replay.RecordSeconds = ReplaySeconds + GoalFanfareSeconds;
@@ -900,8 +899,7 @@ namespace Unity.FPS.Gameplay
                 m_Replay.SetRecording(false);
             }
 
-            string message = BuildEndMatchMessage();
-            BroadcastScore(message);
+            BroadcastScore(BuildEndMatchMessage());
             BroadcastTimer();
             PartySession.NotifyMatchFinished();
 
@@ -1423,10 +1421,10 @@ namespace Unity.FPS.Gameplay
         {
             // The replay camera is preferred, then the local player's camera, then Camera.main,
             // which may be null.
-            Camera drone = GoalReplayDirector.ActiveCamera;
-            if (drone != null && drone.isActiveAndEnabled)
+            Camera replayCamera = GoalReplayDirector.ActiveCamera;
+            if (replayCamera != null && replayCamera.isActiveAndEnabled)
             {
-                return drone;
+                return replayCamera;
             }
 
             NetworkPlayer local = NetworkPlayer.FindLocalHumanPlayer();
