@@ -94,7 +94,7 @@ namespace Unity.FPS.Gameplay
         private const int MaxTouchHistory = 12;
         public const float AssistWindowSeconds = 10f;
 
-        public UnityEngine.Rigidbody Body => m_Body;
+        public Rigidbody Body => m_Body;
 
         public int LastToucherObjectId => m_LastToucherObjectId;
 
@@ -269,7 +269,7 @@ namespace Unity.FPS.Gameplay
             return TrajectoryIntersectsGoal(
                 m_Body.position,
                 m_Body.linearVelocity,
-                m_Body.useGravity ? Physics.gravity : UnityEngine.Vector3.zero,
+                m_Body.useGravity ? Physics.gravity : Vector3.zero,
                 goal.GetComponent<Collider>().bounds);
         }
 
@@ -277,8 +277,8 @@ namespace Unity.FPS.Gameplay
         /// Samples the arc every 0.05 seconds for 24 steps, about 1.2 seconds ahead. Each step
         /// checks the straight segment between samples against the goal bounds.
         /// </summary>
-        public static bool TrajectoryIntersectsGoal(UnityEngine.Vector3 origin, UnityEngine.Vector3 velocity,
-            UnityEngine.Vector3 gravity, UnityEngine.Bounds bounds)
+        public static bool TrajectoryIntersectsGoal(Vector3 origin, Vector3 velocity,
+            Vector3 gravity, Bounds bounds)
         {
             // Barely moving, like a slow roll up the pitch, is not a shot, and
             // a ball already sitting in the net is not a near miss.
@@ -287,15 +287,15 @@ namespace Unity.FPS.Gameplay
                 return false;
             }
 
-            UnityEngine.Vector3 previous = origin;
+            Vector3 previous = origin;
             for (int step = 1; step <= 24; step++)
             {
                 float time = step * 0.05f;
-                UnityEngine.Vector3 current = origin + velocity * time + gravity * (0.5f * time * time);
-                UnityEngine.Vector3 segment = current - previous;
+                Vector3 current = origin + velocity * time + gravity * (0.5f * time * time);
+                Vector3 segment = current - previous;
                 // A ray hit further away than the segment length lies beyond this step, so it is
                 // not counted yet.
-                if (bounds.IntersectRay(new UnityEngine.Ray(previous, segment.normalized), out float entry) &&
+                if (bounds.IntersectRay(new Ray(previous, segment.normalized), out float entry) &&
                     entry <= segment.magnitude)
                 {
                     return true;
@@ -364,17 +364,17 @@ namespace Unity.FPS.Gameplay
             return null;
         }
 
-        private UnityEngine.Rigidbody m_Body;
-        private UnityEngine.SphereCollider m_Sphere;
-        private UnityEngine.PhysicsMaterial m_PhysicsMaterial;
+        private Rigidbody m_Body;
+        private SphereCollider m_Sphere;
+        private PhysicsMaterial m_PhysicsMaterial;
         public readonly BallContactHistory ContactHistory = new BallContactHistory();
         private HostBallPresentation m_Presentation;
         private bool m_PresentationChecked;
 
         private void Awake()
         {
-            m_Body = GetComponent<UnityEngine.Rigidbody>();
-            m_Sphere = GetComponent<UnityEngine.SphereCollider>();
+            m_Body = GetComponent<Rigidbody>();
+            m_Sphere = GetComponent<SphereCollider>();
             ApplyPhysicsSettings();
             ApplyOutlineVisibility();
         }
@@ -395,9 +395,9 @@ namespace Unity.FPS.Gameplay
         private void OnValidate()
         {
             ApplyOutlineVisibility();
-            if (!UnityEngine.Application.isPlaying) return;
-            if (m_Body == null) m_Body = GetComponent<UnityEngine.Rigidbody>();
-            if (m_Sphere == null) m_Sphere = GetComponent<UnityEngine.SphereCollider>();
+            if (!Application.isPlaying) return;
+            if (m_Body == null) m_Body = GetComponent<Rigidbody>();
+            if (m_Sphere == null) m_Sphere = GetComponent<SphereCollider>();
             if (m_Body != null) ApplyPhysicsSettings();
         }
 
@@ -431,9 +431,9 @@ namespace Unity.FPS.Gameplay
         private void ApplyPhysicsSettings()
         {
             // Mass is kept above zero because the Rigidbody needs a positive mass.
-            m_Body.mass = UnityEngine.Mathf.Max(0.01f, Mass);
-            m_Body.linearDamping = UnityEngine.Mathf.Max(0f, LinearDamping);
-            m_Body.angularDamping = UnityEngine.Mathf.Max(0f, AngularDamping);
+            m_Body.mass = Mathf.Max(0.01f, Mass);
+            m_Body.linearDamping = Mathf.Max(0f, LinearDamping);
+            m_Body.angularDamping = Mathf.Max(0f, AngularDamping);
             m_Body.interpolation = RigidbodyInterpolation.Interpolate;
             // Continuous dynamic collision detection keeps fast shots near 28 units per second
             // from passing through thin goal posts.
@@ -444,12 +444,12 @@ namespace Unity.FPS.Gameplay
             {
                 // The material is created once and then updated in place on later calls, such as
                 // from OnValidate.
-                m_PhysicsMaterial = new UnityEngine.PhysicsMaterial("Football");
+                m_PhysicsMaterial = new PhysicsMaterial("Football");
             }
 
-            m_PhysicsMaterial.bounciness = UnityEngine.Mathf.Clamp01(Bounciness);
-            m_PhysicsMaterial.dynamicFriction = UnityEngine.Mathf.Clamp01(Friction);
-            m_PhysicsMaterial.staticFriction = UnityEngine.Mathf.Clamp01(Friction);
+            m_PhysicsMaterial.bounciness = Mathf.Clamp01(Bounciness);
+            m_PhysicsMaterial.dynamicFriction = Mathf.Clamp01(Friction);
+            m_PhysicsMaterial.staticFriction = Mathf.Clamp01(Friction);
             // Maximum combine means the ball's bounciness wins over a less bouncy surface.
             m_PhysicsMaterial.bounceCombine = PhysicsMaterialCombine.Maximum;
             m_PhysicsMaterial.frictionCombine = PhysicsMaterialCombine.Average;
@@ -460,17 +460,17 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        private void OnCollisionEnter(UnityEngine.Collision collision)
+        private void OnCollisionEnter(Collision collision)
         {
             if (m_Body == null || collision.contactCount == 0)
             {
                 return;
             }
 
-            UnityEngine.Vector3 normal = collision.GetContact(0).normal;
+            Vector3 normal = collision.GetContact(0).normal;
             // The closing speed along the contact normal. For example, a hit at 4 units per second
             // with a bounciness of 0.6 targets a rebound of 2.4.
-            float incoming = UnityEngine.Vector3.Dot(collision.relativeVelocity, -normal);
+            float incoming = Vector3.Dot(collision.relativeVelocity, -normal);
 
             // Only boost on hard impacts; soft contacts are already handled by the material.
             if (incoming < 1.25f)
@@ -478,7 +478,7 @@ namespace Unity.FPS.Gameplay
                 return;
             }
 
-            float reboundSpeed = UnityEngine.Vector3.Dot(m_Body.linearVelocity, normal);
+            float reboundSpeed = Vector3.Dot(m_Body.linearVelocity, normal);
             float target = incoming * Bounciness;
 
             // Top the bounce up toward the restitution target, but never reduce
@@ -492,7 +492,7 @@ namespace Unity.FPS.Gameplay
             ClampSpeed();
         }
 
-        public void ResetTo(UnityEngine.Vector3 position)
+        public void ResetTo(Vector3 position)
         {
             ContactHistory.Clear();
             m_LastShotTimes.Clear();
@@ -502,14 +502,14 @@ namespace Unity.FPS.Gameplay
             // not kinematic.
             if (!m_Body.isKinematic)
             {
-                m_Body.linearVelocity = UnityEngine.Vector3.zero;
-                m_Body.angularVelocity = UnityEngine.Vector3.zero;
+                m_Body.linearVelocity = Vector3.zero;
+                m_Body.angularVelocity = Vector3.zero;
             }
 
             // Both the Rigidbody and the transform are set, so the ball moves this frame, not at
             // the next physics step.
             m_Body.position = position;
-            transform.SetPositionAndRotation(position, UnityEngine.Quaternion.identity);
+            transform.SetPositionAndRotation(position, Quaternion.identity);
             // Snaps the smoothed visual so it does not slide over from the old spot.
             GetComponent<HostBallPresentation>()?.Snap();
             m_Body.WakeUp();
@@ -531,7 +531,7 @@ namespace Unity.FPS.Gameplay
         {
             if (m_Body == null)
             {
-                m_Body = GetComponent<UnityEngine.Rigidbody>();
+                m_Body = GetComponent<Rigidbody>();
             }
 
             if (m_Body == null)
@@ -544,8 +544,8 @@ namespace Unity.FPS.Gameplay
                 ContactHistory.Clear();
                 if (!m_Body.isKinematic)
                 {
-                    m_Body.linearVelocity = UnityEngine.Vector3.zero;
-                    m_Body.angularVelocity = UnityEngine.Vector3.zero;
+                    m_Body.linearVelocity = Vector3.zero;
+                    m_Body.angularVelocity = Vector3.zero;
                 }
 
                 m_Body.isKinematic = true;
@@ -561,7 +561,7 @@ namespace Unity.FPS.Gameplay
             }
         }
 
-        public bool ApplyShot(UnityEngine.Vector3 velocity, float damage, int sourceId = -1)
+        public bool ApplyShot(Vector3 velocity, float damage, int sourceId = -1)
         {
             if (m_Body == null)
             {
@@ -576,32 +576,32 @@ namespace Unity.FPS.Gameplay
             // Hits from the same source within 0.02 seconds are ignored, so a projectile touching
             // twice counts once.
             if (m_LastShotTimes.TryGetValue(sourceId, out float lastShotTime) &&
-                UnityEngine.Time.time - lastShotTime < 0.02f)
+                Time.time - lastShotTime < 0.02f)
             {
                 return false;
             }
 
-            m_LastShotTimes[sourceId] = UnityEngine.Time.time;
+            m_LastShotTimes[sourceId] = Time.time;
             m_Body.WakeUp();
 
-            UnityEngine.Vector3 direction = velocity.sqrMagnitude > 0.01f ? velocity.normalized : transform.forward;
+            Vector3 direction = velocity.sqrMagnitude > 0.01f ? velocity.normalized : transform.forward;
             // The shot is always lifted at least slightly, so a flat or downward hit still leaves
             // the ground.
-            direction.y = UnityEngine.Mathf.Max(direction.y, ShotUpwardBias);
+            direction.y = Mathf.Max(direction.y, ShotUpwardBias);
             direction.Normalize();
 
             // For example, a damage of 40 gives 14 + 40 × 0.2 = 22 units per second before the
             // speed limit.
-            float shotSpeed = ShotSpeed + UnityEngine.Mathf.Max(0f, damage) * ShotSpeedPerDamage;
-            m_Body.AddForce(direction * shotSpeed, UnityEngine.ForceMode.VelocityChange);
-            m_Body.AddTorque(UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, direction) * shotSpeed * 0.2f,
-                UnityEngine.ForceMode.VelocityChange);
+            float shotSpeed = ShotSpeed + Mathf.Max(0f, damage) * ShotSpeedPerDamage;
+            m_Body.AddForce(direction * shotSpeed, ForceMode.VelocityChange);
+            m_Body.AddTorque(Vector3.Cross(Vector3.up, direction) * shotSpeed * 0.2f,
+                ForceMode.VelocityChange);
 
             ClampSpeed();
             return true;
         }
 
-        public void ApplyBodyHit(UnityEngine.Vector3 playerVelocity, UnityEngine.Vector3 moveDirection, float bodyHitForce, int sourceId = -1)
+        public void ApplyBodyHit(Vector3 playerVelocity, Vector3 moveDirection, float bodyHitForce, int sourceId = -1)
         {
             if (m_Body == null)
             {
@@ -616,17 +616,17 @@ namespace Unity.FPS.Gameplay
             // A player touching the ball over several frames gives only one kick every 0.08
             // seconds.
             if (m_LastBodyHitTimes.TryGetValue(sourceId, out float lastHitTime) &&
-                UnityEngine.Time.time - lastHitTime < 0.08f)
+                Time.time - lastHitTime < 0.08f)
             {
                 return;
             }
 
-            UnityEngine.Vector3 moveVelocity = UnityEngine.Vector3.ProjectOnPlane(playerVelocity, UnityEngine.Vector3.up);
+            Vector3 moveVelocity = Vector3.ProjectOnPlane(playerVelocity, Vector3.up);
             // When the player is barely moving, under 0.5 units per second, the input direction is
             // used so a standing player can still nudge the ball.
             if (moveVelocity.sqrMagnitude < 0.25f)
             {
-                moveVelocity = UnityEngine.Vector3.ProjectOnPlane(moveDirection, UnityEngine.Vector3.up);
+                moveVelocity = Vector3.ProjectOnPlane(moveDirection, Vector3.up);
             }
 
             if (moveVelocity.sqrMagnitude < 0.01f)
@@ -634,23 +634,23 @@ namespace Unity.FPS.Gameplay
                 return;
             }
 
-            m_LastBodyHitTimes[sourceId] = UnityEngine.Time.time;
+            m_LastBodyHitTimes[sourceId] = Time.time;
             m_Body.WakeUp();
 
-            UnityEngine.Vector3 direction = moveVelocity.normalized;
+            Vector3 direction = moveVelocity.normalized;
             float kickSpeed = (moveVelocity.magnitude * BodyKickMultiplier) + BodyKickSpeed;
             // A force of 18 gives full strength. The scale is kept between 0.5 and 1.25, so forces
             // of 9 or below and 22.5 or above hit the limits.
-            kickSpeed *= UnityEngine.Mathf.Clamp(bodyHitForce / 18f, 0.5f, 1.25f);
+            kickSpeed *= Mathf.Clamp(bodyHitForce / 18f, 0.5f, 1.25f);
 
-            UnityEngine.Vector3 kick = direction * kickSpeed;
+            Vector3 kick = direction * kickSpeed;
             // The horizontal speed comes from the kick above. A jumping player adds extra lift,
             // while a falling player adds none.
-            kick.y = BodyKickUpSpeed + UnityEngine.Mathf.Max(playerVelocity.y, 0f) * BodyLiftMultiplier;
+            kick.y = BodyKickUpSpeed + Mathf.Max(playerVelocity.y, 0f) * BodyLiftMultiplier;
 
-            m_Body.AddForce(kick, UnityEngine.ForceMode.VelocityChange);
-            m_Body.AddTorque(UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, direction) * kickSpeed * 0.25f,
-                UnityEngine.ForceMode.VelocityChange);
+            m_Body.AddForce(kick, ForceMode.VelocityChange);
+            m_Body.AddTorque(Vector3.Cross(Vector3.up, direction) * kickSpeed * 0.25f,
+                ForceMode.VelocityChange);
             ClampSpeed();
         }
 
@@ -674,7 +674,7 @@ namespace Unity.FPS.Gameplay
             {
                 if (m_Sphere == null)
                 {
-                    m_Sphere = GetComponent<UnityEngine.SphereCollider>();
+                    m_Sphere = GetComponent<SphereCollider>();
                 }
 
                 if (m_Sphere == null)
