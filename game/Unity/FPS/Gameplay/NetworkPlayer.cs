@@ -240,12 +240,12 @@ namespace Unity.FPS.Gameplay
             ApplyOwnership();
         }
 
-        void OnLobbyPoseChanged(Vector3 a, Vector3 __, bool asServer)
+        void OnLobbyPoseChanged(Vector3 prev, Vector3 next, bool asServer)
         {
             if (IsPartyLobbyMode) ApplyLobbyPoseFromSync();
         }
 
-        void OnLobbyPoseChanged(Quaternion a, Quaternion __, bool asServer)
+        void OnLobbyPoseChanged(Quaternion prev, Quaternion next, bool asServer)
         {
             if (IsPartyLobbyMode) ApplyLobbyPoseFromSync();
         }
@@ -368,8 +368,7 @@ namespace Unity.FPS.Gameplay
             }
 
             // Forward horizontal speed + grounded so the remote body plays run/idle/jump.
-            Vector3 vel = m_Character.CharacterVelocity;
-            Vector3 horiz = Vector3.ProjectOnPlane(vel, Vector3.up);
+            Vector3 horiz = Vector3.ProjectOnPlane(m_Character.CharacterVelocity, Vector3.up);
             float speed = horiz.magnitude;
             bool grounded = m_Character.IsGrounded;
             if (Mathf.Abs(speed - _animSpeed.Value) > 0.05f || grounded != _animGrounded.Value)
