@@ -113,9 +113,7 @@ namespace Unity.FPS.Gameplay
                     return bySize;
                 }
 
-                ulong token0 = a[0].MatchPartyId;
-                ulong token1 = b[0].MatchPartyId;
-                return token0.CompareTo(token1);
+                return a[0].MatchPartyId.CompareTo(b[0].MatchPartyId);
             });
 
             int teamSize = Mathf.Max(1, CustomMatchSettings.TeamSize);
@@ -437,8 +435,7 @@ namespace Unity.FPS.Gameplay
                 return;
             }
 
-            int previous = _kills.Value;
-            _kills.Value = previous + 1;
+            _kills.Value++;
         }
 
         void RaiseStatFeed(MatchFeedKind kind, int previous, int next, bool asServer)
@@ -489,8 +486,7 @@ namespace Unity.FPS.Gameplay
                 return;
             }
 
-            int previous = _goals.Value;
-            _goals.Value = previous + 1;
+            _goals.Value++;
         }
 
         public void ServerAddDeath()
@@ -500,8 +496,7 @@ namespace Unity.FPS.Gameplay
                 return;
             }
 
-            int previous = _deaths.Value;
-            _deaths.Value = previous + 1;
+            _deaths.Value++;
         }
 
         public void ServerResetMatchStats()
@@ -839,8 +834,7 @@ namespace Unity.FPS.Gameplay
 
             float centerY = position.y;
             Vector3 rayOrigin = position + Vector3.up * 1.5f;
-            int mask = Physics.DefaultRaycastLayers;
-            if (Physics.Raycast(rayOrigin, Vector3.down, out RaycastHit floorHit, 4f, mask, QueryTriggerInteraction.Ignore) &&
+            if (Physics.Raycast(rayOrigin, Vector3.down, out RaycastHit floorHit, 4f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) &&
                 floorHit.point.y >= centerY - 2f && floorHit.point.y <= centerY + 1.25f)
             {
                 position.y = floorHit.point.y + 0.05f;
@@ -874,7 +868,7 @@ namespace Unity.FPS.Gameplay
         void ApplyTeleportLocal(Vector3 position, Quaternion rotation)
         {
             CharacterController characterController = GetComponent<CharacterController>();
-            bool resimulateControllerAfterTeleport = characterController != null && IsLocallySimulated && !_isDead.Value;
+            bool reenableController = characterController != null && IsLocallySimulated && !_isDead.Value;
             if (characterController != null)
             {
                 characterController.enabled = false;
@@ -890,7 +884,7 @@ namespace Unity.FPS.Gameplay
 
             if (characterController != null)
             {
-                characterController.enabled = resimulateControllerAfterTeleport;
+                characterController.enabled = reenableController;
             }
         }
 
