@@ -65,9 +65,9 @@ namespace Unity.FPS.Gameplay
         [Min(0.1f)] public float ShotOriginAllowance = 4f;
         private readonly System.Collections.Generic.Dictionary<int, ShotBudget> m_ShotBudgets = new System.Collections.Generic.Dictionary<int, ShotBudget>();
         private float m_LastValidatedJump = -10f, m_LastValidatedWall = -10f;
-        private readonly float[] m_RpcTokens = new float[6];
-        private readonly float[] m_RpcStamp = new float[6];
-        private readonly bool[] m_RpcPrimed = new bool[6];
+        private readonly float[] m_RpcTokens = new float[(int)RpcKind.Count];
+        private readonly float[] m_RpcStamp = new float[(int)RpcKind.Count];
+        private readonly bool[] m_RpcPrimed = new bool[(int)RpcKind.Count];
 
 
         // -------------------------------------------------- body ball hit
@@ -115,7 +115,7 @@ namespace Unity.FPS.Gameplay
             // The cast starts 0.5 above the feet and reaches 0.65 down. Its own body and other
             // players are ignored, and normals with y over 0.5 (slopes under about 60 degrees)
             // count as ground.
-            foreach (RaycastHit h in Physics.SphereCastAll(transform.position + Vector3.up * 0.5f, 0.2f, Vector3.down, 0.65f, ~4, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit h in Physics.SphereCastAll(transform.position + Vector3.up * 0.5f, 0.2f, Vector3.down, 0.65f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 if (!h.transform.IsChildOf(transform) && h.collider.GetComponentInParent<NetworkPlayer>() == null && h.normal.y > 0.5f) return true;
             return false;
         }
@@ -233,8 +233,8 @@ namespace Unity.FPS.Gameplay
             if (!Finite(cameraPosition) || !Finite(cameraForward) || cameraForward.sqrMagnitude < 0.5f || cameraForward.sqrMagnitude > 1.5f || Vector3.Distance(cameraPosition, torso) > ShotOriginAllowance || Vector3.Distance(cameraPosition, origin) > 3f || Vector3.Distance(origin, torso) > ShotOriginAllowance) { RecordSuspicion("shot origin"); return RejectShot(ShotRejection.Origin); }
             // Casts from torso to muzzle. The shooter's own colliders, other players and the ball
             // do not count as blockers, so any other hit means the muzzle was pushed through level
-            // geometry. The ~4 mask leaves out layer 2.
-            foreach (RaycastHit hit in Physics.RaycastAll(torso, (origin - torso).normalized, Vector3.Distance(torso, origin), ~4, QueryTriggerInteraction.Ignore))
+            // geometry. The default raycast layers leave out layer 2.
+            foreach (RaycastHit hit in Physics.RaycastAll(torso, (origin - torso).normalized, Vector3.Distance(torso, origin), Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 if (!hit.transform.IsChildOf(transform) && hit.collider.GetComponentInParent<NetworkPlayer>() == null && hit.collider.GetComponentInParent<FootballBall>() == null) { RecordSuspicion("muzzle through wall"); return RejectShot(ShotRejection.Wall); }
 
             float now = Time.time;
@@ -323,11 +323,11 @@ namespace Unity.FPS.Gameplay
 
         void ValidateBodyTouch()
         {
-            FootballGameManager g = FootballGameManager.Instance;
-            FootballBall ball = g != null ? g.Ball : null;
+            FootballGameManager game = FootballGameManager.Instance;
+            FootballBall ball = game != null ? game.Ball : null;
             // Result code 2 means the touch was ignored: no ball, play frozen, dead, in the lobby,
             // or within 0.12 s of the previous touch.
-            if (ball == null || g.IsPlayFrozen || _isDead.Value || m_PartyLobbyMode || Time.time - m_LastBodyTouch < 0.12f)
+            if (ball == null || game.IsPlayFrozen || _isDead.Value || m_PartyLobbyMode || Time.time - m_LastBodyTouch < 0.12f)
             {
                 MatchNetworkDiagnostics.Instance?.BodyResult(Owner, 2);
                 return;
