@@ -196,7 +196,7 @@ namespace Unity.FPS.Gameplay
                 // is credited.
                 int side = state.Red > m_Red ? 0 : 1;
                 m_Red = state.Red; m_Blue = state.Blue;
-                Begin(m_Events).Append(t).Append(",\"goal\",").Append(side).Append(',').Append(m_LastToucher).Append(',').Append(m_Red).Append(',').Append(m_Blue).Append(']');
+                BeginEvent(m_Events).Append(t).Append(",\"goal\",").Append(side).Append(',').Append(m_LastToucher).Append(',').Append(m_Red).Append(',').Append(m_Blue).Append(']');
             }
         }
 
@@ -213,19 +213,19 @@ namespace Unity.FPS.Gameplay
         /// Events are stored as a comma-separated list of arrays; the separator goes in only after
         /// the first entry.
         /// </summary>
-        private StringBuilder Begin(StringBuilder events)
+        private StringBuilder BeginEvent(StringBuilder events)
         {
             if (events.Length > 0) events.Append(',');
             return events.Append('[');
         }
         private void Event(int t, string kind, int id)
-        { Begin(m_Events).Append(t).Append(",\"").Append(kind).Append("\",").Append(id).Append(']'); }
+        { BeginEvent(m_Events).Append(t).Append(",\"").Append(kind).Append("\",").Append(id).Append(']'); }
 
         private void OnShot(NetworkPlayer player, int weapon, Vector3 origin, Vector3 direction)
         {
             if (string.IsNullOrEmpty(m_MatchId) || m_Seq < 0 || player == null) return;
             Vector3 d = direction.normalized;
-            Begin(m_Events).Append(Ms).Append(",\"shot\",").Append(player.ObjectId).Append(',').Append(weapon)
+            BeginEvent(m_Events).Append(Ms).Append(",\"shot\",").Append(player.ObjectId).Append(',').Append(weapon)
                 .Append(',').Append(Cm(origin.x)).Append(',').Append(Cm(origin.y)).Append(',').Append(Cm(origin.z))
                 .Append(',').Append(Mathf.RoundToInt(d.x * 1000f)).Append(',').Append(Mathf.RoundToInt(d.y * 1000f))
                 .Append(',').Append(Mathf.RoundToInt(d.z * 1000f)).Append(']');
@@ -233,7 +233,7 @@ namespace Unity.FPS.Gameplay
         private void OnSuspicion(NetworkPlayer player, string reason)
         {
             if (string.IsNullOrEmpty(m_MatchId) || m_Seq < 0 || player == null) return;
-            Begin(m_Events).Append(Ms).Append(",\"flag\",").Append(player.ObjectId).Append(',').Append(Quote(reason)).Append(']');
+            BeginEvent(m_Events).Append(Ms).Append(",\"flag\",").Append(player.ObjectId).Append(',').Append(Quote(reason)).Append(']');
         }
 
         private void Flush(bool final)
