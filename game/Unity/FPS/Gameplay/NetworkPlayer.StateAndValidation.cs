@@ -157,8 +157,7 @@ namespace Unity.FPS.Gameplay
 
         bool RpcAllowed(RpcKind kind)
         {
-            // The index addresses the 6-slot token arrays, so every RpcKind value must lie in
-            // 0..5.
+            // The index addresses the token arrays, which hold one slot per RpcKind below Count.
             int index = (int)kind;
             // Token bucket: rate is tokens refilled per second and burst is the cap. Example:
             // Weapon refills 10 per second up to 8, so 8 calls may arrive at once and then about
